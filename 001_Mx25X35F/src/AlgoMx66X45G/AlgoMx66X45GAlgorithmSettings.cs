@@ -1,0 +1,51 @@
+using AlgoApi;
+using AlgoBase;
+using AlgoDioBase;
+using AlbeRo.Viper.DriverInterface.Driver;
+using ViperExceptions;
+using AlgoCaltatraMx25;
+
+namespace Mx25X35F.AlgoMx66X45G
+{
+    /// <summary>
+    /// AlgoMx66X45GAlgorithmSettings contains all Algo members that can be used by VIPER for a job.
+    /// It also contains those members that can be used by the user to control the Algo's operations.
+    /// </summary>
+    public class AlgoMx66X45GAlgorithmSettings : AlgoMx25AlgorithmSettings
+    {
+        /// <summary>
+        /// Back-reference to the owning algorithm. The SPB clear reads the configured Password
+        /// through it.
+        /// </summary>
+        public AlgoMx66X45G Ref;
+
+        /// <summary>
+        /// The value of bit positions of the configuration register 2 that may be changed by the application
+        /// </summary>
+        public byte ConfigurationRegister2Mask { get; set; }
+
+        /// <summary>
+        /// The value of bit positions of the Lock register that may be changed by the application
+        /// </summary>
+        public byte LockRegisterMask { get; set; }
+
+        /// <summary>
+        /// The value of the bit positions of the FastBoot register that may be changed by the application
+        /// </summary>
+        public byte[] FastBootRegisterMask { get; set; }
+
+        /// <summary>
+        /// Initializes the settings for the given algorithm instance with empty register masks.
+        /// </summary>
+        public AlgoMx66X45GAlgorithmSettings(AlgoMx66X45G classRef) : base(classRef)
+        {
+            Ref = classRef;
+            // All masks start empty, so no register bit may be changed until Init assigns the
+            // device-specific masks.
+            ConfigurationRegister2Mask = 0;
+            LockRegisterMask = 0;
+            // Empty array, not null, so code reading the mask before Init sees zero length.
+            FastBootRegisterMask = new byte[] { };
+        }
+    }
+}
