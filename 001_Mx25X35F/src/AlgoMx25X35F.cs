@@ -285,22 +285,22 @@ namespace Mx25X35F
         public override Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
         {
             Queue<DriverOperation> opsQ = new Queue<DriverOperation>();
-            // JobProcessEnum is read as a number. 0 means program with verify and 1 means program
-            // without verify. Any other value queues no programming.
+            // JobProcessEnum is read as a number. 0 means program with verify and 1 means verify
+            // only. Any other value queues no region step.
             int waitJobProcessEnum = Convert.ToInt32(JobProcessEnum);
 
 
             if (type == ExecutionFlowType.Unit)
             {
-                // set jobOperation in MX25 driver to EnableIPB if needed
-                Parameters.JobOperation = waitJobProcessEnum == 0 ? JobOperation.EnableIPB : JobOperation.DisableIPB;
+                // set jobOperation in MX25 driver to Program if needed
+                Parameters.JobOperation = waitJobProcessEnum == 0 ? JobOperation.Program : JobOperation.Verify;
 
                 // Index 0 is the ID check, and it always runs first in the unit flow.
                 opsQ.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[0]));
                 // clear block protection register and enable gang unlock
-                if (Parameters.JobOperation == JobOperation.EnableIPB)
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
-                    // These three run only in EnableIPB mode and in this order: OTP protection
+                    // These three run only in Program mode and in this order: OTP protection
                     // check, then the block-protection clear, then the status/configuration clear.
                     // The indices must follow the Add order in Init.
                     opsQ.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[1]));
@@ -336,12 +336,12 @@ namespace Mx25X35F
                     {
                         case 0:
                             //Prog w Verify
-                            opsQ.Enqueue(new DriverOperation(DriverOperationType.EnableVerify, null, enabledRegions));
                             opsQ.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+                            opsQ.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                         case 1:
-                            //Prog w/o Verify
-                            opsQ.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+                            //Verify only
+                            opsQ.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                         default:
                             break;
@@ -352,8 +352,8 @@ namespace Mx25X35F
             // gets only the post operations.
             if (type == ExecutionFlowType.Software)
             {
-                // set jobOperation in MX25X driver to 'DefaultOperation'
-                Parameters.JobOperation = JobOperation.DefaultOperation;
+                // set jobOperation in MX25X driver to 'Read'
+                Parameters.JobOperation = JobOperation.Read;
                 opsQ.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[0]));
 
                 if (enabledRegions != null && enabledRegions.Length > 0)

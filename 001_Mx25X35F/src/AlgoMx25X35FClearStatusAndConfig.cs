@@ -1,6 +1,5 @@
 using System;
 using System.Collections.ObjectModel;
-using Utils;
 using AlgoApi;
 using ViperExceptions;
 using AlbeRo.Viper.DriverInterface.Driver;

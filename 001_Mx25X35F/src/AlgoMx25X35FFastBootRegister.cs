@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Utils;
 using ViperExceptions;
 using AlgoDioBase;
 using AlgoApi;
@@ -69,11 +68,11 @@ namespace Mx25X35F
 		{
             switch(_parms.JobOperation)
             {
-                case JobOperation.SINGLE_PROGRAM:
+                case JobOperation.Program:
                     var cmdParms = new SQspiCommandParameters("FastBoot Erase", 24, 1, 0, 0, 0, 0, 0, 5, 6, 252, 0, 255);
                     // The register is erased with an empty payload before programming, so the new
                     // value is written onto erased bits.
-                    var resp = _api.WriteCmdFifoData(cmdParms, 0, new byte[] { }, overideDataRestrictions: true, statusPollEndDominant: true);
+                    var resp = _api.WriteCmdFifoData(cmdParms, 0, new byte[] { }, true, true);
                     if (resp.Fail)
                     {
                         throw new ViperException(ErrorCodes.ERR_EEPROM_WRITE_FAILED,
@@ -81,7 +80,7 @@ namespace Mx25X35F
                     }
 
                     cmdParms = new SQspiCommandParameters("FastBoot Programming", 23, 1, 0, 1, 0, 0, 0, 5, 6, 252, 0, 255);
-                    resp = _api.WriteCmdFifoData(cmdParms, 0, FastBootRegister, overideDataRestrictions: true, statusPollEndDominant: true);
+                    resp = _api.WriteCmdFifoData(cmdParms, 0, FastBootRegister, true, true);
                     if (resp.Fail)
                     {
                         throw new ViperException(ErrorCodes.ERR_EEPROM_WRITE_FAILED,
@@ -92,10 +91,10 @@ namespace Mx25X35F
                     // but did not stick still fails the job.
                     VerifyRegister();
                     break;
-                case JobOperation.JOB_OPERATION_VERIFY_ONLY:
+                case JobOperation.Verify:
                     VerifyRegister();
                     break;
-                case JobOperation.READ_MASTER:
+                case JobOperation.Read:
                     cmdParms = new SQspiCommandParameters("Read FastBoot Register", 22, 1, 0, 1, 0, 0, 0);
                     var retResp3 = _api.ReadDataFifo(cmdParms, 0, 1, 4, out byte[] responseData);
                     Logger.Info(_api.CreateStringFromBuffer("FastBoot Register values from device: ", responseData));

@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Threading;
-using Utils;
 using AlgoApi;
 using ViperExceptions;
 using AlbeRo.Viper.DriverInterface.Driver;
@@ -23,7 +22,7 @@ namespace Mx25X35F
 		private IAlgoFpgaV04 _api;
 		private AlgoCaltatraMx25.AlgoMx25AlgorithmSettings _parms;
 		/// <summary>
-		/// The same read command is shared by the read-master path and VerifyLockRegister.
+		/// The same read command is shared by the read path and VerifyLockRegister.
 		/// </summary>
 		private byte _readLockRegCommand = 0x2D;
 
@@ -80,7 +79,7 @@ namespace Mx25X35F
 			switch(_parms.JobOperation)
             {
 				// This command is used to lock down the solid protection register array bits.
-				case JobOperation.SINGLE_PROGRAM:
+				case JobOperation.Program:
 					// Only LockDownSpb is written; with the default 0xFF nothing is written and
 					// the verify still expects 0xFF from the device.
 					if (LockRegister == LockRegisterProtectionValue.LockDownSpb)
@@ -96,10 +95,10 @@ namespace Mx25X35F
 					}
 					VerifyLockRegister();
 					break;
-				case JobOperation.JOB_OPERATION_VERIFY_ONLY:
+				case JobOperation.Verify:
 					VerifyLockRegister();
 					break;
-				case JobOperation.READ_MASTER:
+				case JobOperation.Read:
 					var cmdParms1 = new SQspiCommandParameters("Read Lock Register", _readLockRegCommand, 1, 0, 1, 0, 0, 0);
 					var resp1 = _api.ReadDataFifo(cmdParms1, 0, 1, 2, out byte[] responseData);
 					if (resp1.Fail)

@@ -100,8 +100,8 @@ namespace Mx25X35F
         {
             switch (_parms.JobOperation)
             {
-                case JobOperation.Write:
-                    // In password protection mode the password register is not read here, so Write
+                case JobOperation.Program:
+                    // In password protection mode the password register is not read here, so Program
                     // and Verify do nothing.
                     if (!PasswordProtectionModeEnabled())
                     {
@@ -136,7 +136,7 @@ namespace Mx25X35F
                         VerifyPasswordRegister();
                     }
                     break;
-                case JobOperation.BlankCheck:
+                case JobOperation.Read:
                     if (!PasswordProtectionModeEnabled())
                     {
                         var pass = ReadPasswordRegister();
@@ -147,7 +147,7 @@ namespace Mx25X35F
                         else
                             Logger.Info($"Password is written");
 
-                        // Blank check copies the device password into the setting so it shows what
+                        // Read copies the device password into the setting so it shows what
                         // the part holds.
                         Password = pass;
                     }

@@ -91,8 +91,8 @@ namespace Mx25X35F
         {
             switch (_parms.JobOperation)
             {
-                case JobOperation.Write:
-                    // The default 0xFF is never written. Write then only verifies that the device
+                case JobOperation.Program:
+                    // The default 0xFF is never written. Program then only verifies that the device
                     // still reads 0xFF.
                     if (LockRegister != LockRegisterProtectionValue.DefaultSolidProtection)
                     {
@@ -110,7 +110,7 @@ namespace Mx25X35F
                 case JobOperation.Verify:
                     VerifyLockRegister();
                     break;
-                case JobOperation.BlankCheck:
+                case JobOperation.Read:
                     // The read response is not checked here. The value is only logged, high byte
                     // first.
                     var readReg = new SQspiCommandParameters("Read Lock Register", _readLockRegCommand, 1, 0, 1, 0, 0, 0);
@@ -261,7 +261,7 @@ namespace Mx25X35F
         {
             switch (_parms.JobOperation)
             {
-                case JobOperation.Write:
+                case JobOperation.Program:
                     // Writing 0xFF is skipped, so a default selection only checks that the device
                     // still reads 0xFF.
                     if (LockRegister != LockRegisterProtectionValue.DefaultSectorProtection)
@@ -278,7 +278,7 @@ namespace Mx25X35F
                 case JobOperation.Verify:
                     VerifyLockRegister();
                     break;
-                case JobOperation.BlankCheck:
+                case JobOperation.Read:
                     var readReg = new SQspiCommandParameters("Read Lock Register", _readLockRegCommand, 1, 0, 1, 0, 0, 0);
                     var apiResponseReadReg = _api.ReadDataFifo(readReg, 0, 1, 0x2, out byte[] receiveReg);
                     Logger.Info($"Lock Register: {receiveReg[1]:X2} {receiveReg[0]:X2}");

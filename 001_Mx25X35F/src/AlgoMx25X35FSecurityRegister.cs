@@ -87,7 +87,7 @@ namespace Mx25X35F
         {
             switch (_parms.JobOperation)
             {
-                case JobOperation.Write:
+                case JobOperation.Program:
                     if (LockDownSecuredOtp)
                     {
                         var writeReg = new SQspiCommandParameters("Write Security Register", 0x2F, 1, 0, 0, 0, 0, 0, 5, 6, 0xFFFFFFFE, 0x0, 0xFFFFFFFF);
@@ -127,7 +127,7 @@ namespace Mx25X35F
 
                     VerifySecurityRegister();
                     break;
-                case JobOperation.BlankCheck:
+                case JobOperation.Read:
                     // This read only reports the register value. It is not compared against
                     // anything.
                     var apiResponseReadReg = _api.ReadDataFifo(_readSecurityRegisterCommand, 0, 1, 0x1, out byte[] receiveReg);

@@ -202,7 +202,7 @@ namespace Mx25X35F
 					}
 
 					break;
-				case JobOperation.DeviceRead:
+				case JobOperation.Read:
 					// Read Back Security Register
 					var readResponse = _apiV04.ReadDataFifo(_readSecurityRegisterCommand, 0x0, 1, 1, out byte[] returnBuffer);
 					if (readResponse.Fail)

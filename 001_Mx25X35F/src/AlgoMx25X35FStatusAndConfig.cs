@@ -128,7 +128,7 @@ namespace Mx25X35F
 				case JobOperation.Verify:
 					VerifyRegister();
 					break;
-				case JobOperation.DeviceRead:
+				case JobOperation.Read:
 					SQspiCommandParameters readStatusRegister = new("Read Status Register", 0x05, 1, 0, 1, 0, 0, 0);
 					// Read Back Register
 					var readResponse = _api.ReadDataFifo(readStatusRegister, 0x0, 1, 1, out byte[] returnBuffer);

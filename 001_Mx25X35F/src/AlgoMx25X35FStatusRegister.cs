@@ -114,7 +114,7 @@ namespace Mx25X35F
 				case JobOperation.Verify:
 					VerifyStatusRegister();
 					break;
-				case JobOperation.DeviceRead:
+				case JobOperation.Read:
 					SQspiCommandParameters readRegister = new("Read Status Register", 0x05, 1, 0, 1, 0, 0, 0);
 
 					// Read Back status Register

@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using AlgoApi;
 using AlgoFoundation;
-using AlgoMx25;
 
 using AlbeRo.Logger;
 using AlbeRo.Viper.DriverInterface.Driver;
@@ -69,7 +68,7 @@ namespace AlgoCaltatraMx25
         {
             switch (_parms.JobOperation)
             {
-                case JobOperation.RUN_ALGO:
+                case JobOperation.Program:
                     {
                         SQspiCommandParameters regWrCmdParm = new SQspiCommandParameters("Write Registers", 1, 1, 1, 1, 2, 0, 0, 0x05, 0x06, 0xFFFFFFFE, 0, 0xFFFFFFFF);
                         // The status byte goes in the high byte and the configuration byte in the
@@ -89,13 +88,13 @@ namespace AlgoCaltatraMx25
 
                         break;
                     }
-                case JobOperation.VERIFY:
+                case JobOperation.Verify:
                     {
                         VerifyRegister();                      
                         break;
                     }
 
-                case JobOperation.READ_DEVICE_PARMS:
+                case JobOperation.Read:
                     {
                         {
                             // Only the first byte of the response is used; the read is assumed to

@@ -1,0 +1,53 @@
+using System;
+using AlgoFoundation;
+
+namespace AlgoCaltatraMx25
+{
+    /// <summary>
+    /// Settings of an Mx25 family job that its operations share: the register masks, the status
+    /// value the options ask for, and the flags of the part.
+    /// </summary>
+    [Serializable]
+    public class AlgoMx25AlgorithmSettings : StdSpiAlgorithmSettings
+    {
+        /// <summary>
+        /// The driver the settings belong to; operations read the driver's own options through it.
+        /// </summary>
+        public AlgoMx25 Ref;
+
+        public AlgoMx25AlgorithmSettings(AlgoMx25 classRef)
+        {
+            Ref = classRef;
+        }
+
+        /// <summary>
+        /// Status register bits the options may set.
+        /// </summary>
+        public byte StatusRegisterMask { get; set; }
+
+        /// <summary>
+        /// Configuration register bits the options may set.
+        /// </summary>
+        public byte ConfigurationRegisterMask { get; set; }
+
+        /// <summary>
+        /// Security register bits the security operations compare.
+        /// </summary>
+        public byte SecurityRegisterMask { get; set; }
+
+        /// <summary>
+        /// True when the part takes the WREN2 command (factory mode).
+        /// </summary>
+        public bool Wren2CommandEnabled { get; set; }
+
+        /// <summary>
+        /// The status register value of the job, published by the status operation's Validate.
+        /// </summary>
+        public byte StatusRegisterValue { get; set; }
+
+        /// <summary>
+        /// True to erase with one chip erase instead of 64 KB blocks.
+        /// </summary>
+        public bool DoChipErase { get; set; }
+    }
+}

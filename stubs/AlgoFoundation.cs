@@ -1,0 +1,110 @@
+// Stand-in for the programmer host's algorithm foundation (namespace AlgoFoundation), which is not available here.
+// Only the members the drivers use: the error codes, the job operation, the part description enums, the versioning
+// record and the settings every operation of a serial flash driver reads.
+
+namespace AlgoFoundation
+{
+    public enum ErrorCodes
+    {
+        BlankCheckFailed,
+        CantReadDevice,
+        DeviceProtected,
+        DeviceReadError,
+        DeviceVerificationFailed,
+        DeviceWriteError,
+        ERR_EEPROM_READ_FAILED,
+        ERR_EEPROM_WRITE_FAILED,
+        ERR_ERASE_FAILED,
+        ERR_SPI_READ_ERROR,
+        IdCheckError,
+        InvalidArgument,
+        InvalidConfigurationRegisterUsableBits,
+        InvalidSettings,
+        OperationFailed,
+        ReadFail,
+        RegisterVerifyFailure,
+        RegisterWriteFailure,
+        SecurityRegisterBusy,
+        SPI_WRITE_ERROR,
+        SPIAlgo_RegisterReadFailed,
+        SPIAlgo_RegisterWriteFailed,
+        TestFailure,
+        VERIFY_ERROR,
+    }
+
+    public enum AlgoErrors
+    {
+        InvalidArgument,
+    }
+
+    /// <summary>
+    /// What the register operations do in the job the driver queued: write and verify, verify only,
+    /// or read back.
+    /// </summary>
+    public enum JobOperation
+    {
+        Program,
+        Verify,
+        Read,
+    }
+
+    public enum ManufacturerList
+    {
+        Macronix,
+    }
+
+    public enum VoltageLevel
+    {
+        Level_1_8V,
+    }
+
+    public enum ClockFrequency
+    {
+        ClockFrequency_65Mhz,
+    }
+
+    public class AlgoVersioning
+    {
+        public AlgoVersioning(string algoVersion)
+        {
+            AlgoVersion = algoVersion;
+        }
+
+        public string AlgoVersion { get; }
+    }
+
+    /// <summary>
+    /// Settings of a serial flash driver that its operations share.
+    /// </summary>
+    [Serializable]
+    public class StdSpiAlgorithmSettings
+    {
+        public int DutId { get; set; }
+
+        public long PageSize { get; set; }
+
+        public long OtpPageSize { get; set; }
+
+        public long NumUserPages { get; set; }
+
+        public ClockFrequency ClockSpeed { get; set; }
+
+        public int DataWidth { get; set; }
+
+        public int DataMode { get; set; }
+
+        public VoltageLevel IoVoltage { get; set; }
+
+        public int InitTimeoutMs { get; set; }
+
+        public int BusyTimeoutMs { get; set; }
+
+        public int EraseTimeoutMs { get; set; }
+
+        public byte[] ChipId { get; set; }
+
+        public byte BlankState { get; set; }
+
+        public JobOperation JobOperation { get; set; }
+    }
+}

@@ -1,0 +1,332 @@
+// Stand-in for the device programmer's FPGA (AlgoApi.AlgoFpgaApiv04) with a serial NOR flash chip in its socket,
+// which are not available here. The chip lives in memory: a main array, a secured OTP area and the status,
+// configuration and security registers. Every answer is computed from that state by the command table in the
+// constructor (one line per opcode: add the opcodes another part uses there). Its starting state can be read from a
+// small JSON file (LoadChipState).
+using System.Text.Json;
+using AlgoFoundation;
+
+namespace AlgoApi
+{
+    public class AlgoFpgaApiv04 : IAlgoFpgaV04
+    {
+        /// <summary>
+        /// One chip command: the byte address sent, the data bytes written and the number of bytes the
+        /// FPGA clocks in. It answers the bytes read (null when the command reads nothing) and throws
+        /// InvalidOperationException when the chip refuses it.
+        /// </summary>
+        private delegate byte[] ChipCommand(uint address, byte[] data, int readLength);
+
+        private readonly Dictionary<uint, ChipCommand> _commands;
+        private byte[] _sliceData = Array.Empty<byte>();
+        private spiApiResponse _pendingResult;
+
+        /// <param name="mainArraySize">bytes of the main array</param>
+        /// <param name="jedecId">the bytes the chip answers to Read Identification (0x9F)</param>
+        /// <param name="otpSize">bytes of the secured OTP area; the default leaves room for the largest areas the drivers address</param>
+        public AlgoFpgaApiv04(long mainArraySize, byte[] jedecId, int otpSize = 0x4000)
+        {
+            JedecId = jedecId;
+            MainArray = Enumerable.Repeat((byte)0xFF, (int)mainArraySize).ToArray();
+            Otp = Enumerable.Repeat((byte)0xFF, otpSize).ToArray();
+
+            _commands = new Dictionary<uint, ChipCommand>
+            {
+                [0x9F] = (address, data, readLength) => Repeat(JedecId, readLength),          // read identification
+                [0x05] = (address, data, readLength) => Repeat(new[] { Status }, readLength),   // read status register
+                [0x15] = (address, data, readLength) => Repeat(new[] { Configuration }, readLength),
+                [0x2B] = (address, data, readLength) => Repeat(new[] { Security }, readLength),
+                [0x01] = (address, data, readLength) => WriteStatusAndConfiguration(data),
+                [0x2F] = (address, data, readLength) => SetSecurity(0x02),                      // lock down secured OTP
+                [0x68] = (address, data, readLength) => SetSecurity(0x80),                      // write protection select
+                [0x98] = (address, data, readLength) => { DynamicProtection = false; return null; },   // gang block unlock
+                [0xB1] = (address, data, readLength) => { InSecuredOtp = true; return null; },  // enter secured OTP
+                [0xC1] = (address, data, readLength) => { InSecuredOtp = false; return null; }, // exit secured OTP
+                [0x3B] = Read,                                                                  // dual output read
+                [0x6B] = Read,                                                                  // quad output read
+                [0x38] = Program,                                                               // quad page program
+                [0xD8] = (address, data, readLength) => Erase(address, 0x10000),                // 64 KB block erase
+            };
+        }
+
+        public byte[] JedecId { get; set; }
+
+        public byte[] MainArray { get; }
+
+        public byte[] Otp { get; }
+
+        public byte Status { get; set; }
+
+        public byte Configuration { get; set; }
+
+        public byte Security { get; set; }
+
+        public bool Powered { get; private set; }
+
+        public VoltageLevel IoVoltage { get; private set; }
+
+        public bool InSecuredOtp { get; private set; }
+
+        /// <summary>
+        /// In individual block protection mode (security bit 7) every block is dynamically protected
+        /// after power-up until a gang block unlock.
+        /// </summary>
+        public bool DynamicProtection { get; private set; }
+
+        public bool FactoryMode { get; private set; }
+
+        /// <summary>
+        /// Reads the chip's starting state from a JSON file such as
+        /// {"JedecId": "C2 25 38", "Status": 0, "Configuration": 0, "Security": 2, "MainArray": "flash.bin", "Otp": "otp.bin"};
+        /// every key is optional and the files, named relative to the JSON file, are copied to address 0.
+        /// </summary>
+        public void LoadChipState(string path)
+        {
+            ChipState state = JsonSerializer.Deserialize<ChipState>(File.ReadAllText(path));
+            string folder = Path.GetDirectoryName(Path.GetFullPath(path));
+            if (state.JedecId != null)
+            {
+                JedecId = Convert.FromHexString(state.JedecId.Replace(" ", ""));
+            }
+            Status = state.Status;
+            Configuration = state.Configuration;
+            Security = state.Security;
+            if (state.MainArray != null)
+            {
+                File.ReadAllBytes(Path.Combine(folder, state.MainArray)).CopyTo(MainArray, 0);
+            }
+            if (state.Otp != null)
+            {
+                File.ReadAllBytes(Path.Combine(folder, state.Otp)).CopyTo(Otp, 0);
+            }
+        }
+
+        /// <summary>
+        /// The host streams the data of the next write or verify here; a verify repeats shorter data
+        /// over its range (a blank check hands over its pattern only).
+        /// </summary>
+        public void LoadSliceData(byte[] data)
+        {
+            _sliceData = data;
+        }
+
+        public spiApiResponse SetDeviceSupply(bool on, VoltageLevel ioVoltage)
+        {
+            Powered = on;
+            IoVoltage = ioVoltage;
+            InSecuredOtp = false;
+            FactoryMode = false;
+            DynamicProtection = (Security & 0x80) != 0;
+            return Answer(null);
+        }
+
+        public spiApiResponse ReadDataFifo(SQspiCommandParameters command, uint addr, int numOfPages, int sliceSize, out byte[] readData)
+        {
+            return Execute(command.Instruction, addr, null, numOfPages * sliceSize, out readData);
+        }
+
+        public spiApiResponse WriteCmdFifoData(SQspiCommandParameters command, uint addr, byte[] wrData, bool endCommand = true, bool waitForFpgaDone = true)
+        {
+            return Execute(command.Instruction, addr, wrData, 0, out _);
+        }
+
+        public spiApiResponse EraseDevice(SQspiCommandParameters command, uint numBlocks, uint blockSize, uint address, uint blockStep, int timeoutMs)
+        {
+            _pendingResult = Answer(null);
+            for (uint block = 0; block < numBlocks && !_pendingResult.Fail; block++)
+            {
+                _pendingResult = Execute(command.Instruction, address + block * blockStep, null, 0, out _);
+            }
+            return _pendingResult;
+        }
+
+        public spiApiResponse EndVerifyData(int timeoutMs)
+        {
+            spiApiResponse result = _pendingResult ?? Answer(null);
+            _pendingResult = null;
+            return result;
+        }
+
+        public spiApiResponse BeginWriteData(SQspiCommandParameters command, long numSlices, long pageSize, long address, long chunkSize)
+        {
+            _pendingResult = Execute(command.Instruction, (uint)(address * pageSize), Repeat(_sliceData, (int)(numSlices * pageSize)), 0, out _);
+            return _pendingResult;
+        }
+
+        public spiApiResponse BeginVerifyData(SQspiCommandParameters command, long numSlices, long pageSize, long sliceSize, long address, long chunkSize)
+        {
+            uint start = (uint)(address * pageSize);
+            _pendingResult = Execute(command.Instruction, start, null, (int)(numSlices * pageSize), out byte[] actual);
+            byte[] expected = Repeat(_sliceData, actual.Length);
+            int mismatch = Array.FindIndex(actual, 0, index => actual[index] != expected[index]);
+            if (!_pendingResult.Fail && mismatch >= 0)
+            {
+                _pendingResult = new spiApiResponse(true, $"Verify mismatch at 0x{start + mismatch:X} - Expected:0x{expected[mismatch]:X2} - Actual:0x{actual[mismatch]:X2}", Status);
+            }
+            return _pendingResult;
+        }
+
+        public spiApiResponse ReadData(SQspiCommandParameters command, uint address, uint numSlices, uint sliceSize, uint pageSize, byte[] data, uint timeoutMs)
+        {
+            spiApiResponse result = Execute(command.Instruction, address * pageSize, null, (int)Math.Min(data.Length, numSlices * sliceSize), out byte[] read);
+            read.CopyTo(data, 0);
+            return result;
+        }
+
+        public void EnableWren2(int enable = 1, int command = 65, int option1 = 0, int option2 = 0, int option3 = 0)
+        {
+            FactoryMode = enable != 0;
+        }
+
+        public string CreateStringFromBuffer(string prefix, byte[] buffer)
+        {
+            return prefix + string.Join(" ", buffer.Select(value => value.ToString("X2")));
+        }
+
+        public spiApiResponse WriteRegister(SQspiCommandParameters command, uint value, int numBytes)
+        {
+            byte[] data = Enumerable.Range(0, numBytes).Select(index => (byte)(value >> (8 * (numBytes - 1 - index)))).ToArray();
+            return Execute(command.Instruction, 0, data, 0, out _);
+        }
+
+        public apiResponseDetails ReadSpecialData(byte command, int numBytes, int timeout, SPECIAL_READ_ACCESS access)
+        {
+            Execute(command, 0, null, numBytes, out byte[] readData);
+            return new apiResponseDetails(readData);
+        }
+
+        private spiApiResponse Execute(uint opcode, uint address, byte[] data, int readLength, out byte[] readData)
+        {
+            readData = new byte[readLength];
+            if (!Powered)
+            {
+                return Refuse("device not powered");
+            }
+            if (!_commands.TryGetValue(opcode, out ChipCommand chipCommand))
+            {
+                return Refuse($"command 0x{opcode:X2} not answered by the device");
+            }
+            try
+            {
+                readData = chipCommand(address, data ?? Array.Empty<byte>(), readLength) ?? readData;
+                return Answer(null);
+            }
+            catch (InvalidOperationException refusal)
+            {
+                return Refuse(refusal.Message);
+            }
+        }
+
+        private spiApiResponse Answer(string text)
+        {
+            return new spiApiResponse(false, text ?? "Pass", Status);
+        }
+
+        private spiApiResponse Refuse(string text)
+        {
+            return new spiApiResponse(true, "Fail - " + text, Status);
+        }
+
+        private static byte[] Repeat(byte[] pattern, int length)
+        {
+            return Enumerable.Range(0, length).Select(index => pattern.Length == 0 ? (byte)0xFF : pattern[index % pattern.Length]).ToArray();
+        }
+
+        private byte[] CurrentArray => InSecuredOtp ? Otp : MainArray;
+
+        private byte[] Read(uint address, byte[] data, int readLength)
+        {
+            CheckRange(address, readLength);
+            return CurrentArray.Skip((int)address).Take(readLength).ToArray();
+        }
+
+        private byte[] Program(uint address, byte[] data, int readLength)
+        {
+            CheckRange(address, data.Length);
+            if (InSecuredOtp && (Security & 0x02) != 0)
+            {
+                throw new InvalidOperationException("secured OTP area is locked down");
+            }
+            if (!InSecuredOtp && IsProtected())
+            {
+                throw new InvalidOperationException($"program at 0x{address:X} - block is protected");
+            }
+            for (int index = 0; index < data.Length; index++)
+            {
+                // Programming only clears bits; an erase sets them again.
+                CurrentArray[address + index] &= data[index];
+            }
+            return null;
+        }
+
+        private byte[] Erase(uint address, int size)
+        {
+            if (InSecuredOtp)
+            {
+                throw new InvalidOperationException("erase is not accepted in secured OTP mode");
+            }
+            uint start = address & ~(uint)(size - 1);
+            CheckRange(start, size);
+            if (IsProtected())
+            {
+                throw new InvalidOperationException($"erase at 0x{start:X} - block is protected");
+            }
+            Array.Fill(MainArray, (byte)0xFF, (int)start, size);
+            return null;
+        }
+
+        private bool IsProtected()
+        {
+            return (Security & 0x80) != 0 && DynamicProtection;
+        }
+
+        private void CheckRange(uint address, int length)
+        {
+            if (address + (long)length > CurrentArray.Length)
+            {
+                throw new InvalidOperationException($"address 0x{address:X} + 0x{length:X} is outside the {(InSecuredOtp ? "secured OTP area" : "main array")}");
+            }
+        }
+
+        private byte[] WriteStatusAndConfiguration(byte[] data)
+        {
+            // The busy and write enable bits (1-0) read 0 once the write is done. With write
+            // protection select set, the block protection bits read 1 and SRWD keeps its value.
+            Status = (Security & 0x80) != 0
+                ? (byte)((data[0] & 0x40) | (Status & 0x80) | 0x3C)
+                : (byte)(data[0] & 0xFC);
+            if (data.Length > 1)
+            {
+                // TB (bit 3) is one-time programmable: once set it stays set.
+                Configuration = (byte)(data[1] | (Configuration & 0x08));
+            }
+            return null;
+        }
+
+        private byte[] SetSecurity(byte bits)
+        {
+            // Both bits are one-time programmable.
+            Security |= bits;
+            if ((bits & 0x80) != 0)
+            {
+                Status |= 0x3C;
+            }
+            return null;
+        }
+
+        private class ChipState
+        {
+            public string JedecId { get; set; }
+
+            public byte Status { get; set; }
+
+            public byte Configuration { get; set; }
+
+            public byte Security { get; set; }
+
+            public string MainArray { get; set; }
+
+            public string Otp { get; set; }
+        }
+    }
+}
