@@ -447,7 +447,7 @@ public sealed class HSM
 
     public IObjectHandle UnwrapHsmKey(ISession session, byte[] wrappedKeyBytes, string keyLabel = "SentrixHsmWrap")
     {
-        FENBENOLogManager.GetCurrentClassLogger().Info("Begin: Unwrap Key in HSM");
+        DAIOLogManager.GetCurrentClassLogger().Info("Begin: Unwrap Key in HSM");
 
         string descKeyType = "<Unknown>";
         IObjectHandle unwrappedKeyHandle = null; // (receives) The unwrapped key handle
@@ -652,7 +652,7 @@ public sealed class HSM
 
                 if(unwrappedKeyHandle is not null)
                 {
-                    FENBENOLogManager.GetCurrentClassLogger().Info($"Success: HSM unwrap of {descKeyType}");
+                    DAIOLogManager.GetCurrentClassLogger().Info($"Success: HSM unwrap of {descKeyType}");
                 }
             }
         }

@@ -170,6 +170,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                                 && (innerKeySequence[0] is DerInteger) && (innerKeySequence[1] is DerOctetString))
                             {
                                 privateKeyDos = innerKeySequence[1] as DerOctetString;
+                                keyBytes = publicKeyInfo.GetOctets();
                                 privateKeyParams = new DerTaggedObject(true, 0, nestedKeySequence[1]);
                                 if ((innerKeySequence.Count > 2) && (innerKeySequence[2] is DerTaggedObject))
                                 {
@@ -613,38 +614,21 @@ namespace AlbeRo.LumenX.Utilities.SentriX
         }
 
         /// <summary>
-        /// Unwraps a byte block with RSA OAEP using the given key parameters.
+        /// Unwraps a byte block with RSA OAEP (SHA-256, MGF1) using the given private key.
         /// </summary>
         /// <param name="wrappedBytes">The wrapped bytes</param>
         /// <param name="wrapModulus">The RSA modulus</param>
-        /// <param name="wrapExponent">Optional exponent (defaults to 65537)</param>
+        /// <param name="wrapExponent">The RSA private exponent</param>
         /// <returns>The unwrapped bytes, or null on failure</returns>
         public static byte[] UnwrapWithRsa(byte[] wrappedBytes, byte[] wrapModulus, byte[] wrapExponent = null)
         {
             var unwrappedBytes = (byte[])null;
-            if (wrapExponent == null)
-            {
-                wrapExponent = new byte[] { 0x01, 0x00, 0x01 };
-            }
-
-            using var rsa = new RSACryptoServiceProvider();
+            var cipher = CipherUtilities.GetCipher("RSA/ECB/OAEPWithSHA256AndMGF1Padding");
             try
             {
-                var rsaParameters = new RSAParameters
-                {
-                    Exponent = wrapExponent,
-                    Modulus = wrapModulus
-                };
-                rsa.ImportParameters(rsaParameters);
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError("UnwrapWithRsa: Exception from ImportParameters: {0}", ex.Message);
-            }
-
-            try
-            {
-                unwrappedBytes = rsa.Decrypt(wrappedBytes, true);
+                ICipherParameters privateKey = new RsaKeyParameters(true, new BigInteger(1, wrapModulus), new BigInteger(1, wrapExponent));
+                cipher.Init(false, privateKey);
+                unwrappedBytes = cipher.DoFinal(wrappedBytes);
             }
             catch (Exception ex)
             {
@@ -959,6 +943,9 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                             keySize = keySizeElement.IntValueExact;
                             break;
 
+                        case 5:     //  key usage
+                            break;
+
                         default:
                             errorString = "Unexpected wrapped key element at sequence index " + tag;
                             errorThrow = true;
@@ -1087,15 +1074,11 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                             && wrappedKeyBytes[wrapCursor + 1] < 0x80 
                             && (wrappedKeyBytes.Length - wrapCursor >= (2 + wrappedKeyBytes[wrapCursor + 1])))
                     {
-                        var versionChars = new Char[(int)wrappedKeyBytes[wrapCursor + 1]];
-                        Array.Copy(wrappedKeyBytes, wrapCursor + 2, versionChars, 0, versionChars.Length);
+                        var versionBytes = new byte[wrappedKeyBytes[wrapCursor + 1]];
+                        Array.Copy(wrappedKeyBytes, wrapCursor + 2, versionBytes, 0, versionBytes.Length);
 
-                        // will be set to "-1" on error, we just leave the defaults
-                        if (!int.TryParse(new ReadOnlySpan<char>(versionChars), out wrapVersion))
-                        {
-                            wrapVersion = -1;
-                        }
-                        wrapCursor += 2 + versionChars.Length;
+                        wrapVersion = new BigInteger(versionBytes).IntValue;
+                        wrapCursor += 2 + versionBytes.Length;
                     }
                 }
 
@@ -1213,6 +1196,12 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                 {
                     wrapCursor += lengthBytes + length;
                 }
+            }
+
+            // OPTIONAL: The key usage, tagged [5], skipped.
+            if (wrappedKeyBytes.Length - wrapCursor >= 2 && wrappedKeyBytes[wrapCursor] == 0xA5 && wrappedKeyBytes[wrapCursor + 1] < 0x80)
+            {
+                wrapCursor += 2 + wrappedKeyBytes[wrapCursor + 1];
             }
 
             // OPTIONAL: Extract the length of the decrypted key to export.  This is an explicitly tagged [4] INTEGER of 1-4 bytes (msb first).
@@ -1498,6 +1487,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                 {
                     return null;
                 }
+                keyBytesFixed = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(BCHelper.GetCurveInfoByOid(label, out _, out _), new BigInteger(1, keyBytesFixed));
 
                 //  Header for the private key on the curve
                 var version = new DerInteger(0);

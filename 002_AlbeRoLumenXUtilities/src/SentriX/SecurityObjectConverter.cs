@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using AlbeRo.LumenX.Utilities.CertUtils;
-using AlbeRo.LumenX.Utilities.RemoteRepository;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
 using Org.BouncyCastle.Asn1;
@@ -611,7 +609,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
             DerObjectIdentifier? paramOid;
             // A wrapped key is checked against the template using only its algorithm and curve
             // OIDs and its declared size. It is never unwrapped here.
-            if (Common.HsmHelper.GetSecretAlg(data, out oid, out paramOid) == Common.HsmHelper.SecretType.WrappedKey)
+            if (HsmHelper.GetSecretAlg(data, out oid, out paramOid) == HsmHelper.SecretType.WrappedKey)
             {
                 byte[] publicKey;
                 int unusedSize;
@@ -622,7 +620,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                 DerSequence wrappingKeyInfo;
                 byte[] signature;
 
-                Common.HsmHelper.ParseSecret(ref data, false, false, out unusedSize, out oid, out paramOid, out encapsulatingKeys, out unwrappedKeyBytes, out publicKey, out keySize, out encapKeys, out wrappingKeyInfo, out signature);
+                HsmHelper.ParseSecret(ref data, false, false, out unusedSize, out oid, out paramOid, out encapsulatingKeys, out unwrappedKeyBytes, out publicKey, out keySize, out encapKeys, out wrappingKeyInfo, out signature);
                 if (oid == null)
                 {
                     throw new System.ArgumentException("Invalid wrapped key. Algorithm OID not found");

@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using System.Security.AccessControl;
+using System.Security.Principal;
+
+namespace AlbeRo.LumenX.Utilities
+{
+    public static class FileSecurityUtility
+    {
+        /// <summary>
+        /// Gives everyone full access to a file: an ACL entry for Everyone on Windows, read, write and execute
+        /// for user, group and others elsewhere.
+        /// </summary>
+        /// <returns>false when the access rights cannot be set</returns>
+        public static bool SetEveryoneAccess(string path)
+        {
+            try
+            {
+                if (OperatingSystem.IsWindows())
+                {
+                    var file = new FileInfo(path);
+                    FileSecurity security = file.GetAccessControl();
+                    security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, AccessControlType.Allow));
+                    file.SetAccessControl(security);
+                }
+                else
+                {
+                    File.SetUnixFileMode(path, (UnixFileMode)0b111_111_111); // rwxrwxrwx
+                }
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+    }
+}
