@@ -158,7 +158,7 @@ namespace AlgoApi
             uint start = (uint)(address * pageSize);
             _pendingResult = Execute(command.Instruction, start, null, (int)(numSlices * pageSize), out byte[] actual);
             byte[] expected = Repeat(_sliceData, actual.Length);
-            int mismatch = Array.FindIndex(actual, 0, index => actual[index] != expected[index]);
+            int mismatch = Enumerable.Range(0, actual.Length).FirstOrDefault(index => actual[index] != expected[index], -1);
             if (!_pendingResult.Fail && mismatch >= 0)
             {
                 _pendingResult = new spiApiResponse(true, $"Verify mismatch at 0x{start + mismatch:X} - Expected:0x{expected[mismatch]:X2} - Actual:0x{actual[mismatch]:X2}", Status);
@@ -229,7 +229,12 @@ namespace AlgoApi
 
         private static byte[] Repeat(byte[] pattern, int length)
         {
-            return Enumerable.Range(0, length).Select(index => pattern.Length == 0 ? (byte)0xFF : pattern[index % pattern.Length]).ToArray();
+            var repeated = new byte[length];
+            for (int index = 0; index < length; index++)
+            {
+                repeated[index] = pattern.Length == 0 ? (byte)0xFF : pattern[index % pattern.Length];
+            }
+            return repeated;
         }
 
         private byte[] CurrentArray => InSecuredOtp ? Otp : MainArray;

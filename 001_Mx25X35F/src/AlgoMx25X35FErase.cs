@@ -35,7 +35,7 @@ namespace Mx25X35F
 
 		public string Name
 		{
-			get { return "Device Initialization, Read Device Configuration Information"; }
+			get { return "Erase"; }
 		}
 
 		public bool ModifiesDevice
