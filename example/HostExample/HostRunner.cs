@@ -171,6 +171,7 @@ public static class HostRunner
     {
         Console.WriteLine($"Step {name}");
         step();
+        Console.WriteLine("  Pass");
         run.Steps.Add(name);
     }
 
