@@ -153,7 +153,7 @@ public static class HostRunner
             // The chip as the job left it, read before the supply goes off.
             AlgoFpgaApiv04 chip = run.Fpga;
             chipDump.Add($"Chip: ID {chip.CreateStringFromBuffer("", chip.JedecId)} - Status 0x{chip.Status:X2} - Configuration 0x{chip.Configuration:X2}" +
-                         $" - Security 0x{chip.Security:X2} - Factory mode {(chip.FactoryMode ? "on" : "off")}");
+                         $" - Security 0x{chip.Security:X2} - Factory mode {(chip.FactoryMode ? "on" : "off")} - Supply {chip.IoVoltage}");
             if (chip.Powered)
             {
                 chipDump.AddRange(driver.MemoryRegions.Select((region, index) => $"Region {index} {region.Name}: {ReadFirstBytes(chip, region)}"));
