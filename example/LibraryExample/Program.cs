@@ -4,6 +4,8 @@
 //   wrap                         wraps an AES, an EC (SEC1 and PKCS#8) and an RSA key and reads each back
 //   convert FILE KIND [PASSWORD] checks a key or certificate file before import; KIND is aes, ec-private,
 //                                ec-public, rsa-private, rsa-public or cert; a password reads FILE as PKCS#12
+//   hsm FOLDER                   makes FOLDER a SentriX system on a new SoftHSM2 token and runs the HSM jobs there
+//                                (needs LD_LIBRARY_PATH=. so that the module the HSM class lays in FOLDER is found)
 using AlbeRo.LumenX.Utilities.Parsers;
 using LibraryExample;
 
@@ -41,7 +43,12 @@ switch (args.FirstOrDefault())
             Console.WriteLine($"refused: {e.Message}");
             return 1;
         }
+    case "hsm" when args.Length == 2:
+        Directory.CreateDirectory(args[1]);
+        Directory.SetCurrentDirectory(args[1]);
+        HsmJobs.Run(Console.Out);
+        return 0;
     default:
-        Console.Error.WriteLine("usage: LibraryExample ini FILE SECTION... | keys FOLDER | wrap | convert FILE KIND [PASSWORD]");
+        Console.Error.WriteLine("usage: LibraryExample ini FILE SECTION... | keys FOLDER | wrap | convert FILE KIND [PASSWORD] | hsm FOLDER");
         return 2;
 }

@@ -333,9 +333,10 @@ public sealed class HSM
             }
 
             // Open a read-write session.
-            _session = slot.OpenSession(SessionType.ReadWrite);
+            ISession session = slot.OpenSession(SessionType.ReadWrite);
 
-            _session.Login(CKU.CKU_USER, userPin);
+            session.Login(CKU.CKU_USER, userPin);
+            _session = session;
         }
         catch(Exception)
         {
@@ -1350,7 +1351,7 @@ public sealed class HSM
             throw;
         }
 
-        return false;
+        return true;
     }
 
     /// <summary>

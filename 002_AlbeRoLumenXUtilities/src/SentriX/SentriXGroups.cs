@@ -492,9 +492,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
             }
             else
             {
-                byte[] groupCertBytes = new byte[groupCertWithLength.Length - 4];
-                Array.Copy(groupCertWithLength, 4, groupCertBytes, 0, groupCertBytes.Length);
-                var exposedCert = new X509Certificate2(groupCertBytes);
+                var exposedCert = new X509Certificate2(groupCertWithLength);
                 exposedGroup = ParseCn("SentrixGroup", exposedCert.Subject);
             }
 
