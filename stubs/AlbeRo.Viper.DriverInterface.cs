@@ -164,6 +164,7 @@ namespace AlbeRo.Viper.DriverInterface.Driver
 
     public enum DriverReleaseStatus
     {
+        Release,
         Released,
     }
 

@@ -21,6 +21,7 @@ namespace AlgoFoundation
         InvalidConfigurationRegisterUsableBits,
         InvalidSettings,
         OperationFailed,
+        PreconditionInvalidParameterOnlyOne,
         ReadFail,
         RegisterVerifyFailure,
         RegisterWriteFailure,
@@ -56,11 +57,13 @@ namespace AlgoFoundation
     public enum VoltageLevel
     {
         Level_1_8V,
+        Viper3Point3,
     }
 
     public enum ClockFrequency
     {
         ClockFrequency_65Mhz,
+        Viper31Point25MHz,
     }
 
     public class AlgoVersioning

@@ -11,6 +11,14 @@ namespace AlgoCaltatraMx25
     public class AlgoMx25AlgorithmSettings : StdSpiAlgorithmSettings
     {
         /// <summary>
+        /// First page of an OTP region in the secured OTP area (the otpBase of AlgoMx25Otp).
+        /// </summary>
+        public enum Regions : uint
+        {
+            FactoryOtp = 2,
+        }
+
+        /// <summary>
         /// The driver the settings belong to; operations read the driver's own options through it.
         /// </summary>
         public AlgoMx25 Ref;

@@ -256,10 +256,10 @@ Additional Notes:
 
         public override string CollectDeviceInfo()
         {
-            var regionBce = new RegionBceSummary();
-            var statusFlags = new RegionBceSummary();
+            var regionBce = new { };
+            var statusFlags = new { };
             
-            var deviceInfo = new DeviceInfo<int, RegionBceSummary, RegionBceSummary>(1, regionBce, statusFlags);
+            var deviceInfo = new { Version = 1, RegionBce = regionBce, StatusFlags = statusFlags };
 
             return JsonConvert.SerializeObject(deviceInfo);
 
@@ -273,35 +273,35 @@ Additional Notes:
 
             switch (type)
             {
-                case ExecutionFlowType.Execute:
-                    Parameters.JobOperation = intJob == 0 ? JobOperation.Erase : JobOperation.MassErase;
+                case ExecutionFlowType.Unit:
+                    Parameters.JobOperation = intJob == 0 ? JobOperation.Program : JobOperation.Verify;
 
 #region Operations that occur before enabled regions:
                     // all the jobs want the first command
-                    operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Run, op: PreRegionOperations[0], null));
-                    if (Parameters.JobOperation == JobOperation.Erase)
+                    operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Pre, op: PreRegionOperations[0], null));
+                    if (Parameters.JobOperation == JobOperation.Program)
                     {
-                        operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Run, op: PreRegionOperations[1], null));
-                        operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Run, op: PreRegionOperations[2], null));
-                        operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Run, op: PreRegionOperations[3], null));
+                        operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Pre, op: PreRegionOperations[1], null));
+                        operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Pre, op: PreRegionOperations[2], null));
+                        operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Pre, op: PreRegionOperations[3], null));
                     }
 
                     int intBce = Convert.ToInt32(JobBceProcessEnum);
 
                     // only the full platform wants to erase all regions
-                    if (intBce == (int)JobBceProcess.EraseProgramVerifyAll)
+                    if (intBce == (int)JobBceProcess.BlankCheckEraseBlankCheck)
                     {
-                        operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.EraseCheck, op: null, enabledRegions));
+                        operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.BlankCheck, op: null, enabledRegions));
                     }
 
                     // handle the erase command
-                    if (intBce == (int)JobBceProcess.EraseProgramVerifyAll | intBce == (int)JobBceProcess.EraseProgramVerify | intBce == (int)JobBceProcess.EraseOnly)
+                    if (intBce == (int)JobBceProcess.BlankCheckEraseBlankCheck | intBce == (int)JobBceProcess.BlankCheckErase | intBce == (int)JobBceProcess.Erase)
                     {
                         operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Erase, op: this.EraseOperation, null));
                     }
                     // for all programming operations, verify the erased state
-                    if (intBce == (int)JobBceProcess.EraseProgramVerifyAll | intBce == (int)JobBceProcess.EraseProgramVerify |
-                        intBce == (int)JobBceProcess.ProgramOnly)
+                    if (intBce == (int)JobBceProcess.BlankCheckEraseBlankCheck | intBce == (int)JobBceProcess.BlankCheckErase |
+                        intBce == (int)JobBceProcess.BlankCheck)
                     {
                         operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.EraseVerify, op: null, enabledRegions));
                     }
@@ -310,22 +310,22 @@ Additional Notes:
                     {
                         switch (intJob)
                         {
-                            case 0: // Erase (Erase, Program, Verify)
-                                operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.ProgramRegions, op: null, enabledRegions));
-                                operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.VerifyRegions, op: null, enabledRegions));
+                            case 0: // Program (Erase, Program, Verify)
+                                operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Program, op: null, enabledRegions));
+                                operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Verify, op: null, enabledRegions));
                                 break;
-                            case 1: // Program (No Erase, Program, Verify)
-                                operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.VerifyRegions, op: null, enabledRegions));
+                            case 1: // Verify (No Erase, Verify)
+                                operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Verify, op: null, enabledRegions));
                                 break;
                         }
                     }
                     break;
-                case ExecutionFlowType.Erase:
-                    Parameters.JobOperation = JobOperation.EnabledSectorErase;
+                case ExecutionFlowType.Software:
+                    Parameters.JobOperation = JobOperation.Read;
 
                     if (enabledRegions != null && enabledRegions.Length > 0)
                     {
-                        operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.EraseRegions, op: null, enabledRegions));
+                        operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Verify, op: null, enabledRegions));
                     }
                     else
                     {
@@ -339,7 +339,7 @@ Additional Notes:
 
             foreach (var postRegionOperation in PostRegionOperations)
             {
-                operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Run, op: postRegionOperation, null));
+                operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Pre, op: postRegionOperation, null));
             }
             #endregion
             return operationQueue;
