@@ -1,4 +1,4 @@
-// Stand-in for the programmer host's driver interface (namespace AlbeRo.Viper.DriverInterface.Driver), which is not
+// Stand-in for the programmer host's driver interface (namespaces AlbeRo.Viper.DriverInterface.Driver and .Settings), which is not
 // available here. Only the members the drivers and the host's part use: the operation interfaces, the queue entry,
 // the flow and job enums, the validation error, the memory range and the option attributes.
 using System.Collections.ObjectModel;
@@ -165,6 +165,9 @@ namespace AlbeRo.Viper.DriverInterface.Driver
     public enum DriverReleaseStatus
     {
         Release,
+        PUB,
+        DRG,
+        Stable,
         Released,
     }
 
@@ -305,5 +308,18 @@ namespace AlbeRo.Viper.DriverInterface.Driver
         }
 
         public string RegionName { get; }
+    }
+}
+
+namespace AlbeRo.Viper.DriverInterface.Settings
+{
+    /// <summary>
+    /// The parts of a job's data a driver flags (its OTP data flags): data for the lock-down secured
+    /// OTP area, data for the factory OTP area.
+    /// </summary>
+    public enum DataPortion : byte
+    {
+        LockDown = 0x02,
+        Factory = 0x04,
     }
 }

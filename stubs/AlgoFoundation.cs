@@ -6,12 +6,14 @@ namespace AlgoFoundation
 {
     public enum ErrorCodes
     {
+        BadArguments,
         BlankCheckFailed,
         CantReadDevice,
         DeviceProtected,
         DeviceReadError,
         DeviceVerificationFailed,
         DeviceWriteError,
+        DevOperationFail,
         ERR_EEPROM_READ_FAILED,
         ERR_EEPROM_WRITE_FAILED,
         ERR_ERASE_FAILED,
@@ -23,12 +25,14 @@ namespace AlgoFoundation
         OperationFailed,
         PreconditionInvalidParameterOnlyOne,
         ReadFail,
+        RESOURCES,
         RegisterVerifyFailure,
         RegisterWriteFailure,
         SecurityRegisterBusy,
         SPI_WRITE_ERROR,
         SPIAlgo_RegisterReadFailed,
         SPIAlgo_RegisterWriteFailed,
+        StandardInitError,
         TestFailure,
         VERIFY_ERROR,
     }
@@ -58,12 +62,20 @@ namespace AlgoFoundation
     {
         Level_1_8V,
         Viper3Point3,
+        PS_3_3_V,
+        V3_300,
+        LEVEL_1_8V,
+        HV33,
     }
 
     public enum ClockFrequency
     {
         ClockFrequency_65Mhz,
         Viper31Point25MHz,
+        Clock_12_50,
+        MHz12_5,
+        CLOCK_66_MHZ,
+        SpiClock9000K,
     }
 
     public class AlgoVersioning

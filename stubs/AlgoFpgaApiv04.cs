@@ -46,6 +46,20 @@ namespace AlgoApi
                 [0x6B] = Read,                                                                  // quad output read
                 [0x38] = Program,                                                               // quad page program
                 [0xD8] = (address, data, readLength) => Erase(address, 0x10000),                // 64 KB block erase
+                [0x3C] = Read,                                                                  // dual output read, 4-byte address
+                [0x6C] = Read,                                                                  // quad output read, 4-byte address
+                [0x3E] = Program,                                                               // quad page program, 4-byte address
+                [0xDC] = (address, data, readLength) => Erase(address, 0x10000),                // 64 KB block erase, 4-byte address
+                [0x00] = (address, data, readLength) => null,                                   // no operation (the drivers' dummy read)
+                [0x2D] = (address, data, readLength) => Repeat(new[] { (byte)LockRegister, (byte)(LockRegister >> 8) }, readLength),
+                [0x2C] = (address, data, readLength) => { LockRegister &= (ushort)(data[0] | (data.Length > 1 ? data[1] << 8 : 0xFF00)); return null; },  // bits only clear
+                [0xE2] = (address, data, readLength) => Repeat(new[] { SolidProtection.Contains(address) ? (byte)0xFF : (byte)0x00 }, readLength),
+                [0xE3] = (address, data, readLength) => { CheckSolidProtectionChangeable(); SolidProtection.Add(address); return null; },
+                [0xE4] = (address, data, readLength) => { CheckSolidProtectionChangeable(); SolidProtection.Clear(); return null; },
+                [0xA7] = (address, data, readLength) => Repeat(new[] { SolidProtectionChangeable ? (byte)0x01 : (byte)0x00 }, readLength),  // read SPB lock
+                [0x27] = (address, data, readLength) => Repeat(Password, readLength),           // read password
+                [0x28] = WritePassword,
+                [0x29] = (address, data, readLength) => { PasswordUnlocked = data.SequenceEqual(Password); return null; },   // password unlock
             };
         }
 
@@ -60,6 +74,28 @@ namespace AlgoApi
         public byte Configuration { get; set; }
 
         public byte Security { get; set; }
+
+        /// <summary>
+        /// Bits 15-0 as 0x2D reads them low byte first: bit 6 (SPBLKDN) cleared freezes the solid
+        /// protection bits, bit 2 (PWDMLB) cleared selects password protection mode.
+        /// </summary>
+        public ushort LockRegister { get; set; } = 0xFFFF;
+
+        /// <summary>
+        /// The addresses whose solid protection bit is set (0xE3), as the drivers address them.
+        /// </summary>
+        public HashSet<uint> SolidProtection { get; } = new();
+
+        /// <summary>
+        /// The password register's bytes in the order 0x28 sends them; all 0xFF when not written.
+        /// </summary>
+        public byte[] Password { get; private set; } = Enumerable.Repeat((byte)0xFF, 8).ToArray();
+
+        /// <summary>
+        /// In password protection mode the solid protection bits are locked after power-up until a
+        /// password unlock (0x29) with the stored password.
+        /// </summary>
+        public bool PasswordUnlocked { get; private set; }
 
         public bool Powered { get; private set; }
 
@@ -77,7 +113,8 @@ namespace AlgoApi
 
         /// <summary>
         /// Reads the chip's starting state from a JSON file such as
-        /// {"JedecId": "C2 25 38", "Status": 0, "Configuration": 0, "Security": 2, "MainArray": "flash.bin", "Otp": "otp.bin"};
+        /// {"JedecId": "C2 25 38", "Status": 0, "Configuration": 0, "Security": 2, "LockRegister": 65531, "Password": "08 07 06 05 04 03 02 01",
+        /// "MainArray": "flash.bin", "Otp": "otp.bin"};
         /// every key is optional and the files, named relative to the JSON file, are copied to address 0.
         /// </summary>
         public void LoadChipState(string path)
@@ -91,6 +128,11 @@ namespace AlgoApi
             Status = state.Status;
             Configuration = state.Configuration;
             Security = state.Security;
+            LockRegister = state.LockRegister ?? LockRegister;
+            if (state.Password != null)
+            {
+                Password = Convert.FromHexString(state.Password.Replace(" ", ""));
+            }
             if (state.MainArray != null)
             {
                 File.ReadAllBytes(Path.Combine(folder, state.MainArray)).CopyTo(MainArray, 0);
@@ -117,6 +159,7 @@ namespace AlgoApi
             InSecuredOtp = false;
             FactoryMode = false;
             DynamicProtection = (Security & 0x80) != 0;
+            PasswordUnlocked = false;
             return Answer(null);
         }
 
@@ -293,6 +336,27 @@ namespace AlgoApi
             }
         }
 
+        private bool SolidProtectionChangeable => (LockRegister & 0x40) != 0 && ((LockRegister & 0x04) != 0 || PasswordUnlocked);
+
+        private void CheckSolidProtectionChangeable()
+        {
+            if (!SolidProtectionChangeable)
+            {
+                throw new InvalidOperationException("solid protection bits are locked down");
+            }
+        }
+
+        private byte[] WritePassword(uint address, byte[] data, int readLength)
+        {
+            if ((LockRegister & 0x04) == 0)
+            {
+                throw new InvalidOperationException("password register is locked in password protection mode");
+            }
+            // Like the array, the one-time password register only clears bits.
+            Password = Password.Zip(data, (stored, written) => (byte)(stored & written)).ToArray();
+            return null;
+        }
+
         private byte[] WriteStatusAndConfiguration(byte[] data)
         {
             // The busy and write enable bits (1-0) read 0 once the write is done. With write
@@ -328,6 +392,10 @@ namespace AlgoApi
             public byte Configuration { get; set; }
 
             public byte Security { get; set; }
+
+            public ushort? LockRegister { get; set; }
+
+            public string Password { get; set; }
 
             public string MainArray { get; set; }
 

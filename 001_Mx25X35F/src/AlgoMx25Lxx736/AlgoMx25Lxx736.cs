@@ -29,7 +29,7 @@ namespace Mx25X35F.AlgoMx25Lxx736
         {
             Name = "Macronix Support";
             Keywords = "Serial Flash Memory";
-            ReleaseStatus = Driver.DriverReleaseStatus.Released;
+            ReleaseStatus = DriverReleaseStatus.Released;
             Manufacturer = ManufacturerList.Macronix;
             AlgoTypeVersion = 1;
             Version = 0;
@@ -264,7 +264,7 @@ namespace Mx25X35F.AlgoMx25Lxx736
 
 
             var customData = new Dictionary<string, string>();
-            FlashCrc32 = new AlgoEvroliaBase.StdOperations.FlashOperationCrc32("Flash", NumUserPages, customData, FpgaApiV04, Parameters,
+            FlashCrc32 = new AlgoDioBase.StdOperations.FlashOperationCrc32("Flash", NumUserPages, customData, FpgaApiV04, Parameters,
 			fastReadDual, fastReadQuad, quadPageProgram);
 			// The order regions are added fixes their MemoryRegionIndex, which CheckForOtpData
 			// relies on.
@@ -279,9 +279,9 @@ namespace Mx25X35F.AlgoMx25Lxx736
 			FactoryOtp = new AlgoCaltatraMx25.AlgoMx25Otp("4k Factory OTP Area", 2, regionData, FpgaApiV04, Parameters, fastReadDual, quadPageProgram, 2);
 			MemoryRegions.Add(FactoryOtp);
 
-			PowerUp = new AlgoEvroliaBase.StdOperations.PowerUpOperation(FpgaApiV04, Parameters);
-			PowerDown = new AlgoEvroliaBase.StdOperations.PowerDownOperation(FpgaApiV04, Parameters);
-			PreRegionOperations.Add(new AlgoEvroliaBase.StdOperations.IdCheckOperation(FpgaApiV04, Parameters));
+			PowerUp = new AlgoDioBase.StdOperations.PowerUpOperation(FpgaApiV04, Parameters);
+			PowerDown = new AlgoDioBase.StdOperations.PowerDownOperation(FpgaApiV04, Parameters);
+			PreRegionOperations.Add(new AlgoDioBase.StdOperations.IdCheckOperation(FpgaApiV04, Parameters));
 			PreRegionOperations.Add(new AlgoCaltatraMx25.AlgoMx25CheckOtpProtection(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoMx25X35FClearSpb(FpgaApiV04, Parameters, false, false, false));
             // 0x40 keeps Quad Enable set while the other status bits are cleared.
@@ -325,72 +325,72 @@ namespace Mx25X35F.AlgoMx25Lxx736
 
 			Int32 jobProcessEnum = Convert.ToInt32(JobProcessEnum);
 
-			if (type == ExecutionFlowType.StandardJob)
+			if (type == ExecutionFlowType.Unit)
 			{
-                // Any job process other than Program_, Verify included, is treated as Lock. Such a
+                // Any job process other than Program, Verify included, is treated as Verify. Such a
                 // job then skips the OTP check and the register clears below.
-                Parameters.JobOperation = jobProcessEnum == (int)JobProcess.Program_ ? JobOperation.Program : JobOperation.Lock;
-				// The ID check always runs first in a standard job, so nothing touches a part that
+                Parameters.JobOperation = jobProcessEnum == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify;
+				// The ID check always runs first in the first flow, so nothing touches a part that
 				// does not match the expected chip ID.
-				operationQueue.Enqueue(new DriverOperation(DriverOperationType.StandardOperation, PreRegionOperations[0]));   // Id Check
+				operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[0]));   // Id Check
 
 				if (Parameters.JobOperation == JobOperation.Program)
 				{
-						operationQueue.Enqueue(new DriverOperation(DriverOperationType.StandardOperation, PreRegionOperations[1])); // Otp check
-						operationQueue.Enqueue(new DriverOperation(DriverOperationType.StandardOperation, PreRegionOperations[2]));  // SPB clear
+						operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[1])); // Otp check
+						operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[2]));  // SPB clear
 						// The SPB and status/config clears run before any region step, so later
 						// erase and program steps are not blocked by protection left on the part.
-						operationQueue.Enqueue(new DriverOperation(DriverOperationType.StandardOperation, PreRegionOperations[3]));  // SRP and config clear
+						operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[3]));  // SRP and config clear
                 }
 				
 				Int32 bce = Convert.ToInt32(JobBceProcessEnum);
 
-				if (bce == (Int32)JobBceProcess.BlankCheckProgramVerify)
-					operationQueue.Enqueue(new DriverOperation(DriverOperationType.RegionBlankCheckOperation, null, enabledRegions));
+				if (bce == (Int32)JobBceProcess.BlankCheckEraseBlankCheck)
+					operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                     
                 // Erase is queued after the optional blank check and before the region check, so a
-                // BlankCheckProgramVerify job checks the part both before and after the erase.
-                if (bce == (Int32)JobBceProcess.BlankCheckProgramVerify || bce == (Int32)JobBceProcess.ProgramVerify || bce == (Int32)JobBceProcess.Erase)
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.EraseOperation, EraseOperation));
+                // BCE 4 job checks the part both before and after the erase.
+                if (bce == (Int32)JobBceProcess.BlankCheckEraseBlankCheck || bce == (Int32)JobBceProcess.BlankCheckErase || bce == (Int32)JobBceProcess.Erase)
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));
 
-                if (bce == (Int32)JobBceProcess.BlankCheckProgramVerify || bce == (Int32)JobBceProcess.ProgramVerify || bce == (Int32)JobBceProcess.BlankCheck)
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.RegionCheckOperation, null, enabledRegions));
+                if (bce == (Int32)JobBceProcess.BlankCheckEraseBlankCheck || bce == (Int32)JobBceProcess.BlankCheckErase || bce == (Int32)JobBceProcess.BlankCheck)
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));
 
-                // With null or empty regions a standard job still runs the checks, the erase and
+                // With null or empty regions the first flow still runs the checks, the erase and
                 // the post-region register steps. It just does no program or verify.
                 if (enabledRegions != null && enabledRegions.Length > 0)
 				{
-					if (jobProcessEnum == (Int32)JobProcess.Program_)
+					if (jobProcessEnum == (Int32)JobProcess.Program)
 					{
-						operationQueue.Enqueue(new DriverOperation(DriverOperationType.RegionProgramOperation, null, enabledRegions));
-						operationQueue.Enqueue(new DriverOperation(DriverOperationType.RegionVerifyOperation, null, enabledRegions));
+						operationQueue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+						operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 					}
 					else if (jobProcessEnum == (Int32)JobProcess.Verify)
 					{
-						operationQueue.Enqueue(new DriverOperation(DriverOperationType.RegionVerifyOperation, null, enabledRegions));
+						operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 					}
 				}
 
 			}
-			else if (type == ExecutionFlowType.ExecuteScripts)
+			else if (type == ExecutionFlowType.Software)
 			{
-                Parameters.JobOperation = JobOperation.NoOperation;
+                Parameters.JobOperation = JobOperation.Read;
                 if (enabledRegions != null && enabledRegions.Length > 0)
 				{
-					operationQueue.Enqueue(new DriverOperation(DriverOperationType.ExecuteScriptOperation, null, enabledRegions));
+					operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 				}
 				else
 				{
-					// A script run has nothing to do without a region, so this is treated as an
+					// The second flow has nothing to do without a region, so this is treated as an
 					// init error rather than returning a queue of register steps only.
 					throw new ViperException(ErrorCodes.StandardInitError, "ConstructOperationQueue has been called without a region enabled.");
 				}
 			}
-			// Post-region register writes are appended for every flow type, script runs included.
+			// Post-region register writes are appended for every flow type, the second flow included.
 			// A flow type matching neither branch above gets only these.
 			foreach (var op in PostRegionOperations)
 			{
-				operationQueue.Enqueue(new DriverOperation(DriverOperationType.StandardOperation, op));
+				operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, op));
 			}
 
 			return operationQueue;
@@ -429,7 +429,7 @@ namespace Mx25X35F.AlgoMx25Lxx736
                 }
 
             }
-            AlgoEvroliaBase.BaseAlgo.Logger.Info(String.Format($" OTP Flag = 0x{OtpDataFlags:X2} "));
+            AlgoDioBase.BaseAlgo.Logger.Info(String.Format($" OTP Flag = 0x{OtpDataFlags:X2} "));
         }
 		
 	}

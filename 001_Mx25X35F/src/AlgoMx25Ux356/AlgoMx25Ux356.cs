@@ -9,7 +9,7 @@ namespace Mx25X35F.AlgoMx25Ux356
 {
     /// <summary>
     /// Driver for the MX25U64356ZNI02 (1.8 V, 64 Mbit): two 4 KB OTP regions, SPB sector
-    /// protection, and queue building where "Erase" jobs actually write data.
+    /// protection.
     /// </summary>
     public class AlgoMx25Ux356 : Mx25X35F.AlgoMx25X72F.AlgoMx25X72F
     {
@@ -89,7 +89,7 @@ namespace Mx25X35F.AlgoMx25Ux356
                 "  Bit        Name                              Settings:" + "\n" +
                 "   7         Write Protection Select           0: Block(Default) 1: Sector (OTP) \n" +
                 "   1         Lock-down Secured OTP             0: Unlocked 1: Locked (OTP)" + "\n" +
-                "   0         Lock-down Secured OTP             0: Unlocked 1: Locked (OTP)";
+                "   0         Factory OTP Lock                  0: Unlocked 1: Locked (factory)";
 
             // PasswordProtectionModeEnabled is false in the constructor, and the foot notes are
             // built here in the constructor, so only the shorter lock register text appears unless
@@ -105,7 +105,7 @@ namespace Mx25X35F.AlgoMx25Ux356
                     "" + "\n" +
                     "Password Register : B63 - B0" + "\n" +
                     "  Bit        Name                              Settings:" + "\n" +
-                    " 63-0        Hidden Password                   64 byte Password (OTP)";
+                    " 63-0        Hidden Password                   64 bit Password (OTP)";
             }
             else
             {
@@ -259,9 +259,9 @@ namespace Mx25X35F.AlgoMx25Ux356
         #region Device Info
         public override string CollectDeviceInfo()
         {
-            var mosiCommandsAndInfo = new DeviceCommandsAndInfo();
-            var misoCommandsAndInfo = new DeviceCommandsAndInfo();
-            var deviceInfo = new DeviceInfo<int, DeviceCommandsAndInfo, DeviceCommandsAndInfo>(1, mosiCommandsAndInfo, misoCommandsAndInfo);
+            var mosiCommandsAndInfo = new { };
+            var misoCommandsAndInfo = new { };
+            var deviceInfo = new { Version = 1, MosiCommandsAndInfo = mosiCommandsAndInfo, MisoCommandsAndInfo = misoCommandsAndInfo };
             return Newtonsoft.Json.JsonConvert.SerializeObject(deviceInfo);
         }
         #endregion
@@ -276,38 +276,31 @@ namespace Mx25X35F.AlgoMx25Ux356
             // PreRegionOperations[0] is the ID check, queued first for every flow type so a wrong
             // or absent chip stops the job before any other step runs; ConstructOperationQueue
             // depends on Init having added the pre-region operations in this exact order.
-            operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Regular, PreRegionOperations[0]));
+            operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Pre, PreRegionOperations[0]));
 
-            if (type == AlbeRo.Viper.DriverInterface.Driver.ExecutionFlowType.Erase)
+            if (type == AlbeRo.Viper.DriverInterface.Driver.ExecutionFlowType.Unit)
             {
-                // Just a note:
-                //     The algorithm flow is a bit confusing because of the way the intended operations are counterintuive.
-                //     For the programmer, the purpose of "Erase" is to actually Write data to the device.
-                //     And the purpose of "(Blank) Check" is to actually Erase data to the device.
-                //     BCE means "Blank Check and Erase," and uses both the blank check loops and erase loops in one pass.
-                Parameters.JobOperation =  jobProcessEnum == 0 ? JobOperation.ERASE : JobOperation.PROGRAM; //is actually erase and write operations
+                Parameters.JobOperation =  jobProcessEnum == 0 ? JobOperation.Program : JobOperation.Verify;
 
-                if (Parameters.JobOperation == JobOperation.ERASE )
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
                     // Indexes 1 to 3 are the OTP protection check, the SPB clear and the
                     // status/config clear, in the order Init added them; adding or reordering
                     // PreRegionOperations in Init shifts these indexes.
-                    operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Regular, PreRegionOperations[1]));
-                    operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Regular, PreRegionOperations[2]));
-                    operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Regular, PreRegionOperations[3]));
+                    operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Pre, PreRegionOperations[1]));
+                    operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Pre, PreRegionOperations[2]));
+                    operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Pre, PreRegionOperations[3]));
                 }
 
 
-                // Erase is queued for BCE values 1, 3 and 4, blank check for 2, 3 and 4, and
-                // SetRegions only for 4. Value 0 queues neither step, and any other value falls
+                // Erase is queued for BCE values 1, 3 and 4, the check after it for 2, 3 and 4,
+                // and the blank check before it only for 4. Value 0 queues neither step, and any other value falls
                 // through the same way.
                 int jobBceProcessEnum = Convert.ToInt32(JobBceProcessEnum);
 
                 if (jobBceProcessEnum == 4)
                 {
-                    // SetRegions goes ahead of the erase so the erase step gets the enabled
-                    // regions when BCE is 4.
-                    operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.SetRegions, null, enabledRegions));
+                    operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.BlankCheck, null, enabledRegions));
                 }
                 if (jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 1)
                 {
@@ -315,23 +308,22 @@ namespace Mx25X35F.AlgoMx25Ux356
                 }
                 if (jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 2)
                 {
-                    operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.BlankCheck, null, enabledRegions));
+                    operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.EraseVerify, null, enabledRegions));
                 }
 
-                // Write and Verify need at least one region. With null or empty regions the Erase
+                // Program and Verify need at least one region. With null or empty regions the first
                 // flow still runs the ID check, any erase or blank check, and the post-region
                 // steps.
                 if (enabledRegions != null && enabledRegions.Length != 0)
                 {
                     switch (jobProcessEnum)
                     {
-                        // Job 0 is the ERASE job operation, yet here it writes and then verifies
-                        // the enabled regions, as the note above explains.
+                        // Job 0 writes and then verifies the enabled regions.
                         case 0:
-                            operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Write, null, enabledRegions));
+                            operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Program, null, enabledRegions));
                             operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Verify, null, enabledRegions));
                             break;
-                        // Job 1 runs Verify only. Any other job value queues neither Write nor
+                        // Job 1 runs Verify only. Any other job value queues neither Program nor
                         // Verify.
                         case 1:
                             operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Verify, null, enabledRegions));
@@ -339,28 +331,28 @@ namespace Mx25X35F.AlgoMx25Ux356
                     }
                 }
             }
-            else if (type == AlbeRo.Viper.DriverInterface.Driver.ExecutionFlowType.Customer)
+            else if (type == AlbeRo.Viper.DriverInterface.Driver.ExecutionFlowType.Software)
             {
-                Parameters.JobOperation = JobOperation.CUSTOM_CALLBACK;
+                Parameters.JobOperation = JobOperation.Read;
                 if (enabledRegions != null && enabledRegions.Length != 0)
                 {
-                    operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Callback, null, enabledRegions));
+                    operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Verify, null, enabledRegions));
                 }
                 else
                 {
-                    // A Customer flow with no region would have nothing to call back into, so it
+                    // The second flow with no region would have nothing to verify, so it
                     // fails outright instead of returning a queue with only the ID check and
                     // post-region steps.
                     throw new ViperExceptions.ViperException(ErrorCodes.BadArguments, "ConstructOperationQueue has been called without a region enabled.");
                 }
             }
             
-            // Post-region steps run after every flow type, including a Customer flow and an Erase
+            // Post-region steps run after every flow type, including the second flow and a first
             // flow with no regions. They set the final status, config, security and lock registers
             // once the data steps are done.
             foreach (var postRegionOperation in PostRegionOperations)
             {
-                operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Regular, postRegionOperation));
+                operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Pre, postRegionOperation));
             }
 
             return operations;

@@ -238,24 +238,24 @@ namespace Mx25X35F.AlgoMx25X45G
             Queue<DriverOperation> queue = new Queue<DriverOperation>();
             int jobOperation = Convert.ToInt32(JobProcessEnum);   // converted from the Enum JobProcess, a Job Type Selector.
 
-            if (type == ExecutionFlowType.RUN)
+            if (type == ExecutionFlowType.Unit)
             {
                 AlgoMx25AlgorithmSettings parameter = (AlgoMx25AlgorithmSettings)Parameters;
-                // Any job other than Program, Verify included, sets PROGRAMBCE, so the protection
+                // Any job other than Program, Verify included, sets Verify, so the protection
                 // and clearing steps below run only for a Program job.
-                parameter.JobOperation = (jobOperation == (int)JobProcess.Program ? JobOperation.PROGRAM : JobOperation.PROGRAMBCE);
+                parameter.JobOperation = (jobOperation == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify);
                 // PreRegionOperations is read by index here and below, so the order of the Add
                 // calls in Init (ID check, OTP protection check, SPB clear, status and config
                 // clear) must stay in step with indexes 0 to 3.
-                queue.Enqueue(new DriverOperation(DriverOperationType.PRIVATE, PreRegionOperations[0]));                            // IdCheckOperation
+                queue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[0]));                            // IdCheckOperation
 
                 // Even with BCE and Program in the "Job", the RDSR and WRSR are only executed
                 // If program is in the job as well.
-                if (parameter.JobOperation == JobOperation.PROGRAM)
+                if (parameter.JobOperation == JobOperation.Program)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.PRIVATE, PreRegionOperations[1]));                     // AlgoMx25CheckOtpProtection
-                    queue.Enqueue(new DriverOperation(DriverOperationType.PRIVATE, PreRegionOperations[2]));                     // AlgoMx25X35FClearSpb
-                    queue.Enqueue(new DriverOperation(DriverOperationType.PRIVATE, PreRegionOperations[3]));                     // AlgoMx25X35FClearStatusAndConfig
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[1]));                     // AlgoMx25CheckOtpProtection
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[2]));                     // AlgoMx25X35FClearSpb
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[3]));                     // AlgoMx25X35FClearStatusAndConfig
                 }
 
                 int bceOperation = Convert.ToInt32(JobBceProcessEnum);
@@ -263,21 +263,21 @@ namespace Mx25X35F.AlgoMx25X45G
                 // adds no erase and no blank check at all.
                 if (bceOperation == BceBlankCheckEraseBlankCheck)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.BEFORE_ERASE_BLANK_CHECK, null, enabledRegions));   // BCE1   Optional
+                    queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));   // BCE1   Optional
                 }
 
                 // Values 1, 3 and 4 erase, and values 2, 3 and 4 blank check after erase, so value
                 // 3 erases and then checks.
                 if (bceOperation == BceBlankCheckEraseBlankCheck || bceOperation == BceEraseBlankCheck || bceOperation == BceEraseOnly)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.ERASE, EraseOperation));                          // Erase
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));                          // Erase
                 }
 
                 // The blank check steps are queued even when enabledRegions is null or empty,
                 // unlike program and verify below.
                 if (bceOperation == BceBlankCheckEraseBlankCheck || bceOperation == BceEraseBlankCheck || bceOperation == BceBlankCheckOnly)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.AFTER_ERASE_BLANK_CHECK, null, enabledRegions));   // BCE2   Optional
+                    queue.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));   // BCE2   Optional
                 }
 
                 // In the Operation order only do define these operations if they are enabled.
@@ -288,25 +288,25 @@ namespace Mx25X35F.AlgoMx25X45G
                     switch (jobOperation)
                     {
                         case (int)JobProcess.Program:
-                            queue.Enqueue(new DriverOperation(DriverOperationType.PROGRAM, null, enabledRegions));                  // Program
-                            queue.Enqueue(new DriverOperation(DriverOperationType.VERIFY, null, enabledRegions));                   // Verify
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));                  // Program
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));                   // Verify
                             break;
                         case (int)JobProcess.Verify:
-                            queue.Enqueue(new DriverOperation(DriverOperationType.VERIFY, null, enabledRegions));                   // Verify
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));                   // Verify
                             break;
                     }
                 }
             }
-            else if (type == ExecutionFlowType.CRC32)
+            else if (type == ExecutionFlowType.Software)
             {
                 // Set the Job Operation to default, if used in execution these will be set before running.
                 AlgoMx25AlgorithmSettings parameter = (AlgoMx25AlgorithmSettings)Parameters;
-                parameter.JobOperation = JobOperation.CRC32;
-                // A CRC32 flow needs at least one region, so null or empty input throws instead of
+                parameter.JobOperation = JobOperation.Read;
+                // The second flow needs at least one region, so null or empty input throws instead of
                 // returning a queue with only the final settings.
                 if ((enabledRegions != null) && (enabledRegions.Length > 0))
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.CRC32, null, enabledRegions));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                 }
                 else
                 {
@@ -317,7 +317,7 @@ namespace Mx25X35F.AlgoMx25X45G
             // The following items re enqueued last qas a safe guard regardless of what actual operation was executed.
             foreach (IOperation operation in PostRegionOperations)
             {
-                queue.Enqueue(new DriverOperation(DriverOperationType.PRIVATE, operation));
+                queue.Enqueue(new DriverOperation(DriverOperationType.Pre, operation));
             }
 
             return queue;

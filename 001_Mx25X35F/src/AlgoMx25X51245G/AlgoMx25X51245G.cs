@@ -1,8 +1,6 @@
 using AlgoApi;
-using AlgoBase;
 using AlgoFoundation;
 using AlgoCaltatraMx25;
-using AlbeRo.LumenX.Utilities;
 using AlbeRo.Viper.DriverInterface.Driver;
 using Newtonsoft.Json;
 using System;
@@ -128,7 +126,7 @@ namespace Mx25X35F.AlgoMx25X51245G
                          "\n" +
                          "Password Register : B63 - B0\n" +
                          "  Bit        Name                              Settings:" + "\n" +
-                         " 63-0        Hidden Password                   64 byte Password (OTP)";
+                         " 63-0        Hidden Password                   64 bit Password (OTP)";
 
             // With Wren2 disabled this always takes the standard-support branch.
             if (Wren2CommandEnabled)
@@ -383,55 +381,54 @@ namespace Mx25X35F.AlgoMx25X51245G
             // **************************************************************************
             // Prologue - always has to be done.
             // Pre-region portion
-            queue.Enqueue(new DriverOperation(DriverOperationType.EXECUTE, PreRegionOperations[0], null));
+            queue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[0], null));
             // Only the first two pre-region operations, the dummy read and the ID check, run on
             // every flow; this relies on their being added first in Init.
-            queue.Enqueue(new DriverOperation(DriverOperationType.EXECUTE, PreRegionOperations[1], null));
+            queue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[1], null));
 
-            if (type == ExecutionFlowType.Normal)
+            if (type == ExecutionFlowType.Unit)
             {
-                // A job ID of 0 selects the full flow; any other value only generates page data,
+                // A job ID of 0 selects the full flow; any other value only verifies,
                 // which skips the protection checks and register clearing below.
-                Parameters.JobOperation = (jobID == 0) ? JobOperation.FullFlow : JobOperation.GeneratePageData;
+                Parameters.JobOperation = (jobID == 0) ? JobOperation.Program : JobOperation.Verify;
 
                 // If we will be performing operations that will require us to enter or exit buffer mode
                 // e.g. Initialize calls DataEntry, operations may modify memory
-                if (Parameters.JobOperation == JobOperation.FullFlow)
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
                     // Indexes 2 to 4 are the OTP protection check, the SPB clear and the
                     // status/config clear, in the order Init adds them; reordering
                     // PreRegionOperations changes which steps run here.
-                    queue.Enqueue(new DriverOperation(DriverOperationType.EXECUTE, PreRegionOperations[2], null));
-                    queue.Enqueue(new DriverOperation(DriverOperationType.EXECUTE, PreRegionOperations[3], null));
-                    queue.Enqueue(new DriverOperation(DriverOperationType.EXECUTE, PreRegionOperations[4], null));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[2], null));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[3], null));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[4], null));
                 }
 
                 // Which erase and blank-check steps get queued depends on the BCE mode.
                 int jobBceId = Convert.ToInt32(JobBceProcessEnum);
 
-                if (jobBceId == (int)DriverJobProcessBce.Sync)
+                if (jobBceId == (int)JobBceProcess.BlankCheckEraseBlankCheck)
                 {
-                    // Only Sync mode queues INITIALIZE before erase.
-                    queue.Enqueue(new DriverOperation(DriverOperationType.INITIALIZE, null, enabledRegions));
+                    // Only BCE 4 queues the blank check before erase.
+                    queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
 
                 // If the driver operations are to operate in full mode or in bce mode when erase is the operation
-                if (jobBceId == (int)DriverJobProcessBce.Sync ||
-                    jobBceId == (int)DriverJobProcessBce.Normal ||
-                    jobBceId == (int)DriverJobProcessBce.GenerateEraseOnly)
+                if (jobBceId == (int)JobBceProcess.BlankCheckEraseBlankCheck ||
+                    jobBceId == (int)JobBceProcess.BlankCheckErase ||
+                    jobBceId == (int)JobBceProcess.Erase)
                 {
-                    // Erase is queued for Sync, Normal and GenerateEraseOnly, so
-                    // GenerateProgramOnly never erases.
-                    queue.Enqueue(new DriverOperation(DriverOperationType.ERASE, EraseOperation, null));
+                    // Erase is queued for BCE 4, 3 and 1, so BCE 2 never erases.
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));
                 }
 
                 // If the driver operations are to operate in full mode or in bce mode when program is the operation
-                if (jobBceId == (int)DriverJobProcessBce.Sync ||
-                    jobBceId == (int)DriverJobProcessBce.Normal ||
-                    jobBceId == (int)DriverJobProcessBce.GenerateProgramOnly)
+                if (jobBceId == (int)JobBceProcess.BlankCheckEraseBlankCheck ||
+                    jobBceId == (int)JobBceProcess.BlankCheckErase ||
+                    jobBceId == (int)JobBceProcess.BlankCheck)
                 {
-                    // Blank check is queued for every BCE mode except GenerateEraseOnly.
-                    queue.Enqueue(new DriverOperation(DriverOperationType.BLANK_CHECK, null, enabledRegions));
+                    // Blank check is queued for every BCE mode except erase only (1).
+                    queue.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));
                 }
 
                 // If there are enabled memory regions
@@ -439,33 +436,33 @@ namespace Mx25X35F.AlgoMx25X51245G
                 {
                     switch (jobID)
                     {
-                        // Job 0 clears the modified-page record before programming; job 1 programs
-                        // without clearing it. Any other job ID queues no programming step.
+                        // Job 0 programs and verifies; job 1 verifies only. Any other job ID queues
+                        // no region step.
                         case 0:
                             // Program/Verify only
-                            queue.Enqueue(new DriverOperation(DriverOperationType.CLEAR_MODIFIED_PAGES, null, enabledRegions));
-                            queue.Enqueue(new DriverOperation(DriverOperationType.PROGRAM, null, enabledRegions));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                         case 1:
-                            // Program Solo
-                            queue.Enqueue(new DriverOperation(DriverOperationType.PROGRAM, null, enabledRegions));
+                            // Verify Solo
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
                 }
             }
-            else if (type == ExecutionFlowType.DataOnly)
+            else if (type == ExecutionFlowType.Software)
             {
-                Parameters.JobOperation = JobOperation.Memory;
+                Parameters.JobOperation = JobOperation.Read;
 
                 // If there are enabled memory regions
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
                     // Passing in null messes up the memory region number, need to pass in enabled RegionIndex
-                    queue.Enqueue(new DriverOperation(DriverOperationType.EXTRACT_PAGES, null, enabledRegions));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                 }
                 else
                 {
-                    // A data-only flow has nothing to extract without a region, so an empty or
+                    // The second flow has nothing to extract without a region, so an empty or
                     // null region list fails the whole queue build rather than returning only
                     // prologue and epilogue steps.
                     throw new ViperException(AlgoFoundation.ErrorCodes.RESOURCES, "ConstructOperationQueue has been called without a region enabled.");
@@ -477,9 +474,9 @@ namespace Mx25X35F.AlgoMx25X51245G
             // Post-region portion
             foreach (IRun operation in PostRegionOperations)
             {
-                // Post-region steps run for every flow type, including data-only, in the order
+                // Post-region steps run for every flow type, including the second flow, in the order
                 // Init added them.
-                queue.Enqueue(new DriverOperation(DriverOperationType.EXECUTE, operation, null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.Pre, operation, null));
             }
 
             return queue;
@@ -489,10 +486,10 @@ namespace Mx25X35F.AlgoMx25X51245G
         {
             // Both sticky data objects are new and empty, so the JSON returned here carries no
             // device state read from the chip.
-            StickyData stickyOperationData = new StickyData();
-            StickyData stickyAlgoInput = new StickyData();
+            var stickyOperationData = new { };
+            var stickyAlgoInput = new { };
 
-            DebugData<int, StickyData, StickyData> debugData = new DebugData<int, StickyData, StickyData>(1, stickyOperationData, stickyAlgoInput);
+            var debugData = new { Version = 1, StickyOperationData = stickyOperationData, StickyAlgoInput = stickyAlgoInput };
 
             // Return it back as a serialized JSON string
             return JsonConvert.SerializeObject(debugData);
