@@ -1,6 +1,6 @@
-// Stand-in for the programmer host's driver interface (namespaces AlbeRo.Viper.DriverInterface.Driver and .Settings), which is not
-// available here. Only the members the drivers and the host's part use: the operation interfaces, the queue entry,
-// the flow and job enums, the validation error, the memory range and the option attributes.
+// Stand-in for the programmer host's driver interface (namespaces AlbeRo.Viper.DriverInterface.Driver, .Settings and .Algo), which
+// is not available here. Only the members the drivers and the host's part use: the operation interfaces, the queue entry,
+// the flow and job enums, the validation error, the memory range and the option attributes; and the job status codes.
 using System.Collections.ObjectModel;
 
 namespace AlbeRo.Viper.DriverInterface.Driver
@@ -207,6 +207,7 @@ namespace AlbeRo.Viper.DriverInterface.Driver
     public enum ConfigurationAccess
     {
         CompileTime,
+        Hidable,
         ReadVisibleWrite,
         ReadWrite,
         RunTime,
@@ -218,6 +219,7 @@ namespace AlbeRo.Viper.DriverInterface.Driver
     {
         Default,
         CheckBox,
+        Checkbox,
         EnumValuesByDescription,
         FormatedString,
         Hex,
@@ -274,6 +276,8 @@ namespace AlbeRo.Viper.DriverInterface.Driver
         public object[] PossibleValues { get; set; }
 
         public object DefaultValue { get; set; }
+
+        public int SortOrder { get; set; }
     }
 
     /// <summary>
@@ -321,5 +325,16 @@ namespace AlbeRo.Viper.DriverInterface.Settings
     {
         LockDown = 0x02,
         Factory = 0x04,
+    }
+}
+
+namespace AlbeRo.Viper.DriverInterface.Algo
+{
+    /// <summary>
+    /// Codes of the job's warnings.
+    /// </summary>
+    public enum JobStatus
+    {
+        WARNING_BLANK_CHECK_ERASE_SELECTED = 200,
     }
 }

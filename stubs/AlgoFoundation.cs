@@ -9,6 +9,7 @@ namespace AlgoFoundation
         BadArguments,
         BlankCheckFailed,
         CantReadDevice,
+        DeviceCommunication,
         DeviceProtected,
         DeviceReadError,
         DeviceVerificationFailed,
@@ -21,6 +22,7 @@ namespace AlgoFoundation
         IdCheckError,
         InvalidArgument,
         InvalidConfigurationRegisterUsableBits,
+        InvalidRequest,
         InvalidSettings,
         OperationFailed,
         PreconditionInvalidParameterOnlyOne,
@@ -34,7 +36,9 @@ namespace AlgoFoundation
         SPIAlgo_RegisterWriteFailed,
         StandardInitError,
         TestFailure,
+        ValidationError,
         VERIFY_ERROR,
+        WARNING_CONSTRUCT_OQ_NO_ENABLED_REGION,
     }
 
     public enum AlgoErrors
@@ -66,6 +70,8 @@ namespace AlgoFoundation
         V3_300,
         LEVEL_1_8V,
         HV33,
+        V3v3,
+        VOLTAGE_3_3_V,
     }
 
     public enum ClockFrequency
@@ -76,6 +82,8 @@ namespace AlgoFoundation
         MHz12_5,
         CLOCK_66_MHZ,
         SpiClock9000K,
+        F40MHz,
+        FREQUENCY_8_MHZ,
     }
 
     public class AlgoVersioning

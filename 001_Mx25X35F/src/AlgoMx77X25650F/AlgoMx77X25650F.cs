@@ -5,13 +5,10 @@ using System.Linq;
 using AlgoApi;
 using AlgoDioBase;
 using AlgoDioBase.StdOperations;
-using AlgoDummy.Operations;
 using AlgoFoundation;
 using AlgoCaltatraMx25;
 using AlbeRo.Viper.DriverInterface.Algo;
 using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.Viper.M886.Drivers.Driver;
-using FlashDriverUtils;
 using IAlgoApi = AlgoApi.IAlgoApi;
 using Mx25X35F.AlgoMx77Xxx50F;
 using Newtonsoft.Json;
@@ -158,10 +155,10 @@ namespace Mx25X35F.AlgoMx77X25650F
             MemoryRegions.Add(Otp);
 
             FactoryOtp = new AlgoMx25Otp("4k Factory OTP Area", 2, otpFuncParams, FpgaApiV04,
-                                         Parameters, algoFastReadDual, algoPageProgramQuad, useFactoryBit: 0x02);
+                                         Parameters, algoFastReadDual, algoPageProgramQuad, otpBase: 0x02);
             MemoryRegions.Add(FactoryOtp);
 
-            // PowerUp/InitAlgo
+            // PowerUp
             PowerUp = new PowerUpOperation(FpgaApiV04, Parameters);
 
             PowerDown = new PowerDownOperation(FpgaApiV04, Parameters);
@@ -182,9 +179,9 @@ namespace Mx25X35F.AlgoMx77X25650F
 
         public override string CollectDeviceInfo()
         {
-            var info = new FlashInfo();
-            var globalInfo = new FlashInfo();
-            var cumFlashInfo = new CumulativeFlashInfo<FlashInfo, FlashInfo>(info, globalInfo);
+            var info = new { };
+            var globalInfo = new { };
+            var cumFlashInfo = new { Version = 1, Info = info, GlobalInfo = globalInfo };
             return JsonConvert.SerializeObject(cumFlashInfo);
         }
 
@@ -193,102 +190,101 @@ namespace Mx25X35F.AlgoMx77X25650F
             Queue<DriverOperation> operationQueue = new Queue<DriverOperation>();
             int jobProcessEnum = Convert.ToInt32(JobProcessEnum);
 
-            if (type == ExecutionFlowType.Normal)
+            if (type == ExecutionFlowType.Unit)
             {
-                ((StdSpiAlgorithmSettings)Parameters).JobOperation = jobProcessEnum == (int)JobProcess.BlankCheckAndPlugVerify ? JobOperation.BLANK_CHECK : JobOperation.ERASE;
+                ((StdSpiAlgorithmSettings)Parameters).JobOperation = jobProcessEnum == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify;
 
                 // The ID check always runs first, so every later step acts on a chip whose
                 // identity has been confirmed.
-                operationQueue.Enqueue(new DriverOperation(DriverOperationType.InitAlgo, PreRegionOperations[0]));
+                operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[0]));
 
                 // Customer OTP 
-                if (((StdSpiAlgorithmSettings)Parameters).JobOperation == JobOperation.BLANK_CHECK)
+                if (((StdSpiAlgorithmSettings)Parameters).JobOperation == JobOperation.Program)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.InitAlgo, PreRegionOperations[1]));
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.InitAlgo, PreRegionOperations[2]));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[1]));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[2]));
                 }
 
                 var jobBceProcessEnum = Convert.ToInt32(JobBceProcessEnum);
-                // An OTP blank check is queued for Erase only when region 1 or 2 is enabled, but
-                // for Plug and BlankCheck it is queued whatever regions are enabled.
-                if ((jobBceProcessEnum == (int)JobBceProcess.Erase && (enabledRegions.Contains(1) || enabledRegions.Contains(2))) || jobBceProcessEnum == (int)JobBceProcess.Plug || jobBceProcessEnum == (int)JobBceProcess.BlankCheck)
+                // An OTP blank check is queued for BCE 4 only when region 1 or 2 is enabled; for
+                // BCE 3 and 2 the branch is entered whatever regions are enabled.
+                if ((jobBceProcessEnum == (int)JobBceProcess.BlankCheckEraseBlankCheck && (enabledRegions.Contains(1) || enabledRegions.Contains(2))) || jobBceProcessEnum == (int)JobBceProcess.BlankCheckErase || jobBceProcessEnum == (int)JobBceProcess.BlankCheck)
                 {
                     // When both OTP regions are enabled they are blank-checked in one operation;
-                    // this branch also runs for Plug or BlankCheck with no OTP region enabled, and
-                    // then it falls through to region 2 alone.
+                    // an OTP region that is not enabled is not checked.
                     if (enabledRegions.Contains(1) && enabledRegions.Contains(2))
                     {
-                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheckAll, null, new[] { 1, 2 }));
+                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, new[] { 1, 2 }));
                     }
                     else
                     {
                         if (enabledRegions.Contains(1))
                         {
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheckAll, null, new[] { 1 }));
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, new[] { 1 }));
                         }
-                        else
+                        else if (enabledRegions.Contains(2))
                         {
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheckAll, null, new[] { 2 }));
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, new[] { 2 }));
                         }
                     }
                 }
 
-                // The whole-memory erase of region 0 is queued only when main flash is enabled, so
-                // an OTP-only job never wipes the main array.
-                if (jobBceProcessEnum == (int)JobBceProcess.Erase && enabledRegions.Contains(0))
+                // The blank check of region 0 before the erase is queued only when main flash is
+                // enabled.
+                if (jobBceProcessEnum == (int)JobBceProcess.BlankCheckEraseBlankCheck && enabledRegions.Contains(0))
 
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.EraseAllMemory, null, new int[] { 0 }));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new int[] { 0 }));
                 }
 
-                // The device erase operation is queued for Erase, Plug and EraseAndPlug; it is not
+                // The device erase operation is queued for BCE 4, 3 and 1; it is not
                 // tied to the enabled regions.
-                if (jobBceProcessEnum == (int)JobBceProcess.Erase || jobBceProcessEnum == (int)JobBceProcess.Plug || jobBceProcessEnum == (int)JobBceProcess.EraseAndPlug)
+                if (jobBceProcessEnum == (int)JobBceProcess.BlankCheckEraseBlankCheck || jobBceProcessEnum == (int)JobBceProcess.BlankCheckErase || jobBceProcessEnum == (int)JobBceProcess.Erase)
                 {
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));
                 }
 
-                // The main flash is blank-checked after the erase steps, so an Erase job confirms
+                // The main flash is blank-checked after the erase steps, so a BCE 4 job confirms
                 // the array was actually cleared.
-                if ((jobBceProcessEnum == (int)JobBceProcess.Erase && enabledRegions.Contains(0)) || jobBceProcessEnum == (int)JobBceProcess.Plug || jobBceProcessEnum == (int)JobBceProcess.BlankCheck)
+                if ((jobBceProcessEnum == (int)JobBceProcess.BlankCheckEraseBlankCheck && enabledRegions.Contains(0)) || jobBceProcessEnum == (int)JobBceProcess.BlankCheckErase || jobBceProcessEnum == (int)JobBceProcess.BlankCheck)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheckAll, null, new int[] { 0 }));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, new int[] { 0 }));
                 }
 
-                // With no region enabled the Normal flow still runs its pre and post operations,
-                // but it buffers, programs and verifies nothing.
+                // With no region enabled the first flow still runs its pre and post operations,
+                // but it programs and verifies nothing.
                 if (enabledRegions != null && enabledRegions.Length != 0)
                 {
                     switch (jobProcessEnum)
                     {
-                        // Data must be buffered before ProgramVerify reads from it; VerifyOnly
-                        // skips buffering and compares directly.
-                        case (int)JobProcess.BlankCheckAndPlugVerify:
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.BufferData, null, enabledRegions));
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.ProgramVerify, null, enabledRegions));
+                        // The data is programmed before it is verified; verify only compares
+                        // directly.
+                        case (int)JobProcess.Program:
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
-                        case (int)JobProcess.VerifyOnly:
-                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.ProgramVerify, null, enabledRegions));
+                        case (int)JobProcess.Verify:
+                            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
                     
                 }
                     
             }
-            else if (type == ExecutionFlowType.DataHashCalculation)
+            else if (type == ExecutionFlowType.Software)
             {
-                ((StdSpiAlgorithmSettings)Parameters).JobOperation = JobOperation.VERIFY;
+                ((StdSpiAlgorithmSettings)Parameters).JobOperation = JobOperation.Read;
 
                 // CRC
                 if (enabledRegions != null && enabledRegions.Length != 0)
                 {
                     // The hash flow only reads back the enabled regions, which is why JobOperation
-                    // is set to VERIFY first.
+                    // is set to Read first.
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                 }
                 else
                 {
-                    // Unlike the Normal flow, the hash flow rejects an empty or null region list,
+                    // Unlike the first flow, the hash flow rejects an empty or null region list,
                     // since it would yield no checksum.
                     throw new ViperException(ErrorCodes.WARNING_CONSTRUCT_OQ_NO_ENABLED_REGION,
                         "ConstructOperationQueue has been called without a region enabled.");
@@ -299,7 +295,7 @@ namespace Mx25X35F.AlgoMx77X25650F
             // register steps always run last.
             foreach (var operation in PostRegionOperations)
             {
-                operationQueue.Enqueue(new DriverOperation(DriverOperationType.InitAlgo, operation));
+                operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, operation));
             }
 
             return operationQueue;
@@ -311,11 +307,11 @@ namespace Mx25X35F.AlgoMx77X25650F
             CheckForOtpData(MemoryRanges);
 
             var jobBceProcessEnum = Convert.ToInt32(JobBceProcessEnum);
-            // Only a warning is raised here: an erase with VerifyOnly is allowed, and the job
+            // Only a warning is raised here: an erase with verify only is allowed, and the job
             // continues.
-            if (Convert.ToInt32(JobProcessEnum) == (int)JobProcess.VerifyOnly)
+            if (Convert.ToInt32(JobProcessEnum) == (int)JobProcess.Verify)
             {
-                if (jobBceProcessEnum == (int)JobBceProcess.Plug || jobBceProcessEnum == (int)JobBceProcess.Erase || jobBceProcessEnum == (int)JobBceProcess.EraseAndPlug)
+                if (jobBceProcessEnum == (int)JobBceProcess.BlankCheckErase || jobBceProcessEnum == (int)JobBceProcess.BlankCheckEraseBlankCheck || jobBceProcessEnum == (int)JobBceProcess.Erase)
                 {
                     errors.Add(new DriverValidationError((int)JobStatus.WARNING_BLANK_CHECK_ERASE_SELECTED, "Warning - BlankCheck/Erase Selection - An Erase operation is selected with a Verify Only job - Ignore this message if this is intentional"));
                 }

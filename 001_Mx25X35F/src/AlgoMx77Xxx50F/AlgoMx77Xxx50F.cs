@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using ViperExceptions;
 using AlgoApi;
-using AlgoBase;
 using AlgoDioBase.StdOperations;
 using AlgoFoundation;
 using AlgoCaltatraMx25;
 using AlbeRo.Logger;
-using AlbeRo.Viper.DriverBase;
 using AlbeRo.Viper.DriverInterface.Driver;
 using Newtonsoft.Json;
-using static AlbeRo.Viper.DriverBase.DriverTypes;
 
 namespace Mx25X35F.AlgoMx77Xxx50F
 {
@@ -109,7 +106,7 @@ namespace Mx25X35F.AlgoMx77Xxx50F
 
 		public override string CollectDeviceInfo()
 		{
-			var factory = new GenericContract<DeviceSettings, DeviceSettings>(new DeviceSettings(), new DeviceSettings());
+			var factory = new { Version = 1, Status = new { }, Security = new { } };
 
 			var json = JsonConvert.SerializeObject(factory);
 			return json;
@@ -120,32 +117,32 @@ namespace Mx25X35F.AlgoMx77Xxx50F
 			Queue<DriverOperation> driverOperations = new Queue<DriverOperation>();
 
 			int jobProcessEnum = Convert.ToInt32(JobProcessEnum);
-			if (type == ExecutionFlowType.AlgorithmJob)     // Normal Algorithm Flow
+			if (type == ExecutionFlowType.Unit)     // Normal Algorithm Flow
 			{
 				Parameters.JobOperation = jobProcessEnum == 0 ? JobOperation.Program : JobOperation.Verify;
 
 				// PreRegionOperations are picked by index, so they must stay in the order Init
 				// adds them: 0 ID check, 1 OTP protection check, 2 status/config clear.
-				driverOperations.Enqueue(new DriverOperation(DriverOperationType.PreRegion, PreRegionOperations[0]));
+				driverOperations.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[0]));
 				if (Parameters.JobOperation == JobOperation.Program)
 				{
 					// The OTP protection check and the status/config clear run only for a Program
 					// job, so a Verify job never writes those registers before it reads the
 					// device.
-					driverOperations.Enqueue(new DriverOperation(DriverOperationType.PreRegion, PreRegionOperations[1]));
-					driverOperations.Enqueue(new DriverOperation(DriverOperationType.PreRegion, PreRegionOperations[2]));
+					driverOperations.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[1]));
+					driverOperations.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[2]));
 				}
 
 				int jobBceProcessEnum = Convert.ToInt32(JobBceProcessEnum);
 				// Erase and blank-check steps come from JobBceProcessEnum: 4 works only on the
-				// enabled regions, 3 and 2 always erase both regions, and 3, 4 and 1 run
-				// EraseOperation. Region 1 (OTP) is erased before region 0 (Flash), in the order
+				// enabled regions, 3 and 2 always check both regions, and 3, 4 and 1 run
+				// EraseOperation. Region 1 (OTP) is checked before region 0 (Flash), in the order
 				// the regions were added in Init.
 				if ((jobBceProcessEnum == 4 && enabledRegions.Contains(1)) ||
 					jobBceProcessEnum == 3 ||
 					jobBceProcessEnum == 2)
 				{
-					driverOperations.Enqueue(new DriverOperation(DriverOperationType.Erase, null, new int[] { 1 }));
+					driverOperations.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, new int[] { 1 }));
 				}
 
 				if (jobBceProcessEnum == 4 && enabledRegions.Contains(0))
@@ -153,18 +150,18 @@ namespace Mx25X35F.AlgoMx77Xxx50F
 					driverOperations.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new int[] { 0 }));      // Main block region blank check
 				}
 
-				// This step runs as an algorithm, not a region erase, and it sits between the OTP
-				// erase and the Flash erase.
+				// This step runs as an algorithm, not a region step, and it sits between the OTP
+				// check and the Flash check after the erase.
 				if (jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 1)
 				{
-					driverOperations.Enqueue(new DriverOperation(DriverOperationType.AlgorithmRun, EraseOperation));
+					driverOperations.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));
 				}
 
 				if ((jobBceProcessEnum == 4 && enabledRegions.Contains(0)) ||
 					jobBceProcessEnum == 3 ||
 					jobBceProcessEnum == 2)
 				{
-					driverOperations.Enqueue(new DriverOperation(DriverOperationType.Erase, null, new int[] { 0 }));
+					driverOperations.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, new int[] { 0 }));
 				}
 
 				// A Program or Verify job with no enabled regions still gets its pre, erase and
@@ -184,14 +181,14 @@ namespace Mx25X35F.AlgoMx77Xxx50F
 					}
 				}
 			}
-			else if (type == ExecutionFlowType.EndOfLine)   // End-of-line flow requested
+			else if (type == ExecutionFlowType.Software)   // End-of-line flow requested
 			{
-				// End-of-line sets JobOperation to Erase, which makes post-region operations such
+				// End-of-line sets JobOperation to Read, which makes post-region operations such
 				// as the security register step take their read-only branch.
-				Parameters.JobOperation = JobOperation.Erase;
+				Parameters.JobOperation = JobOperation.Read;
 				if (enabledRegions != null && enabledRegions.Length > 0)
 				{
-					driverOperations.Enqueue(new DriverOperation(DriverOperationType.EndOfLine, null, enabledRegions));
+					driverOperations.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 				}
 				else
 				{
@@ -202,7 +199,7 @@ namespace Mx25X35F.AlgoMx77Xxx50F
 			// Enqueue cleanup ops
 			foreach (var run in PostRegionOperations)
 			{
-				driverOperations.Enqueue(new DriverOperation(DriverOperationType.PreRegion, run));
+				driverOperations.Enqueue(new DriverOperation(DriverOperationType.Pre, run));
 			}
 
 			return driverOperations;
@@ -290,7 +287,7 @@ namespace Mx25X35F.AlgoMx77Xxx50F
 					}
 					VerifySecurityRegister();
 					break;
-				case JobOperation.Erase:
+				case JobOperation.Read:
 					apiResponseDetails responseDetails = _api.ReadSpecialData(_readSecurityRegCommand, 1, 10, 0);
 					Logger.Info($"{_api.CreateStringFromBuffer("Read - Security Register: ", responseDetails.ResponseData)}");
 					// Reads the device value without checking it and keeps it in _securityReg. A
