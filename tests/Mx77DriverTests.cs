@@ -68,7 +68,7 @@ public class Mx77DriverTests
 
     [Theory]
     [InlineData(Xxx50F, 4, "0", "BlankCheck(0) AlgoMx25X35FErase EraseVerify(0)")]
-    [InlineData(Xxx50F, 3, "0", "EraseVerify(1) AlgoMx25X35FErase EraseVerify(0)")]
+    [InlineData(Xxx50F, 3, "0", "AlgoMx25X35FErase EraseVerify(0)")]
     [InlineData(Xxx50F, 2, "1", "EraseVerify(1) EraseVerify(0)")]
     [InlineData(Xxx50F, 1, "0", "AlgoMx25X35FErase")]
     [InlineData(X25650F, 4, "1", "EraseVerify(1) AlgoMx25X35FErase")]

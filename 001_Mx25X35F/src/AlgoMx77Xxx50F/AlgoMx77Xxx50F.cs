@@ -134,13 +134,11 @@ namespace Mx25X35F.AlgoMx77Xxx50F
 				}
 
 				int jobBceProcessEnum = Convert.ToInt32(JobBceProcessEnum);
-				// Erase and blank-check steps come from JobBceProcessEnum: 4 works only on the
-				// enabled regions, 3 and 2 always check both regions, and 3, 4 and 1 run
-				// EraseOperation. Region 1 (OTP) is checked before region 0 (Flash), in the order
-				// the regions were added in Init.
-				if ((jobBceProcessEnum == 4 && enabledRegions.Contains(1)) ||
-					jobBceProcessEnum == 3 ||
-					jobBceProcessEnum == 2)
+				// Erase and blank-check steps come from JobBceProcessEnum: 4, 3 and 2 check the OTP
+				// region when it is enabled, 4 the Flash region when it is enabled and 3 and 2 always,
+				// and 3, 4 and 1 run EraseOperation. Region 1 (OTP) is checked before region 0
+				// (Flash), in the order the regions were added in Init.
+				if ((jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 2) && enabledRegions.Contains(1))
 				{
 					driverOperations.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, new int[] { 1 }));
 				}
