@@ -168,6 +168,7 @@ namespace AlbeRo.Viper.DriverInterface.Driver
         PUB,
         DRG,
         Stable,
+        PROD,
         Released,
     }
 
@@ -206,8 +207,12 @@ namespace AlbeRo.Viper.DriverInterface.Driver
 
     public enum ConfigurationAccess
     {
+        All,
         CompileTime,
         Hidable,
+        DisabledInValidation,
+        Mutable,
+        ReadOnly,
         ReadVisibleWrite,
         ReadWrite,
         RunTime,
@@ -228,6 +233,7 @@ namespace AlbeRo.Viper.DriverInterface.Driver
         NotProvisioned,
         PartNumberHexBinary,
         PatternArray,
+        HexList,
     }
 
     public enum Condition

@@ -306,6 +306,15 @@ namespace AlgoDioBase.StdOperations
             Operations.Add(new FlashReadOperation(api, parameters, readQuad));
             BlankCheckOperation.Add(new FlashBlankCheckOperation(api, parameters, readDual));
         }
+
+        /// <summary>
+        /// A main array read with one read command for verify, read and blank check.
+        /// </summary>
+        public FlashOperationCrc32(string name, long numUserPages, IDictionary<string, string> regionFeature, IAlgoFpgaV04 api, StdSpiAlgorithmSettings parameters,
+                                   SQspiCommandParameters read, SQspiCommandParameters pageProgram)
+            : this(name, numUserPages, regionFeature, api, parameters, read, read, pageProgram)
+        {
+        }
     }
 
     [Serializable]

@@ -1,8 +1,8 @@
 // Stand-in for the device programmer's FPGA (AlgoApi.AlgoFpgaApiv04) with a serial NOR flash chip in its socket,
-// which are not available here. The chip lives in memory: a main array, a secured OTP area and the status,
-// configuration and security registers. Every answer is computed from that state by the command table in the
-// constructor (one line per opcode: add the opcodes another part uses there). Its starting state can be read from a
-// small JSON file (LoadChipState).
+// which are not available here. The chip lives in memory: a main array, a secured OTP area (also holding the security
+// areas), the status (1-4), configuration, security, lock and password registers, the solid protection bits and a
+// unique ID. Every answer is computed from that state by the command table in the constructor (one line per opcode:
+// add the opcodes another part uses there). Its starting state can be read from a small JSON file (LoadChipState).
 using System.Text.Json;
 using AlgoFoundation;
 
@@ -51,6 +51,18 @@ namespace AlgoApi
                 [0x3E] = Program,                                                               // quad page program, 4-byte address
                 [0xDC] = (address, data, readLength) => Erase(address, 0x10000),                // 64 KB block erase, 4-byte address
                 [0x00] = (address, data, readLength) => null,                                   // no operation (the drivers' dummy read)
+                [0x35] = (address, data, readLength) => Repeat(new[] { Status2 }, readLength),  // read status register 2
+                [0x31] = (address, data, readLength) => { Status2 = (byte)(data[0] | (Status2 & 0x3A)); return null; },    // QE and the lock bits are one-time
+                [0x11] = (address, data, readLength) => { Configuration = (byte)((data[0] & ~FourByteModeBit) | (Configuration & FourByteModeBit)); return null; },
+                [0xBE] = (address, data, readLength) => Repeat(new[] { Status4 }, readLength),  // read status register 4
+                [0xBF] = (address, data, readLength) => { Status4 = data[0]; return null; },    // write status register 4
+                [0xB7] = (address, data, readLength) => { Configuration |= FourByteModeBit; return null; },          // enter 4-byte mode
+                [0xE9] = (address, data, readLength) => { Configuration &= (byte)~FourByteModeBit; return null; },   // exit 4-byte mode
+                [0x4B] = (address, data, readLength) => Repeat(UniqueId, readLength),           // read unique ID
+                [0x34] = Program,                                                               // quad page program, 4-byte address
+                [0x48] = (address, data, readLength) => Otp.Skip((int)SecurityArea(address, readLength, false)).Take(readLength).ToArray(),
+                [0x42] = ProgramSecurityArea,
+                [0x44] = (address, data, readLength) => { Array.Fill(Otp, (byte)0xFF, (int)SecurityArea(address & ~0xFFFu, 0x1000, true), 0x1000); return null; },
                 [0x2D] = (address, data, readLength) => Repeat(new[] { (byte)LockRegister, (byte)(LockRegister >> 8) }, readLength),
                 [0x2C] = (address, data, readLength) => { LockRegister &= (ushort)(data[0] | (data.Length > 1 ? data[1] << 8 : 0xFF00)); return null; },  // bits only clear
                 [0xE2] = (address, data, readLength) => Repeat(new[] { SolidProtection.Contains(address) ? (byte)0xFF : (byte)0x00 }, readLength),
@@ -74,6 +86,18 @@ namespace AlgoApi
         public byte Configuration { get; set; }
 
         public byte Security { get; set; }
+
+        public byte Status2 { get; set; }
+
+        public byte Status4 { get; set; }
+
+        /// <summary>
+        /// The bit of the register read by 0x15 that shows 4-byte address mode (set by 0xB7, cleared
+        /// by 0xE9); writes of that register keep it.
+        /// </summary>
+        public byte FourByteModeBit { get; set; } = 0x01;
+
+        public byte[] UniqueId { get; set; } = Guid.NewGuid().ToByteArray();
 
         /// <summary>
         /// Bits 15-0 as 0x2D reads them low byte first: bit 6 (SPBLKDN) cleared freezes the solid
@@ -128,10 +152,16 @@ namespace AlgoApi
             Status = state.Status;
             Configuration = state.Configuration;
             Security = state.Security;
+            Status2 = state.Status2;
+            Status4 = state.Status4;
             LockRegister = state.LockRegister ?? LockRegister;
             if (state.Password != null)
             {
                 Password = Convert.FromHexString(state.Password.Replace(" ", ""));
+            }
+            if (state.UniqueId != null)
+            {
+                UniqueId = Convert.FromHexString(state.UniqueId.Replace(" ", ""));
             }
             if (state.MainArray != null)
             {
@@ -383,6 +413,34 @@ namespace AlgoApi
             return null;
         }
 
+        /// <summary>
+        /// Security areas 1-3 are the 4 KB at 0x1000, 0x2000 and 0x3000 of the OTP array; status
+        /// register 2 bits 3-5 lock them. Answers the address when the access stays in one area.
+        /// </summary>
+        private uint SecurityArea(uint address, int length, bool modify)
+        {
+            uint area = address / 0x1000;
+            if (area < 1 || area > 3 || address % 0x1000 + length > 0x1000)
+            {
+                throw new InvalidOperationException($"address 0x{address:X} + 0x{length:X} is outside the security areas");
+            }
+            if (modify && (Status2 & (0x08 << (int)(area - 1))) != 0)
+            {
+                throw new InvalidOperationException($"security area {area} is locked");
+            }
+            return address;
+        }
+
+        private byte[] ProgramSecurityArea(uint address, byte[] data, int readLength)
+        {
+            SecurityArea(address, data.Length, true);
+            for (int index = 0; index < data.Length; index++)
+            {
+                Otp[address + index] &= data[index];
+            }
+            return null;
+        }
+
         private class ChipState
         {
             public string JedecId { get; set; }
@@ -393,9 +451,15 @@ namespace AlgoApi
 
             public byte Security { get; set; }
 
+            public byte Status2 { get; set; }
+
+            public byte Status4 { get; set; }
+
             public ushort? LockRegister { get; set; }
 
             public string Password { get; set; }
+
+            public string UniqueId { get; set; }
 
             public string MainArray { get; set; }
 

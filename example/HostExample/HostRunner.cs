@@ -154,6 +154,7 @@ public static class HostRunner
             AlgoFpgaApiv04 chip = run.Fpga;
             chipDump.Add($"Chip: ID {chip.CreateStringFromBuffer("", chip.JedecId)} - Status 0x{chip.Status:X2} - Configuration 0x{chip.Configuration:X2}" +
                          $" - Security 0x{chip.Security:X2} - Factory mode {(chip.FactoryMode ? "on" : "off")} - Supply {chip.IoVoltage}");
+            chipDump.Add($"Chip: Status 2 0x{chip.Status2:X2} - Status 4 0x{chip.Status4:X2} - Lock 0x{chip.LockRegister:X4} - Solid protection bits set {chip.SolidProtection.Count}");
             if (chip.Powered)
             {
                 chipDump.AddRange(driver.MemoryRegions.Select((region, index) => $"Region {index} {region.Name}: {ReadFirstBytes(chip, region)}"));

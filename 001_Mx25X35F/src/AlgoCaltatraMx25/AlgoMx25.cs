@@ -25,6 +25,23 @@ namespace AlgoCaltatraMx25
         public byte OtpDataFlags { get; set; }
 
         /// <summary>
+        /// Status register bits the part's options may set; Init copies it into the settings.
+        /// </summary>
+        public byte StatusRegisterMask { get; set; }
+
+        /// <summary>
+        /// Bits 0x08, 0x10 and 0x20 are set when the job has data for security area 1, 2 or 3
+        /// (the lock bits LB1-LB3 of status register 2).
+        /// </summary>
+        public byte SecurityAreaFlags { get; set; }
+
+        /// <summary>
+        /// The status register 3 value of the job, published by the status register operation's
+        /// Validate.
+        /// </summary>
+        public byte StatusReg3 { get; set; }
+
+        /// <summary>
         /// Sets the OTP data flags from the job's memory ranges: a range in an OTP region
         /// (AlgoMx25Otp) sets 0x02. The flags are rebuilt on each call.
         /// </summary>

@@ -57,5 +57,15 @@ namespace AlgoCaltatraMx25
         /// True to erase with one chip erase instead of 64 KB blocks.
         /// </summary>
         public bool DoChipErase { get; set; }
+
+        /// <summary>
+        /// Status register 1-4 bits the options may set, one mask a register.
+        /// </summary>
+        public byte[] StatusRegisterMask4 { get; set; }
+
+        /// <summary>
+        /// True when the erase also erases the unlocked security areas.
+        /// </summary>
+        public bool SecurityAreaErasable { get; set; }
     }
 }
