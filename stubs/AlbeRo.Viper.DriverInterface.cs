@@ -169,7 +169,11 @@ namespace AlbeRo.Viper.DriverInterface.Driver
         DRG,
         Stable,
         PROD,
+        Alpha,
+        Beta,
+        Production,
         Released,
+        Supported,
     }
 
     /// <summary>
@@ -203,6 +207,27 @@ namespace AlbeRo.Viper.DriverInterface.Driver
         }
 
         public int MemoryRegionIndex { get; }
+
+        /// <summary>
+        /// The parts of the region the job's data covers.
+        /// </summary>
+        public IList<MemorySubRange> SubRangeIndexes { get; } = new List<MemorySubRange>();
+    }
+
+    /// <summary>
+    /// A part of a memory range: ByteLength bytes from FullStartByteOffset of the region.
+    /// </summary>
+    public class MemorySubRange
+    {
+        public MemorySubRange(long fullStartByteOffset, long byteLength)
+        {
+            FullStartByteOffset = fullStartByteOffset;
+            ByteLength = byteLength;
+        }
+
+        public long FullStartByteOffset { get; }
+
+        public long ByteLength { get; }
     }
 
     public enum ConfigurationAccess
@@ -213,9 +238,11 @@ namespace AlbeRo.Viper.DriverInterface.Driver
         DisabledInValidation,
         Mutable,
         ReadOnly,
+        Admin,
         ReadVisibleWrite,
         ReadWrite,
         RunTime,
+        SessionOperator,
         Show_ReadOnly_PermLocked_Hex,
         Special,
     }
@@ -225,15 +252,22 @@ namespace AlbeRo.Viper.DriverInterface.Driver
         Default,
         CheckBox,
         Checkbox,
+        Dropdown,
+        Enumeration,
         EnumValuesByDescription,
+        FieldInline,
         FormatedString,
         Hex,
         HexadecimalSpaced,
+        HexadecimalValue,
+        HexString,
         ListBox,
+        NoDisplay,
         NotProvisioned,
         PartNumberHexBinary,
         PatternArray,
         HexList,
+        TextBox,
     }
 
     public enum Condition
@@ -260,6 +294,12 @@ namespace AlbeRo.Viper.DriverInterface.Driver
             Access = access;
             Help = helpInfo;
             Presentation = presentation;
+        }
+
+        public ConfigurableAttribute(string name, ConfigurationAccess access, string helpInfo, string description, ConfigurationPresentation presentation)
+            : this(name, access, helpInfo, presentation)
+        {
+            Description = description;
         }
 
         public ConfigurableAttribute(string name, ConfigurationPresentation presentation, ConfigurationAccess access = ConfigurationAccess.CompileTime)

@@ -19,11 +19,23 @@ namespace AlgoApi
         {
             NameString = nameString;
             Instruction = instruction;
+            InstrLength = instrLength;
+            AddressLength = addressLength;
         }
 
         public string NameString { get; }
 
         public uint Instruction { get; }
+
+        /// <summary>
+        /// Lanes the opcode is sent on (1, 4 or 8; 0 for a read with no command).
+        /// </summary>
+        public int InstrLength { get; }
+
+        /// <summary>
+        /// Address bytes sent after the opcode.
+        /// </summary>
+        public int AddressLength { get; }
     }
 
     public enum SPECIAL_READ_ACCESS
@@ -97,6 +109,14 @@ namespace AlgoApi
         spiApiResponse ReadData(SQspiCommandParameters command, uint address, uint numSlices, uint sliceSize, uint pageSize, byte[] data, uint timeoutMs);
 
         void EnableWren2(int enable = 1, int command = 65, int option1 = 0, int option2 = 0, int option3 = 0);
+
+        /// <summary>
+        /// Drives a pin of the socket (EX1, EX9 ...) high or low, for sequences the command FIFO
+        /// cannot send.
+        /// </summary>
+        void SetPin(string pin, bool level);
+
+        bool ReadPin(string pin);
 
         /// <summary>
         /// Switches the supply of the device in the socket.

@@ -1,8 +1,9 @@
 // Stand-in for the device programmer's FPGA (AlgoApi.AlgoFpgaApiv04) with a serial NOR flash chip in its socket,
 // which are not available here. The chip lives in memory: a main array, a secured OTP area (also holding the security
 // areas), the status (1-4), configuration, security, lock and password registers, the solid protection bits and a
-// unique ID. Every answer is computed from that state by the command table in the constructor (one line per opcode:
+// unique ID; the interface modes (4-byte address, QPI, STR and DTR octal). Every answer is computed from that state by the command table in the constructor (one line per opcode:
 // add the opcodes another part uses there). Its starting state can be read from a small JSON file (LoadChipState).
+using System.Buffers.Binary;
 using System.Text.Json;
 using AlgoFoundation;
 
@@ -20,6 +21,9 @@ namespace AlgoApi
         private readonly Dictionary<uint, ChipCommand> _commands;
         private byte[] _sliceData = Array.Empty<byte>();
         private spiApiResponse _pendingResult;
+        private readonly Dictionary<string, bool> _pins = new();
+        private readonly List<byte> _pinFrame = new();
+        private bool _octalWriteEnabled;
 
         /// <param name="mainArraySize">bytes of the main array</param>
         /// <param name="jedecId">the bytes the chip answers to Read Identification (0x9F)</param>
@@ -36,7 +40,7 @@ namespace AlgoApi
                 [0x05] = (address, data, readLength) => Repeat(new[] { Status }, readLength),   // read status register
                 [0x15] = (address, data, readLength) => Repeat(new[] { Configuration }, readLength),
                 [0x2B] = (address, data, readLength) => Repeat(new[] { Security }, readLength),
-                [0x01] = (address, data, readLength) => WriteStatusAndConfiguration(data),
+                [0x01] = (address, data, readLength) => WriteStatusAndConfiguration(data.Length > 0 ? data : new[] { (byte)(address >> 8), (byte)address }),
                 [0x2F] = (address, data, readLength) => SetSecurity(0x02),                      // lock down secured OTP
                 [0x68] = (address, data, readLength) => SetSecurity(0x80),                      // write protection select
                 [0x98] = (address, data, readLength) => { DynamicProtection = false; return null; },   // gang block unlock
@@ -51,7 +55,7 @@ namespace AlgoApi
                 [0x3E] = Program,                                                               // quad page program, 4-byte address
                 [0xDC] = (address, data, readLength) => Erase(address, 0x10000),                // 64 KB block erase, 4-byte address
                 [0x00] = (address, data, readLength) => null,                                   // no operation (the drivers' dummy read)
-                [0x35] = (address, data, readLength) => Repeat(new[] { Status2 }, readLength),  // read status register 2
+                [0x35] = (address, data, readLength) => { Qpi |= readLength == 0; return Repeat(new[] { Status2 }, readLength); },   // read status register 2; sent with nothing to read: enter QPI
                 [0x31] = (address, data, readLength) => { Status2 = (byte)(data[0] | (Status2 & 0x3A)); return null; },    // QE and the lock bits are one-time
                 [0x11] = (address, data, readLength) => { Configuration = (byte)((data[0] & ~FourByteModeBit) | (Configuration & FourByteModeBit)); return null; },
                 [0xBE] = (address, data, readLength) => Repeat(new[] { Status4 }, readLength),  // read status register 4
@@ -63,7 +67,7 @@ namespace AlgoApi
                 [0x48] = (address, data, readLength) => Otp.Skip((int)SecurityArea(address, readLength, false)).Take(readLength).ToArray(),
                 [0x42] = ProgramSecurityArea,
                 [0x44] = (address, data, readLength) => { Array.Fill(Otp, (byte)0xFF, (int)SecurityArea(address & ~0xFFFu, 0x1000, true), 0x1000); return null; },
-                [0x2D] = (address, data, readLength) => Repeat(new[] { (byte)LockRegister, (byte)(LockRegister >> 8) }, readLength),
+                [0x2D] = (address, data, readLength) => Repeat(new[] { (byte)LockRegisterValue, (byte)(LockRegisterValue >> 8) }, readLength),
                 [0x2C] = (address, data, readLength) => { LockRegister &= (ushort)(data[0] | (data.Length > 1 ? data[1] << 8 : 0xFF00)); return null; },  // bits only clear
                 [0xE2] = (address, data, readLength) => Repeat(new[] { SolidProtection.Contains(address) ? (byte)0xFF : (byte)0x00 }, readLength),
                 [0xE3] = (address, data, readLength) => { CheckSolidProtectionChangeable(); SolidProtection.Add(address); return null; },
@@ -72,6 +76,18 @@ namespace AlgoApi
                 [0x27] = (address, data, readLength) => Repeat(Password, readLength),           // read password
                 [0x28] = WritePassword,
                 [0x29] = (address, data, readLength) => { PasswordUnlocked = data.SequenceEqual(Password); return null; },   // password unlock
+                [0x03] = Read,                                                                  // read
+                [0x0C] = Read,                                                                  // fast read, 4-byte address
+                [0x7C] = Read,                                                                  // octal output read, 4-byte address
+                [0xEB] = Read,                                                                  // quad I/O read
+                [0x02] = Program,                                                               // page program
+                [0x12] = Program,                                                               // page program, 4-byte address
+                [0xF5] = (address, data, readLength) => { Qpi = false; return null; },          // exit QPI
+                [0x71] = (address, data, readLength) => Repeat(new[] { address == 0x40000000 ? ConfigurationRegister2 : InterfaceMode }, readLength),
+                [0x72] = (address, data, readLength) => WriteConfigurationRegister2(address, data[0]),
+                [0x16] = (address, data, readLength) => Repeat(FastBoot, readLength),           // read fast boot register
+                [0x17] = (address, data, readLength) => ProgramBits(FastBoot, data),            // write fast boot register
+                [0x18] = (address, data, readLength) => { Array.Fill(FastBoot, (byte)0xFF); return null; },   // erase fast boot register
             };
         }
 
@@ -136,9 +152,33 @@ namespace AlgoApi
         public bool FactoryMode { get; private set; }
 
         /// <summary>
+        /// Configuration register 2 at address 0x40000000 (one-time bits): bits 1-0 the interface mode at power-up
+        /// (11 SPI, 10 STR OPI, 01 DTR OPI), bit 3 clear for parity checking of DTR OPI commands.
+        /// </summary>
+        public byte ConfigurationRegister2 { get; set; } = 0xFF;
+
+        /// <summary>
+        /// Configuration register 2 at address 0: the interface mode, 0 SPI, 1 STR OPI, 2 DTR OPI. In an octal
+        /// mode the chip takes only octal commands and the bus reads 0xFF.
+        /// </summary>
+        public byte InterfaceMode { get; private set; }
+
+        public bool Qpi { get; private set; }
+
+        /// <summary>
+        /// The lock register as 0x2D reads it: in password protection mode (since power-up) SPBLKDN is
+        /// volatile and reads 0 until a password unlock.
+        /// </summary>
+        public ushort LockRegisterValue => (ushort)(PasswordModeAtPowerUp && !PasswordUnlocked ? LockRegister & ~0x40 : LockRegister);
+
+        public bool PasswordModeAtPowerUp { get; private set; }
+
+        public byte[] FastBoot { get; } = Enumerable.Repeat((byte)0xFF, 4).ToArray();
+
+        /// <summary>
         /// Reads the chip's starting state from a JSON file such as
         /// {"JedecId": "C2 25 38", "Status": 0, "Configuration": 0, "Security": 2, "LockRegister": 65531, "Password": "08 07 06 05 04 03 02 01",
-        /// "MainArray": "flash.bin", "Otp": "otp.bin"};
+        /// "ConfigurationRegister2": 254, "SolidProtection": [0], "FourByteModeBit": 32, "MainArray": "flash.bin", "Otp": "otp.bin"};
         /// every key is optional and the files, named relative to the JSON file, are copied to address 0.
         /// </summary>
         public void LoadChipState(string path)
@@ -155,6 +195,9 @@ namespace AlgoApi
             Status2 = state.Status2;
             Status4 = state.Status4;
             LockRegister = state.LockRegister ?? LockRegister;
+            ConfigurationRegister2 = state.ConfigurationRegister2;
+            FourByteModeBit = state.FourByteModeBit ?? FourByteModeBit;
+            SolidProtection.UnionWith(state.SolidProtection ?? Array.Empty<uint>());
             if (state.Password != null)
             {
                 Password = Convert.FromHexString(state.Password.Replace(" ", ""));
@@ -190,17 +233,58 @@ namespace AlgoApi
             FactoryMode = false;
             DynamicProtection = (Security & 0x80) != 0;
             PasswordUnlocked = false;
+            PasswordModeAtPowerUp = (LockRegister & 0x04) == 0;
+            Qpi = false;
+            InterfaceMode = (byte)(~ConfigurationRegister2 & 0x03);
+            _octalWriteEnabled = false;
+            _pins.Clear();
+            _pinFrame.Clear();
             return Answer(null);
         }
 
         public spiApiResponse ReadDataFifo(SQspiCommandParameters command, uint addr, int numOfPages, int sliceSize, out byte[] readData)
         {
-            return Execute(command.Instruction, addr, null, numOfPages * sliceSize, out readData);
+            return Execute(command.Instruction, addr, null, numOfPages * sliceSize, out readData, command);
         }
 
         public spiApiResponse WriteCmdFifoData(SQspiCommandParameters command, uint addr, byte[] wrData, bool endCommand = true, bool waitForFpgaDone = true)
         {
-            return Execute(command.Instruction, addr, wrData, 0, out _);
+            return Execute(command.Instruction, addr, wrData, 0, out _, command);
+        }
+
+        /// <summary>
+        /// EX1 is the chip select, EX18 the clock and EX9 to EX16 the data lines IO0 to IO7. In DTR OPI mode the
+        /// chip samples a byte on each clock edge and takes the frame when the chip select rises.
+        /// </summary>
+        public void SetPin(string pin, bool level)
+        {
+            bool wasHigh = _pins.GetValueOrDefault(pin, pin == "EX1");
+            _pins[pin] = level;
+            if (pin == "EX1" && level != wasHigh)
+            {
+                if (level && Powered && InterfaceMode == 2)
+                {
+                    OctalCommand(_pinFrame.ToArray(), true);
+                }
+                _pinFrame.Clear();
+            }
+            else if (pin == "EX18" && level != wasHigh && !_pins.GetValueOrDefault("EX1", true))
+            {
+                _pinFrame.Add((byte)Enumerable.Range(0, 8).Sum(bit => _pins.GetValueOrDefault($"EX{9 + bit}") ? 1 << bit : 0));
+            }
+        }
+
+        public bool ReadPin(string pin)
+        {
+            return _pins.GetValueOrDefault(pin);
+        }
+
+        /// <summary>
+        /// Drops the result of the erase, write or verify started last.
+        /// </summary>
+        public void ResetCommandInterface()
+        {
+            _pendingResult = null;
         }
 
         public spiApiResponse EraseDevice(SQspiCommandParameters command, uint numBlocks, uint blockSize, uint address, uint blockStep, int timeoutMs)
@@ -268,12 +352,23 @@ namespace AlgoApi
             return new apiResponseDetails(readData);
         }
 
-        private spiApiResponse Execute(uint opcode, uint address, byte[] data, int readLength, out byte[] readData)
+        private spiApiResponse Execute(uint opcode, uint address, byte[] data, int readLength, out byte[] readData, SQspiCommandParameters command = null)
         {
             readData = new byte[readLength];
             if (!Powered)
             {
                 return Refuse("device not powered");
+            }
+            if (command?.InstrLength == 8 || InterfaceMode != 0)
+            {
+                // Octal commands reach the chip only in STR OPI mode, and in an octal mode it takes nothing else.
+                if (command?.InstrLength == 8 && InterfaceMode == 1)
+                {
+                    byte[] addressBytes = Enumerable.Range(0, command.AddressLength).Select(index => (byte)(address >> (8 * (command.AddressLength - 1 - index)))).ToArray();
+                    OctalCommand(addressBytes.Prepend((byte)opcode).Concat(data ?? Array.Empty<byte>()).ToArray(), false);
+                }
+                Array.Fill(readData, (byte)0xFF);
+                return Answer(null);
             }
             if (!_commands.TryGetValue(opcode, out ChipCommand chipCommand))
             {
@@ -358,6 +453,59 @@ namespace AlgoApi
             return (Security & 0x80) != 0 && DynamicProtection;
         }
 
+        /// <summary>
+        /// One-time bits: programming only clears them.
+        /// </summary>
+        private static byte[] ProgramBits(byte[] register, byte[] data)
+        {
+            for (int index = 0; index < Math.Min(register.Length, data.Length); index++)
+            {
+                register[index] &= data[index];
+            }
+            return null;
+        }
+
+        private byte[] WriteConfigurationRegister2(uint address, byte value)
+        {
+            if (address == 0x40000000)
+            {
+                ConfigurationRegister2 &= value;
+            }
+            else if (address == 0)
+            {
+                InterfaceMode = (byte)(value & 0x03);
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// An octal command: the opcode and its inverse, then for a register write a 4-byte address and the
+        /// data. With parity checking on, a DTR frame ends with a check pair: both bytes the inverse of the XOR
+        /// of the address and data bytes. A write needs a write enable (06 F9) just before it.
+        /// </summary>
+        private void OctalCommand(byte[] frame, bool dtr)
+        {
+            if (frame.Length < 2 || frame[1] != (byte)~frame[0])
+            {
+                return;
+            }
+            bool writeEnabled = _octalWriteEnabled;
+            _octalWriteEnabled = frame[0] == 0x06;
+            if (frame[0] != 0x72 || !writeEnabled || frame.Length < 7)
+            {
+                return;
+            }
+            if (dtr && (ConfigurationRegister2 & 0x08) == 0)
+            {
+                byte check = (byte)~frame[2..^2].Aggregate(0, (parity, value) => parity ^ value);
+                if (frame[^2] != check || frame[^1] != check)
+                {
+                    return;
+                }
+            }
+            WriteConfigurationRegister2(BinaryPrimitives.ReadUInt32BigEndian(frame.AsSpan(2)), frame[6]);
+        }
+
         private void CheckRange(uint address, int length)
         {
             if (address + (long)length > CurrentArray.Length)
@@ -396,8 +544,8 @@ namespace AlgoApi
                 : (byte)(data[0] & 0xFC);
             if (data.Length > 1)
             {
-                // TB (bit 3) is one-time programmable: once set it stays set.
-                Configuration = (byte)(data[1] | (Configuration & 0x08));
+                // TB (bit 3) is one-time programmable: once set it stays set. The 4-byte mode bit only shows the mode.
+                Configuration = (byte)((data[1] & ~FourByteModeBit) | (Configuration & (0x08 | FourByteModeBit)));
             }
             return null;
         }
@@ -460,6 +608,12 @@ namespace AlgoApi
             public string Password { get; set; }
 
             public string UniqueId { get; set; }
+
+            public byte ConfigurationRegister2 { get; set; } = 0xFF;
+
+            public uint[] SolidProtection { get; set; }
+
+            public byte? FourByteModeBit { get; set; }
 
             public string MainArray { get; set; }
 

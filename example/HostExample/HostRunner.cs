@@ -36,6 +36,8 @@ public class HostRun
 
     public string DeviceInfo { get; set; }
 
+    public Exception DeviceInfoFailure { get; set; }
+
     public bool Passed => !ValidationFailed && Failure == null;
 }
 
@@ -111,7 +113,9 @@ public static class HostRunner
             {
                 throw new ArgumentException($"--image {images[index]} is larger than region {region}");
             }
-            driver.MemoryRanges.Add(new MemoryRange(region));
+            var range = new MemoryRange(region);
+            range.SubRangeIndexes.Add(new MemorySubRange(0, data[region].Length));
+            driver.MemoryRanges.Add(range);
         }
 
         var errors = run.Errors;
@@ -154,7 +158,9 @@ public static class HostRunner
             AlgoFpgaApiv04 chip = run.Fpga;
             chipDump.Add($"Chip: ID {chip.CreateStringFromBuffer("", chip.JedecId)} - Status 0x{chip.Status:X2} - Configuration 0x{chip.Configuration:X2}" +
                          $" - Security 0x{chip.Security:X2} - Factory mode {(chip.FactoryMode ? "on" : "off")} - Supply {chip.IoVoltage}");
-            chipDump.Add($"Chip: Status 2 0x{chip.Status2:X2} - Status 4 0x{chip.Status4:X2} - Lock 0x{chip.LockRegister:X4} - Solid protection bits set {chip.SolidProtection.Count}");
+            chipDump.Add($"Chip: Status 2 0x{chip.Status2:X2} - Status 4 0x{chip.Status4:X2} - Lock 0x{chip.LockRegisterValue:X4} - Solid protection bits set {chip.SolidProtection.Count}" +
+                         $" - Configuration 2 0x{chip.ConfigurationRegister2:X2} - Fast boot {chip.CreateStringFromBuffer("", chip.FastBoot)}" +
+                         $" - Password {chip.CreateStringFromBuffer("", chip.Password)} - QPI {(chip.Qpi ? "on" : "off")}");
             if (chip.Powered)
             {
                 chipDump.AddRange(driver.MemoryRegions.Select((region, index) => $"Region {index} {region.Name}: {ReadFirstBytes(chip, region)}"));
@@ -162,8 +168,16 @@ public static class HostRunner
             }
         }
 
-        run.DeviceInfo = driver.CollectDeviceInfo();
-        Console.WriteLine($"Device info: {run.DeviceInfo}");
+        try
+        {
+            run.DeviceInfo = driver.CollectDeviceInfo();
+            Console.WriteLine($"Device info: {run.DeviceInfo}");
+        }
+        catch (Exception failure)
+        {
+            run.DeviceInfoFailure = failure;
+            Console.WriteLine($"Device info failed: {failure.GetType().Name}: {failure.Message}");
+        }
         chipDump.ForEach(Console.WriteLine);
         return run;
     }

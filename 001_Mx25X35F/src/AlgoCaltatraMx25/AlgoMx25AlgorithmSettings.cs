@@ -67,5 +67,25 @@ namespace AlgoCaltatraMx25
         /// True when the erase also erases the unlocked security areas.
         /// </summary>
         public bool SecurityAreaErasable { get; set; }
+
+        /// <summary>
+        /// Configuration register 2 bits the options may set.
+        /// </summary>
+        public byte ConfigurationRegister2Mask { get; set; }
+
+        /// <summary>
+        /// Lock register bits the options may set.
+        /// </summary>
+        public byte LockRegisterMask { get; set; }
+
+        /// <summary>
+        /// Fast boot register bits the options may set.
+        /// </summary>
+        public byte[] FastBootRegisterMask { get; set; }
+
+        /// <summary>
+        /// The device's unique ID, as a job read it.
+        /// </summary>
+        public byte[] UniqueId { get; set; }
     }
 }

@@ -169,41 +169,9 @@ namespace Mx25X35F.AlgoMx25U79G
 			// instead of throwing when FpgaApi is another type.
 			FpgaApiV04 = FpgaApi as AlgoFpgaApiv04;
 
-			SQspiCommandParameters dualReadSQspiCommand = new SQspiCommandParameters(
-				"Read Dual",
-				commandOpCode: 0x3C,
-				numCommandBits: 1,
-				numAddressBits: 1,
-				numReadDataBits: 2,
-				numCommandLines: 4,
-				numAltBits: 0,
-				numDummyBits: 10
-			);
-			SQspiCommandParameters quadReadSQspiCommand = new SQspiCommandParameters(
-				"Read Quad",
-				commandOpCode: 0x6C,
-				numCommandBits: 1,
-				numAddressBits: 1,
-				numReadDataBits: 4,
-				numCommandLines: 4,
-				numAltBits: 0,
-				numDummyBits: 10
-			);
-			SQspiCommandParameters quadProgrammingSQspiCommand = new SQspiCommandParameters(
-				"Page Programming Quad",
-				commandOpCode: 0x3E,
-				numCommandBits: 1,
-				numAddressBits: 4,
-				numWriteDataBits: 4,
-				numCommandLines: 4,
-				numAltBits: 0,
-				numDummyBits: 0,
-				addressWidth: 5,
-				peripheralDataWidthType: 6,
-				SI_DI_pad_data_type: 0xFC,
-				SO_DO_pad_data_type: 0x00,
-				memAddrPad_data_type: 0xFF
-				);
+			SQspiCommandParameters dualReadSQspiCommand = new SQspiCommandParameters("Read Dual", 0x3C, 1, 1, 2, 4, 0, 10);
+			SQspiCommandParameters quadReadSQspiCommand = new SQspiCommandParameters("Read Quad", 0x6C, 1, 1, 4, 4, 0, 10);
+			SQspiCommandParameters quadProgrammingSQspiCommand = new SQspiCommandParameters("Page Programming Quad", 0x3E, 1, 4, 4, 4, 0, 0, 5, 6, 0xFC, 0x00, 0xFF);
 
 			// The masks pick the register bits that are kept. 0xfc covers status bits 7-2 (SRWP,
 			// QE and BP3-0), and 0x7c drops bit 7 when SRWP is off. 0x08 is the configuration TB
@@ -304,73 +272,69 @@ namespace Mx25X35F.AlgoMx25U79G
 		public override Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions) {
 			Queue<DriverOperation> opQueue = new Queue<DriverOperation>();
 
-			// JobProcessEnum 0 means a read job and any other value means a program job. Only 0
-			// and 1 get the read or verify steps further down.
+			// JobProcessEnum 0 means a program job and any other value means a verify job. Only 0
+			// and 1 get the program or verify steps further down.
 			int dutType = Convert.ToInt32(JobProcessEnum);
 
 			//Always need the following pre-Region Operations
-			opQueue.Enqueue(new DriverOperation(DriverOperationType.ExecuteOperation, PreRegionOperations[(int)PreRegionOperationIndex.DummyRead]));
+			opQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[(int)PreRegionOperationIndex.DummyRead]));
 			// The ID check comes after the dummy read and before 4-byte addressing is switched on.
 			// Every later operation relies on that addressing mode.
-			opQueue.Enqueue(new DriverOperation(DriverOperationType.ExecuteOperation, PreRegionOperations[(int)PreRegionOperationIndex.DeviceIdCheck]));
-			opQueue.Enqueue(new DriverOperation(DriverOperationType.ExecuteOperation, PreRegionOperations[(int)PreRegionOperationIndex.FourByteAddress]));
+			opQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[(int)PreRegionOperationIndex.DeviceIdCheck]));
+			opQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[(int)PreRegionOperationIndex.FourByteAddress]));
 
-			if (type == ExecutionFlowType.Main) {
-				Parameters.JobOperation = dutType == 0 ? JobOperation.SutRead : JobOperation.SutProgram;
+			if (type == ExecutionFlowType.Unit) {
+				Parameters.JobOperation = dutType == 0 ? JobOperation.Program : JobOperation.Verify;
 
-				// On a read job these steps clear SPB, status and configuration state before the
-				// array is touched. Program jobs skip them.
-				if (Parameters.JobOperation == JobOperation.SutRead) {
-					//Only need these operations when we are reading from the device
-					//Not need these operations when we are programming as the Operation Xilinx
-					//code handles this.
-					opQueue.Enqueue(new DriverOperation(DriverOperationType.ExecuteOperation, PreRegionOperations[(int)PreRegionOperationIndex.CheckOtpProtection]));
-					opQueue.Enqueue(new DriverOperation(DriverOperationType.ExecuteOperation, PreRegionOperations[(int)PreRegionOperationIndex.ClearSpb]));
-					opQueue.Enqueue(new DriverOperation(DriverOperationType.ExecuteOperation, PreRegionOperations[(int)PreRegionOperationIndex.ClearStatusConfig]));
+				// On a program job these steps clear SPB, status and configuration state before the
+				// array is touched. Verify jobs skip them.
+				if (Parameters.JobOperation == JobOperation.Program) {
+					opQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[(int)PreRegionOperationIndex.CheckOtpProtection]));
+					opQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[(int)PreRegionOperationIndex.ClearSpb]));
+					opQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[(int)PreRegionOperationIndex.ClearStatusConfig]));
 				}
 
 				int jobBceProcessType = Convert.ToInt32(JobBceProcessEnum);
 
-				// The literal 4 is compared directly rather than through JobBceProcessType. It
-				// queues region assignment ahead of any erase.
+				// The literal 4 is compared directly rather than through JobBceProcess. It
+				// queues a blank check ahead of any erase.
 				if (jobBceProcessType == 4) {
-					opQueue.Enqueue(new DriverOperation(DriverOperationType.AssignSelectedRegions, null, enabledRegions));
+					opQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
 				}
-				if (jobBceProcessType == (int)JobBceProcessType.BlankCheckEraseAndProgram ||
-					jobBceProcessType == (int)JobBceProcessType.BlankCheckErase ||
-					jobBceProcessType == (int)JobBceProcessType.EraseAndProgram) {
-					opQueue.Enqueue(new DriverOperation(DriverOperationType.EraseMainArray, EraseOperation));
+				if (jobBceProcessType == (int)JobBceProcess.BlankCheckEraseBlankCheck ||
+					jobBceProcessType == (int)JobBceProcess.BlankCheckErase ||
+					jobBceProcessType == (int)JobBceProcess.Erase) {
+					opQueue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));
 				}
 
-				// ReadEraseAndProgram gets an erase verify here even though it was not in the
+				// BlankCheck gets an erase verify here even though it was not in the
 				// erase list above.
-				if (jobBceProcessType == (int)JobBceProcessType.BlankCheckEraseAndProgram ||
-					jobBceProcessType == (int)JobBceProcessType.BlankCheckErase ||
-					jobBceProcessType == (int)JobBceProcessType.ReadEraseAndProgram) {
+				if (jobBceProcessType == (int)JobBceProcess.BlankCheckEraseBlankCheck ||
+					jobBceProcessType == (int)JobBceProcess.BlankCheckErase ||
+					jobBceProcessType == (int)JobBceProcess.BlankCheck) {
 					//Only need Erase Verify for blank check
-					opQueue.Enqueue(new DriverOperation(DriverOperationType.EraseVerifyMainArray, null, enabledRegions));
+					opQueue.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));
 				}
 
-				// A null or empty region list silently skips read and verify here. The erase-only
+				// A null or empty region list silently skips program and verify here. The Software
 				// flow throws in the same case.
 				if (enabledRegions != null && enabledRegions.Length > 0) {
 					if (dutType == 0) {
-						// A read job reads the array and then verifies it, while a program job
+						// A program job programs the array and then verifies it, while a verify job
 						// (type 1) only verifies.
-						opQueue.Enqueue(new DriverOperation(DriverOperationType.ReadMainArray, null, enabledRegions));
-						opQueue.Enqueue(new DriverOperation(DriverOperationType.VerifyMainArray, null, enabledRegions));
+						opQueue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+						opQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 					} else if (dutType == 1) {
-						opQueue.Enqueue(new DriverOperation(DriverOperationType.VerifyMainArray, null, enabledRegions));
+						opQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 					}
 				}
-			} else if (type == ExecutionFlowType.EraseOnly) {
-				Parameters.JobOperation = JobOperation.Erase;
+			} else if (type == ExecutionFlowType.Software) {
+				Parameters.JobOperation = JobOperation.Read;
 
-				//this is an erase-only flow
 				if (enabledRegions != null && enabledRegions.Length > 0) {
-					opQueue.Enqueue(new DriverOperation(DriverOperationType.EraseMultiRegion, null, enabledRegions));
+					opQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 				} else {
-					// An erase-only job with no region is treated as fatal rather than producing
+					// A Software job with no region is treated as fatal rather than producing
 					// an empty queue.
 					throw new ViperException(ErrorCodes.FatalAlgoError, "ConstructOperationQueue has been called without a region enabled.");
 				}
@@ -378,7 +342,7 @@ namespace Mx25X35F.AlgoMx25U79G
 
 			//Always need the following post-Region Operations
 			foreach (var item in PostRegionOperations) {
-				opQueue.Enqueue(new DriverOperation(DriverOperationType.ExecuteOperation, item));
+				opQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, item));
 			}
 
 			return opQueue;

@@ -7,8 +7,7 @@ namespace Mx25X35F.AlgoMx66LxG45J
     using Newtonsoft.Json;
     using AlgoApi;
     using AlgoFoundation;
-    using AlgoEvroliaBase;
-    using AlgoEvroliaBase.StdOperations;
+    using AlgoDioBase.StdOperations;
     using AlgoCaltatraMx25;
     using AlbeRo.Viper.DriverInterface.Driver;
     using ViperExceptions;
@@ -256,12 +255,11 @@ Sector Protection Mode:
 
         public override string CollectDeviceInfo()
         {
-            var sData = new RegisterDevice();
-            var data = new RegisterDevice();
+            var sData = new { };
+            var data = new { };
 
-            // Both register objects are sent empty. The leading 1 is passed as the first generic
-            // argument.
-            return JsonConvert.SerializeObject(new InfoRetrieval<int, RegisterDevice, RegisterDevice>(1, sData, data));
+            // Both register objects are sent empty, after the version 1.
+            return JsonConvert.SerializeObject(new { Version = 1, Status = sData, Security = data });
         }
 
         public override Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
@@ -273,22 +271,22 @@ Sector Protection Mode:
             // PreRegionOperations is consumed by index below, so the order of the Add calls in
             // Init is fixed: 0 dummy read, 1 ID check, 2 OTP protection check, 3 SPB clear, 4
             // status/config clear.
-            queue.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations[0], null));
-            queue.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations[1], null));
+            queue.Enqueue(new DriverOperation(DriverOperationType.Pre, this.PreRegionOperations[0], null));
+            queue.Enqueue(new DriverOperation(DriverOperationType.Pre, this.PreRegionOperations[1], null));
 
             // JobProcessEnum 0 selects erase, program and verify. 1 selects blank check and verify
             // only. Any other value adds no program or verify step.
-            if (type == ExecutionFlowType.BporV)
+            if (type == ExecutionFlowType.Unit)
             {
-                ((StdSpiAlgorithmSettings)this.Parameters).JobOperation = i == 0 ? JobOperation.EraseCheck : JobOperation.BlankCheck;
+                ((StdSpiAlgorithmSettings)this.Parameters).JobOperation = i == 0 ? JobOperation.Program : JobOperation.Verify;
 
-                // The unlock and clear steps run only on the erase path. A blank-check job leaves
+                // The unlock and clear steps run only on the program path. A verify job leaves
                 // the OTP, SPB and register settings untouched.
-                if (((StdSpiAlgorithmSettings)this.Parameters).JobOperation == JobOperation.EraseCheck)
+                if (((StdSpiAlgorithmSettings)this.Parameters).JobOperation == JobOperation.Program)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations[2], null)); // Disable OTP Lock
-                    queue.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations[3], null)); // Disable SPB Lock
-                    queue.Enqueue(new DriverOperation(DriverOperationType.Run, this.PreRegionOperations[4], null)); // Clear status and configuration registers
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Pre, this.PreRegionOperations[2], null)); // Disable OTP Lock
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Pre, this.PreRegionOperations[3], null)); // Disable SPB Lock
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Pre, this.PreRegionOperations[4], null)); // Clear status and configuration registers
                 }
 
                 // JobBceProcessEnum selects the steps: 4 runs blank check, erase and erase verify;
@@ -300,7 +298,7 @@ Sector Protection Mode:
                 if (bceProgress == 4 || bceProgress == 3 || bceProgress == 1) queue.Enqueue(new DriverOperation(DriverOperationType.Erase, this.EraseOperation, null));
                 if (bceProgress == 4 || bceProgress == 3 || bceProgress == 2) queue.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));
 
-                // With no regions enabled, the BporV flow still runs the ID check, any erase steps
+                // With no regions enabled, the Unit flow still runs the ID check, any erase steps
                 // and the post operations, without throwing.
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
@@ -316,17 +314,17 @@ Sector Protection Mode:
                     }
                 }
             }
-            else if (type == ExecutionFlowType.ProgramOnly)
+            else if (type == ExecutionFlowType.Software)
             {
-                ((StdSpiAlgorithmSettings)this.Parameters).JobOperation = JobOperation.Program;
+                ((StdSpiAlgorithmSettings)this.Parameters).JobOperation = JobOperation.Read;
 
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.ProgramVerify, null, enabledRegions));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                 }
                 else
                 {
-                    // ProgramOnly has nothing to do without a region, so an empty or null list is
+                    // The Software flow has nothing to do without a region, so an empty or null list is
                     // rejected instead of producing a queue of register writes only.
                     throw new ViperException(AlgoFoundation.ErrorCodes.FunctionInvalidParameters, "ConstructOperationQueue has been called without a region enabled.");
                 }
@@ -335,7 +333,7 @@ Sector Protection Mode:
             // Post Operation
             foreach (var item in this.PostRegionOperations)
             {
-                queue.Enqueue(new DriverOperation(DriverOperationType.Run, item, null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.Pre, item, null));
             }
 
             return queue;

@@ -11,7 +11,6 @@ namespace Mx25X35F.AlgoMx66UW
     using AlgoDioBase.StdOperations;
 
     using AlgoFoundation;
-    using AlgoFoundation.Drivers;
 
     using AlgoCaltatraMx25;
 
@@ -251,27 +250,27 @@ namespace Mx25X35F.AlgoMx66UW
         public override Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
         {
             var operationQueue = new Queue<DriverOperation>();
-            // JobProcessEnum is read once here. Run flows pick their branches from it, and
+            // JobProcessEnum is read once here. Unit flows pick their branches from it, and
             // JobBceProcessEnum separately selects the blank-check and erase steps.
             var jobOp = Convert.ToInt32(this.JobProcessEnum);
 
             // Pre-Operations
-            operationQueue.Enqueue(new DriverOperation(DriverOperationType.NonRegionOperation, this.PreRegionOperations[0]));
-            operationQueue.Enqueue(new DriverOperation(DriverOperationType.NonRegionOperation, this.PreRegionOperations[1]));
+            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, this.PreRegionOperations[0]));
+            operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, this.PreRegionOperations[1]));
 
-            if (type == ExecutionFlowType.Run)
+            if (type == ExecutionFlowType.Unit)
             {
-                // Erase jobs run the Program path and every other job runs the Verify path. Only
+                // Program jobs run the Program path and every other job runs the Verify path. Only
                 // the Program path enqueues the OTP-protection check, SPB clear and status/config
-                // clear, so those three pre-operations never run for non-erase jobs.
-                this.Parameters.JobOperation = jobOp == (int)JobProcess.Erase ? JobOperation.Program : JobOperation.Verify;
+                // clear, so those three pre-operations never run for verify jobs.
+                this.Parameters.JobOperation = jobOp == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify;
                 if (this.Parameters.JobOperation == JobOperation.Program)
                 {
                     // Indexes 2, 3 and 4 are the OTP-protection check, the SPB clear and the
                     // status/config clear, in that order, as added in Init.
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.NonRegionOperation, this.PreRegionOperations[2]));
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.NonRegionOperation, this.PreRegionOperations[3]));
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.NonRegionOperation, this.PreRegionOperations[4]));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, this.PreRegionOperations[2]));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, this.PreRegionOperations[3]));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, this.PreRegionOperations[4]));
                 }
 
                 var jobBceOpInt = Convert.ToInt32(this.JobBceProcessEnum);
@@ -282,7 +281,7 @@ namespace Mx25X35F.AlgoMx66UW
                     // The pre-erase blank check is queued only for the full
                     // BlankCheckEraseBlankCheck process. The post-erase blank check further down
                     // also covers the process that is a blank check alone.
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.PreEraseBlankCheckOperation, null, enabledRegions));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
 
                 // Erase
@@ -290,7 +289,7 @@ namespace Mx25X35F.AlgoMx66UW
                     jobBceOpInt == (int)JobBceProcess.BlankCheckErase ||
                     jobBceOpInt == (int)JobBceProcess.Erase)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.EraseOperation, this.EraseOperation));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Erase, this.EraseOperation));
                 }
 
                 // Blank Check(post erase)
@@ -298,31 +297,31 @@ namespace Mx25X35F.AlgoMx66UW
                     jobBceOpInt == (int)JobBceProcess.BlankCheckErase ||
                     jobBceOpInt == (int)JobBceProcess.BlankCheck)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.PostEraseBlankCheckOperation, null, enabledRegions));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));
                 }
 
-                // When no region is enabled on a Run flow, the region blank check and program
-                // steps are skipped silently. The Verify flow throws instead.
+                // When no region is enabled on a Unit flow, the region program and verify
+                // steps are skipped silently. The Software flow throws instead.
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
                     switch (jobOp)
                     {
-                        // An erase job blank-checks the enabled regions and then programs them.
-                        case (int)JobProcess.Erase:
+                        // A program job programs the enabled regions and then verifies them.
+                        case (int)JobProcess.Program:
                             {
-                                // Blank Check
-                                operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheckOperation, null, enabledRegions));
-
                                 // Program
-                                operationQueue.Enqueue(new DriverOperation(DriverOperationType.ProgramOperation, null, enabledRegions));
+                                operationQueue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+
+                                // Verify
+                                operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 
                                 break;
                             }
 
-                        case (int)JobProcess.Program:
+                        case (int)JobProcess.Verify:
                             {
-                                // Program
-                                operationQueue.Enqueue(new DriverOperation(DriverOperationType.ProgramOperation, null, enabledRegions));
+                                // Verify
+                                operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 
                                 break;
                             }
@@ -335,14 +334,14 @@ namespace Mx25X35F.AlgoMx66UW
                     }
                 }
             }
-            else if (type == ExecutionFlowType.Verify)
+            else if (type == ExecutionFlowType.Software)
             {
-                // Verify flows clear JobOperation so that it does not carry over from an earlier
-                // Run.
-                this.Parameters.JobOperation = JobOperation.None;
+                // Software flows set JobOperation to Read so that it does not carry over from an
+                // earlier Unit flow.
+                this.Parameters.JobOperation = JobOperation.Read;
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.VerifyOperation, null, enabledRegions));
+                    operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                 }
                 else
                 {
@@ -355,7 +354,7 @@ namespace Mx25X35F.AlgoMx66UW
             // Post-Operations
             foreach (var operation in this.PostRegionOperations)
             {
-                operationQueue.Enqueue(new DriverOperation(DriverOperationType.NonRegionOperation, operation));
+                operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, operation));
             }
 
             return operationQueue;

@@ -89,7 +89,7 @@ namespace Mx25X35F.AlgoMx66UW
         {
             switch (_parms.JobOperation)
             {
-                case JobOperation.PROGRAM_ALGO:
+                case JobOperation.Program:
 
                     SQspiCommandParameters cpWrite = new SQspiCommandParameters("Write Status and Configuration Registers",
                         0x01, 1, 1, 1, 0, 0, 0,
@@ -130,7 +130,7 @@ namespace Mx25X35F.AlgoMx66UW
                         {
                             throw new ViperException(ErrorCodes.InvalidArgument, "Device Program Mode Error !!!"
                                                        + " - Device default mode already changed from SPI. Device default mode: "
-                                                       + (((readConfigReg[0] & 0x03) == 0x01) ? "STR OPI" : "DTR OPI"));
+                                                       + (((readConfigReg[0] & 0x03) == 0x02) ? "STR OPI" : "DTR OPI"));
                         }
                         // For example, DeviceMode 0xFE makes the expected byte 0xFE.
                         _ConfigRegister2 = (byte)DeviceMode;
@@ -168,9 +168,9 @@ namespace Mx25X35F.AlgoMx66UW
 
 
                     break;
-                case JobOperation.VERIFY_ALGO:
+                case JobOperation.Verify:
 
-                    // Builds the expected value the same way PROGRAM_ALGO does, but starting from
+                    // Builds the expected value the same way Program does, but starting from
                     // DeviceMode even when it is the default. For example, default mode with
                     // parity gives 0xFF & 0xF7 = 0xF7.
                     _ConfigRegister2 = (byte)DeviceMode;
@@ -189,7 +189,7 @@ namespace Mx25X35F.AlgoMx66UW
                     break;
                 // Reports the registers only, with no checks. Mode and parity are decoded from the
                 // register-2 byte.
-                case JobOperation.READ_STATUS_REG:
+                case JobOperation.Read:
                     SQspiCommandParameters cpReadStatus = new SQspiCommandParameters("Read Status Register",
                         0x05, 1, 1, 1, 0, 0, 0);
                     byte[] readStatusReg = new byte[1];

@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using AlgoApi;
-using AlgoBase;
 using AlgoDioBase.StdOperations;
 using AlgoFoundation;
 using AlbeRo.Viper.DriverInterface.Driver;
 using ViperExceptions;
-using Mx25X35F.AlgoMx25X35F;
 using AlgoDioBase;
 using AlgoCaltatraMx25;
 using AlbeRo.Logger;
@@ -16,10 +14,10 @@ using Newtonsoft.Json;
 namespace Mx25X35F.AlgoMx66X45G
 {
     /// <summary>
-    /// Algorithm for the Macronix MX66X45G device support. It derives from the MX25U45G algorithm
+    /// Algorithm for the Macronix MX66X45G device support. It derives from the MX25X72F algorithm
     /// and changes the device ID, the parameters, the memory regions and the register operations.
     /// </summary>
-    public class AlgoMx66X45G : AlgoMx25U45G.AlgoMx25U45G
+    public class AlgoMx66X45G : AlgoMx25X72F.AlgoMx25X72F
     {
         /// <summary>
         /// This constructor sets the values that inform VIPER about the Algorithm characteristics for a specific component.
@@ -324,36 +322,36 @@ namespace Mx25X35F.AlgoMx66X45G
             int jobOperationType = Convert.ToInt32(JobProcessEnum);
 
             // The dummy read and the ID check are always queued first, for every flow type.
-            operations.Enqueue(new DriverOperation(DriverOperationType.ExecutePre, PreRegionOperations[0]));
-            operations.Enqueue(new DriverOperation(DriverOperationType.ExecutePre, PreRegionOperations[1]));
+            operations.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[0]));
+            operations.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[1]));
 
-            if (type == ExecutionFlowType.FullJob)
+            if (type == ExecutionFlowType.Unit)
             {
                 // Pattern Program maps to JobOperation.Program. Every other value, including
-                // Content Program, maps to Erase_Program.
+                // Content Program, maps to Verify.
                 Parameters.JobOperation = jobOperationType == 0 ?
                     JobOperation.Program : // Pattern Program
-                    JobOperation.Erase_Program; // Program Content & Job BCE
+                    JobOperation.Verify; // Program Content & Job BCE
                 
                 // The protection checks and the register clears (indexes 2-4) run only for Pattern
                 // Program.
                 if (Parameters.JobOperation == JobOperation.Program)
                 {
-                    operations.Enqueue(new DriverOperation(DriverOperationType.ExecutePre, PreRegionOperations[2]));
-                    operations.Enqueue(new DriverOperation(DriverOperationType.ExecutePre, PreRegionOperations[3]));
-                    operations.Enqueue(new DriverOperation(DriverOperationType.ExecutePre, PreRegionOperations[4]));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[2]));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[3]));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[4]));
                 }
 
-                // JobBceProcessEnum is also numeric. 4 queues a source CRC, an erase and a CRC
-                // compare. 3 queues an erase and a compare. 1 queues only the erase, and 2 only
-                // the compare. Other values queue none of these.
+                // JobBceProcessEnum is also numeric. 4 queues a blank check, an erase and an erase
+                // verify. 3 queues an erase and an erase verify. 1 queues only the erase, and 2 only
+                // the erase verify. Other values queue none of these.
                 int jobBceOperationType = Convert.ToInt32(JobBceProcessEnum);
 
                 if (jobBceOperationType == 4)
                 {
-                    // The source CRC must be queued before the erase, since the compare for value
-                    // 4 checks the device against it after erasing.
-                    operations.Enqueue(new DriverOperation(DriverOperationType.CalculateSourceCrc, null, enabledRegions));
+                    // The blank check must be queued before the erase, since it checks the device
+                    // as it was found.
+                    operations.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
 
                 if (jobBceOperationType == 4 || jobBceOperationType == 3 || jobBceOperationType == 1)
@@ -363,7 +361,7 @@ namespace Mx25X35F.AlgoMx66X45G
 
                 if (jobBceOperationType == 4 || jobBceOperationType == 3 || jobBceOperationType == 2)
                 {
-                    operations.Enqueue(new DriverOperation(DriverOperationType.CompareFlashToCrc, null, enabledRegions));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));
                 }
 
                 // Program Loop
@@ -385,25 +383,25 @@ namespace Mx25X35F.AlgoMx66X45G
                 }
             }
 
-            // Post-region register operations are queued for every flow type, before the read step
-            // of a driver operation.
+            // Post-region register operations are queued for every flow type, before the verify
+            // step of the Software flow.
             foreach (IRun op in PostRegionOperations)
             {
-                operations.Enqueue(new DriverOperation(DriverOperationType.ExecutePre, op));
+                operations.Enqueue(new DriverOperation(DriverOperationType.Pre, op));
             }
 
-            if (type == ExecutionFlowType.DriverOperation)
+            if (type == ExecutionFlowType.Software)
             {
-                // A driver operation clears JobOperation, so later steps do not see the previous
-                // job's mode.
-                Parameters.JobOperation = JobOperation.Undefined;
+                // The Software flow sets JobOperation to Read, so later steps do not see the
+                // previous job's mode.
+                Parameters.JobOperation = JobOperation.Read;
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    operations.Enqueue(new DriverOperation(DriverOperationType.ReadOperation, null, enabledRegions));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                 }
                 else
                 {
-                    // A read needs at least one region. The exception is thrown after the queue
+                    // A verify needs at least one region. The exception is thrown after the queue
                     // has been built, so no queue is returned.
                     throw new ViperException(ErrorCodes.ILLEGAL_ARGUMENT, "ConstructOperationQueue has been called without a region enabled.");
                 }                

@@ -1,5 +1,4 @@
 using AlgoApi;
-using AlgoBase;
 using AlgoDioBase;
 using AlbeRo.Viper.DriverInterface.Driver;
 using ViperExceptions;
@@ -18,21 +17,6 @@ namespace Mx25X35F.AlgoMx66X45G
         /// through it.
         /// </summary>
         public AlgoMx66X45G Ref;
-
-        /// <summary>
-        /// The value of bit positions of the configuration register 2 that may be changed by the application
-        /// </summary>
-        public byte ConfigurationRegister2Mask { get; set; }
-
-        /// <summary>
-        /// The value of bit positions of the Lock register that may be changed by the application
-        /// </summary>
-        public byte LockRegisterMask { get; set; }
-
-        /// <summary>
-        /// The value of the bit positions of the FastBoot register that may be changed by the application
-        /// </summary>
-        public byte[] FastBootRegisterMask { get; set; }
 
         /// <summary>
         /// Initializes the settings for the given algorithm instance with empty register masks.

@@ -1,5 +1,4 @@
 using AlgoApi;
-using AlgoBase;
 using AlgoFoundation;
 using AlbeRo.Viper.DriverInterface.Driver;
 using System;

@@ -7,7 +7,6 @@ using AlbeRo.Viper.DriverInterface.Driver;
 
 using AlgoApi;
 using AlgoFoundation;
-using AlgoFoundation.Remap;
 using AlgoDioBase;
 
 using ViperExceptions;

@@ -271,7 +271,7 @@ namespace Mx25X35F.AlgoMx66X45G
                         ConfigurationAccess.Admin,
                         PASS_HELP_TEXT,
                         ConfigurationPresentation.HexString)]
-        [DependentConfigurableAttribute("Write Protection Select (0x80)", Condition.Equals, true)]
+        [DependentConfigurableAttribute("Write Protection Select (0x80)", Condition.Equal, true)]
         public byte[] Password { get; set; }
 
         private byte _readLockRegCommand = 0x2D;
@@ -441,7 +441,7 @@ namespace Mx25X35F.AlgoMx66X45G
         public bool Enabled { get; set; }
 
         [Configurable("Lock Register Selection",ConfigurationAccess.Admin, "See Notes for more info... ")]
-        [DependentConfigurableAttribute("Write Protection Select (0x80)", Condition.Equals, true)]
+        [DependentConfigurableAttribute("Write Protection Select (0x80)", Condition.Equal, true)]
         public LockRegisterProtectionValue LockRegister { get; set; }
 
         private byte _readLockRegCommand = 0x2D;

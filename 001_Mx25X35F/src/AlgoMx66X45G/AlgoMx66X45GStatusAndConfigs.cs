@@ -14,8 +14,8 @@ namespace Mx25X35F.AlgoMx66X45G
 {
     /// <summary>
     /// Job step that writes the status register, the configuration register bit 3 and configuration
-    /// register 2 on PROGRAM, verifies them on ERASE and logs them on READ. Configuration register
-    /// 2 holds one-time settings, so PROGRAM refuses to run if the device already holds a different
+    /// register 2 on Program, verifies them on Verify and logs them on Read. Configuration register
+    /// 2 holds one-time settings, so Program refuses to run if the device already holds a different
     /// mode or has parity checking enabled.
     /// </summary>
     [Serializable]
@@ -104,7 +104,7 @@ namespace Mx25X35F.AlgoMx66X45G
             // default configurable interface settings
             Enabled = true;                                 // this algo is always active
 
-            // The default mode leaves _ConfigRegister2 at 0xFF on PROGRAM, so the startup mode
+            // The default mode leaves _ConfigRegister2 at 0xFF on Program, so the startup mode
             // bits are not changed.
             DeviceMode = ConfigRegister2ModeValue.DefaultDeviceMode;
         }// END constructor
@@ -114,10 +114,10 @@ namespace Mx25X35F.AlgoMx66X45G
         /// </summary>
         public void Run()
         {
-            // Operations other than PROGRAM, ERASE and READ do nothing.
+            // Operations other than Program, Verify and Read do nothing.
             switch (_parms.JobOperation)
             {
-                case JobOperation.PROGRAM:
+                case JobOperation.Program:
                     {
                         //============ write Status and Configuration Registers ============//
                         // The Status Register value is expected to be formated properly before this call
@@ -202,11 +202,11 @@ namespace Mx25X35F.AlgoMx66X45G
                         VerifyConfigurationRegister2();
                     }
                     break;
-                case JobOperation.ERASE:
+                case JobOperation.Verify:
                     {
                         // Preset the expected Configuration Register 2 value from the user settings
                         _ConfigRegister2 = (byte)DeviceMode;
-                        // This rebuilds the same byte that PROGRAM writes, so ERASE can verify the
+                        // This rebuilds the same byte that Program writes, so Verify can verify the
                         // stored settings without writing them again. Parity clears bit 3, for
                         // example 0xFF becomes 0xF7.
                         _ConfigRegister2 &= (byte)(EnableParityChecking ? 0b11110111 : 0xFF);
@@ -215,7 +215,7 @@ namespace Mx25X35F.AlgoMx66X45G
                         VerifyConfigurationRegister2();
                     }
                     break;
-                case JobOperation.READ:
+                case JobOperation.Read:
                     {
                         // Read Status Register - 0x5
                         var CommandParamsStatusReg = new SQspiCommandParameters("Read Status Register", 0x05, 1, 1, 1);
@@ -291,7 +291,7 @@ namespace Mx25X35F.AlgoMx66X45G
                 throw new ViperException(ErrorCodes.NotSupported, "Read Configuration Register Error !!! - Value: " + resp.ResponseString);
 
             // Only bit 3 of the configuration register is compared, against the same value written
-            // on PROGRAM.
+            // on Program.
             byte UserExpectedConfigRegValue = (byte)(ToggleProtection ? 0x08 : 0x00);
 
             if ((byte)(ActualConfigRegValue[0] & (byte)0b00001000) != UserExpectedConfigRegValue)

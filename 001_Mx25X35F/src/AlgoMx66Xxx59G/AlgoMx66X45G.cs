@@ -5,17 +5,15 @@ using System.Collections.ObjectModel;
 using Newtonsoft.Json;
 
 using AlgoApi;
-using AlgoBase;
 using AlgoDioBase;
 using AlgoDioBase.StdOperations;
 using AlbeRo.Viper.DriverInterface.Driver;
 using AlbeRo.Logger;
 using AlgoFoundation;
-using Mx25X35F.AlgoMx25U45G;
 
 namespace Mx25X35F.AlgoMx66Xxx59G
 {
-    public class AlgoMx66Xxx59G : AlgoMx25U45G.AlgoMx25U45G
+    public class AlgoMx66Xxx59G : AlgoMx25X72F.AlgoMx25X72F
     {
         #region Configurables
 
@@ -274,41 +272,41 @@ namespace Mx25X35F.AlgoMx66Xxx59G
             // region steps in the switch below.
             var dutId = Convert.ToInt32(JobProcessEnum);
 
-            retVal.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null));                                  // Dummy Read
-            retVal.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1], null));                                  // ReadId
-            retVal.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[2], null));                                  // 4 byte address mode
+            retVal.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[0], null));                                  // Dummy Read
+            retVal.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[1], null));                                  // ReadId
+            retVal.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[2], null));                                  // 4 byte address mode
 
-            if (type == ExecutionFlowType.PerformJobList)
+            if (type == ExecutionFlowType.Unit)
             {
-                Parameters.JobOperation = (dutId == 0) ? JobOperation.RunProgramVerify : JobOperation.RunVerify;
-                if (Parameters.JobOperation == JobOperation.RunProgramVerify)
+                Parameters.JobOperation = (dutId == 0) ? JobOperation.Program : JobOperation.Verify;
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
                     // Register clearing and the DPB clear with its lock-conflict check run only
                     // when programming, never for verify-only.
-                    retVal.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[3], null));                          // Clear status and config registers
-                    retVal.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[4], null));                          // Clear and Check for DPBs
-                    retVal.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[5], null));                          // Disable SPI mode
+                    retVal.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[3], null));                          // Clear status and config registers
+                    retVal.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[4], null));                          // Clear and Check for DPBs
+                    retVal.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[5], null));                          // Disable SPI mode
                 }
 
                 var bceType = Convert.ToInt32(JobBceProcessEnum);
-                // 4 adds a port erase; 4, 3 and 1 add the block erase; 4, 3 and 2 add the pattern
-                // fill.
+                // 4 adds a blank check; 4, 3 and 1 add the block erase; 4, 3 and 2 add the erase
+                // verify.
                 if (bceType == 4)
                 {
-                    retVal.Enqueue(new DriverOperation(DriverOperationType.ErasePorts, null, enabledRegions));
+                    retVal.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
                 if ((bceType == 4) || (bceType == 3) || (bceType == 1))
                 {
                     // The erase runs between index 6 and index 5, so the switch is left in the
                     // same state that step 5 sets on the program path.
-                    retVal.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[6], null));                          // Enable SPI mode
+                    retVal.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[6], null));                          // Enable SPI mode
                     retVal.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));                                // block erase operation
-                    retVal.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[5], null));                          // Disable SPI mode
+                    retVal.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[5], null));                          // Disable SPI mode
                 }
 
                 if ((bceType == 4) || (bceType == 3) || (bceType == 2))
                 {
-                    retVal.Enqueue(new DriverOperation(DriverOperationType.FillBuffersWithPattern, null, enabledRegions));
+                    retVal.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));
                 }
 
                 // With no enabled regions nothing is programmed, verified or blank-checked, but
@@ -318,24 +316,24 @@ namespace Mx25X35F.AlgoMx66Xxx59G
                     switch (dutId)
                     {
                         case 0:     // program and verify
-                            retVal.Enqueue(new DriverOperation(DriverOperationType.IfNotBlankProgramPorts, null, enabledRegions));
-                            retVal.Enqueue(new DriverOperation(DriverOperationType.VerifyPorts, null, enabledRegions));
+                            retVal.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+                            retVal.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                         case 1:     // verify only
-                            retVal.Enqueue(new DriverOperation(DriverOperationType.VerifyPorts, null, enabledRegions));
+                            retVal.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
                 }
             }
-            else if (type == ExecutionFlowType.BlankCheckAndProgram)
+            else if (type == ExecutionFlowType.Software)
             {
                 // This path reads SPB state and skips register clearing, DPB clearing and erase.
-                retVal.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[7], null));                              // Read SPB
-                Parameters.JobOperation = JobOperation.RunBlankCheckAndProgram;
+                retVal.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[7], null));                              // Read SPB
+                Parameters.JobOperation = JobOperation.Read;
 
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    retVal.Enqueue(new DriverOperation(DriverOperationType.BlankCheckAndProgramPorts, null, enabledRegions));
+                    retVal.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                 }
             }
 
@@ -343,7 +341,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
             // exit from 4-byte mode is always queued.
             foreach (IRun op in PostRegionOperations)
             {
-                retVal.Enqueue(new DriverOperation(DriverOperationType.Run, op, null));
+                retVal.Enqueue(new DriverOperation(DriverOperationType.Pre, op, null));
             }
 
             return retVal;
@@ -370,7 +368,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
         {
             string buildString = "";
 
-            foreach (MemoryRange range in MemoryRanges)
+            foreach (MemoryRange range in currentRange)
             {
                 if (range.MemoryRegionIndex == 0)
                 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.ObjectModel;
-using AlgoBase;
 using AlgoDioBase;
 using AlgoFoundation;
 using AlbeRo.Viper.DriverInterface.Driver;
@@ -171,8 +170,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 
         /// <summary>
         /// Issues one single-byte SPB read per register at that block's start address (2078 reads
-        /// here); only an exact 0xFF marks a block locked, and other values leave the entry as it
-        /// was.
+        /// here); only an exact 0xFF marks a block locked, any other value marks it unlocked.
         /// </summary>
         public void GetProtectedBlocks()
         {
@@ -190,6 +188,10 @@ namespace Mx25X35F.AlgoMx66Xxx59G
                 if (retVal[0] == 0xFF)
                 {
                     _deviceRegions[currentSpb] = 0xFF;
+                }
+                else
+                {
+                    _deviceRegions[currentSpb] = 0x00;
                 }
             }
         }

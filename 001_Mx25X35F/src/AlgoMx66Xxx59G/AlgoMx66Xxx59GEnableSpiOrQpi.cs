@@ -30,7 +30,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 
         public bool Optional => true;
 
-        public string Name => "Activate or Deactivate 4 Byte Address Mode";
+        public string Name => "Activate or Deactivate Quad Mode";
 
         public bool ModifiesDevice => true;
 

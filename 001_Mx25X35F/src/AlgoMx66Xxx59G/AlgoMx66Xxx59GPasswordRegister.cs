@@ -203,7 +203,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 
                         break;
                     }
-                case JobOperation.Erase:
+                case JobOperation.Read:
                     {
                         SQspiCommandParameters readLockReg = new SQspiCommandParameters("Read Lock Register", 0x2D, 0x01, 0x01, 0x01, 0x00, 0x00, 0x00);
                         var response = _api.ReadDataFifo(readLockReg, 0, 1, 1, out byte[] respData);

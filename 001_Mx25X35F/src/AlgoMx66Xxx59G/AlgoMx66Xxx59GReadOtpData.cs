@@ -24,7 +24,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 
         public bool Optional => true;
 
-        public string Name => "Activate or Deactivate 4 Byte Address Mode";
+        public string Name => "Read Secured OTP Data";
 
         public bool ModifiesDevice => true;
 

@@ -49,13 +49,13 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 		public byte[] Regions { get; set; }
 
 		[Configurable("Set Solid Protection Bits (SPB)", ConfigurationAccess.RunTime,
-			AccessDescription = "Enter the indexes of the Solid Protection Bit registers to be set to 0xFF(Protected)\n" +
+			Description = "Enter the indexes of the Solid Protection Bit registers to be set to 0xFF(Protected)\n" +
 								"See Notes for more info...",
 			Presentation = ConfigurationPresentation.TextBox)]
 		public string SolidProtectionBits { get; set; }
 
 		[Configurable("Lock Register Selection (OTP)", ConfigurationAccess.RunTime,
-			AccessDescription = "See Note for more info...",
+			Description = "See Note for more info...",
 			Presentation = ConfigurationPresentation.TextBox)]
 		public ProtectionMode ProtectionModeSelection { get; set; }
 
@@ -85,7 +85,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 			spiApiResponse apiResponse = _api.ReadDataFifo(commandParameters, 0, 1, 1, out buffer);
 			if (apiResponse.Fail)
 			{
-				throw new ViperException(ErrorCodes.AlgoVerificationFailed, "Read Lock Register Error - !!! - Value: " + apiResponse.ResponseString, false);
+				throw new ViperException(ErrorCodes.AlgoVerificationFailed, "Read Lock Register Error - !!! - Value: " + apiResponse.ResponseString);
 			}
 
 			// 0xF3 and 0xB3 both map to password mode. Any other value stops the job before
@@ -131,7 +131,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 								//If the value of the SPB on the device is 0xFF(Protected) and the read mask is 0x00 (Should be Unprotected), we cannot unlock a locked SPB.
 								if (_deviceRegions[i] == 0xFF && Regions[i] == 0x00)
 								{
-									throw new ViperException(ErrorCodes.AlgoAlreadyInitialized, $"Program SPB Error - Unable to unlock an SPB once it has been locked - SPB Expected to be locked: {i}", false);
+									throw new ViperException(ErrorCodes.AlgoAlreadyInitialized, $"Program SPB Error - Unable to unlock an SPB once it has been locked - SPB Expected to be locked: {i}");
 								}
 								if (_deviceRegions[i] == 0x00 && Regions[i] == 0xFF)
 								{
@@ -142,14 +142,14 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 							// matches the device passes.
 							if (_deviceMode == ProtectionMode.SolidProtectionLocked & lockRegister)
 							{
-								throw new ViperException(ErrorCodes.AlgoAlreadyInitialized, "Program SPB Error - SPBs Protected and cannot be changed - Value: " + apiResponse.ResponseString, false);
+								throw new ViperException(ErrorCodes.AlgoAlreadyInitialized, "Program SPB Error - SPBs Protected and cannot be changed - Value: " + apiResponse.ResponseString);
 							}
 
 							// In password mode, changes go ahead only when bit 6 (0x40) of the
 							// lock register read at the start is set.
 							if (_deviceMode == ProtectionMode.PasswordProtectionMode && (buffer[0] & 0x40) != 0x40)
 							{
-								throw new ViperException(ErrorCodes.AlgoAlreadyInitialized, $"Program SPB Error - Unable to change SPBs as Password Unlock failed - Lock Register: 0x{buffer[0]:X2}", false);
+								throw new ViperException(ErrorCodes.AlgoAlreadyInitialized, $"Program SPB Error - Unable to change SPBs as Password Unlock failed - Lock Register: 0x{buffer[0]:X2}");
 							}
 
 							//Program SPB only if there is a change in the mask.
@@ -165,7 +165,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 										apiResponse = _api.WriteCmdFifoData(commandParameters, address, new byte[0], true, true);
 										if (apiResponse.Fail)
 										{
-											throw new ViperException(ErrorCodes.AlgoProgrammingFailed, "Program SPB Error - !!! - Value: " + apiResponse.ResponseString, false);
+											throw new ViperException(ErrorCodes.AlgoProgrammingFailed, "Program SPB Error - !!! - Value: " + apiResponse.ResponseString);
 										}
 									}
 								}
@@ -218,8 +218,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 			if (apiResponse.Fail)
 			{
 				throw new ViperException(ErrorCodes.AlgoProgrammingFailed,
-					"Write Lock Register Error - Unable to set device to Password Protection Mode - Value: " + apiResponse.ResponseString,
-					false);
+					"Write Lock Register Error - Unable to set device to Password Protection Mode - Value: " + apiResponse.ResponseString);
 			}
 		}
 
@@ -238,16 +237,14 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 			if (buffer[0] != (byte)ProtectionModeSelection && ((buffer[0] & 0x0F) != 0x03))
 			{
 				throw new ViperException(ErrorCodes.AlgoVerificationMismatch,
-					$"Verify Lock Register Error - Values do not match - Expected: 0x{(byte)ProtectionModeSelection:X2}, Actual: 0x{buffer[0]:X2}",
-					false);
+					$"Verify Lock Register Error - Values do not match - Expected: 0x{(byte)ProtectionModeSelection:X2}, Actual: 0x{buffer[0]:X2}");
 			}
 			// The low nibbles must also match. So a read of 0xB3 against the default 0xF7 fails
 			// here even though the first check let it through.
 			if ((buffer[0] & 0x0F) != ((byte)ProtectionModeSelection & 0x0F))
 			{
 				throw new ViperException(ErrorCodes.AlgoVerificationMismatch,
-					$"Verify Lock Register Error - Values do not match - Expected: 0x{(byte)ProtectionModeSelection:X2}, Actual: 0x{buffer[0]:X2}",
-					false);
+					$"Verify Lock Register Error - Values do not match - Expected: 0x{(byte)ProtectionModeSelection:X2}, Actual: 0x{buffer[0]:X2}");
 			}
 
 			Logger.Info($"Lock Register: 0x{buffer[0]:X2}");

@@ -53,11 +53,11 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 			set;
 		}
 		[Configurable("Status Register QE (Bit: 6)", ConfigurationAccess.RunTime,
-			AccessDescription = "See Notes for more info... ",
+			Description = "See Notes for more info... ",
 			Presentation = ConfigurationPresentation.TextBox)]
 		public QeBitValue QeBit { get; set; }
 		[Configurable("Configuration Register TB (Bit: 3)", ConfigurationAccess.RunTime,
-			AccessDescription = "See Notes for more info... ",
+			Description = "See Notes for more info... ",
 			Presentation = ConfigurationPresentation.TextBox)]
 		public TbBitValue TbBit { get; set; }
 		public AlgoMx66Xxx59GStatusAndConfig(AlgoFpgaApiv04 api, AlgoMx25AlgorithmSettings algoParameter)
@@ -89,7 +89,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 
 					if (apiResponse.Fail)
 					{
-						throw new ViperException(ErrorCodes.AlgoProgrammingFailed, "Program Status and Configuration Register Error - !!! - Value: " + apiResponse.ResponseString, false);
+						throw new ViperException(ErrorCodes.AlgoProgrammingFailed, "Program Status and Configuration Register Error - !!! - Value: " + apiResponse.ResponseString);
 					}
 
 					// A write is only trusted once the read-back matches the value that was just
@@ -109,7 +109,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 					spiApiResponse apiResponse = _api.ReadDataFifo(commandParameters, 0, 1, 1, out buffer);
 					if (apiResponse.Fail)
 					{
-						throw new ViperException(ErrorCodes.AlgoVerificationFailed, "Read Status Register Error - !!! - Value : " + apiResponse.ResponseString, false);
+						throw new ViperException(ErrorCodes.AlgoVerificationFailed, "Read Status Register Error - !!! - Value : " + apiResponse.ResponseString);
 					}
 
 					Logger.Info($"Status Register Value: {buffer[0]:X2}");
@@ -118,7 +118,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 					apiResponse = _api.ReadDataFifo(commandParameters, 0, 1, 1, out buffer);
 					if (apiResponse.Fail)
 					{
-						throw new ViperException(ErrorCodes.AlgoVerificationFailed, "Read Configuration Register Error - !!! - Value : " + apiResponse.ResponseString, false);
+						throw new ViperException(ErrorCodes.AlgoVerificationFailed, "Read Configuration Register Error - !!! - Value : " + apiResponse.ResponseString);
 					}
 
 					Logger.Info($"Configuration Register Value: {buffer[0]:X2}");
@@ -147,7 +147,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 			// only a wrong QE value.
 			if (buffer[0] != statusRegister)
 			{
-				throw new ViperException(ErrorCodes.AlgoVerificationMismatch, $"Verify Status Register Error  - !!! - Expected: 0x{(statusRegister):X2}, Actual 0x{buffer[0]:X2}", false);
+				throw new ViperException(ErrorCodes.AlgoVerificationMismatch, $"Verify Status Register Error  - !!! - Expected: 0x{(statusRegister):X2}, Actual 0x{buffer[0]:X2}");
 			}
 
 			Logger.Info($"Status Register Value: 0x{buffer[0]:X2}");
@@ -159,12 +159,12 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 			if (apiResponse.Fail)
 			{
 				throw new ViperException(ErrorCodes.AlgoVerificationFailed,
-					"Verify Configuration Register Error - !!! - Value : " + apiResponse.ResponseString, false);
+					"Verify Configuration Register Error - !!! - Value : " + apiResponse.ResponseString);
 			}
 
 			if (buffer[0] != configRegister)
 			{
-				throw new ViperException(ErrorCodes.AlgoVerificationMismatch, $"Verify Configuration Register Error  - !!! - Expected: 0x{(configRegister):X2}, Actual 0x{buffer[0]:X2}", false);
+				throw new ViperException(ErrorCodes.AlgoVerificationMismatch, $"Verify Configuration Register Error  - !!! - Expected: 0x{(configRegister):X2}, Actual 0x{buffer[0]:X2}");
 			}
 
 			Logger.Info($"Configuration Register Value: 0x{buffer[0]:X2}");
