@@ -167,9 +167,9 @@ namespace AlgoApi
 
         /// <summary>
         /// The lock register as 0x2D reads it: in password protection mode (since power-up) SPBLKDN is
-        /// volatile and reads 0 until a password unlock.
+        /// volatile and reads 1 only after a password unlock.
         /// </summary>
-        public ushort LockRegisterValue => (ushort)(PasswordModeAtPowerUp && !PasswordUnlocked ? LockRegister & ~0x40 : LockRegister);
+        public ushort LockRegisterValue => PasswordModeAtPowerUp ? (ushort)(LockRegister & ~0x40 | (PasswordUnlocked ? 0x40 : 0)) : LockRegister;
 
         public bool PasswordModeAtPowerUp { get; private set; }
 
@@ -514,7 +514,7 @@ namespace AlgoApi
             }
         }
 
-        private bool SolidProtectionChangeable => (LockRegister & 0x40) != 0 && ((LockRegister & 0x04) != 0 || PasswordUnlocked);
+        private bool SolidProtectionChangeable => (LockRegisterValue & 0x40) != 0 && ((LockRegister & 0x04) != 0 || PasswordUnlocked);
 
         private void CheckSolidProtectionChangeable()
         {
@@ -544,8 +544,8 @@ namespace AlgoApi
                 : (byte)(data[0] & 0xFC);
             if (data.Length > 1)
             {
-                // TB (bit 3) is one-time programmable: once set it stays set. The 4-byte mode bit only shows the mode.
-                Configuration = (byte)((data[1] & ~FourByteModeBit) | (Configuration & (0x08 | FourByteModeBit)));
+                // TB (bit 3) is one-time programmable: once set it stays set.
+                Configuration = (byte)(data[1] | (Configuration & 0x08));
             }
             return null;
         }

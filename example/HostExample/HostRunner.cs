@@ -38,6 +38,11 @@ public class HostRun
 
     public Exception DeviceInfoFailure { get; set; }
 
+    /// <summary>
+    /// The chip's registers and the first bytes of each region, as the job left them.
+    /// </summary>
+    public List<string> ChipDump { get; } = new();
+
     public bool Passed => !ValidationFailed && Failure == null;
 }
 
@@ -129,7 +134,7 @@ public static class HostRunner
             return run;
         }
 
-        var chipDump = new List<string>();
+        var chipDump = run.ChipDump;
         try
         {
             run.Queue.AddRange(driver.ConstructOperationQueue(flow, regions));
