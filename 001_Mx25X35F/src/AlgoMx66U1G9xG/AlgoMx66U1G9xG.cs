@@ -3,11 +3,10 @@ using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using System.Linq;
 
-using ViperTypes;
 using ViperExceptions;
 using AlgoApi;
 using AlgoDioBase;
-using AlbeRo.Viper.DriverInterface;
+using AlbeRo.Viper.DriverInterface.Driver;
 using AlbeRo.Logger;
 using AlgoFoundation;
 using AlgoDioBase.StdOperations;
@@ -51,7 +50,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
             xU93 = false;
 
             DriverFeature = "Standard Support";
-            ReleaseStatus = Driver.DriverReleaseStatus.PROD;
+            ReleaseStatus = DriverReleaseStatus.PROD;
 
             AlgoTypeVersion = 1;
             Version = 0;
@@ -97,7 +96,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                     "  Bit       Name                                Settings:\n" +
                     "   6        Top/Bottom Select                   0: Top (Default), 1: Bottom\n" +
                     "  5-3       Lock Bit [3:1]                      0: Unlock (Default), 1: Lock (OTP)\n" +
-                    "   2        Quad Enable                         1: Quad Enable (Permanent)\n\n" +
+                    "   1        Quad Enable                         1: Quad Enable (Permanent)\n\n" +
 
                     "Status Register 3: B7 - B0\n" +
                     "  Bit       Name                                Settings:\n" +
@@ -254,7 +253,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
             if (xU94)
             {
                 PreRegionOperations.Add(new AlgoMx66U1G9xG_UniqueID(FpgaApiV04, Parameters));
-                // This is queued only for ProgramVerify, so a locked security area is rejected
+                // This is queued only for Program, so a locked security area is rejected
                 // before erase or program begins.
                 PreRegionOperations.Add(new AlgoMx66U1G9xG_CheckSecurityFlag(FpgaApiV04, Parameters));
                 PreRegionOperations.Add(new AlgoMx66U1G9xG_ClearStatusRegister4(FpgaApiV04, Parameters, 0, 2, 0b100100, 0));
@@ -326,28 +325,28 @@ namespace Mx25X35F.AlgoMx66U1G9xG
 
         public override Queue<AlbeRo.Viper.DriverInterface.Driver.DriverOperation> ConstructOperationQueue(AlbeRo.Viper.DriverInterface.Driver.ExecutionFlowType type, int[] enabledRegions)
         {
-            Queue<AlbeRo.Viper.DriverInterface.Driver.DriverOperation> queue = new Queue<Driver.DriverOperation>();
+            Queue<AlbeRo.Viper.DriverInterface.Driver.DriverOperation> queue = new Queue<DriverOperation>();
             // JobProcessEnum 0 means Program Verify and 1 means Verify Only, matching the switch
             // below.
             int programType = Convert.ToInt32(JobProcessEnum);
 
-            if (type == AlbeRo.Viper.DriverInterface.Driver.ExecutionFlowType.ERASE_PROGRAM_VERIFY)
+            if (type == AlbeRo.Viper.DriverInterface.Driver.ExecutionFlowType.Unit)
             {
                 // This is set before the queue is built, because the queued operations read
                 // JobOperation when they run.
-                Parameters.JobOperation = ((programType == 0) ? JobOperation.ProgramVerify : JobOperation.VerifyOnly);
+                Parameters.JobOperation = ((programType == 0) ? JobOperation.Program : JobOperation.Verify);
                 // Indexes 0 and 1 run for every job. At least two pre-operations must exist or
                 // this throws.
-                queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.RUN, PreRegionOperations[0]));
-                queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.RUN, PreRegionOperations[1]));
+                queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Pre, PreRegionOperations[0]));
+                queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Pre, PreRegionOperations[1]));
 
                 // The security check, register clear and SPB clear all modify the device, so a
                 // verify-only job skips them.
-                if (Parameters.JobOperation == JobOperation.ProgramVerify)
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
-                    queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.RUN, PreRegionOperations[2]));
-                    queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.RUN, PreRegionOperations[3]));
-                    queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.RUN, PreRegionOperations[4]));
+                    queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Pre, PreRegionOperations[2]));
+                    queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Pre, PreRegionOperations[3]));
+                    queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Pre, PreRegionOperations[4]));
                 }
 
                 // 4 gives BCE, erase and blank check; 3 gives erase and blank check; 1 gives erase
@@ -355,15 +354,15 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 int eraseType = Convert.ToInt32(JobBceProcessEnum);
                 if (eraseType == 4)
                 {
-                    queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.MATRIX_BCE, null, enabledRegions));
+                    queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.BlankCheck, null, enabledRegions));
                 }
                 if (eraseType == 4 || eraseType == 3 || eraseType == 1)
                 {
-                    queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.ERASE, EraseOperation));
+                    queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Erase, EraseOperation));
                 }
                 if (eraseType == 4 || eraseType == 3 || eraseType == 2)
                 {
-                    queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.BLANK_CHECK, null, enabledRegions));
+                    queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.EraseVerify, null, enabledRegions));
                 }
                 // When no region is enabled, the erase flow skips program and verify quietly. The
                 // verify flow below throws instead.
@@ -372,37 +371,37 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                     switch (programType)
                     {
                         case 0: //Program Verify
-                            queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.PROGRAM, null, enabledRegions));
-                            queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.VERIFY, null, enabledRegions));
+                            queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Program, null, enabledRegions));
+                            queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Verify, null, enabledRegions));
                             break;
                         case 1: //Verify Only
-                            queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.VERIFY, null, enabledRegions));
+                            queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
                 }
             }
-            if (type == AlbeRo.Viper.DriverInterface.Driver.ExecutionFlowType.VERIFY)
+            if (type == AlbeRo.Viper.DriverInterface.Driver.ExecutionFlowType.Software)
             {
                 // Verify never runs the modifying pre-operations at indexes 2-4.
-                Parameters.JobOperation = JobOperation.NotDefined;
-                queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.RUN, PreRegionOperations[0]));
-                queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.RUN, PreRegionOperations[1]));
+                Parameters.JobOperation = JobOperation.Read;
+                queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Pre, PreRegionOperations[0]));
+                queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Pre, PreRegionOperations[1]));
 
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.VERIFY_ONLY, null, enabledRegions));
+                    queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Verify, null, enabledRegions));
                 }
                 else
                     throw new ViperException(AlgoFoundation.ErrorCodes.NOT_DEFINED, "ConstructOperationQueue has been called without a region enabled.");
             }
 
-            // In a VERIFY flow, post operations run even when disabled. This is likely so their
+            // In the Software flow, post operations run even when disabled. This is likely so their
             // settings are checked against the device.
             foreach (var op in PostRegionOperations)
             {
-                if (op.Enabled || type == Driver.ExecutionFlowType.VERIFY)
+                if (op.Enabled || type == ExecutionFlowType.Software)
                 {
-                    queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.RUN, op));
+                    queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Pre, op));
                 }
             }
 
@@ -456,7 +455,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
     /// place.
     /// </summary>
     [Serializable]
-    public class AlgoMx66U1G9xG_CheckSecurityFlag : Driver.IRun
+    public class AlgoMx66U1G9xG_CheckSecurityFlag : IRun
     {
         private IAlgoFpgaV04 _api;
         private AlgoMx25AlgorithmSettings _parms;

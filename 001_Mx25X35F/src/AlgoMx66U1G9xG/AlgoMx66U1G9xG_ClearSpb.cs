@@ -6,7 +6,7 @@ using AlgoDioBase;
 using AlgoCaltatraMx25;
 using AlbeRo.LumenX.Utilities;
 using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface;
+using AlbeRo.Viper.DriverInterface.Driver;
 using AlgoFoundation;
 using ViperExceptions;
 
@@ -16,7 +16,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
     /// Clears dynamic and solid protection bits before programming, so every block can be written.
     /// </summary>
     [Serializable]
-    public class AlgoMx66U1G9xG_ClearSpb : Driver.IRun
+    public class AlgoMx66U1G9xG_ClearSpb : IRun
     {
         private IAlgoFpgaV04 _api;
         private AlgoMx25AlgorithmSettings _parms;

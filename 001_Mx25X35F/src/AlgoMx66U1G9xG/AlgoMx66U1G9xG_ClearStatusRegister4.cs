@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using AlbeRo.Viper.DriverInterface.Driver;
 using AlgoCaltatraMx25;
 using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Test;
 using ViperExceptions;
 using AlgoApi;
 using AlgoDioBase;
@@ -12,7 +11,6 @@ using AlgoFoundation;
 
 using Newtonsoft.Json;
 using static AlgoCaltatraMx25.CaltatraMx25CommandSet;
-using static AlgoCaltatraMx25.CaltatraMx25CommandsAndBitFields;
 
 namespace Mx25X35F.AlgoMx66U1G9xG
 {

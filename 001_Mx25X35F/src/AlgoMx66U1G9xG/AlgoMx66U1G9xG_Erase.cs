@@ -7,7 +7,6 @@ using AlgoFoundation;
 using AlgoCaltatraMx25;
 using AlbeRo.Logger;
 using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.Viper.DriverInterface.Test;
 using ViperExceptions;
 using static AlgoCaltatraMx25.CaltatraMx25CommandSet;
 
@@ -30,7 +29,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
             get { return _enabled; }
             set { _enabled = value; }
         }
-        public string Name => "Device Initialization, Read Device Configuration Information";
+        public string Name => "Erase";
         public bool ModifiesDevice => true;
         public bool RunSerial => false;
 

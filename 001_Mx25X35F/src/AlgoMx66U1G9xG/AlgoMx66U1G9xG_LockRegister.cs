@@ -6,7 +6,6 @@ using AlgoApi;
 using AlgoCaltatraMx25;
 using ViperExceptions;
 using AlgoFoundation;
-using static AlgoCaltatraMx25.CaltatraMx25CommandsAndBitFields;
 using static AlgoCaltatraMx25.CaltatraMx25CommandSet;
 using System.ComponentModel;
 
@@ -68,7 +67,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 //Modifies Device - 
                 //For security and lock control features, please refer to
                 //section SPB (Solid Protect Bit) and section Software Protection Command.
-                case JobOperation.JO_LOCK:
+                case JobOperation.Program:
 
                     //Write Lock Register (Bit 7-0)
                     if (LockRegister == LockRegisterProtectionValue.LockDownSpb) //0xBF - OTP state, cannot write device to 0xBF again
@@ -79,8 +78,8 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                                                         5, 6, 0xFFFFFFFE, 0, 0xFFFFFFFF);
 
                         //Byte Pads - First extra "FF" byte is required because the device you can only reset wip in bit blocks of 8
-                        var response = _api.WriteCmdFifoData(cmd, 0x00, new byte[] { (byte)LockRegister, 0xFF }, true, true);
-                        if (response.Fail) { throw new ViperException(ErrorCodes.VerifyFailed," Failed to write Lock Register - Status:0x" + response.ResponseValue.ToString("X8") + " - " + response.ResponseString + "  "); }
+                        var wrResponse = _api.WriteCmdFifoData(cmd, 0x00, new byte[] { (byte)LockRegister, 0xFF }, true, true);
+                        if (wrResponse.Fail) { throw new ViperException(ErrorCodes.VerifyFailed," Failed to write Lock Register - Status:0x" + wrResponse.ResponseValue.ToString("X8") + " - " + wrResponse.ResponseString + "  "); }
                     }
 
                     //Read and Verify Lock Register
@@ -90,13 +89,13 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                     // against the device.
                     break;
 
-                case JobOperation.JO_VERIFY_LOCK_REGISTER:
+                case JobOperation.Verify:
                     //Read and Verify Lock Register
                     VerifyLockRegister();
                     break;
 
                 //Read and parse the device configuration values.
-                case JobOperation.JO_UNLIMITED_CONSUMER_PROCESS:
+                case JobOperation.Read:
                     
                     //Read Lock Register
                     var lockReg = new AlgoApi.SQspiCommandParameters("Read Lock Register", (uint)_readLockRegCommand, 

@@ -39,7 +39,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
         [Configurable("Set Solid Protection Bit", ConfigurationAccess.ReadOnly, "Solid Protection Bit Array", ConfigurationPresentation.HexList)]
         public byte[] Regions { get; set; }
 
-        [Configurable("Set Solid Protection Bits (SPB)", ConfigurationAccess.ReadWrite, "Enter the indexes of the Solid Protection Bit registers to be set to 0xFF(Protected)\nSee Notes for more info..."), DependentConfigurable("Set Solid Protection Bits - Enable", Condition.ConfigEquals, true)]
+        [Configurable("Set Solid Protection Bits (SPB)", ConfigurationAccess.ReadWrite, "Enter the indexes of the Solid Protection Bit registers to be set to 0xFF(Protected)\nSee Notes for more info..."), DependentConfigurable("Set Solid Protection Bits - Enable", Condition.Equal, true)]
         public string SolidProtectionBits { get; set; }
 
         public bool RunSerial { get { return false; } }
@@ -92,14 +92,14 @@ namespace Mx25X35F.AlgoMx66U1G9xG
             // Job types not listed leave the SPB registers untouched after the mode switch.
             switch (_parms.JobOperation)
             {
-                case JobOperation.BeforeUserCode_Program:
+                case JobOperation.Program:
                     ProgramSolidProtectionBits();
                     // Programming is always followed by a read-back check of every register
                     // against Regions.
                     VerifySolidProtectionBits();
                     break;
 
-                case JobOperation.BeforeUserCode_Verify:
+                case JobOperation.Verify:
                     VerifySolidProtectionBits();
                     break;
 

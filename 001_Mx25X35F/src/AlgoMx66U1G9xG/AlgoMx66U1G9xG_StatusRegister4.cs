@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using AlgoApi;
 using AlgoFoundation;
 using AlgoCaltatraMx25;
-using AlgoMx25;
 using AlbeRo.Logger;
 using AlbeRo.Viper.DriverInterface.Driver;
 using ViperExceptions;
@@ -61,32 +60,32 @@ public class AlgoMx66U1G9xG_StatusRegister4 : IRun, IOperation
         // This avoids the "Not Authorized" status when running algos in sequence
         SQspiCommandParameters exit4CmdPars = new SQspiCommandParameters("Exit 4-Byte Mode", 233, 1, 0, 0);
 
-        // Opcode 233 is sent as the command itself with no data and completeTransaction false. A
+        // Opcode 233 is sent as the command itself with no data and waitForFpgaDone false. A
         // failure stops the whole step before any status register is touched.
         spiApiResponse cmdWrResp = _api.WriteCmdFifoData(
-            cmdParams: exit4CmdPars,
-            wrAddress: 0,
-            dataToSend: Array.Empty<byte>(),
-            sendOpCode: false,
-            completeTransaction: false);
+            command: exit4CmdPars,
+            addr: 0,
+            wrData: Array.Empty<byte>(),
+            endCommand: false,
+            waitForFpgaDone: false);
 
         if (cmdWrResp.Fail)
         {
-            throw new ViperException(ErrorCodes.SPIError, "Activate 4-byte mode Error !!! - Value: " + cmdWrResp.ResponseString);
+            throw new ViperException(ErrorCodes.SPIError, "Exit 4-byte mode Error !!! - Value: " + cmdWrResp.ResponseString);
         }
 
         // Any other JobOperation value falls through the switch, so only the 4-byte exit above is
         // sent to the chip.
         switch (_parms.JobOperation)
         {
-            case JobOperation.Set:
+            case JobOperation.Program:
                 {
                     //Write SR
                     SQspiCommandParameters cmdPars;
                     // The write is read back and compared before the next register is written. The
                     // first mismatch throws and leaves the remaining registers at their old
                     // values.
-                    cmdPars = new SQspiCommandParameters("Write Status Register 1", 1, 1, 0, 1, unusedBitsMask: UInt32.MaxValue - 1, strobeBit: UInt32.MaxValue);
+                    cmdPars = new SQspiCommandParameters("Write Status Register 1", 1, 1, 0, 1, dataDataRate: UInt32.MaxValue - 1, instructionDataRate: UInt32.MaxValue);
 
                     cmdWrResp = _api.WriteCmdFifoData(cmdPars, 0, new byte[] { StatusReg1 }, true, true);
                     if (cmdWrResp.Fail)
@@ -108,7 +107,7 @@ public class AlgoMx66U1G9xG_StatusRegister4 : IRun, IOperation
                     }
 
                     //Write SR
-                    cmdPars = new SQspiCommandParameters("Write Status Register 2", 0x31, 1, 0, 1, unusedBitsMask: UInt32.MaxValue - 1, strobeBit: UInt32.MaxValue);
+                    cmdPars = new SQspiCommandParameters("Write Status Register 2", 0x31, 1, 0, 1, dataDataRate: UInt32.MaxValue - 1, instructionDataRate: UInt32.MaxValue);
 
                     cmdWrResp = _api.WriteCmdFifoData(cmdPars, 0, new byte[] { StatusReg2 }, true, true);
                     if (cmdWrResp.Fail)
@@ -126,7 +125,7 @@ public class AlgoMx66U1G9xG_StatusRegister4 : IRun, IOperation
                     }
 
                     //Write SR
-                    cmdPars = new SQspiCommandParameters("Write Status Register 3", 0x11, 1, 0, 1, unusedBitsMask: UInt32.MaxValue - 1, strobeBit: UInt32.MaxValue);
+                    cmdPars = new SQspiCommandParameters("Write Status Register 3", 0x11, 1, 0, 1, dataDataRate: UInt32.MaxValue - 1, instructionDataRate: UInt32.MaxValue);
 
                     cmdWrResp = _api.WriteCmdFifoData(cmdPars, 0, new byte[] { StatusReg3 }, true, true);
                     if (cmdWrResp.Fail)
@@ -144,7 +143,7 @@ public class AlgoMx66U1G9xG_StatusRegister4 : IRun, IOperation
                     }
 
                     //Write SR
-                    cmdPars = new SQspiCommandParameters("Write Status Register 4", 0xBF, 1, 0, 1, unusedBitsMask: UInt32.MaxValue - 1, strobeBit: UInt32.MaxValue);
+                    cmdPars = new SQspiCommandParameters("Write Status Register 4", 0xBF, 1, 0, 1, dataDataRate: UInt32.MaxValue - 1, instructionDataRate: UInt32.MaxValue);
 
                     cmdWrResp = _api.WriteCmdFifoData(cmdPars, 0, new byte[] { StatusReg4 }, true, true);
                     if (cmdWrResp.Fail)
@@ -171,7 +170,7 @@ public class AlgoMx66U1G9xG_StatusRegister4 : IRun, IOperation
                 }
             // This branch is read-only: it compares the chip's current registers against the
             // configured values without writing anything.
-            case JobOperation.Validate:
+            case JobOperation.Verify:
                 {
                     // Read device SR
                     SQspiCommandParameters cmdPars = new SQspiCommandParameters("Read Status Register 1", 0x05, 1, 0, 1);
