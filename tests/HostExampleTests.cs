@@ -2,6 +2,7 @@ using AlgoApi;
 using AlgoFoundation;
 using HostExample;
 using Xunit;
+using static Tests.HostJobs;
 
 namespace Tests;
 
@@ -16,16 +17,9 @@ public class HostExampleTests
     private static readonly string OtpFile = Save(OtpData);
     private static readonly string ProgramBothRegions = $"--bce 3 --regions 0,1 --image {FlashFile} --image {OtpFile}";
 
-    private static string Save(byte[] data)
-    {
-        string path = Path.GetTempFileName();
-        File.WriteAllBytes(path, data);
-        return path;
-    }
-
     private static HostRun Run(string arguments, AlgoFpgaApiv04 fpga = null)
     {
-        return HostRunner.Run(("AlgoMx25X35F " + arguments).Split(' ', StringSplitOptions.RemoveEmptyEntries), fpga);
+        return HostJobs.Run("AlgoMx25X35F", arguments, fpga);
     }
 
     private static string[] Queued(HostRun run)

@@ -3,6 +3,7 @@ using AlgoCaltatraMx25;
 using AlgoFoundation;
 using HostExample;
 using Xunit;
+using static Tests.HostJobs;
 
 namespace Tests;
 
@@ -17,18 +18,6 @@ public class Mx25DerivedDriverTests
     private static readonly string OtpFile = Save(OtpData);
     private const string WriteProtection = "--set WriteProtectionSelect=true --set StatusReg=0x7C";
     private const string PasswordJob = "--set WriteProtectionSelect=true --set StatusReg=0x3C --set LockRegister=0xFB --set Password=";
-
-    private static string Save(byte[] data)
-    {
-        string path = Path.GetTempFileName();
-        File.WriteAllBytes(path, data);
-        return path;
-    }
-
-    private static HostRun Run(string driver, string arguments, AlgoFpgaApiv04 fpga = null)
-    {
-        return HostRunner.Run($"{driver} {arguments}".Split(' ', StringSplitOptions.RemoveEmptyEntries), fpga);
-    }
 
     private static string Queued(HostRun run)
     {

@@ -3,6 +3,7 @@ using AlgoApi;
 using AlgoFoundation;
 using HostExample;
 using Xunit;
+using static Tests.HostJobs;
 
 namespace Tests;
 
@@ -22,18 +23,6 @@ public class Mx66DriverTests
     private static readonly string FlashFile = Save(Flash);
     private static readonly string OtpFile = Save(OtpData);
     private const string PasswordOptions = "--set Password=0102030405060708";
-
-    private static string Save(byte[] data)
-    {
-        string path = Path.GetTempFileName();
-        File.WriteAllBytes(path, data);
-        return path;
-    }
-
-    private static HostRun Run(string driver, string arguments, AlgoFpgaApiv04 fpga = null)
-    {
-        return HostRunner.Run($"{driver} {arguments}".Split(' ', StringSplitOptions.RemoveEmptyEntries), fpga);
-    }
 
     private static string[] Queued(HostRun run)
     {

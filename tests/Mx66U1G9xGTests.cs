@@ -2,6 +2,7 @@ using AlgoApi;
 using AlgoFoundation;
 using HostExample;
 using Xunit;
+using static Tests.HostJobs;
 
 namespace Tests;
 
@@ -18,16 +19,9 @@ public class Mx66U1G9xGTests
     private static readonly string AllRegions = $"--regions 0,1,2,3 --image {FlashFile} " + string.Join(" ", AreaFiles.Select(file => "--image " + file));
     private const string SolidProtection = "--set Enabled=true --set StatusReg3=0x24 --set SolidProtectionBits=";
 
-    private static string Save(byte[] data)
-    {
-        string path = Path.GetTempFileName();
-        File.WriteAllBytes(path, data);
-        return path;
-    }
-
     private static HostRun Run(string arguments, AlgoFpgaApiv04 fpga = null)
     {
-        return HostRunner.Run(("AlgoMx66U1G9xG " + arguments).Split(' ', StringSplitOptions.RemoveEmptyEntries), fpga);
+        return HostJobs.Run("AlgoMx66U1G9xG", arguments, fpga);
     }
 
     private static string[] Queued(HostRun run)

@@ -4,6 +4,7 @@ using AlgoFoundation;
 using HostExample;
 using ViperExceptions;
 using Xunit;
+using static Tests.HostJobs;
 
 namespace Tests;
 
@@ -19,18 +20,6 @@ public class Mx77DriverTests
     private static readonly byte[] OtpData = Enumerable.Range(0, 512).Select(index => (byte)(index ^ 0xA5)).ToArray();
     private static readonly string OtpFile = Save(OtpData);
     private static readonly string Images = $"--image {Save(Flash)} --image {OtpFile}";
-
-    private static string Save(byte[] data)
-    {
-        string path = Path.GetTempFileName();
-        File.WriteAllBytes(path, data);
-        return path;
-    }
-
-    private static HostRun Run(string driver, string arguments, AlgoFpgaApiv04 fpga = null)
-    {
-        return HostRunner.Run($"{driver} {arguments}".Split(' ', StringSplitOptions.RemoveEmptyEntries), fpga);
-    }
 
     /// <summary>
     /// The queue's operations by class name and its region steps with their regions, e.g. "EraseVerify(1)".
