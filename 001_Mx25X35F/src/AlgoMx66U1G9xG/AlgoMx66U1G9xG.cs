@@ -364,8 +364,8 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 {
                     queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.EraseVerify, null, enabledRegions));
                 }
-                // When no region is enabled, the erase flow skips program and verify quietly. The
-                // verify flow below throws instead.
+                // When no region is enabled, the first flow skips program and verify quietly. The
+                // second flow below throws instead.
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
                     switch (programType)
@@ -382,7 +382,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
             }
             if (type == AlbeRo.Viper.DriverInterface.Driver.ExecutionFlowType.Software)
             {
-                // Verify never runs the modifying pre-operations at indexes 2-4.
+                // The second flow never runs the modifying pre-operations at indexes 2-4.
                 Parameters.JobOperation = JobOperation.Read;
                 queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Pre, PreRegionOperations[0]));
                 queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Pre, PreRegionOperations[1]));

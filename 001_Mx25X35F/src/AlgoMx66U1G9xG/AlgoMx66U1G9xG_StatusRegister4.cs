@@ -215,7 +215,7 @@ public class AlgoMx66U1G9xG_StatusRegister4 : IRun, IOperation
                     break;
                 }
             // In Read mode no comparison is made. The chip's values overwrite the configured
-            // properties, so a later Validate or Set works on what was read.
+            // properties, so a later Verify or Program works on what was read.
             case JobOperation.Read:
                 {
                     SQspiCommandParameters cmdPars;

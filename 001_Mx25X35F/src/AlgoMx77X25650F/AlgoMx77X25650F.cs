@@ -163,7 +163,7 @@ namespace Mx25X35F.AlgoMx77X25650F
 
             PowerDown = new PowerDownOperation(FpgaApiV04, Parameters);
 
-            // The Normal flow picks these by position: index 0 is the ID check, 1 is the OTP
+            // The first flow picks these by position: index 0 is the ID check, 1 is the OTP
             // protection check and 2 is the clear. Adding or reordering entries changes which
             // operations run.
             PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
@@ -278,13 +278,13 @@ namespace Mx25X35F.AlgoMx77X25650F
                 // CRC
                 if (enabledRegions != null && enabledRegions.Length != 0)
                 {
-                    // The hash flow only reads back the enabled regions, which is why JobOperation
+                    // The second flow only reads back the enabled regions, which is why JobOperation
                     // is set to Read first.
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                 }
                 else
                 {
-                    // Unlike the first flow, the hash flow rejects an empty or null region list,
+                    // Unlike the first flow, the second flow rejects an empty or null region list,
                     // since it would yield no checksum.
                     throw new ViperException(ErrorCodes.WARNING_CONSTRUCT_OQ_NO_ENABLED_REGION,
                         "ConstructOperationQueue has been called without a region enabled.");

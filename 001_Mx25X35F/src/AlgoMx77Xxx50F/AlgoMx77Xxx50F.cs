@@ -117,7 +117,7 @@ namespace Mx25X35F.AlgoMx77Xxx50F
 			Queue<DriverOperation> driverOperations = new Queue<DriverOperation>();
 
 			int jobProcessEnum = Convert.ToInt32(JobProcessEnum);
-			if (type == ExecutionFlowType.Unit)     // Normal Algorithm Flow
+			if (type == ExecutionFlowType.Unit)     // First flow
 			{
 				Parameters.JobOperation = jobProcessEnum == 0 ? JobOperation.Program : JobOperation.Verify;
 
@@ -179,9 +179,9 @@ namespace Mx25X35F.AlgoMx77Xxx50F
 					}
 				}
 			}
-			else if (type == ExecutionFlowType.Software)   // End-of-line flow requested
+			else if (type == ExecutionFlowType.Software)   // Second flow requested
 			{
-				// End-of-line sets JobOperation to Read, which makes post-region operations such
+				// The second flow sets JobOperation to Read, which makes post-region operations such
 				// as the security register step take their read-only branch.
 				Parameters.JobOperation = JobOperation.Read;
 				if (enabledRegions != null && enabledRegions.Length > 0)
