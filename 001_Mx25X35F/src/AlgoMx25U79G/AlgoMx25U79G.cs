@@ -105,7 +105,7 @@ namespace Mx25X35F.AlgoMx25U79G
 					"   2         Password Protection Mode Lock     1: PPM Not Enable(Default) 0: PPM Enable (OTP)\n" +
 					"\n" +
 					"Password Register : B63 - B0\n  Bit        Name                              Settings:\n" +
-					" 63-0        Hidden Password                   64 byte Password (OTP)";
+					" 63-0        Hidden Password                   64 bit Password (OTP)";
 			else
 				FootNotes += "\n" +
 					"\n" +

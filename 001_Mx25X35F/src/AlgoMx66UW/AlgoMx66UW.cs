@@ -113,7 +113,7 @@ namespace Mx25X35F.AlgoMx66UW
             this.FootNotes += "\n" +
                               "Password Register : B63 - B0\n" +
                               "  Bit        Name                              Settings:\n" +
-                              " 63-0        Hidden Password                   64 byte Password (OTP)";
+                              " 63-0        Hidden Password                   64 bit Password (OTP)";
 
             // The total size is PageSize * NumUserPages = 256 * 1048576 = 268435456 bytes, which
             // is 2 Gbit. Both operands are long, so the product does not overflow int.

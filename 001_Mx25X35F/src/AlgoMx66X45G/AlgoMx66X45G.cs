@@ -94,15 +94,15 @@ namespace Mx25X35F.AlgoMx66X45G
                         "\r\n" +
                         "Lock Register: B7 - B0\r\n" +
                         "  Bit        Name                               Settings:\r\n" +
-                        "   6         SPBLKDN (SPB Lock Down)            0: Not Enabled (Default), 1: Enabled (OTP) (Becomes volatile and default if PPML is enabled)\r\n" +
+                        "   6         SPBLKDN (SPB Lock Down)            1: Not Enabled (Default), 0: Enabled (OTP) (Becomes volatile and default if PPML is enabled)\r\n" +
                         "   2         Password Protection Mode Lock      0: PPML Enable (OTP), 1: Solid Protection Mode (Default)\r\n" +
                         "\r\n" +
                         "Password Register: B63 - B0\r\n" +
                         "  Bit        Name                               Settings:\r\n" +
-                        " 63-0        PWD (Hidden Password)              64 byte password (OTP)\r\n" +
+                        " 63-0        PWD (Hidden Password)              64 bit password (OTP)\r\n" +
                         "\r\n" +
                         "    The Password Register can not be changed in any way once it has been written to once. Give the necessary data in the format\r\n" +
-                        "    of FF-FF-FF-FF-FF-FF-FF-FF. Where each byte of data to be written to the Fast Boot Register is separated by the - character.\r\n";
+                        "    of FF-FF-FF-FF-FF-FF-FF-FF. Where each byte of data to be written to the Password Register is separated by the - character.\r\n";
             // Counts the SPB registers from the main array size. Each 64KB block gets one
             // register, and the footnote's extra 4KB sectors at the top and bottom add 30.
             // Example: 256 * 131072 = 33554432 bytes, divided by 65536 gives 512 blocks, plus 30
