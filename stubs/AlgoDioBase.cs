@@ -17,8 +17,6 @@ namespace AlgoDioBase
     /// </summary>
     public abstract class BaseAlgo
     {
-        protected AlgoVersioning m_algoVersioning;
-
         public static DAIOLogger Logger { get; } = DAIOLogManager.GetCurrentClassLogger();
 
         public abstract void Init();
@@ -72,11 +70,7 @@ namespace AlgoDioBase
 
         public string[] PinResourceFilter { get; set; }
 
-        public AlgoVersioning AlgoVersioning
-        {
-            get { return m_algoVersioning; }
-            set { m_algoVersioning = value; }
-        }
+        public AlgoVersioning AlgoVersioning { get; set; }
 
         /// <summary>
         /// The 8-byte driver ID: device ID, version, algorithm type version and flavor, high to low.

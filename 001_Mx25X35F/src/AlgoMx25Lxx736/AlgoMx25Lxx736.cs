@@ -143,7 +143,7 @@ namespace Mx25X35F.AlgoMx25Lxx736
             FootNotes +="        - May contain unique identifiers placed by the factory";
             
 
-            m_algoVersioning = new AlgoVersioning("spi_V04");
+            AlgoVersioning = new AlgoVersioning("spi_V04");
 
 		}
 
