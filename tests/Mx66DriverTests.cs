@@ -47,7 +47,6 @@ public class Mx66DriverTests
     [InlineData(Lx, "0,1")]
     [InlineData(Uw, "0,1")]
     [InlineData(X45G, "0,1,2")]
-    [InlineData(Xxx59G, "0")]
     [InlineData(U79G, "0,1")]
     public void ProgramJobWritesTheFlashAndOtpRegions(string driver, string regions)
     {
@@ -57,10 +56,7 @@ public class Mx66DriverTests
         Assert.True(run.Passed);
         Assert.Equal(new[] { "AlgoMx25X35FErase", $"Program({regions})", $"Verify({regions})" }, Queued(run).Where(step => step.Contains('(') || step.EndsWith("Erase")));
         Assert.Equal(Flash, run.Fpga.MainArray.Take(Flash.Length));
-        if (regions != "0")
-        {
-            Assert.Equal(OtpData, run.Fpga.Otp.Take(OtpData.Length));
-        }
+        Assert.Equal(OtpData, run.Fpga.Otp.Take(OtpData.Length));
     }
 
     [Fact]
@@ -181,6 +177,7 @@ public class Mx66DriverTests
         Assert.Equal(new[] { "AlgoMx25X35FDummyRead", "IdCheckOperation", "AlgoMx66Xxx59G4ByteAddress", "AlgoMx25X35FClearStatusAndConfig", "AlgoMx66Xxx59GClearDpb",
                              "AlgoMx66Xxx59GEnableSpiOrQpi", "AlgoMx66Xxx59GEnableSpiOrQpi", "AlgoMx25X35FErase", "AlgoMx66Xxx59GEnableSpiOrQpi", "Program(0)", "Verify(0)",
                              "AlgoMx66Xxx59GEnableSpiOrQpi", "AlgoMx66Xxx59GReadOtpData", "AlgoMx66Xxx59G4ByteAddress" }, Queued(run)[..14]);
+        Assert.Equal(Flash, chip.MainArray.Take(Flash.Length));
         Assert.EndsWith("QPI off", run.ChipDump[1]);
         Assert.Equal(0x07, chip.Configuration);
         Assert.StartsWith($"{{\"SchemaVersion\":1,\"UniqueId\":{{\"Lower\":\"{chip.CreateStringFromBuffer("", OtpData[..4])} ", run.DeviceInfo);

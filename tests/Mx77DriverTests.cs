@@ -100,7 +100,7 @@ public class Mx77DriverTests
     }
 
     [Fact]
-    public void LockDownSecuredOtpSetsTheLockBitThatVerifyAndReadSee()
+    public void LockDownSecuredOtpSetsTheLockBitThatVerifySees()
     {
         AlgoFpgaApiv04 locked = ProgrammedChip(X25650F, "--set LockDownSecuredOtp=true");
         Assert.Equal(0x02, locked.Security);
@@ -115,20 +115,6 @@ public class Mx77DriverTests
         HostRun refused = Run(X25650F, $"--bce 3 --regions 0,1 {Images}", locked);
         Assert.Equal(ErrorCodes.DeviceProtected, refused.Failure.ErrorCode);
         Assert.Equal(new[] { "Power Up", "Device ID Check" }, refused.Steps);
-
-        // The read flow reports the register without comparing it to the option.
-        TextWriter console = Console.Out;
-        var log = new StringWriter();
-        Console.SetOut(TextWriter.Synchronized(log));
-        try
-        {
-            Assert.True(Run(X25650F, $"--flow Software --regions 0,1 {Images}", locked).Passed);
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-        Assert.Contains("Read - Security Register: 02", log.ToString());
     }
 
     [Fact]
@@ -152,11 +138,25 @@ public class Mx77DriverTests
     [Theory]
     [InlineData(Xxx50F, ErrorCodes.InvalidRequest)]
     [InlineData(X25650F, ErrorCodes.WARNING_CONSTRUCT_OQ_NO_ENABLED_REGION)]
-    public void SecondFlowVerifiesTheEnabledRegionsAndNeedsOne(string driver, ErrorCodes noRegionCode)
+    public void SecondFlowVerifiesTheEnabledRegionsReportsTheSecurityRegisterAndNeedsOne(string driver, ErrorCodes noRegionCode)
     {
-        HostRun verify = Run(driver, $"--flow Software --regions 0,1 {Images}", ProgrammedChip(driver));
+        // The read flow reports the security register without comparing it to the option.
+        AlgoFpgaApiv04 locked = ProgrammedChip(driver, "--set LockDownSecuredOtp=true");
+        TextWriter console = Console.Out;
+        var log = new StringWriter();
+        Console.SetOut(TextWriter.Synchronized(log));
+        HostRun verify;
+        try
+        {
+            verify = Run(driver, $"--flow Software --regions 0,1 {Images}", locked);
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
         Assert.True(verify.Passed);
         Assert.Equal(new[] { "Verify(0,1)", "AlgoMx25X35FStatusAndConfig", "AlgoMx77Xxx50FSecurityRegister" }, Queued(verify.Queue));
+        Assert.Contains("Read - Security Register: 02", log.ToString());
 
         HostRun noRegion = Run(driver, "--flow Software");
         Assert.Equal(noRegionCode, noRegion.Failure.ErrorCode);
