@@ -18,7 +18,7 @@ public class IniParserTests
         "Gateway =\n";
 
     [Fact]
-    public void ParsesSectionsAndPropertiesFromText()
+    public void ParsesSectionsAndPropertiesFromTextAndStream()
     {
         var ini = new IniParser(Text);
 
@@ -27,15 +27,7 @@ public class IniParserTests
         Assert.Equal("Socket station 1", ini.GetProperty("General", "Name"));
         Assert.Equal("30", ini["General"]["Timeout"]);
         Assert.Equal(string.Empty, ini["Network"]["Gateway"]);
-    }
-
-    [Fact]
-    public void ParsesAStream()
-    {
-        var ini = new IniParser(new MemoryStream(Encoding.UTF8.GetBytes(Text)));
-
-        Assert.Equal("30", ini.GetProperty("General", "Timeout"));
-        Assert.Equal(string.Empty, ini.GetProperty("General", "Missing"));
+        Assert.Equal("30", new IniParser(new MemoryStream(Encoding.UTF8.GetBytes(Text))).GetProperty("General", "Timeout"));
     }
 
     [Fact]
@@ -44,6 +36,7 @@ public class IniParserTests
         Assert.ThrowsAny<Exception>(() => new IniParser("Name = no section\n"));
 
         var ini = new IniParser(Text);
+        Assert.Equal(string.Empty, ini.GetProperty("General", "Missing"));
         Assert.Equal(string.Empty, ini.GetProperty("Unknown", "Name"));
         Assert.Throws<KeyNotFoundException>(() => ini["Unknown"]);
     }

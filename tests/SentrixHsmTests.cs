@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using AlbeRo.LumenX.Utilities.License;
 using AlbeRo.LumenX.Utilities.SentriX;
 using LibraryExample;
 using Net.Pkcs11Interop.Common;
@@ -99,7 +98,7 @@ public class SentrixHsmTests : IClassFixture<SentrixHsmFixture>
     public void GroupMembershipStopsAtValidation()
     {
         SentrixSystem system = _fixture.System;
-        string response = Path.GetTempFileName();
+        string request = Path.GetTempFileName(), response = Path.GetTempFileName();
         byte[] dsx = null;
         DsxHelper.Encryption(DsxMode.JoinResponse, null, SentrixSystem.Point(system.HsmKey), null, SentrixSystem.Point(system.HsmKey),
             new byte[32], "JoinResponse", system.HsmCertificate, null, system.HsmCertificate, null, system.GroupCertificate.RawData, null, ref dsx);
@@ -110,12 +109,13 @@ public class SentrixHsmTests : IClassFixture<SentrixHsmFixture>
         Assert.Equal("Error retrieving 'SentrixGroup' Public Key.", Assert.Throws<Exception>(() => _hsm.ExposeGroup()).Message);
         Assert.Contains(SignMechanismRefused, Assert.Throws<Exception>(() => _hsm.RemoveGroup()).Message);
 
-        // The chain check that Response and Join put on the certificates of a request or response.
+        // A request from a certificate outside the chain: the response stops at the validation before its chain check.
         using ECDsa outsideKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         X509Certificate2 outside = new CertificateRequest("CN=SentrixHsm#0000", outsideKey, HashAlgorithmName.SHA256)
             .CreateSelfSigned(DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(1));
-        Assert.Equal(CertChainState.Valid, PfxHelper.VerifyCertificateChain(system.HsmCertificate.RawData, ""));
-        Assert.Equal(CertChainState.Invalid, PfxHelper.VerifyCertificateChain(outside.RawData, ""));
+        DsxHelper.Encryption(DsxMode.JoinRequest, null, SentrixSystem.Point(outsideKey), null, null, null, "JoinRequest", outside, null, null, null, null, null, ref dsx);
+        Assert.True(_hsm.GenerateJoinRequest(request, dsx));
+        Assert.Contains(SignMechanismRefused, Assert.Throws<Exception>(() => _hsm.GetGroupRequest(request, out _, out _)).Message);
     }
 
     [Fact]

@@ -333,13 +333,13 @@ public sealed class HSM
             }
 
             // Open a read-write session.
-            ISession session = slot.OpenSession(SessionType.ReadWrite);
+            _session = slot.OpenSession(SessionType.ReadWrite);
 
-            session.Login(CKU.CKU_USER, userPin);
-            _session = session;
+            _session.Login(CKU.CKU_USER, userPin);
         }
         catch(Exception)
         {
+            _session = null;
             throw new Exception("HSM communication failure. Make sure HSM is installed, enabled, and correctly provisioned.");
         }
 

@@ -1482,12 +1482,11 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                 curveOid.GetDerEncoded();
 
                 //  Decode the private side of the key bytes
-                keyBytesFixed = SecurityObjectConverter.DecodeEcPrivateKey(keyBytes, false);
+                keyBytesFixed = SecurityObjectConverter.DecodeEcPrivateKey(keyBytes, true);
                 if (keyBytesFixed == null)
                 {
                     return null;
                 }
-                keyBytesFixed = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(BCHelper.GetCurveInfoByOid(label, out _, out _), new BigInteger(1, keyBytesFixed));
 
                 //  Header for the private key on the curve
                 var version = new DerInteger(0);
