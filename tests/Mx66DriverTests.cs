@@ -22,6 +22,8 @@ public class Mx66DriverTests
     private static readonly byte[] OtpData = Enumerable.Range(0, 512).Select(index => (byte)(index ^ 0x3C)).ToArray();
     private static readonly string FlashFile = Save(Flash);
     private static readonly string OtpFile = Save(OtpData);
+    private static readonly byte[] FactoryOtpData = OtpData.Reverse().ToArray();
+    private static readonly string FactoryOtpFile = Save(FactoryOtpData);
     private const string PasswordOptions = "--set Password=0102030405060708";
 
     private static string[] Queued(HostRun run)
@@ -44,19 +46,21 @@ public class Mx66DriverTests
     }
 
     [Theory]
-    [InlineData(Lx, "0,1")]
+    [InlineData(Lx, "0,1,2")]
     [InlineData(Uw, "0,1")]
     [InlineData(X45G, "0,1,2")]
     [InlineData(U79G, "0,1")]
     public void ProgramJobWritesTheFlashAndOtpRegions(string driver, string regions)
     {
-        string images = string.Join(" ", regions.Split(',').Select(region => $"--image {(region == "0" ? FlashFile : OtpFile)}"));
+        string images = string.Join(" ", regions.Split(',').Select(region => $"--image {(region == "0" ? FlashFile : region == "1" ? OtpFile : FactoryOtpFile)}"));
         HostRun run = Run(driver, $"--bce 1 --regions {regions} {images}", Chip(driver));
 
         Assert.True(run.Passed);
         Assert.Equal(new[] { "AlgoMx25X35FErase", $"Program({regions})", $"Verify({regions})" }, Queued(run).Where(step => step.Contains('(') || step.EndsWith("Erase")));
         Assert.Equal(Flash, run.Fpga.MainArray.Take(Flash.Length));
         Assert.Equal(OtpData, run.Fpga.Otp.Take(OtpData.Length));
+        // The factory area is the second 4k-bit area, 512 bytes in, whatever the OTP page size.
+        Assert.Equal(regions.EndsWith('2') ? FactoryOtpData : Enumerable.Repeat((byte)0xFF, 512), run.Fpga.Otp.Skip(0x200).Take(512));
     }
 
     [Fact]

@@ -11,7 +11,7 @@ namespace AlgoCaltatraMx25
     public class AlgoMx25AlgorithmSettings : StdSpiAlgorithmSettings
     {
         /// <summary>
-        /// First page of an OTP region in the secured OTP area (the otpBase of AlgoMx25Otp).
+        /// Start of an OTP region in the secured OTP area, in 256-byte units (the otpBase of AlgoMx25Otp).
         /// </summary>
         public enum Regions : uint
         {

@@ -12,7 +12,7 @@ namespace AlgoCaltatraMx25
     /// <summary>
     /// Secured OTP region of otpPages pages of OtpPageSize bytes, with program, verify and read
     /// operations and a blank check. Each enters the secured OTP area (0xB1) before its access and
-    /// exits it (0xC1) after. otpBase is the page of the area where the region starts.
+    /// exits it (0xC1) after. otpBase is where the region starts, in 256-byte units.
     /// </summary>
     public class AlgoMx25Otp : MemoryRegionV4
     {
@@ -44,7 +44,7 @@ namespace AlgoCaltatraMx25
             _api = api;
             _parms = parameters;
             _command = command;
-            _otpBase = otpBase;
+            _otpBase = (uint)(otpBase * 0x100 / parameters.OtpPageSize);
             SliceSize = parameters.OtpPageSize;
             Enabled = true;
         }
