@@ -30,21 +30,18 @@ public class SentrixHsmFixture
     }
 }
 
-/// <summary>
-/// The HSM jobs on SoftHSM2 2.6.1. Where the module lacks what a job needs, the test holds the job's stop: public
-/// keys have no readable CKA_VALUE, and CKM_ECDSA_SHA256, CKM_ECDH1_DERIVE with CKD_SHA256_KDF and CKM_RSA_PKCS_OAEP
-/// with SHA-256 are refused.
-/// </summary>
+/// <summary>The HSM jobs, on the PKCS#11 stand-in over SoftHSM2, each to its result.</summary>
 public class SentrixHsmTests : IClassFixture<SentrixHsmFixture>
 {
-    private const string SignMechanismRefused = "Method C_SignInit returned CKR_MECHANISM_INVALID";
     private readonly SentrixHsmFixture _fixture;
     private readonly HSM _hsm = HSM.GetInstance();
 
     public SentrixHsmTests(SentrixHsmFixture fixture) => _fixture = fixture;
 
+    private static string Cn(X509Certificate2 certificate) => certificate.GetNameInfo(X509NameType.SimpleName, false);
+
     [Fact]
-    public void ObjectStoreKeepsFindsAndDeletesObjects()
+    public void ObjectStoreKeepsFindsAndDeletesObjectsAndKeyTriples()
     {
         byte[] certificate = _fixture.System.Root.RawData;
         ISession session = _hsm.OpenSession();
@@ -61,82 +58,148 @@ public class SentrixHsmTests : IClassFixture<SentrixHsmFixture>
 
         ECDsa key = _fixture.System.HsmKey;
         SentriXGroups.StoreHsmTriple("Triple", certificate, SentrixSystem.Point(key), key.ExportParameters(true).D);
-        Assert.Equal(key.ExportParameters(true).D, _hsm.RetrieveHsmData("Triple", CKO.CKO_PRIVATE_KEY));
-        Assert.Equal("Error retrieving 'Triple' Public Key.",   // no CKA_VALUE on a SoftHSM2 public key
-            Assert.Throws<Exception>(() => SentriXGroups.RetrieveHsmTriple("Triple", out _, out _, out _)).Message);
+        SentriXGroups.RetrieveHsmTriple("Triple", out byte[] storedCertificate, out byte[] publicKey, out byte[] privateKey);
+        Assert.Equal(certificate, storedCertificate);
+        Assert.Equal(SentrixSystem.Point(key), publicKey);
+        Assert.Equal(key.ExportParameters(true).D, privateKey);
         SentriXGroups.DeleteHsmTriple("Triple");
         Assert.Null(_hsm.FindHsmKey(session, CKO.CKO_PUBLIC_KEY, "Triple"));
+        Assert.Equal("Error retrieving 'Triple' Certificate.", Assert.Throws<Exception>(() => SentriXGroups.RetrieveHsmTriple("Triple", out _, out _, out _)).Message);
         _hsm.CloseSession();
     }
 
     [Fact]
-    public void ValidationStopsAtTheSigningChallenge()
+    public void ValidationGivesTheIdentity()
     {
         Assert.False(_fixture.ValidBeforeProvisioning);
 
         _hsm.SetHsmValidState();
 
-        Assert.False(_hsm.IsValid);
-        Assert.Equal(SignMechanismRefused,
-            Assert.Throws<Pkcs11Exception>(() => SentriXGroups.ValidateSentriX(out _, out _, out _, out _, out _, out _, out _)).Message);
-        Assert.Contains(SignMechanismRefused, Assert.Throws<Exception>(() => _hsm.QueryGroup(out _, out _, out _, out _, out _)).Message);
+        Assert.True(_hsm.IsValid);
+        Assert.True(SentriXGroups.ValidateSentriX(out _, out byte[] hsmCertificate, out _, out _, out _, out _, out _));
+        Assert.Equal(_fixture.System.HsmCertificate.RawData, hsmCertificate);
+        _hsm.QueryGroup(out string hsmId, out string groupId, out string exposedGroup, out string wrappingKeyId, out string signingKeyId);
+        string serial = Cn(_fixture.System.HsmCertificate).Split('#')[1];
+        Assert.Equal(($"SentrixHsm#{serial}", $"SentrixGroup#{serial}", "", $"SentrixHsmWrap#{serial}", $"SentrixHsmSign#{serial}"),
+            (hsmId, groupId, exposedGroup, wrappingKeyId, signingKeyId));
     }
 
     [Fact]
-    public void CertificateExportStopsAtValidation()
-    {
-        string file = Path.GetTempFileName();
-
-        Assert.Equal("Error retrieving 'SentrixHsm' Certificate.",
-            Assert.Throws<Exception>(() => _hsm.GetCertificateData(HSM.IdType.SigningCert, out _, out _)).Message);
-        Assert.True(_hsm.SaveCertificate(HSM.IdType.SystemHSM, file, _fixture.System.HsmCertificate.RawData));
-        Assert.Equal(_fixture.System.HsmCertificate.RawData, File.ReadAllBytes(file));
-        Assert.Throws<ArgumentNullException>(() => _hsm.SaveCertificate(HSM.IdType.SystemHSM, file, null));
-    }
-
-    [Fact]
-    public void GroupMembershipStopsAtValidation()
+    public void CertificatesExportByIdTypeOnceTheGroupIsExposed()
     {
         SentrixSystem system = _fixture.System;
-        string request = Path.GetTempFileName(), response = Path.GetTempFileName();
-        byte[] dsx = null;
-        DsxHelper.Encryption(DsxMode.JoinResponse, null, SentrixSystem.Point(system.HsmKey), null, SentrixSystem.Point(system.HsmKey),
-            new byte[32], "JoinResponse", system.HsmCertificate, null, system.HsmCertificate, null, system.GroupCertificate.RawData, null, ref dsx);
+        string file = Path.GetTempFileName(), serial = Cn(system.HsmCertificate).Split('#')[1];
+        Assert.Equal("Error retrieving 'ExposedGroup' Certificate.",
+            Assert.Throws<Exception>(() => _hsm.GetCertificateData(HSM.IdType.GroupHSM, out _, out _)).Message);
 
-        Assert.Contains(SignMechanismRefused, Assert.Throws<Exception>(() => _hsm.GetJoinRequestData(out _, out _)).Message);
-        Assert.True(_hsm.ProcessJoinGroupRequest(response, dsx));
-        Assert.Contains(SignMechanismRefused, Assert.Throws<Exception>(() => _hsm.JoinToGroup(response)).Message);
-        Assert.Equal("Error retrieving 'SentrixGroup' Public Key.", Assert.Throws<Exception>(() => _hsm.ExposeGroup()).Message);
-        Assert.Contains(SignMechanismRefused, Assert.Throws<Exception>(() => _hsm.RemoveGroup()).Message);
+        Assert.Equal(Cn(system.GroupCertificate), _hsm.ExposeGroup());
+        try
+        {
+            var exported = new Dictionary<HSM.IdType, (string Name, byte[] Data)>();
+            foreach (HSM.IdType type in Enum.GetValues<HSM.IdType>())
+            {
+                Assert.True(_hsm.GetCertificateData(type, out string name, out byte[] data));
+                exported[type] = (name, data);
+            }
 
-        // A request from a certificate outside the chain: the response stops at the validation before its chain check.
+            Assert.Equal(Cn(system.HsmCertificate), exported[HSM.IdType.SystemHSM].Name);
+            Assert.Equal(system.HsmCertificate.RawData, exported[HSM.IdType.SystemHSM].Data);
+            Assert.Equal(Cn(system.GroupCertificate), exported[HSM.IdType.GroupHSM].Name);
+            Assert.Equal(system.GroupCertificate.RawData, exported[HSM.IdType.GroupHSM].Data);
+            Assert.Equal($"SentrixHsmWrap#{serial}", exported[HSM.IdType.WrappingCert].Name);
+            Assert.Equal($"SentrixHsmSign#{serial}", exported[HSM.IdType.SigningCert].Name);
+            Assert.Equal(exported[HSM.IdType.WrappingCert].Data, exported[HSM.IdType.GroupWrappingCert].Data);
+            Assert.Equal(exported[HSM.IdType.SigningCert].Data, exported[HSM.IdType.GroupSigningCert].Data);
+            Assert.True(_hsm.SaveCertificate(HSM.IdType.GroupHSM, file, exported[HSM.IdType.GroupHSM].Data));
+            Assert.Equal(system.GroupCertificate.RawData, File.ReadAllBytes(file));
+            Assert.Throws<ArgumentNullException>(() => _hsm.SaveCertificate(HSM.IdType.SystemHSM, file, null));
+        }
+        finally
+        {
+            _hsm.RemoveGroup();
+        }
+    }
+
+    [Fact]
+    public void GroupMembershipJoinsWithAResponseFromTheChainOnly()
+    {
+        string request = Path.GetTempFileName(), response = Path.GetTempFileName(), group = Cn(_fixture.System.GroupCertificate);
+
+        Assert.True(_hsm.GetJoinRequestData(out _, out byte[] requestData));
+        Assert.True(_hsm.GenerateJoinRequest(request, requestData));
+        Assert.True(_hsm.GetGroupRequest(request, out _, out byte[] responseData));   // as the group lead, which exposes its group
+        Assert.True(_hsm.ProcessJoinGroupRequest(response, responseData));
+        Assert.Equal($"This SentriX is already a member of the Group: '{group}'", Assert.Throws<Exception>(() => _hsm.JoinToGroup(response)).Message);
+        _hsm.RemoveGroup();
+
+        Assert.True(_hsm.JoinToGroup(response));
+
+        _hsm.QueryGroup(out _, out _, out string exposedGroup, out _, out _);
+        Assert.Equal((group, group), (exposedGroup, _hsm.GroupId));
+        _hsm.RemoveGroup();
+        _hsm.QueryGroup(out _, out _, out exposedGroup, out _, out _);
+        Assert.Equal("", exposedGroup);
+
         using ECDsa outsideKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         X509Certificate2 outside = new CertificateRequest("CN=SentrixHsm#0000", outsideKey, HashAlgorithmName.SHA256)
             .CreateSelfSigned(DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(1));
+        byte[] dsx = null;
         DsxHelper.Encryption(DsxMode.JoinRequest, null, SentrixSystem.Point(outsideKey), null, null, null, "JoinRequest", outside, null, null, null, null, null, ref dsx);
         Assert.True(_hsm.GenerateJoinRequest(request, dsx));
-        Assert.Contains(SignMechanismRefused, Assert.Throws<Exception>(() => _hsm.GetGroupRequest(request, out _, out _)).Message);
+        Assert.Equal("InvalidCertificateChain: Requesting SentrixHsm certificate chain is not valid.",
+            Assert.Throws<Exception>(() => _hsm.GetGroupRequest(request, out _, out _)).Message);
     }
 
     [Fact]
-    public void HsmCryptoOnTestData()
+    public void ExtractDsxDataGivesThePayload()
     {
         SentrixSystem system = _fixture.System;
-        byte[] data = RandomNumberGenerator.GetBytes(32), dsx = null;
+        byte[] data = RandomNumberGenerator.GetBytes(48), dsx = null;
         DsxHelper.Encryption(DsxMode.JoinResponse, null, SentrixSystem.Point(system.HsmKey), null, SentrixSystem.Point(system.HsmKey),
             data, "JoinResponse", system.HsmCertificate, null, system.HsmCertificate, null, system.GroupCertificate.RawData, null, ref dsx);
-        byte[] wrapped = HsmHelper.WrapKey(data, KeyJobs.Template(CKO.CKO_SECRET_KEY, CKK.CKK_AES), system.WrapKey.ExportParameters(false).Modulus);
+
+        Assert.Equal(data, _hsm.ExtractDsxData(_hsm.OpenSession(), dsx));
+    }
+
+    [Fact]
+    public void UnwrapHsmKeyPutsTheWrappedKeyInTheHsm()
+    {
+        RSAParameters wrapKey = _fixture.System.WrapKey.ExportParameters(false);
+        using ECDsa ec = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using RSA rsa = RSA.Create(2048);
+        byte[] aes = RandomNumberGenerator.GetBytes(32);
         ISession session = _hsm.OpenSession();
+        var keys = new (byte[] Key, List<IObjectAttribute> Template, AsymmetricAlgorithm Original)[]
+        {
+            (aes, KeyJobs.Template(CKO.CKO_SECRET_KEY, CKK.CKK_AES, valueLength: 32), null),
+            (ec.ExportECPrivateKey(), KeyJobs.Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, KeyJobs.AnyCurve), ec),
+            (ec.ExportPkcs8PrivateKey(), KeyJobs.Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, KeyJobs.AnyCurve), ec),
+            (rsa.ExportRSAPrivateKey(), KeyJobs.Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_RSA, modulusBits: 2048), rsa),
+        };
+        foreach (var (key, template, original) in keys)
+        {
+            IObjectHandle unwrapped = _hsm.UnwrapHsmKey(session, HsmHelper.WrapKey(key, template, wrapKey.Modulus));
 
-        byte[] signature = _hsm.SignData("SentrixHsmWrap", null, data, "SHA256WITHRSA");
-        Assert.True(system.WrapKey.VerifyData(data, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-        Assert.Equal(SignMechanismRefused, Assert.Throws<Pkcs11Exception>(() => _hsm.SignData("SentrixHsm", null, data)).Message);
-        Assert.Equal("Method C_DeriveKey returned CKR_MECHANISM_PARAM_INVALID",
-            Assert.Throws<Pkcs11Exception>(() => _hsm.ExtractDsxData(session, dsx)).Message);
-        Assert.Equal("Method C_UnwrapKey returned CKR_ARGUMENTS_BAD",
-            Assert.Throws<Pkcs11Exception>(() => _hsm.UnwrapHsmKey(session, wrapped)).Message);
+            Assert.True(HsmJobs.IsKey(session, unwrapped, original == null ? aes : null, original));
+        }
 
-        Assert.Equal("Invalid wrapped key length or SEQUENCE tag", Assert.Throws<Exception>(() => _hsm.UnwrapHsmKey(session, wrapped[..200])).Message);
+        // The signed form (WK0) names the wrapping key by its modulus, which the HSM holds unsigned.
+        byte[] signed = SecurityObjectConverter.ConvertWrappedKeyAsAlbeRo(_hsm, "SentrixHsmSign", "2.16.840.1.101.3.4.1", null,
+            HsmHelper.WrapWithRsa(aes, wrapKey.Modulus), null, _fixture.System.WrapKey.ExportSubjectPublicKeyInfo(), null, 256);
+        Assert.True(HsmJobs.IsKey(session, _hsm.UnwrapHsmKey(session, signed), aes, null));
+
+        Assert.Equal("Invalid wrapped key length or SEQUENCE tag", Assert.Throws<Exception>(() => _hsm.UnwrapHsmKey(session, signed[..200])).Message);
+    }
+
+    [Fact]
+    public void SignDataSignaturesVerifyWithThePublicKeys()
+    {
+        SentrixSystem system = _fixture.System;
+        byte[] data = RandomNumberGenerator.GetBytes(32);
+
+        Assert.True(system.HsmKey.VerifyData(data, _hsm.SignData("SentrixHsm", null, data), HashAlgorithmName.SHA256));
+        Assert.True(system.WrapKey.VerifyData(data, _hsm.SignData("SentrixHsmWrap", null, data, "SHA256WITHRSA"), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+
         Assert.Equal("Unknown Signature Algorithm: MD5WITHRSA", Assert.Throws<Exception>(() => _hsm.SignData("SentrixHsmWrap", null, data, "MD5WITHRSA")).Message);
         Assert.Equal("Signing key not found: Nobody", Assert.Throws<Exception>(() => _hsm.SignData("Nobody", null, data)).Message);
     }

@@ -741,7 +741,7 @@ public sealed class HSM
                 BigInteger exp = new BigInteger(rsaPublicKey[1].ToString());
 
                 template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_RSA));
-                template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_MODULUS, mod.ToByteArray()));
+                template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_MODULUS, mod.ToByteArrayUnsigned()));
                 template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_PUBLIC_EXPONENT, exp.ToByteArray()));
             }
             else
@@ -776,7 +776,7 @@ public sealed class HSM
 
                 // Write RSA private key into private key elements (Notice: this is a private key template)
                 template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_RSA));
-                template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_MODULUS, pkcs1.Modulus.ToByteArray()));
+                template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_MODULUS, pkcs1.Modulus.ToByteArrayUnsigned()));
                 template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_PUBLIC_EXPONENT, pkcs1.PublicExponent.ToByteArray()));
                 template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_PRIVATE_EXPONENT, pkcs1.PrivateExponent.ToByteArray()));
                 template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_PRIME_1, pkcs1.Prime1.ToByteArray()));
