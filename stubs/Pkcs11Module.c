@@ -98,10 +98,12 @@ static CK_RV CreateKey(CK_SESSION_HANDLE session, CK_ATTRIBUTE_PTR template, CK_
 }
 
 /* A temporary session secret that can be read: SoftHSM2's result before this module completes it. */
-#define TEMPORARY_SECRET_TEMPLATE(name) \
-    CK_OBJECT_CLASS secretClass = CKO_SECRET_KEY; CK_KEY_TYPE genericType = CKK_GENERIC_SECRET; CK_BBOOL no = CK_FALSE, yes = CK_TRUE; \
-    CK_ATTRIBUTE name[] = { { CKA_CLASS, &secretClass, sizeof secretClass }, { CKA_KEY_TYPE, &genericType, sizeof genericType }, \
-        { CKA_TOKEN, &no, sizeof no }, { CKA_SENSITIVE, &no, sizeof no }, { CKA_EXTRACTABLE, &yes, sizeof yes } }
+static CK_OBJECT_CLASS secretClass = CKO_SECRET_KEY;
+static CK_KEY_TYPE genericSecretType = CKK_GENERIC_SECRET;
+static CK_BBOOL no = CK_FALSE, yes = CK_TRUE;
+static CK_ATTRIBUTE temporarySecret[] = { { CKA_CLASS, &secretClass, sizeof secretClass }, { CKA_KEY_TYPE, &genericSecretType, sizeof genericSecretType },
+    { CKA_TOKEN, &no, sizeof no }, { CKA_SENSITIVE, &no, sizeof no }, { CKA_EXTRACTABLE, &yes, sizeof yes } };
+#define TEMPORARY_SECRET_COUNT (sizeof temporarySecret / sizeof *temporarySecret)
 
 /* Reads a temporary secret's value and destroys the secret. */
 static CK_RV TakeSecret(CK_SESSION_HANDLE session, CK_OBJECT_HANDLE secret, unsigned char **value, CK_ULONG *length)
@@ -291,9 +293,8 @@ static CK_RV DeriveKey(CK_SESSION_HANDLE session, CK_MECHANISM_PTR mechanism, CK
 
     CK_ECDH1_DERIVE_PARAMS plain = { CKD_NULL, 0, NULL, params->ulPublicDataLen, params->pPublicData };
     CK_MECHANISM ecdh = { CKM_ECDH1_DERIVE, &plain, sizeof plain };
-    TEMPORARY_SECRET_TEMPLATE(secretTemplate);
     CK_OBJECT_HANDLE secret;
-    CK_RV rv = softhsm->C_DeriveKey(session, &ecdh, baseKey, secretTemplate, sizeof secretTemplate / sizeof *secretTemplate, &secret);
+    CK_RV rv = softhsm->C_DeriveKey(session, &ecdh, baseKey, temporarySecret, TEMPORARY_SECRET_COUNT, &secret);
     unsigned char *z;
     CK_ULONG zLength;
     if (rv != CKR_OK || (rv = TakeSecret(session, secret, &z, &zLength)) != CKR_OK)
@@ -350,7 +351,7 @@ static void AddNumber(CK_ATTRIBUTE *attributes, CK_ULONG *count, CK_ATTRIBUTE_TY
     if (!EVP_PKEY_get_bn_param(privateKey, name, &number))
         return;
     int length = padTo > 0 ? padTo : BN_num_bytes(number);
-    unsigned char *bytes = malloc(length + 1);
+    unsigned char *bytes = OPENSSL_malloc(length + 1);
     BN_bn2binpad(number, bytes, length);
     BN_clear_free(number);
     attributes[(*count)++] = (CK_ATTRIBUTE) { type, bytes, (CK_ULONG)length };
@@ -361,9 +362,8 @@ static CK_RV UnwrapPaddedPkcs8(CK_SESSION_HANDLE session, CK_OBJECT_HANDLE unwra
                                CK_ATTRIBUTE_PTR template, CK_ULONG count, CK_OBJECT_HANDLE_PTR key)
 {
     CK_MECHANISM keyWrap = { CKM_AES_KEY_WRAP, NULL, 0 };
-    TEMPORARY_SECRET_TEMPLATE(secretTemplate);
     CK_OBJECT_HANDLE secret;
-    CK_RV rv = softhsm->C_UnwrapKey(session, &keyWrap, unwrappingKey, wrapped, wrappedLength, secretTemplate, sizeof secretTemplate / sizeof *secretTemplate, &secret);
+    CK_RV rv = softhsm->C_UnwrapKey(session, &keyWrap, unwrappingKey, wrapped, wrappedLength, temporarySecret, TEMPORARY_SECRET_COUNT, &secret);
     unsigned char *padded;
     CK_ULONG paddedLength;
     if (rv != CKR_OK || (rv = TakeSecret(session, secret, &padded, &paddedLength)) != CKR_OK)
@@ -406,10 +406,7 @@ static CK_RV UnwrapPaddedPkcs8(CK_SESSION_HANDLE session, CK_OBJECT_HANDLE unwra
     EVP_PKEY_free(privateKey);
     rv = CreateKey(session, template, count, parts, partCount, key);
     for (CK_ULONG i = 0; i < partCount; i++)
-    {
-        OPENSSL_cleanse(parts[i].pValue, parts[i].ulValueLen);
-        parts[i].type == CKA_EC_PARAMS ? OPENSSL_free(parts[i].pValue) : free(parts[i].pValue);
-    }
+        OPENSSL_clear_free(parts[i].pValue, parts[i].ulValueLen);
     return rv;
 }
 
