@@ -108,6 +108,12 @@ public class SentrixHsmTests : IClassFixture<SentrixHsmFixture>
             Assert.Equal(system.GroupCertificate.RawData, exported[HSM.IdType.GroupHSM].Data);
             Assert.Equal($"SentrixHsmWrap#{serial}", exported[HSM.IdType.WrappingCert].Name);
             Assert.Equal($"SentrixHsmSign#{serial}", exported[HSM.IdType.SigningCert].Name);
+            X509Certificate2 wrap = X509CertificateLoader.LoadCertificate(exported[HSM.IdType.WrappingCert].Data);
+            X509Certificate2 sign = X509CertificateLoader.LoadCertificate(exported[HSM.IdType.SigningCert].Data);
+            SentriXGroups.RetrieveHsmTriple("SentrixHsmSign", out _, out byte[] signPoint, out _);
+            Assert.Equal(($"SentrixHsmWrap#{serial}", $"SentrixHsmSign#{serial}"), (Cn(wrap), Cn(sign)));
+            Assert.Equal(system.WrapKey.ExportRSAPublicKey(), wrap.GetPublicKey());
+            Assert.Equal(signPoint, sign.GetPublicKey());
             Assert.Equal(exported[HSM.IdType.WrappingCert].Data, exported[HSM.IdType.GroupWrappingCert].Data);
             Assert.Equal(exported[HSM.IdType.SigningCert].Data, exported[HSM.IdType.GroupSigningCert].Data);
             Assert.True(_hsm.SaveCertificate(HSM.IdType.GroupHSM, file, exported[HSM.IdType.GroupHSM].Data));

@@ -1103,19 +1103,19 @@ public sealed class HSM
                     saveFileName = _groupId;
                     break;
                 case IdType.WrappingCert:
-                    certificateData = wrapCertData;
+                    certificateData = wrapCertData[4..];
                     saveFileName    = _wrappingKeyId;
                     break;
                 case IdType.SigningCert:
-                    certificateData = signCertData;
+                    certificateData = signCertData[4..];
                     saveFileName    = _signingKeyId;
                     break;
                 case IdType.GroupWrappingCert:
-                    certificateData = wrapCertData;
+                    certificateData = wrapCertData[4..];
                     saveFileName    = _wrappingKeyId;
                     break;
                 case IdType.GroupSigningCert:
-                    certificateData = signCertData;
+                    certificateData = signCertData[4..];
                     saveFileName    = _signingKeyId;
                     break;
                 default:
