@@ -3,7 +3,7 @@
  * It loads Debian's SoftHSM2 and hands every call on to it. Only where SoftHSM2 2.6.1 refuses what the SentriX
  * code asks does it complete the call, with SoftHSM2's own primitives and OpenSSL's libcrypto:
  *   C_GetAttributeValue  CKA_VALUE of an EC public key: the point of CKA_EC_POINT without its OCTET STRING header
- *   C_Sign*              CKM_ECDSA_SHA1..SHA512: the data hashed here, the digest signed with CKM_ECDSA (r||s)
+ *   C_SignInit, C_Sign   CKM_ECDSA_SHA1..SHA512: the data hashed here, the digest signed with CKM_ECDSA (r||s)
  *   C_DeriveKey          CKM_ECDH1_DERIVE with CKD_SHA*_KDF: Z from CKD_NULL, then the ANSI X9.63 KDF
  *   C_UnwrapKey          CKM_RSA_PKCS_OAEP with SHA-2: raw RSA (CKM_RSA_X_509), then OAEP decoding here;
  *                        CKM_AES_KEY_WRAP_PAD in its older meaning, RFC 3394 over PKCS#7-padded PKCS#8
@@ -28,8 +28,8 @@
 static CK_FUNCTION_LIST_PTR softhsm;
 static CK_FUNCTION_LIST module;
 
-/* The open ECDSA-with-hash signing operations: the session and the hash of the data so far. */
-static struct { CK_SESSION_HANDLE session; EVP_MD_CTX *hash; } signings[MAX_SIGNINGS];
+/* The open ECDSA-with-hash signing operations: the session and its hash. */
+static struct { CK_SESSION_HANDLE session; const EVP_MD *digest; } signings[MAX_SIGNINGS];
 static pthread_mutex_t signingsLock = PTHREAD_MUTEX_INITIALIZER;
 
 static const EVP_MD *EcdsaDigest(CK_MECHANISM_TYPE mechanism)
@@ -113,36 +113,6 @@ static CK_RV TakeSecret(CK_SESSION_HANDLE session, CK_OBJECT_HANDLE secret, unsi
     return rv;
 }
 
-static CK_RV GetMechanismList(CK_SLOT_ID slot, CK_MECHANISM_TYPE_PTR list, CK_ULONG_PTR count)
-{
-    CK_ULONG n = 0;
-    CK_RV rv = softhsm->C_GetMechanismList(slot, NULL, &n);
-    if (rv != CKR_OK)
-        return rv;
-    CK_MECHANISM_TYPE all[n + 5];
-    if ((rv = softhsm->C_GetMechanismList(slot, all, &n)) != CKR_OK)
-        return rv;
-    for (CK_MECHANISM_TYPE added = CKM_ECDSA_SHA1; added <= CKM_ECDSA_SHA512; added++)
-    {
-        CK_ULONG i = 0;
-        while (i < n && all[i] != added)
-            i++;
-        if (i == n)
-            all[n++] = added;
-    }
-    if (list != NULL && *count < n)
-        rv = CKR_BUFFER_TOO_SMALL;
-    else if (list != NULL)
-        memcpy(list, all, n * sizeof *all);
-    *count = n;
-    return rv;
-}
-
-static CK_RV GetMechanismInfo(CK_SLOT_ID slot, CK_MECHANISM_TYPE type, CK_MECHANISM_INFO_PTR info)
-{
-    return softhsm->C_GetMechanismInfo(slot, EcdsaDigest(type) ? CKM_ECDSA : type, info);
-}
-
 static CK_RV GetAttributeValue(CK_SESSION_HANDLE session, CK_OBJECT_HANDLE object, CK_ATTRIBUTE_PTR template, CK_ULONG count)
 {
     CK_ULONG asked[count];
@@ -191,23 +161,20 @@ static void EndSigning(CK_SESSION_HANDLE session)
 {
     pthread_mutex_lock(&signingsLock);
     for (int i = 0; i < MAX_SIGNINGS; i++)
-        if (signings[i].hash != NULL && signings[i].session == session)
-        {
-            EVP_MD_CTX_free(signings[i].hash);
-            signings[i].hash = NULL;
-        }
+        if (signings[i].digest != NULL && signings[i].session == session)
+            signings[i].digest = NULL;
     pthread_mutex_unlock(&signingsLock);
 }
 
-static EVP_MD_CTX *FindSigning(CK_SESSION_HANDLE session)
+static const EVP_MD *FindSigning(CK_SESSION_HANDLE session)
 {
-    EVP_MD_CTX *hash = NULL;
+    const EVP_MD *digest = NULL;
     pthread_mutex_lock(&signingsLock);
-    for (int i = 0; i < MAX_SIGNINGS && hash == NULL; i++)
-        if (signings[i].hash != NULL && signings[i].session == session)
-            hash = signings[i].hash;
+    for (int i = 0; i < MAX_SIGNINGS && digest == NULL; i++)
+        if (signings[i].digest != NULL && signings[i].session == session)
+            digest = signings[i].digest;
     pthread_mutex_unlock(&signingsLock);
-    return hash;
+    return digest;
 }
 
 static CK_RV SignInit(CK_SESSION_HANDLE session, CK_MECHANISM_PTR mechanism, CK_OBJECT_HANDLE key)
@@ -221,60 +188,29 @@ static CK_RV SignInit(CK_SESSION_HANDLE session, CK_MECHANISM_PTR mechanism, CK_
     CK_RV rv = softhsm->C_SignInit(session, &ecdsa, key);
     if (rv != CKR_OK)
         return rv;
-    EVP_MD_CTX *hash = EVP_MD_CTX_new();
-    EVP_DigestInit_ex(hash, digest, NULL);
     pthread_mutex_lock(&signingsLock);
     int i = 0;
-    while (i < MAX_SIGNINGS && signings[i].hash != NULL)
+    while (i < MAX_SIGNINGS && signings[i].digest != NULL)
         i++;
     if (i < MAX_SIGNINGS)
-        signings[i].session = session, signings[i].hash = hash;
+        signings[i].session = session, signings[i].digest = digest;
     pthread_mutex_unlock(&signingsLock);
-    if (i == MAX_SIGNINGS)
-    {
-        EVP_MD_CTX_free(hash);
-        return CKR_DEVICE_MEMORY;
-    }
-    return CKR_OK;
+    return i < MAX_SIGNINGS ? CKR_OK : CKR_DEVICE_MEMORY;
 }
 
-/* Signs the digest of what was hashed so far (and the data given) with CKM_ECDSA; a length query keeps the operation. */
-static CK_RV SignDigest(CK_SESSION_HANDLE session, EVP_MD_CTX *hash, CK_BYTE_PTR data, CK_ULONG dataLength, CK_BYTE_PTR signature, CK_ULONG_PTR signatureLength)
+/* An ECDSA-with-hash operation signs the data's digest with CKM_ECDSA; a length query keeps the operation. */
+static CK_RV Sign(CK_SESSION_HANDLE session, CK_BYTE_PTR data, CK_ULONG dataLength, CK_BYTE_PTR signature, CK_ULONG_PTR signatureLength)
 {
+    const EVP_MD *digestType = FindSigning(session);
+    if (digestType == NULL)
+        return softhsm->C_Sign(session, data, dataLength, signature, signatureLength);
     unsigned char digest[EVP_MAX_MD_SIZE];
     unsigned int digestLength;
-    EVP_MD_CTX *copy = EVP_MD_CTX_new();
-    EVP_MD_CTX_copy_ex(copy, hash);
-    EVP_DigestUpdate(copy, data, dataLength);
-    EVP_DigestFinal_ex(copy, digest, &digestLength);
-    EVP_MD_CTX_free(copy);
+    EVP_Digest(data, dataLength, digest, &digestLength, digestType, NULL);
     CK_RV rv = softhsm->C_Sign(session, digest, digestLength, signature, signatureLength);
     if (rv != CKR_BUFFER_TOO_SMALL && !(rv == CKR_OK && signature == NULL))
         EndSigning(session);
     return rv;
-}
-
-static CK_RV Sign(CK_SESSION_HANDLE session, CK_BYTE_PTR data, CK_ULONG dataLength, CK_BYTE_PTR signature, CK_ULONG_PTR signatureLength)
-{
-    EVP_MD_CTX *hash = FindSigning(session);
-    return hash == NULL ? softhsm->C_Sign(session, data, dataLength, signature, signatureLength)
-                        : SignDigest(session, hash, data, dataLength, signature, signatureLength);
-}
-
-static CK_RV SignUpdate(CK_SESSION_HANDLE session, CK_BYTE_PTR part, CK_ULONG partLength)
-{
-    EVP_MD_CTX *hash = FindSigning(session);
-    if (hash == NULL)
-        return softhsm->C_SignUpdate(session, part, partLength);
-    EVP_DigestUpdate(hash, part, partLength);
-    return CKR_OK;
-}
-
-static CK_RV SignFinal(CK_SESSION_HANDLE session, CK_BYTE_PTR signature, CK_ULONG_PTR signatureLength)
-{
-    EVP_MD_CTX *hash = FindSigning(session);
-    return hash == NULL ? softhsm->C_SignFinal(session, signature, signatureLength)
-                        : SignDigest(session, hash, NULL, 0, signature, signatureLength);
 }
 
 static CK_RV DeriveKey(CK_SESSION_HANDLE session, CK_MECHANISM_PTR mechanism, CK_OBJECT_HANDLE baseKey, CK_ATTRIBUTE_PTR template, CK_ULONG count, CK_OBJECT_HANDLE_PTR key)
@@ -430,13 +366,9 @@ CK_RV C_GetFunctionList(CK_FUNCTION_LIST_PTR_PTR list)
         if (getFunctionList == NULL || getFunctionList(&softhsm) != CKR_OK)
             return CKR_GENERAL_ERROR;
         module = *softhsm;
-        module.C_GetMechanismList = GetMechanismList;
-        module.C_GetMechanismInfo = GetMechanismInfo;
         module.C_GetAttributeValue = GetAttributeValue;
         module.C_SignInit = SignInit;
         module.C_Sign = Sign;
-        module.C_SignUpdate = SignUpdate;
-        module.C_SignFinal = SignFinal;
         module.C_DeriveKey = DeriveKey;
         module.C_UnwrapKey = UnwrapKey;
     }
