@@ -161,7 +161,7 @@ static void EndSigning(CK_SESSION_HANDLE session)
 {
     pthread_mutex_lock(&signingsLock);
     for (int i = 0; i < MAX_SIGNINGS; i++)
-        if (signings[i].digest != NULL && signings[i].session == session)
+        if (signings[i].session == session)
             signings[i].digest = NULL;
     pthread_mutex_unlock(&signingsLock);
 }
