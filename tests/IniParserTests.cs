@@ -28,6 +28,7 @@ public class IniParserTests
         Assert.Equal("30", ini["General"]["Timeout"]);
         Assert.Equal(string.Empty, ini["Network"]["Gateway"]);
         Assert.Equal("30", new IniParser(new MemoryStream(Encoding.UTF8.GetBytes(Text))).GetProperty("General", "Timeout"));
+        Assert.Equal("Mask[0]", new IniParser("[General]\nName = Mask[0]\n").GetProperty("General", "Name"));
     }
 
     [Fact]

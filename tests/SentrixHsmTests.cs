@@ -33,6 +33,7 @@ public class SentrixHsmFixture
 /// <summary>The HSM jobs, on the PKCS#11 stand-in over SoftHSM2, each to its result.</summary>
 public class SentrixHsmTests : IClassFixture<SentrixHsmFixture>
 {
+    private const string Module = @"C:\ProgramData\AlbeRo\LumenX\cs_pkcs11_R2_32bit.dll";
     private readonly SentrixHsmFixture _fixture;
     private readonly HSM _hsm = HSM.GetInstance();
 
@@ -211,7 +212,13 @@ public class SentrixHsmTests : IClassFixture<SentrixHsmFixture>
     }
 
     [Fact]
-    public void AFailedLoginLeavesNoSessionBehind()
+    public void TheModuleIsWritableByItsOwnerOnly()
+    {
+        Assert.Equal(UnixFileMode.None, File.GetUnixFileMode(Module) & (UnixFileMode.GroupWrite | UnixFileMode.OtherWrite));
+    }
+
+    [Fact]
+    public void AFailedLoginOrAnAbortedSessionLeavesNoSessionBehind()
     {
         string pin = File.ReadAllText(SentrixSystem.HsmConfigFile);
         _hsm.CloseSession();
@@ -225,6 +232,10 @@ public class SentrixHsmTests : IClassFixture<SentrixHsmFixture>
         {
             File.WriteAllText(SentrixSystem.HsmConfigFile, pin);
         }
+        Assert.NotNull(_hsm.RetrieveHsmData("SentrixHsm", CKO.CKO_PRIVATE_KEY));
+
+        // The module closes the slot's sessions behind the HSM class's back, as an aborted session is.
+        Assert.Equal(CKR.CKR_OK, new Net.Pkcs11Interop.LowLevelAPI80.Pkcs11Library(Module).C_CloseAllSessions(_hsm.OpenSession().GetSessionInfo().SlotId));
         Assert.NotNull(_hsm.RetrieveHsmData("SentrixHsm", CKO.CKO_PRIVATE_KEY));
     }
 }

@@ -26,13 +26,13 @@ namespace AlbeRo.LumenX.Utilities.Parsers
         public int PropertyCount { get; private set; } = 0;
 
         private Dictionary<string, Section> _sectionList;
-        private readonly Regex _sectionRegex = new Regex(@"\[(.*?)\]");
+        private readonly Regex _sectionRegex = new Regex(@"^\s*\[(.*?)\]");
         private readonly Regex _propertyRegex = new Regex(@"\s*(.+?)\s*=\s*(.+)");
         private readonly Regex _propertyEmptyRegex = new Regex(@"\s*(.+?)\s*=");
 
         public IniParser(string input)
         {
-            Init(new MemoryStream(Encoding.ASCII.GetBytes(input)));
+            Init(new MemoryStream(Encoding.UTF8.GetBytes(input)));
         }
 
         public IniParser(Stream file)
@@ -84,7 +84,12 @@ namespace AlbeRo.LumenX.Utilities.Parsers
                     {
                         case LineType.SectionHeader:
                             curSection = CreateNewSection(line ?? string.Empty);
-                            _sectionList.Add(curSection.Name, curSection);
+                            if (!_sectionList.TryAdd(curSection.Name, curSection))
+                            {
+                                // A repeated section goes on adding to the first one of its name.
+                                curSection = _sectionList[curSection.Name];
+                                SectionCount--;
+                            }
                             break;
 
                         case LineType.Property:
@@ -170,14 +175,16 @@ namespace AlbeRo.LumenX.Utilities.Parsers
                     string propValue = propertyValue[0].TrimEnd(); // Remove comments
 
                     section.Properties.Add(match.Groups[1].Value, propValue);
+                    PropertyCount++;
                 }
 
             match = _propertyEmptyRegex.Match(line);
             if (match.Success)
                 if (!section.Properties.ContainsKey(match.Groups[1].Value))
+                {
                     section.Properties.Add(match.Groups[1].Value, string.Empty);
-
-            PropertyCount++;
+                    PropertyCount++;
+                }
         }
     }
 }

@@ -113,7 +113,7 @@ public sealed class HSM
                 File.WriteAllBytes(PKCS11_LIBRARY_PATH, memoryStream.ToArray());
             }
 
-            // Grant access rights for PKCS#11 library to everyone
+            // Grant read and execute rights for PKCS#11 library to everyone
             if(FileSecurityUtility.SetEveryoneAccess(PKCS11_LIBRARY_PATH) == false)
             {
                 throw new UnauthorizedAccessException($"Unable to set access rights to file '{PKCS11_LIBRARY_PATH}'");
@@ -354,8 +354,15 @@ public sealed class HSM
     {
         if(_session != null)
         {
-            _session.Logout();
-            _session.CloseSession();
+            try
+            {
+                _session.Logout();
+                _session.CloseSession();
+            }
+            catch(Pkcs11Exception e) when(e.RV == CKR.CKR_SESSION_HANDLE_INVALID || e.RV == CKR.CKR_SESSION_CLOSED)
+            {
+                // An aborted session has nothing left to log out or close.
+            }
             _session = null;
         }
     }
@@ -441,9 +448,15 @@ public sealed class HSM
         //derive shared secret
         IObjectHandle derivedKey = EcdhDeriveKey(session, hsmDataKey, dsxObject.DataDecryptPublicKey, SentrixPki.StretchSalt(dsxObject.FieldName), "secretKey");
 
-        byte[] data = AesDecrypt(session, derivedKey, dsxObject.Data);
-        session.DestroyObject(derivedKey);
-        return data;
+        try
+        {
+            byte[] data = AesDecrypt(session, derivedKey, dsxObject.Data);
+            return data;
+        }
+        finally
+        {
+            session.DestroyObject(derivedKey);
+        }
     }
 
     public IObjectHandle UnwrapHsmKey(ISession session, byte[] wrappedKeyBytes, string keyLabel = "SentrixHsmWrap")
@@ -627,6 +640,7 @@ public sealed class HSM
                         asymKeyTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_DERIVE, true));
 
                         unwrappedKeyHandle = session.UnwrapKey(session.Factories.MechanismFactory.Create(CKM.CKM_AES_KEY_WRAP_PAD), ephKeyAes, wrappingAesKey, asymKeyTemplate);
+                        session.DestroyObject(ephKeyAes);
                     }
                 }
                 else

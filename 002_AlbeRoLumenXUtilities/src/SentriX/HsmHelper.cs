@@ -875,7 +875,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                 }
 
                 //  1) Read the key algorithm OID - for EC, RSA or AES
-                if (CheckKeyAlgorithm(keyStructureSequence, out keyAlg, out keyParams) == KeyType.UnknownType)
+                if (CheckKeyAlgorithm(keyStructureSequence, out keyAlg, out keyParams) <= KeyType.UnknownType)
                 {
                     errorString = "Unrecognized wrapped key algorithm";
                     errorThrow = true;
