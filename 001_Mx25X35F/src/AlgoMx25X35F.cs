@@ -478,7 +478,11 @@ namespace Mx25X35F
             SQspiCommandParameters cmdPars = new SQspiCommandParameters("Read Security Register", 0x2B, 1, 0, 1, 0, 0, 0);
             // Reads one byte from the security register. Bit 7 selects individual block protection
             // instead of the BP bits.
-            _api.ReadDataFifo(cmdPars, 0, 1, 1, out byte[] response);
+            AlgoApi.spiApiResponse resp = _api.ReadDataFifo(cmdPars, 0, 1, 1, out byte[] response);
+            if (resp.Fail)
+            {
+                throw new ViperException(ErrorCodes.CantReadDevice, $"Fail to Read Security Register - " + resp.ResponseString);
+            }
 
             // In block-protection mode (bit 7 clear) nothing is sent here, and the BP bits are
             // left to the status register clear that runs after this.
@@ -739,9 +743,10 @@ namespace Mx25X35F
                     }
                 }
 
-                // This compares the whole low byte. Only exactly 0xBF is taken as lock-down, and
-                // then no unlock commands are sent.
-                if ((lockRegister[0]) == 0xBF)
+                // Bit 6 (SPBLKDN) at 0 is lock-down, and then no unlock commands are sent. In
+                // password protection mode (bit 2 at 0) bit 6 reads 0 until the password unlock
+                // above, so there it is not taken as lock-down.
+                if ((lockRegister[0] & 0x44) == 0x04)
                 {
                     throw new ViperException(ErrorCodes.SecurityRegisterBusy, " Unable to Clear Solid Protection Bits - Device is in SPB Lock Down");
                 }

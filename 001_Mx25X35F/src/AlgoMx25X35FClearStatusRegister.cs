@@ -64,15 +64,26 @@ namespace Mx25X35F
 			}
 
 			cmdParms = new SQspiCommandParameters("Read Security Register", 0x2B, 1, 0, 1, 0, 0, 0);
-			// The result of this read is not checked, so responseData[0] is used as returned.
 			var returnResponse = _api.ReadDataFifo(cmdParms, 0, 1, 1, out byte[] responseData);
+			if (returnResponse.Fail)
+			{
+				throw new ViperException(ErrorCodes.ERR_SPI_READ_ERROR, "Fail to Read Security Register - " + returnResponse.ResponseString);
+			}
 			if ((responseData[0] & 0x80) == 0x80)
 			{
 				_statusRegOtpBitMask = 0x43;
 			}
+			else
+			{
+				_statusRegOtpBitMask = 0xFF;
+			}
 
 			cmdParms = new SQspiCommandParameters("Read Status Register", 0x05, 1, 0, 1, 0, 0, 0);
 			var resp1Return = _api.ReadDataFifo(cmdParms, 0, 1, 1, out byte[] resp1ResponseData);
+			if (resp1Return.Fail)
+			{
+				throw new ViperException(ErrorCodes.ERR_SPI_READ_ERROR, "Fail to Read Status Register - " + resp1Return.ResponseString);
+			}
 			Logger.Info(_api.CreateStringFromBuffer("Status Register value from device: ", resp1ResponseData));
 
 			// Status 0xBC with settings mask 0xFF and OTP mask 0x43 gives 0x00, which matches the

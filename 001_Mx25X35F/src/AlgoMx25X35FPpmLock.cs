@@ -126,6 +126,10 @@ namespace Mx25X35F
         {
             var readReg = new SQspiCommandParameters("Read Lock Register", _readLockRegCommand, 1, 0, 1, 0, 0, 0);
             var apiResponseReadReg = _api.ReadDataFifo(readReg, 0, 1, 0x2, out byte[] receiveReg);
+            if (apiResponseReadReg.Fail)
+            {
+                throw new ViperException(ErrorCodes.ERR_SPI_READ_ERROR, "Fail to Read Lock Register - " + apiResponseReadReg.ResponseString);
+            }
             Logger.Info($"Lock Register: {receiveReg[1]:X2} {receiveReg[0]:X2}");
             // Bit 0x40 of the lock byte can read back differently because the status register uses
             // it. So when the byte with 0x40 forced on equals 0xFB, 0x40 is ignored and the byte
@@ -292,6 +296,10 @@ namespace Mx25X35F
         {
             var readReg = new SQspiCommandParameters("Read Lock Register", _readLockRegCommand, 1, 0, 1, 0, 0, 0);
             var apiResponseReadReg = _api.ReadDataFifo(readReg, 0, 1, 0x2, out byte[] receiveReg);
+            if (apiResponseReadReg.Fail)
+            {
+                throw new ViperException(ErrorCodes.ERR_SPI_READ_ERROR, "Fail to Read Lock Register - " + apiResponseReadReg.ResponseString);
+            }
             Logger.Info($"Lock Register: {receiveReg[1]:X2} {receiveReg[0]:X2}");
             // Unlike the lock-down variant, all eight bits of the low byte must match exactly.
             if ((byte)LockRegister != receiveReg[0])

@@ -252,8 +252,12 @@ namespace Mx25X35F
 			for (int i = 0; i < Regions.Length; i++)
 			{
 				long address = GetAddressFromRegionIndex(i);
-				// The read response is not checked here. Only the returned byte is compared.
-				_apiV04.ReadDataFifo(_readSPB, (uint)address, 1, 1, out byte[] returnBuffer);
+				var readResponse = _apiV04.ReadDataFifo(_readSPB, (uint)address, 1, 1, out byte[] returnBuffer);
+				if (readResponse.Fail)
+				{
+					// Failure
+					throw new ViperException(ErrorCodes.SPIAlgo_RegisterReadFailed, $"Fail to Read Solid Protection Bits - {readResponse.ResponseString}");
+				}
 				if (returnBuffer[0] != Regions[i])
 				{
 					// Failure
@@ -299,13 +303,23 @@ namespace Mx25X35F
 		{
 			// Index 0 seeds the first run, so the loop starts at 1. Runs of equal values are
 			// logged as one range.
-			_apiV04.ReadDataFifo(_readSPB, (uint)GetAddressFromRegionIndex(0), 1, 1, out byte[] returnBuffer);
+			var readResponse = _apiV04.ReadDataFifo(_readSPB, (uint)GetAddressFromRegionIndex(0), 1, 1, out byte[] returnBuffer);
+			if (readResponse.Fail)
+			{
+				// Failure
+				throw new ViperException(ErrorCodes.SPIAlgo_RegisterReadFailed, $"Fail to Read Solid Protection Bits - {readResponse.ResponseString}");
+			}
 			byte regionValue = returnBuffer[0];
 			int rangeStart = 0;
 
 			for (int i = 1; i < _numberOfSpbRegisters; i++)
 			{
-				_apiV04.ReadDataFifo(_readSPB, (uint)GetAddressFromRegionIndex(i), 1, 1, out returnBuffer);
+				readResponse = _apiV04.ReadDataFifo(_readSPB, (uint)GetAddressFromRegionIndex(i), 1, 1, out returnBuffer);
+				if (readResponse.Fail)
+				{
+					// Failure
+					throw new ViperException(ErrorCodes.SPIAlgo_RegisterReadFailed, $"Fail to Read Solid Protection Bits - {readResponse.ResponseString}");
+				}
 
 				// On the last index the open run is flushed. If the final value differs, it is
 				// logged as a range of its own.
