@@ -87,6 +87,10 @@ namespace Mx25X35F
 			{
 				_statusRegOtpBitMask = 0x43;
 			}
+			else
+			{
+				_statusRegOtpBitMask = 0xFF;
+			}
 
 			cmdParms = new SQspiCommandParameters("Read Status Register", 0x05, 1, 0, 1, 0, 0, 0);
 			var resp1Return = _api.ReadDataFifo(cmdParms, 0, 1, 1, out byte[] resp1ResponseData);

@@ -51,9 +51,8 @@ namespace Mx25X35F.AlgoMx66U1G9xG
             {
                 throw new ViperException(AlgoFoundation.ErrorCodes.READ_FAIL, "Fail to Read Lock Register - " + getLockRegState.ResponseString);
             }
-            // Only this exact value counts as lock-down. A low byte that has SPBLKDN at 0 along
-            // with other bits cleared does not match.
-            if ((readLockState[0]) == 0xBF)            // 0xBF = 0b10111111 - SPBLKDN: 0 - Freeze SPB, locked state, unchangeable
+            // SPBLKDN (bit 6) at 0 is lock-down, whatever the other bits of the low byte.
+            if ((readLockState[0] & 0x40) == 0x00)     // 0x40 = 0b01000000 - SPBLKDN: 0 - Freeze SPB, locked state, unchangeable
             {
                 throw new ViperException(AlgoFoundation.ErrorCodes.DEVICE_LOCKED, "Fail to Clear SPB - Device is in SPB Lock Down");
             }
