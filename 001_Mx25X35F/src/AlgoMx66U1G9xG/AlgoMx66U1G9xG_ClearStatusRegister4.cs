@@ -73,7 +73,8 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                         
             // Read Status Register 1 
             cmd = new SQspiCommandParameters("Read Status Register 1", (uint)Commands.RDSR1_05H, 1, 0, 1, 0, 0, 0);
-            _api.ReadDataFifo(cmd, 0x00, 1, 1, out byte[] readStatusRegister1Data);
+            response = _api.ReadDataFifo(cmd, 0x00, 1, 1, out byte[] readStatusRegister1Data);
+            if (response.Fail) { throw new ViperException(ErrorCodes.VerifyFailed, " Failed to read Status Register 1 - Status: " + response.ResponseValue.ToString("X") + "  "); }
             // Only bits kept by StatusRegisterMask4[0] are compared. The message shows the raw
             // byte, so Actual may differ from Expected in masked bits even when those bits were
             // ignored.
@@ -90,7 +91,8 @@ namespace Mx25X35F.AlgoMx66U1G9xG
 
             // Read Status Register 2
             cmd = new SQspiCommandParameters("Read Status Register 2", (uint)Commands.RDSR2_35H, 1, 0, 1, 0, 0, 0);
-            _api.ReadDataFifo(cmd, 0x00, 1, 1, out byte[] readStatusRegister2Data);
+            response = _api.ReadDataFifo(cmd, 0x00, 1, 1, out byte[] readStatusRegister2Data);
+            if (response.Fail) { throw new ViperException(ErrorCodes.VerifyFailed, " Failed to read Status Register 2 - Status: " + response.ResponseValue.ToString("X") + "  "); }
             // Worked example: read 0x38, both masks 0xFF, gives 0x38 & 0xC7 = 0x00, which matches
             // a clear value of 0x00.
             if (_statusRegClearValue2 != (readStatusRegister2Data[0] & _statusRegOtpBitMask & _parms.StatusRegisterMask4[1]))
@@ -106,7 +108,8 @@ namespace Mx25X35F.AlgoMx66U1G9xG
 
             // Read Status Register 3
             cmd = new SQspiCommandParameters("Read Status Register 3", (uint)Commands.RDSR3_15H, 1, 0, 1, 0, 0, 0);
-            _api.ReadDataFifo(cmd, 0x00, 1, 1, out byte[] readStatusRegister3Data);
+            response = _api.ReadDataFifo(cmd, 0x00, 1, 1, out byte[] readStatusRegister3Data);
+            if (response.Fail) { throw new ViperException(ErrorCodes.VerifyFailed, " Failed to read Status Register 3 - Status: " + response.ResponseValue.ToString("X") + "  "); }
             if (_statusRegClearValue3 != (readStatusRegister3Data[0] & _parms.StatusRegisterMask4[2]))
             {
                 throw new ViperException(ErrorCodes.VerifyFailed, $"Status Register 3 - Expected:0x{_statusRegClearValue3:X} - Actual:0x{readStatusRegister3Data[0]:X} ");
@@ -120,7 +123,8 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                         
             // Read Status Register 4
             cmd = new SQspiCommandParameters("Read Status Register 4", (uint)Commands.RDSR4_BEH, 1, 0, 1, 0, 0, 0);
-            _api.ReadDataFifo(cmd, 0x00, 1, 1, out byte[] readStatusRegister4Data);
+            response = _api.ReadDataFifo(cmd, 0x00, 1, 1, out byte[] readStatusRegister4Data);
+            if (response.Fail) { throw new ViperException(ErrorCodes.VerifyFailed, " Failed to read Status Register 4 - Status: " + response.ResponseValue.ToString("X") + "  "); }
             if (_statusRegClearValue4 != (readStatusRegister4Data[0] & _parms.StatusRegisterMask4[3]))
             {
                 throw new ViperException(ErrorCodes.VerifyFailed, $"Status Register 4 - Expected:0x{_statusRegClearValue4:X} - Actual:0x{readStatusRegister4Data[0]:X} ");
@@ -128,9 +132,8 @@ namespace Mx25X35F.AlgoMx66U1G9xG
 
             //Enter 4 Byte Address Mode
             cmd = new SQspiCommandParameters("Enter 4-Byte Mode", (uint)Commands.EN4B_B7H, 1, 0, 0, 0, 0, 0);
-            // The response is not checked here, so a failed 4-byte mode entry does not stop this
-            // step.
-            _api.WriteCmdFifoData(cmd, 0x00, new byte[0], false, false);
+            response = _api.WriteCmdFifoData(cmd, 0x00, new byte[0], false, false);
+            if (response.Fail) { throw new ViperException(ErrorCodes.VerifyFailed, " Failed to enter 4-Byte Mode - Status: " + response.ResponseValue.ToString("X") + "  "); }
 
             Logger.Info($"Enter 4-Byte Mode Complete");
 

@@ -108,8 +108,8 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                     
                     //The lock register is only reported when WPS=1
                     var readStatusRegCmd = new AlgoApi.SQspiCommandParameters("Read Status Register 3", (uint)Commands.RDSR3_15H, 1, 0, 1, 0, 0, 0);
-                    // This response is not checked; only the lock register read above can throw.
                     response = _api.ReadDataFifo(readStatusRegCmd, 0x00, 1, 1, out byte[] readStatusRegisterData3);
+                    if (response.Fail) { throw new ViperException(ErrorCodes.LockLockFailed, "Fail to Read Status Register 3 - " + response.ResponseString); }
 
                     // Bit 0x04 of status register 3 is WPS, the same bit Validate checks in the
                     // reference value.

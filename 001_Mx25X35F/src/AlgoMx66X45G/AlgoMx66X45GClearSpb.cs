@@ -95,6 +95,8 @@ namespace Mx25X35F.AlgoMx66X45G
                 // The lock register is read to find out whether password protection mode is
                 // active.
                 res = _api.ReadDataFifo(readLockRegister, 0, 1, 1, out cmdResponse);
+                if (res.Fail)
+                    throw new ViperException(ErrorCodes.DEVICE_COMMUNICATION_FAIL, $"Read Lock Register Error - !!! Value: {res.ResponseValue}");
                 
                 // True only when bit 2 is 0, that is, password protection mode lock is enabled.
                 // Example: 0xFB | 0xFB = 0xFB matches, while 0xFF does not.
@@ -133,6 +135,8 @@ namespace Mx25X35F.AlgoMx66X45G
 
                     // The lock register is read again to confirm that the unlock took effect.
                     res = _api.ReadDataFifo(readLockRegister, 0, 1, 1, out cmdResponse);
+                    if (res.Fail)
+                        throw new ViperException(ErrorCodes.DEVICE_COMMUNICATION_FAIL, $"Read Lock Register Error - !!! Value: {res.ResponseValue}");
                     
                     // True only when bit 6 (SPBLKDN) is 0 after the unlock. The job then stops,
                     // because the SPBs could not be cleared.

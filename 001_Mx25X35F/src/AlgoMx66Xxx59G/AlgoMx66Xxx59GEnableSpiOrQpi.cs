@@ -60,9 +60,9 @@ namespace Mx25X35F.AlgoMx66Xxx59G
                 enableQuadMode1 = new SQspiCommandParameters("Disable Quad Mode", 0xF5, 0x04, 0x04, 0x04, 0x00, 0x00, 0x00, 0x05, 0x06, 0xFE, 0x00, 0xFF);
             }
 
-            // Unlike the other steps, the response here is not checked, so a failed mode switch
-            // only shows up in the logged status value.
-            _api.WriteCmdFifoData(enableQuadMode1, 0, new byte[] { }, false, false);
+            spiApiResponse response = _api.WriteCmdFifoData(enableQuadMode1, 0, new byte[] { }, false, false);
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.StandardAlgorithmFailExecute, "Activate or Deactivate Quad Mode Error - !!! - Value: " + response.ResponseString);
 
             SQspiCommandParameters readStatusReg = new SQspiCommandParameters("Read Status Register", 0x05, 0x01, 0x01, 0x01, 0, 0, 0);
             // The status read is only logged and never compared, so this step does not fail on an
