@@ -173,7 +173,7 @@ namespace Mx25X35F.AlgoMx66X45G
             Logger.Info("   DUT{0}  **** OTP Read Operation **** - Length:0x{1:X}, NumOfSlice:0x{2:X}, SliceOffset:{3:X} ", _parms.DutId, dataSlice.Length, dataSlice.NumberOfSlices, dataSlice.SliceOffset);
       
             // Each Read call enters the secured OTP area and exits it again. A failure at any step
-            // throws, and the later steps are then not run.
+            // throws, and the later steps are then not run, but a failed read still exits the area.
             SQspiCommandParameters mtp_cmd = new SQspiCommandParameters("Enter Secured OTP", 0xB1, 1, 1, 1, 0, 0, 0);
             spiApiResponse resp = _api.WriteCmdFifoData(mtp_cmd, 0, new byte[0], false, false);
 
@@ -189,6 +189,7 @@ namespace Mx25X35F.AlgoMx66X45G
 
             if (resp.Fail)
             {
+                _api.WriteCmdFifoData(new SQspiCommandParameters("Exit Secured OTP", 0xC1, 1, 1, 1, 0, 0, 0), 0, new byte[0], false, false);
                 throw new ViperException(ErrorCodes.DeviceReadError, " Failed to read secured OTP area - Status: " + resp.ResponseString);
             }
             

@@ -57,16 +57,21 @@ namespace Mx25X35F.AlgoMx66Xxx59G
             // before it is stored.
             response = _api.ReadDataFifo(readSecOtp, 0, 1, 1024, out byte[] data);
             if (response.Fail)
+            {
+                _api.WriteCmdFifoData(new SQspiCommandParameters("Exit Secured OTP", 0xC1, 0x01, 0x01, 0x01, 0x00, 0x00, 0x00, 0x05, 0x06, 0xFE, 0x00, 0xFF), 0, new byte[] { }, false, false);
                 throw new ViperException(ErrorCodes.StandardAlgorithmFailToResetDevice, "Read OTP Error - !!! - Value: " + response.ResponseString);
+            }
 
             if (data.Length != 1024)
+            {
+                _api.WriteCmdFifoData(new SQspiCommandParameters("Exit Secured OTP", 0xC1, 0x01, 0x01, 0x01, 0x00, 0x00, 0x00, 0x05, 0x06, 0xFE, 0x00, 0xFF), 0, new byte[] { }, false, false);
                 throw new ViperException(ErrorCodes.StandardAlgorithmFailToResetDevice, $"Read OTP Error - Unexpected length of data - Expected: 1024, Actual: {data.Length}");
+            }
 
             // The full OTP contents become the unique ID, and the array is kept by reference.
             _parms.UniqueId = data;
 
-            // Exits the OTP area. If the read above throws, this is skipped and the device stays
-            // in secured OTP mode.
+            // Exits the OTP area. A failed read above exits it before it throws.
             SQspiCommandParameters exitSecOtp = new SQspiCommandParameters("Exit Secured OTP", 0xC1, 0x01, 0x01, 0x01, 0x00, 0x00, 0x00, 0x05, 0x06, 0xFE, 0x00, 0xFF);
             response = _api.WriteCmdFifoData(exitSecOtp, 0, new byte[] { }, false, false);
             if (response.Fail)
