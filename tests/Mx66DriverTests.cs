@@ -136,6 +136,19 @@ public class Mx66DriverTests
     }
 
     [Fact]
+    public void X45GWritesTheDeviceModeOfTheCurrentSettingsToTheNextPart()
+    {
+        HostRun set = Run(X45G, "--set DeviceMode=StrOpiDeviceMode");
+        var registers = set.Driver.PostRegionOperations.OfType<Mx25X35F.AlgoMx66X45G.AlgoMx66X45GStatusAndConfigs>().Single();
+        registers.DeviceMode = Mx25X35F.AlgoMx66X45G.AlgoMx66X45GStatusAndConfigs.ConfigRegister2ModeValue.DefaultDeviceMode;
+        set.Fpga.ConfigurationRegister2 = 0xFF;
+        set.Driver.PowerUp.Run();
+
+        registers.Run();
+        Assert.Equal(0xFF, set.Fpga.ConfigurationRegister2);
+    }
+
+    [Fact]
     public void FastBootRegisterIsSetAndVerifiedAndTakesFourBytes()
     {
         HostRun set = Run(X45G, "--set FastBootRegister=FFFF00F9");

@@ -149,6 +149,7 @@ namespace Mx25X35F.AlgoMx66X45G
                             throw new ViperException(ErrorCodes.NotSupported, "Read Configuration Register 2 Error !!! - Value: " + resp.ResponseString);
 
                         // validate the parameter DeviceMode with Configuration Register 2
+                        _ConfigRegister2 = 0xFF;
                         if (DeviceMode != ConfigRegister2ModeValue.DefaultDeviceMode)
                         {
                             // A selected mode is accepted only if the device still reads the
