@@ -157,6 +157,14 @@ public class Mx66DriverTests
         Assert.True(Run(X45G, "--job 1 --set FastBootRegister=FFFF00F9", set.Fpga).Passed);
         Assert.Equal(ErrorCodes.ERR_EEPROM_READ_FAILED, Run(X45G, "--job 1", set.Fpga).Failure.ErrorCode);
 
+        // A read the part refuses (its supply is off after the job) stops the verify and the read-back alike.
+        var fastBoot = set.Driver.PostRegionOperations.OfType<Mx25X35F.AlgoMx25X35FFastBootRegister>().Single();
+        set.Driver.JobProcessEnum = JobProcess.Verify;
+        set.Driver.ConstructOperationQueue(ExecutionFlowType.Unit, null);
+        Assert.Contains("Failed to read FastBoot Register", Assert.Throws<ViperExceptions.ViperException>(fastBoot.Run).Message);
+        set.Driver.ConstructOperationQueue(ExecutionFlowType.Software, new[] { 0 });
+        Assert.Contains("Failed to read FastBoot Register", Assert.Throws<ViperExceptions.ViperException>(fastBoot.Run).Message);
+
         HostRun threeBytes = Run(X45G, "--set FastBootRegister=FFFF00");
         Assert.True(threeBytes.ValidationFailed);
         Assert.Contains("must be 4 bytes", Assert.Single(threeBytes.Errors).Message);

@@ -97,6 +97,11 @@ namespace Mx25X35F
                 case JobOperation.Read:
                     cmdParms = new SQspiCommandParameters("Read FastBoot Register", 22, 1, 0, 1, 0, 0, 0);
                     var retResp3 = _api.ReadDataFifo(cmdParms, 0, 1, 4, out byte[] responseData);
+                    if (retResp3.Fail)
+                    {
+                        throw new ViperException(ErrorCodes.ERR_EEPROM_READ_FAILED,
+                            $" Failed to read FastBoot Register - Status:0x{retResp3.ResponseValue:X8} - {retResp3.ResponseString}  ");
+                    }
                     Logger.Info(_api.CreateStringFromBuffer("FastBoot Register values from device: ", responseData));
                     // The read value replaces the configured one, so a following verify compares
                     // against what the master device held.
@@ -109,6 +114,11 @@ namespace Mx25X35F
 		{
 			var cmdParms = new SQspiCommandParameters("Read FastBoot Register", 22, 1, 0, 1, 0, 0, 0);
 			var retResp3 = _api.ReadDataFifo(cmdParms, 0, 1, 4, out byte[] responseData);
+			if (retResp3.Fail)
+			{
+				throw new ViperException(ErrorCodes.ERR_EEPROM_READ_FAILED,
+					$" Failed to read FastBoot Register - Status:0x{retResp3.ResponseValue:X8} - {retResp3.ResponseString}  ");
+			}
 			Logger.Info(_api.CreateStringFromBuffer("FastBoot Register values from device: ", responseData));
 			// SequenceEqual also fails if FastBootRegister is not four bytes long, since the
 			// device read always returns four.
