@@ -115,6 +115,15 @@ public class Mx77DriverTests
         HostRun refused = Run(X25650F, $"--bce 3 --regions 0,1 {Images}", locked);
         Assert.Equal(ErrorCodes.DeviceProtected, refused.Failure.ErrorCode);
         Assert.Equal(new[] { "Power Up", "Device ID Check" }, refused.Steps);
+
+        // A read of a part that also shows bit 0 leaves nothing behind for a verify on the same driver.
+        locked.Security |= 0x01;
+        HostRun read = Run(X25650F, $"--flow Software --regions 0,1 {Images} --set LockDownSecuredOtp=true", locked);
+        Assert.True(read.Passed);
+        read.Driver.JobProcessEnum = JobProcess.Verify;
+        read.Driver.ConstructOperationQueue(ExecutionFlowType.Unit, null);
+        read.Driver.PowerUp.Run();
+        read.Driver.PostRegionOperations.OfType<Mx25X35F.AlgoMx77Xxx50F.AlgoMx77Xxx50FSecurityRegister>().Single().Run();
     }
 
     [Fact]

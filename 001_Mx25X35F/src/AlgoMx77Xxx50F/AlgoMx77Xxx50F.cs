@@ -255,6 +255,8 @@ namespace Mx25X35F.AlgoMx77Xxx50F
 
 		public void Run()
 		{
+			// The expected value starts again from zero on every run.
+			_securityReg = 0;
 			switch ((JobOperation)_parms.JobOperation)
 			{
 				case JobOperation.Program:
@@ -288,9 +290,8 @@ namespace Mx25X35F.AlgoMx77Xxx50F
 				case JobOperation.Read:
 					apiResponseDetails responseDetails = _api.ReadSpecialData(_readSecurityRegCommand, 1, 10, 0);
 					Logger.Info($"{_api.CreateStringFromBuffer("Read - Security Register: ", responseDetails.ResponseData)}");
-					// Reads the device value without checking it and keeps it in _securityReg. A
-					// later Program or Verify run on the same instance ORs into that value, not
-					// into zero.
+					// Reads the device value without checking it and keeps it in _securityReg
+					// until the next run.
 					_securityReg = responseDetails.ResponseData[0];
 					break;
 			}
