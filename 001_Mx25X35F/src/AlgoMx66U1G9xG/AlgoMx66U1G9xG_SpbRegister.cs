@@ -110,8 +110,11 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                     instrLength: 1,
                     dataLength: 1);
 
-                    // The status read's result is not checked before data[0] is used.
                     sr = _apiV04.ReadDataFifo(readCommand, 0, 1, 1, out byte[] data);
+                    if (sr.Fail)
+                    {
+                        throw new ViperException(ErrorCodes.READ_FAIL, "Fail to Read Status Register 3 - " + sr.ResponseString);
+                    }
 
                     // Check WPS Bit
                     if ((data[0] & 0x04) == 0x04) // Bit 2 set for WPS
@@ -143,6 +146,10 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                     numOfPages: 1,
                     sliceSize: 1,
                     readData: out byte[] buf);
+                if (sr.Fail)
+                {
+                    throw new ViperException(ErrorCodes.READ_FAIL, "Fail to Read Solid Protection Bits - " + sr.ResponseString);
+                }
                 // A single mismatch stops the check. Registers after it are not read.
                 if (buf[0] != Regions[i])
                 {
@@ -196,6 +203,10 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 numOfPages: 1,
                 sliceSize: 1,
                 readData: out byte[] data);
+            if (sr.Fail)
+            {
+                throw new ViperException(ErrorCodes.READ_FAIL, "Fail to Read Solid Protection Bits - " + sr.ResponseString);
+            }
 
             // The run starts at register 0. Each read value is compared with the value that opened
             // the current run.
@@ -211,6 +222,10 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                     numOfPages: 1,
                     sliceSize: 1,
                     readData: out data);
+                if (sr.Fail)
+                {
+                    throw new ViperException(ErrorCodes.READ_FAIL, "Fail to Read Solid Protection Bits - " + sr.ResponseString);
+                }
 
                 // Just read the last one and fall out of loop
                 if (i == _numberOfSpbRegisters - 1)
