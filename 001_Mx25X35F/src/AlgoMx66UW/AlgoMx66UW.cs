@@ -179,7 +179,7 @@ namespace Mx25X35F.AlgoMx66UW
                 ConfigurationRegisterMask = 0x08,
                 ConfigurationRegister2Mask = 0x0B,
                 SecurityRegisterMask = 0x82,
-                FastBootRegisterMask = new byte[] { 0xFF, 0xFF, 0xFF, 0xF8 },
+                FastBootRegisterMask = new byte[] { 0xFF, 0xFF, 0xFF, 0xF7 },
                 LockRegisterMask = 0x44,
             };
             var userRegionProperties = new Dictionary<string, string>();

@@ -229,7 +229,7 @@ namespace Mx25X35F.AlgoMx66X45G
             parameters.ConfigurationRegister2Mask = 0x0B;
             // 0x82 covers security register bits 7 (WPSEL) and 1 (LDSO).
             parameters.SecurityRegisterMask = 0x82;
-            parameters.FastBootRegisterMask = new byte[] { 0xFF, 0xFF, 0xFF, 0xF8 };
+            parameters.FastBootRegisterMask = new byte[] { 0xFF, 0xFF, 0xFF, 0xF7 };
             // 0x44 covers lock register bits 6 (SPBLKDN) and 2 (Password Protection Mode Lock).
             parameters.LockRegisterMask = 0x44;
             // Parameters must be assigned before the regions and operations below are built,
