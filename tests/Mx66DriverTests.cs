@@ -136,6 +136,19 @@ public class Mx66DriverTests
     }
 
     [Fact]
+    public void X45GWritesTheDeviceModeOfTheCurrentSettingsToTheNextPart()
+    {
+        HostRun set = Run(X45G, "--set DeviceMode=StrOpiDeviceMode");
+        var registers = set.Driver.PostRegionOperations.OfType<Mx25X35F.AlgoMx66X45G.AlgoMx66X45GStatusAndConfigs>().Single();
+        registers.DeviceMode = Mx25X35F.AlgoMx66X45G.AlgoMx66X45GStatusAndConfigs.ConfigRegister2ModeValue.DefaultDeviceMode;
+        set.Fpga.ConfigurationRegister2 = 0xFF;
+        set.Driver.PowerUp.Run();
+
+        registers.Run();
+        Assert.Equal(0xFF, set.Fpga.ConfigurationRegister2);
+    }
+
+    [Fact]
     public void FastBootRegisterIsSetAndVerifiedAndTakesFourBytes()
     {
         HostRun set = Run(X45G, "--set FastBootRegister=FFFF00F9");
@@ -143,6 +156,14 @@ public class Mx66DriverTests
         Assert.Equal(new byte[] { 0xFF, 0xFF, 0x00, 0xF9 }, set.Fpga.FastBoot);
         Assert.True(Run(X45G, "--job 1 --set FastBootRegister=FFFF00F9", set.Fpga).Passed);
         Assert.Equal(ErrorCodes.ERR_EEPROM_READ_FAILED, Run(X45G, "--job 1", set.Fpga).Failure.ErrorCode);
+
+        // A read the part refuses (its supply is off after the job) stops the verify and the read-back alike.
+        var fastBoot = set.Driver.PostRegionOperations.OfType<Mx25X35F.AlgoMx25X35FFastBootRegister>().Single();
+        set.Driver.JobProcessEnum = JobProcess.Verify;
+        set.Driver.ConstructOperationQueue(ExecutionFlowType.Unit, null);
+        Assert.Contains("Failed to read FastBoot Register", Assert.Throws<ViperExceptions.ViperException>(fastBoot.Run).Message);
+        set.Driver.ConstructOperationQueue(ExecutionFlowType.Software, new[] { 0 });
+        Assert.Contains("Failed to read FastBoot Register", Assert.Throws<ViperExceptions.ViperException>(fastBoot.Run).Message);
 
         HostRun threeBytes = Run(X45G, "--set FastBootRegister=FFFF00");
         Assert.True(threeBytes.ValidationFailed);
