@@ -136,7 +136,7 @@ public class Mx66DriverTests
     }
 
     [Fact]
-    public void X45GWritesTheDeviceModeOfTheCurrentSettingsToTheNextPart()
+    public void X45GAndUwWriteTheDeviceModeOfTheCurrentSettingsToTheNextPart()
     {
         HostRun set = Run(X45G, "--set DeviceMode=StrOpiDeviceMode");
         var registers = set.Driver.PostRegionOperations.OfType<Mx25X35F.AlgoMx66X45G.AlgoMx66X45GStatusAndConfigs>().Single();
@@ -146,6 +146,15 @@ public class Mx66DriverTests
 
         registers.Run();
         Assert.Equal(0xFF, set.Fpga.ConfigurationRegister2);
+
+        HostRun uw = Run(Uw, "--set DeviceMode=StrOpiDeviceMode");
+        var uwRegisters = uw.Driver.PostRegionOperations.OfType<Mx25X35F.AlgoMx66UW.AlgoMx66UWStatusAndConfigs>().Single();
+        uwRegisters.DeviceMode = Mx25X35F.AlgoMx66UW.AlgoMx66UWStatusAndConfigs.ConfigRegister2ModeValue.DefaultDeviceMode;
+        uw.Fpga.ConfigurationRegister2 = 0xFF;
+        uw.Driver.PowerUp.Run();
+
+        uwRegisters.Run();
+        Assert.Equal(0xFF, uw.Fpga.ConfigurationRegister2);
     }
 
     [Fact]

@@ -120,6 +120,7 @@ namespace Mx25X35F.AlgoMx66UW
                                                        + " - Value: " + rsp.ResponseString);
                     }
 
+                    _ConfigRegister2 = 0xFF;
                     // The mode check applies only when a non-default mode is requested. Low bits
                     // 11 mean the mode was never changed. Any other value must already match the
                     // request, because a programmed mode cannot be changed.
