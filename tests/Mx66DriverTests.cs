@@ -135,26 +135,20 @@ public class Mx66DriverTests
         Assert.Contains("Usable bit Mask:0x3C", Assert.Single(outsideMask.Errors).Message);
     }
 
-    [Fact]
-    public void X45GAndUwWriteTheDeviceModeOfTheCurrentSettingsToTheNextPart()
+    [Theory]
+    [InlineData(X45G)]
+    [InlineData(Uw)]
+    public void StatusAndConfigsWriteTheDeviceModeOfTheCurrentSettingsToTheNextPart(string driver)
     {
-        HostRun set = Run(X45G, "--set DeviceMode=StrOpiDeviceMode");
-        var registers = set.Driver.PostRegionOperations.OfType<Mx25X35F.AlgoMx66X45G.AlgoMx66X45GStatusAndConfigs>().Single();
-        registers.DeviceMode = Mx25X35F.AlgoMx66X45G.AlgoMx66X45GStatusAndConfigs.ConfigRegister2ModeValue.DefaultDeviceMode;
+        HostRun set = Run(driver, "--set DeviceMode=StrOpiDeviceMode");
+        IRun registers = set.Driver.PostRegionOperations.Single(operation => operation.GetType().Name.EndsWith("StatusAndConfigs"));
+        var deviceMode = registers.GetType().GetProperty("DeviceMode");
+        deviceMode.SetValue(registers, Enum.Parse(deviceMode.PropertyType, "DefaultDeviceMode"));
         set.Fpga.ConfigurationRegister2 = 0xFF;
         set.Driver.PowerUp.Run();
 
         registers.Run();
         Assert.Equal(0xFF, set.Fpga.ConfigurationRegister2);
-
-        HostRun uw = Run(Uw, "--set DeviceMode=StrOpiDeviceMode");
-        var uwRegisters = uw.Driver.PostRegionOperations.OfType<Mx25X35F.AlgoMx66UW.AlgoMx66UWStatusAndConfigs>().Single();
-        uwRegisters.DeviceMode = Mx25X35F.AlgoMx66UW.AlgoMx66UWStatusAndConfigs.ConfigRegister2ModeValue.DefaultDeviceMode;
-        uw.Fpga.ConfigurationRegister2 = 0xFF;
-        uw.Driver.PowerUp.Run();
-
-        uwRegisters.Run();
-        Assert.Equal(0xFF, uw.Fpga.ConfigurationRegister2);
     }
 
     [Fact]
