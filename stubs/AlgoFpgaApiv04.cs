@@ -508,7 +508,7 @@ namespace AlgoApi
 
         private void CheckRange(uint address, int length)
         {
-            if (address + (long)length > CurrentArray.Length)
+            if (address + length > CurrentArray.Length)
             {
                 throw new InvalidOperationException($"address 0x{address:X} + 0x{length:X} is outside the {(InSecuredOtp ? "secured OTP area" : "main array")}");
             }

@@ -241,7 +241,7 @@ public class Mx66DriverTests
         Assert.Equal("AlgoMx66Xxx59G4ByteAddress", Queued(set)[2]);
         Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFF, 0xF1 }, set.Fpga.FastBoot);
         Assert.Equal(new byte[] { 8, 7, 6, 5, 4, 3, 2, 1 }, set.Fpga.Password);
-        Assert.Equal((ushort)0xFFBF, set.Fpga.LockRegister);
+        Assert.Equal(0xFFBF, set.Fpga.LockRegister);
         Assert.True(Run(U79G, $"--job 1 --regions 0 --image {FlashFile} {Options}", set.Fpga).Passed);
 
         HostRun otherPassword = Run(U79G, "--job 1 --set FastBootRegister=FFFFFFF1 --set LockRegister=LockDownSpb --set Password=0102030405060709", set.Fpga);
