@@ -1,3 +1,4 @@
+using AlbeRo.Viper.DriverInterface.Algo;
 using AlbeRo.Viper.DriverInterface.Driver;
 using AlgoApi;
 using AlgoFoundation;
@@ -93,7 +94,7 @@ public class Mx77DriverTests
 
         // The warning does not stop the job: the erase runs and the verify then finds the flash blank.
         HostRun erase = Run(driver, $"--job 1 --bce 1 --regions 0,1 {Images}", chip);
-        Assert.Equal(200, Assert.Single(erase.Errors).Code);
+        Assert.Equal((int)JobStatus.WARNING_BLANK_CHECK_ERASE_SELECTED, Assert.Single(erase.Errors).Code);
         Assert.Contains("Verify Only", erase.Errors[0].Message);
         Assert.Equal(ErrorCodes.VERIFY_ERROR, erase.Failure.ErrorCode);
         Assert.Contains("Erase", erase.Steps);
