@@ -496,8 +496,8 @@ public sealed class HSM
         if(wrapVer == 0)
         {
             // Parse wrapped key and signature
-            if(!HsmHelper.ExtractWrappedKeyAndSignature(wrappedKeyBytes, ref index, out var wrappedKey, out var sigObject, out var pkcs11KekIDHash, out var verifyString) || wrappedKey is null ||
-               sigObject is null || pkcs11KekIDHash is null || verifyString is null)
+            if(!HsmHelper.ExtractWrappedKeyAndSignature(wrappedKeyBytes, ref index, out var wrappedKey, out var wrappingPublicKey, out var signatureAlgorithm, out var signature) || wrappedKey is null ||
+               wrappingPublicKey is null || signatureAlgorithm is null || signature is null)
             {
                 throw new Exception("Error in Wrapped Key structure or signature parse");
             }
@@ -506,7 +506,7 @@ public sealed class HSM
             byte[] wrappingKeyModulus = GetDataByCka(session, unwrapHandle, CKA.CKA_MODULUS).GetValueAsByteArray();
 
             byte[] signerWrappingKeyModulus = null;
-            if(Asn1Sequence.GetInstance(sigObject) is DerSequence derSeq && derSeq.Count == 2)
+            if(Asn1Sequence.GetInstance(wrappingPublicKey) is DerSequence derSeq && derSeq.Count == 2)
             {
                 if(derSeq[0] is DerSequence derSeq0 && derSeq0[0] is DerObjectIdentifier)
                 {
@@ -545,7 +545,7 @@ public sealed class HSM
         if(wrapVer == 1)
         {
             // Parse key type parameters, wrapped key, wrapped asymmetric key, and wrapped key bit size
-            if(!HsmHelper.ExtractWrappedKeysAndType(wrappedKeyBytes, ref index, out var wrappingParamKey, out var wrappedKey, out var wrappingAesKey, out Int32 wrappedKeyBits) || wrappedKey is null || wrappingParamKey is null)
+            if(!HsmHelper.ExtractWrappedKeysAndType(wrappedKeyBytes, ref index, out var wrappedKeyType, out var wrappedKey, out var aesKeyWrappedKey, out Int32 wrappedKeyBits) || wrappedKey is null || wrappedKeyType is null)
             {
                 throw new Exception("Error in wrapped key parse");
             }
@@ -553,7 +553,7 @@ public sealed class HSM
             // Parse unwrapped key type object and any ECC curve OID within it
             DerObjectIdentifier wrappedKeyOid = null;
             Asn1Encodable       wrappedKeyAny = null;
-            if(Asn1Sequence.GetInstance(wrappingParamKey) is DerSequence derSeq && derSeq.Count > 0)
+            if(Asn1Sequence.GetInstance(wrappedKeyType) is DerSequence derSeq && derSeq.Count > 0)
             {
                 IMechanismParams rsaMechParam = new MechanismParamsFactory().CreateCkRsaPkcsOaepParams((ulong)CKM.CKM_SHA256, (ulong)CKG.CKG_MGF1_SHA256, (ulong)CKZ.CKZ_DATA_SPECIFIED, null);
 
@@ -600,7 +600,7 @@ public sealed class HSM
                 if(rsaKey || eccKey)
                 {
                     // Ephemeral key required to unwrap and derive for asymmetric unwrap key
-                    if(wrappingAesKey is null)
+                    if(aesKeyWrappedKey is null)
                     {
                         throw new Exception("Wrapped asymmetric key requires ephemeral AES key");
                     }
@@ -639,7 +639,7 @@ public sealed class HSM
                         asymKeyTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_UNWRAP, true));
                         asymKeyTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_DERIVE, true));
 
-                        unwrappedKeyHandle = session.UnwrapKey(session.Factories.MechanismFactory.Create(CKM.CKM_AES_KEY_WRAP_PAD), ephKeyAes, wrappingAesKey, asymKeyTemplate);
+                        unwrappedKeyHandle = session.UnwrapKey(session.Factories.MechanismFactory.Create(CKM.CKM_AES_KEY_WRAP_PAD), ephKeyAes, aesKeyWrappedKey, asymKeyTemplate);
                         session.DestroyObject(ephKeyAes);
                     }
                 }
