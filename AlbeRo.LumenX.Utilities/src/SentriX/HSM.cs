@@ -738,7 +738,7 @@ public sealed class HSM
         ISession session = OpenSession();
 
         X9ECParameters          dummyParams;
-        byte[] keyCurveOid = HsmHelper.EcParametersFromCurveOid("1.2.840.10045.3.1.7", out dummyParams);
+        byte[] keyCurveParams = HsmHelper.EcParametersFromCurveOid("1.2.840.10045.3.1.7", out dummyParams);
 
         // Build attribute vector based on class and key type for desired template
         List<IObjectAttribute> template = new List<IObjectAttribute>();
@@ -764,7 +764,7 @@ public sealed class HSM
                 byte[] keyUncompressedBytes = SentrixPki.AppendArray(new byte[] { 0x04, 0x41 }, dataBytes);
 
                 template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_EC));
-                template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_EC_PARAMS, keyCurveOid));
+                template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_EC_PARAMS, keyCurveParams));
                 template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_EC_POINT, keyUncompressedBytes));
             }
 
@@ -803,7 +803,7 @@ public sealed class HSM
             {
                 // Write ECC private key integer into private key elements (Notice: this is a private key template)
                 template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_EC));
-                template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_EC_PARAMS, keyCurveOid));
+                template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_EC_PARAMS, keyCurveParams));
                 template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_VALUE, dataBytes));
             }
 
