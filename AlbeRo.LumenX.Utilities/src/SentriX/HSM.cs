@@ -1086,7 +1086,7 @@ public sealed class HSM
         bool   retval          = true;
         byte[] wrapCertData    = null;
         byte[] signCertData    = null;
-        byte[] groupInfoString = null;
+        byte[] certVersion     = null;
 
         saveFileName     = null;
         certificateData  = null;
@@ -1099,12 +1099,12 @@ public sealed class HSM
                 case IdType.SystemHSM:
                 case IdType.WrappingCert:
                 case IdType.SigningCert:
-                    certificateData = SentriXGroups.GetHsmCertificate("SentrixHsm", out wrapCertData, out signCertData, out groupInfoString);
+                    certificateData = SentriXGroups.GetHsmCertificate("SentrixHsm", out wrapCertData, out signCertData, out certVersion);
                     break;
                 case IdType.GroupHSM:
                 case IdType.GroupWrappingCert:
                 case IdType.GroupSigningCert:
-                    certificateData = SentriXGroups.GetHsmCertificate("ExposedGroup", out wrapCertData, out signCertData, out groupInfoString);
+                    certificateData = SentriXGroups.GetHsmCertificate("ExposedGroup", out wrapCertData, out signCertData, out certVersion);
                     break;
             } // Select HSM cert type.
 
