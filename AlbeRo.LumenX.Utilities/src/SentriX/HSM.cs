@@ -715,10 +715,10 @@ public sealed class HSM
             // Get value of CKA_VALUE attribute
             var tags = new List<CKA>() { CKA.CKA_VALUE };
 
-            var x = session.GetAttributeValue(obj, tags);
-            if(x[0].CannotBeRead == false)
+            var attributes = session.GetAttributeValue(obj, tags);
+            if(attributes[0].CannotBeRead == false)
             {
-                data = x[0].GetValueAsByteArray();
+                data = attributes[0].GetValueAsByteArray();
             }
         }
 
