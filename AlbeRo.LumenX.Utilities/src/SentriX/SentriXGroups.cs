@@ -485,14 +485,14 @@ namespace AlbeRo.LumenX.Utilities.SentriX
             sentrixGroup = ParseCn("SentrixGroup", cn);
 
             exposedGroup = null;
-            byte[] groupCertWithLength = HSM.GetInstance().RetrieveHsmData("ExposedGroup", CKO.CKO_CERTIFICATE);
-            if (groupCertWithLength == null)
+            byte[] exposedGroupCert = HSM.GetInstance().RetrieveHsmData("ExposedGroup", CKO.CKO_CERTIFICATE);
+            if (exposedGroupCert == null)
             {
                 exposedGroup = "";
             }
             else
             {
-                var exposedCert = new X509Certificate2(groupCertWithLength);
+                var exposedCert = new X509Certificate2(exposedGroupCert);
                 exposedGroup = ParseCn("SentrixGroup", exposedCert.Subject);
             }
 
