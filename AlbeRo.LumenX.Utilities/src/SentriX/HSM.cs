@@ -237,7 +237,7 @@ public sealed class HSM
     /// <returns></returns>
     public CKO GetObjectClass(ISession session, IObjectHandle hsmObj)
     {
-        return (CKO)(uint)GetDataByCka(session, hsmObj, CKA.CKA_CLASS).GetValueAsUlong();
+        return (CKO)GetDataByCka(session, hsmObj, CKA.CKA_CLASS).GetValueAsUlong();
     }
 
 
@@ -250,7 +250,7 @@ public sealed class HSM
     /// <returns>Key type</returns>
     public CKK GetKeyType(ISession session, IObjectHandle hsmObj)
     {
-        return (CKK)(uint)GetDataByCka(session, hsmObj, CKA.CKA_KEY_TYPE).GetValueAsUlong();
+        return (CKK)GetDataByCka(session, hsmObj, CKA.CKA_KEY_TYPE).GetValueAsUlong();
     }
 
     /// <summary>
