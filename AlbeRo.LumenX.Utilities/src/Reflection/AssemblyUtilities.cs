@@ -11,8 +11,7 @@ namespace AlbeRo.LumenX.Utilities.Reflection
         {
             // Clear the version so that any version of the requested assembly is accepted.
             assemblyName.Version = null;
-            var assembly = Assembly.Load(assemblyName);
-            return assembly;
+            return Assembly.Load(assemblyName);
         }
     }
 }

@@ -278,8 +278,7 @@ public sealed class HSM
 
         if(foundObjects.Count.Equals(1))
         {
-            var result = foundObjects[0];
-            return result;
+            return foundObjects[0];
         }
 
         return null;
@@ -450,8 +449,7 @@ public sealed class HSM
 
         try
         {
-            byte[] data = AesDecrypt(session, derivedKey, dsxObject.Data);
-            return data;
+            return AesDecrypt(session, derivedKey, dsxObject.Data);
         }
         finally
         {
