@@ -179,8 +179,8 @@ public class SentrixHsmTests : IClassFixture<SentrixHsmFixture>
         var keys = new (byte[] Key, List<IObjectAttribute> Template, AsymmetricAlgorithm Original)[]
         {
             (aes, KeyJobs.Template(CKO.CKO_SECRET_KEY, CKK.CKK_AES, valueLength: 32), null),
-            (ec.ExportECPrivateKey(), KeyJobs.Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, KeyJobs.AnyCurve), ec),
-            (ec.ExportPkcs8PrivateKey(), KeyJobs.Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, KeyJobs.AnyCurve), ec),
+            (ec.ExportECPrivateKey(), KeyJobs.Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, KeyJobs.P256CurveOid), ec),
+            (ec.ExportPkcs8PrivateKey(), KeyJobs.Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, KeyJobs.P256CurveOid), ec),
             (rsa.ExportRSAPrivateKey(), KeyJobs.Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_RSA, modulusBits: 2048), rsa),
         };
         foreach (var (key, template, original) in keys)

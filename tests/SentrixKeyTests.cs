@@ -29,8 +29,8 @@ public class SentrixKeyTests
         var keys = new (byte[] Key, CKO Class, CKK Type, string Algorithm, string Curve, int Bits)[]
         {
             (aes, CKO.CKO_SECRET_KEY, CKK.CKK_AES, "2.16.840.1.101.3.4.1", null, 256),
-            (ec.ExportECPrivateKey(), CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, "1.2.840.10045.2.1", KeyJobs.AnyCurve, 0),
-            (ec.ExportPkcs8PrivateKey(), CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, "1.2.840.10045.2.1", KeyJobs.AnyCurve, 0),
+            (ec.ExportECPrivateKey(), CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, "1.2.840.10045.2.1", KeyJobs.P256CurveOid, 0),
+            (ec.ExportPkcs8PrivateKey(), CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, "1.2.840.10045.2.1", KeyJobs.P256CurveOid, 0),
             (rsa.ExportRSAPrivateKey(), CKO.CKO_PRIVATE_KEY, CKK.CKK_RSA, "1.2.840.113549.1.1.1", null, 2048),
         };
         foreach (var key in keys)
@@ -123,9 +123,9 @@ public class SentrixKeyTests
         byte[] unknownPem = Encoding.ASCII.GetBytes("-----BEGIN SOMETHING-----\nAAAA\n-----END SOMETHING-----\n");
         byte[] corruptPem = Encoding.ASCII.GetBytes("-----BEGIN EC PRIVATE KEY-----\nMIIBbroken==\n-----END EC PRIVATE KEY-----\n");
         Assert.Equal("Unrecognized file format. Expected formats are DER or PEM.",
-            Assert.Throws<ArgumentException>(() => Convert(unknownPem, CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, KeyJobs.AnyCurve)).Message);
+            Assert.Throws<ArgumentException>(() => Convert(unknownPem, CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, KeyJobs.P256CurveOid)).Message);
         Assert.StartsWith("problem creating EC private key",
-            Assert.Throws<PemException>(() => Convert(corruptPem, CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, KeyJobs.AnyCurve)).Message);
+            Assert.Throws<PemException>(() => Convert(corruptPem, CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, KeyJobs.P256CurveOid)).Message);
         Assert.Equal("Wrong object type. A valid certificate is expected.",
             Assert.Throws<ArgumentException>(() => SecurityObjectConverter.VerifyAndConvertCertificate(ec)).Message);
     }

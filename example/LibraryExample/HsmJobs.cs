@@ -100,8 +100,8 @@ public static class HsmJobs
         foreach (var (name, key, template) in new (string, byte[], List<IObjectAttribute>)[]
         {
             ("AES-256", secret, KeyJobs.Template(CKO.CKO_SECRET_KEY, CKK.CKK_AES, valueLength: 32)),
-            ("EC P-256 (SEC1)", ec.ExportECPrivateKey(), KeyJobs.Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, KeyJobs.AnyCurve)),
-            ("EC P-256 (PKCS#8)", ec.ExportPkcs8PrivateKey(), KeyJobs.Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, KeyJobs.AnyCurve)),
+            ("EC P-256 (SEC1)", ec.ExportECPrivateKey(), KeyJobs.Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, KeyJobs.P256CurveOid)),
+            ("EC P-256 (PKCS#8)", ec.ExportPkcs8PrivateKey(), KeyJobs.Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, KeyJobs.P256CurveOid)),
             ("RSA-2048", rsa.ExportRSAPrivateKey(), KeyJobs.Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_RSA, modulusBits: 2048)),
         })
         {

@@ -20,7 +20,7 @@ public record WrappedKeyReadBack(int Version, int Flag, HsmHelper.SecretType Typ
 
 public static class KeyJobs
 {
-    public const string AnyCurve = "1.2.840.10045.3.1.7";
+    public const string P256CurveOid = "1.2.840.10045.3.1.7";
 
     public static List<IObjectAttribute> Template(CKO objectClass, CKK keyType, string label = null, ulong valueLength = 0, ulong modulusBits = 0)
     {
@@ -62,8 +62,8 @@ public static class KeyJobs
         var keys = new (string Name, byte[] Key, List<IObjectAttribute> Template)[]
         {
             ("AES-256", RandomNumberGenerator.GetBytes(32), Template(CKO.CKO_SECRET_KEY, CKK.CKK_AES, valueLength: 32)),
-            ("EC P-256 (SEC1)", ec.ExportECPrivateKey(), Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, AnyCurve)),
-            ("EC P-256 (PKCS#8)", ec.ExportPkcs8PrivateKey(), Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, AnyCurve)),
+            ("EC P-256 (SEC1)", ec.ExportECPrivateKey(), Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, P256CurveOid)),
+            ("EC P-256 (PKCS#8)", ec.ExportPkcs8PrivateKey(), Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, P256CurveOid)),
             ("RSA-2048", rsa.ExportRSAPrivateKey(), Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_RSA, modulusBits: 2048)),
         };
         foreach (var (name, key, template) in keys)
@@ -92,8 +92,8 @@ public static class KeyJobs
         List<IObjectAttribute> template = kind switch
         {
             "aes" => Template(CKO.CKO_SECRET_KEY, CKK.CKK_AES, valueLength: 32),
-            "ec-private" => Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, AnyCurve),
-            "ec-public" => Template(CKO.CKO_PUBLIC_KEY, CKK.CKK_EC, AnyCurve),
+            "ec-private" => Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_EC, P256CurveOid),
+            "ec-public" => Template(CKO.CKO_PUBLIC_KEY, CKK.CKK_EC, P256CurveOid),
             "rsa-private" => Template(CKO.CKO_PRIVATE_KEY, CKK.CKK_RSA, modulusBits: 2048),
             "rsa-public" => Template(CKO.CKO_PUBLIC_KEY, CKK.CKK_RSA, modulusBits: 2048),
             _ => throw new ArgumentException("unknown kind " + kind),
