@@ -237,7 +237,7 @@ public sealed class HSM
     /// <returns></returns>
     public CKO GetObjectClass(ISession session, IObjectHandle hsmObj)
     {
-        return (CKO)(uint)GetDataByCka(session, hsmObj, CKA.CKA_CLASS).GetValueAsUlong();
+        return (CKO)GetDataByCka(session, hsmObj, CKA.CKA_CLASS).GetValueAsUlong();
     }
 
 
@@ -250,7 +250,7 @@ public sealed class HSM
     /// <returns>Key type</returns>
     public CKK GetKeyType(ISession session, IObjectHandle hsmObj)
     {
-        return (CKK)(uint)GetDataByCka(session, hsmObj, CKA.CKA_KEY_TYPE).GetValueAsUlong();
+        return (CKK)GetDataByCka(session, hsmObj, CKA.CKA_KEY_TYPE).GetValueAsUlong();
     }
 
     /// <summary>
@@ -278,8 +278,7 @@ public sealed class HSM
 
         if(foundObjects.Count.Equals(1))
         {
-            var result = foundObjects[0];
-            return result;
+            return foundObjects[0];
         }
 
         return null;
@@ -450,8 +449,7 @@ public sealed class HSM
 
         try
         {
-            byte[] data = AesDecrypt(session, derivedKey, dsxObject.Data);
-            return data;
+            return AesDecrypt(session, derivedKey, dsxObject.Data);
         }
         finally
         {
@@ -496,8 +494,8 @@ public sealed class HSM
         if(wrapVer == 0)
         {
             // Parse wrapped key and signature
-            if(!HsmHelper.ExtractWrappedKeyAndSignature(wrappedKeyBytes, ref index, out var wrappedKey, out var sigObject, out var pkcs11KekIDHash, out var verifyString) || wrappedKey is null ||
-               sigObject is null || pkcs11KekIDHash is null || verifyString is null)
+            if(!HsmHelper.ExtractWrappedKeyAndSignature(wrappedKeyBytes, ref index, out var wrappedKey, out var wrappingPublicKey, out var signatureAlgorithm, out var signature) || wrappedKey is null ||
+               wrappingPublicKey is null || signatureAlgorithm is null || signature is null)
             {
                 throw new Exception("Error in Wrapped Key structure or signature parse");
             }
@@ -506,7 +504,7 @@ public sealed class HSM
             byte[] wrappingKeyModulus = GetDataByCka(session, unwrapHandle, CKA.CKA_MODULUS).GetValueAsByteArray();
 
             byte[] signerWrappingKeyModulus = null;
-            if(Asn1Sequence.GetInstance(sigObject) is DerSequence derSeq && derSeq.Count == 2)
+            if(Asn1Sequence.GetInstance(wrappingPublicKey) is DerSequence derSeq && derSeq.Count == 2)
             {
                 if(derSeq[0] is DerSequence derSeq0 && derSeq0[0] is DerObjectIdentifier)
                 {
@@ -545,7 +543,7 @@ public sealed class HSM
         if(wrapVer == 1)
         {
             // Parse key type parameters, wrapped key, wrapped asymmetric key, and wrapped key bit size
-            if(!HsmHelper.ExtractWrappedKeysAndType(wrappedKeyBytes, ref index, out var wrappingParamKey, out var wrappedKey, out var wrappingAesKey, out Int32 wrappedKeyBits) || wrappedKey is null || wrappingParamKey is null)
+            if(!HsmHelper.ExtractWrappedKeysAndType(wrappedKeyBytes, ref index, out var wrappedKeyType, out var wrappedKey, out var aesKeyWrappedKey, out Int32 wrappedKeyBits) || wrappedKey is null || wrappedKeyType is null)
             {
                 throw new Exception("Error in wrapped key parse");
             }
@@ -553,7 +551,7 @@ public sealed class HSM
             // Parse unwrapped key type object and any ECC curve OID within it
             DerObjectIdentifier wrappedKeyOid = null;
             Asn1Encodable       wrappedKeyAny = null;
-            if(Asn1Sequence.GetInstance(wrappingParamKey) is DerSequence derSeq && derSeq.Count > 0)
+            if(Asn1Sequence.GetInstance(wrappedKeyType) is DerSequence derSeq && derSeq.Count > 0)
             {
                 IMechanismParams rsaMechParam = new MechanismParamsFactory().CreateCkRsaPkcsOaepParams((ulong)CKM.CKM_SHA256, (ulong)CKG.CKG_MGF1_SHA256, (ulong)CKZ.CKZ_DATA_SPECIFIED, null);
 
@@ -600,7 +598,7 @@ public sealed class HSM
                 if(rsaKey || eccKey)
                 {
                     // Ephemeral key required to unwrap and derive for asymmetric unwrap key
-                    if(wrappingAesKey is null)
+                    if(aesKeyWrappedKey is null)
                     {
                         throw new Exception("Wrapped asymmetric key requires ephemeral AES key");
                     }
@@ -639,7 +637,7 @@ public sealed class HSM
                         asymKeyTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_UNWRAP, true));
                         asymKeyTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_DERIVE, true));
 
-                        unwrappedKeyHandle = session.UnwrapKey(session.Factories.MechanismFactory.Create(CKM.CKM_AES_KEY_WRAP_PAD), ephKeyAes, wrappingAesKey, asymKeyTemplate);
+                        unwrappedKeyHandle = session.UnwrapKey(session.Factories.MechanismFactory.Create(CKM.CKM_AES_KEY_WRAP_PAD), ephKeyAes, aesKeyWrappedKey, asymKeyTemplate);
                         session.DestroyObject(ephKeyAes);
                     }
                 }
@@ -715,10 +713,10 @@ public sealed class HSM
             // Get value of CKA_VALUE attribute
             var tags = new List<CKA>() { CKA.CKA_VALUE };
 
-            var x = session.GetAttributeValue(obj, tags);
-            if(x[0].CannotBeRead == false)
+            var attributes = session.GetAttributeValue(obj, tags);
+            if(attributes[0].CannotBeRead == false)
             {
-                data = x[0].GetValueAsByteArray();
+                data = attributes[0].GetValueAsByteArray();
             }
         }
 
@@ -738,7 +736,7 @@ public sealed class HSM
         ISession session = OpenSession();
 
         X9ECParameters          dummyParams;
-        byte[] keyCurveOid = HsmHelper.EcParametersFromCurveOid("1.2.840.10045.3.1.7", out dummyParams);
+        byte[] keyCurveParams = HsmHelper.EcParametersFromCurveOid("1.2.840.10045.3.1.7", out dummyParams);
 
         // Build attribute vector based on class and key type for desired template
         List<IObjectAttribute> template = new List<IObjectAttribute>();
@@ -764,7 +762,7 @@ public sealed class HSM
                 byte[] keyUncompressedBytes = SentrixPki.AppendArray(new byte[] { 0x04, 0x41 }, dataBytes);
 
                 template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_EC));
-                template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_EC_PARAMS, keyCurveOid));
+                template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_EC_PARAMS, keyCurveParams));
                 template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_EC_POINT, keyUncompressedBytes));
             }
 
@@ -803,7 +801,7 @@ public sealed class HSM
             {
                 // Write ECC private key integer into private key elements (Notice: this is a private key template)
                 template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_EC));
-                template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_EC_PARAMS, keyCurveOid));
+                template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_EC_PARAMS, keyCurveParams));
                 template.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_VALUE, dataBytes));
             }
 
@@ -1086,7 +1084,7 @@ public sealed class HSM
         bool   retval          = true;
         byte[] wrapCertData    = null;
         byte[] signCertData    = null;
-        byte[] groupInfoString = null;
+        byte[] certVersion     = null;
 
         saveFileName     = null;
         certificateData  = null;
@@ -1099,12 +1097,12 @@ public sealed class HSM
                 case IdType.SystemHSM:
                 case IdType.WrappingCert:
                 case IdType.SigningCert:
-                    certificateData = SentriXGroups.GetHsmCertificate("SentrixHsm", out wrapCertData, out signCertData, out groupInfoString);
+                    certificateData = SentriXGroups.GetHsmCertificate("SentrixHsm", out wrapCertData, out signCertData, out certVersion);
                     break;
                 case IdType.GroupHSM:
                 case IdType.GroupWrappingCert:
                 case IdType.GroupSigningCert:
-                    certificateData = SentriXGroups.GetHsmCertificate("ExposedGroup", out wrapCertData, out signCertData, out groupInfoString);
+                    certificateData = SentriXGroups.GetHsmCertificate("ExposedGroup", out wrapCertData, out signCertData, out certVersion);
                     break;
             } // Select HSM cert type.
 
