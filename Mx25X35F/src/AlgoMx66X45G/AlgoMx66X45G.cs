@@ -179,7 +179,7 @@ namespace Mx25X35F.AlgoMx66X45G
 
             // One read command with a 4-byte address and single lanes. FlashCrc32 receives it
             // twice, and both OTP regions receive it for reading.
-            SQspiCommandParameters shiftIn30Bits = new SQspiCommandParameters("Read at Higher Speed",
+            SQspiCommandParameters fastRead = new SQspiCommandParameters("Read at Higher Speed",
                                                                      0x0C,   /* Opcode */
                                                                      1,      /* Opcode lanes */
                                                                      1,      /* Address lanes */
@@ -191,7 +191,7 @@ namespace Mx25X35F.AlgoMx66X45G
 
             // The write command used for programming the main flash and both OTP regions. Busy
             // polling uses mask 0xFC with an expected value of 0x00.
-            SQspiCommandParameters shiftOut30Bits = new SQspiCommandParameters("Page Program",
+            SQspiCommandParameters pageProgram = new SQspiCommandParameters("Page Program",
                                                                 0x12,   /* Opcode */
                                                                 1,      /* Opcode lanes */
                                                                 1,      /* Address lanes */
@@ -240,7 +240,7 @@ namespace Mx25X35F.AlgoMx66X45G
 
             // The main flash region covers all NumUserPages pages and gets its own empty status
             // register dictionary.
-            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, otpStatusRegisters, FpgaApiV04, Parameters, shiftIn30Bits, shiftIn30Bits, shiftOut30Bits);
+            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, otpStatusRegisters, FpgaApiV04, Parameters, fastRead, fastRead, pageProgram);
 
             MemoryRegions.Add(FlashCrc32);
 
@@ -251,14 +251,14 @@ namespace Mx25X35F.AlgoMx66X45G
             // Both OTP regions have 2 pages of PageSize bytes. The last argument, 0x0 here and 0x2
             // for the factory area, is what tells the two areas apart.
             Otp = new AlgoMx66X45GOtp("4k-bit Customer OTP Area", 2, otpStatusRegisters,
-                                           FpgaApiV04, Parameters, shiftIn30Bits, shiftOut30Bits, 0x0);
+                                           FpgaApiV04, Parameters, fastRead, pageProgram, 0x0);
 
             // Regions are added in order: flash, customer OTP, factory OTP. Region indexes in
             // enabledRegions follow this order.
             MemoryRegions.Add(Otp);
 
             FactoryOtp = new AlgoMx66X45GOtp("4k-bit Factory OTP Area", 2, otpStatusRegisters,
-                                           FpgaApiV04, Parameters, shiftIn30Bits, shiftOut30Bits, 0x2);
+                                           FpgaApiV04, Parameters, fastRead, pageProgram, 0x2);
 
             MemoryRegions.Add(FactoryOtp);
 
