@@ -155,9 +155,8 @@ namespace Mx25X35F.AlgoMx66UW
             // below receives that value.
             this.FpgaApiV04 = this.FpgaApi as AlgoFpgaApiv04;
 
-            // The same command parameters serve as both the read and erase commands for the flash
-            // and OTP regions below.
-            var sectorErase = new SQspiCommandParameters("Octal Read", 0x7C, 1, 1, 8, 4, 0, 20);
+            // The same read command serves the flash and both OTP regions below.
+            var octalRead = new SQspiCommandParameters("Octal Read", 0x7C, 1, 1, 8, 4, 0, 20);
             var pageProgram = new SQspiCommandParameters("Page Programming", 0x12, 1, 1, 1, 4, 0, 0, 5, 6, 60, 0, 0xFF);
 
             this.Parameters = new AlgoMx25AlgorithmSettings(this)
@@ -184,19 +183,18 @@ namespace Mx25X35F.AlgoMx66UW
             };
             var userRegionProperties = new Dictionary<string, string>();
 
-            // The sectorErase parameters are passed twice, once for each of two command slots,
-            // both taken from the octal read command.
-            this.FlashCrc32 = new FlashOperationCrc32("Flash", this.NumUserPages, userRegionProperties, this.FpgaApiV04, this.Parameters, sectorErase, sectorErase, pageProgram);
+            // The octal read is passed twice, once for each of the two read command slots.
+            this.FlashCrc32 = new FlashOperationCrc32("Flash", this.NumUserPages, userRegionProperties, this.FpgaApiV04, this.Parameters, octalRead, octalRead, pageProgram);
             this.MemoryRegions.Add(this.FlashCrc32);
 
             var otpProperties = new Dictionary<string, string>();
             // Both OTP areas are 2 pages of 256 bytes, which is 512 bytes, under the 4k in their
             // names. They share one properties dictionary. The last argument, 0 here and 2 for the
             // factory area, tells the two areas apart.
-            this.Otp = new AlgoMx25Otp("4k Customer OTP Area", 2, otpProperties, this.FpgaApiV04, this.Parameters, sectorErase, pageProgram, 0);
+            this.Otp = new AlgoMx25Otp("4k Customer OTP Area", 2, otpProperties, this.FpgaApiV04, this.Parameters, octalRead, pageProgram, 0);
             this.MemoryRegions.Add(this.Otp);
 
-            this.FactoryOtp = new AlgoMx25Otp("4k Factory OTP Area", 2, otpProperties, this.FpgaApiV04, this.Parameters, sectorErase, pageProgram, 2);
+            this.FactoryOtp = new AlgoMx25Otp("4k Factory OTP Area", 2, otpProperties, this.FpgaApiV04, this.Parameters, octalRead, pageProgram, 2);
             this.MemoryRegions.Add(this.FactoryOtp);
 
             this.PowerUp = new PowerUpOperation(this.FpgaApiV04, this.Parameters);
