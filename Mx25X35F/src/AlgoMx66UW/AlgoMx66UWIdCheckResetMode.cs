@@ -142,11 +142,11 @@ namespace Mx25X35F.AlgoMx66UW
         /// </summary>
         private bool idIsGood(bool throwViperExceptions)
         {
-            // Command name aside, this is the standard 0x9F Read ID in single-line mode.
-            SQspiCommandParameters cpEraseSector = new SQspiCommandParameters("Read ID", 0x9F, 1, 1, 1, 0, 0, 0);
+            // The standard 0x9F Read ID in single-line mode.
+            SQspiCommandParameters cpReadId = new SQspiCommandParameters("Read ID", 0x9F, 1, 1, 1, 0, 0, 0);
 
             byte[] readBuf;
-            var rsp = _apiV04.ReadDataFifo(cpEraseSector, 0, 1, 3, out readBuf);
+            var rsp = _apiV04.ReadDataFifo(cpReadId, 0, 1, 3, out readBuf);
 
             if (rsp.Fail)
             {
