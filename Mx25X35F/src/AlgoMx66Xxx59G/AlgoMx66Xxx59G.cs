@@ -270,7 +270,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
             var retVal = new Queue<DriverOperation>();
             // 0 selects program-and-verify and any other value verify-only; only 0 and 1 add
             // region steps in the switch below.
-            var dutId = Convert.ToInt32(JobProcessEnum);
+            var jobProcess = Convert.ToInt32(JobProcessEnum);
 
             retVal.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[0], null));                                  // Dummy Read
             retVal.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[1], null));                                  // ReadId
@@ -278,7 +278,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 
             if (type == ExecutionFlowType.Unit)
             {
-                Parameters.JobOperation = (dutId == 0) ? JobOperation.Program : JobOperation.Verify;
+                Parameters.JobOperation = (jobProcess == 0) ? JobOperation.Program : JobOperation.Verify;
                 if (Parameters.JobOperation == JobOperation.Program)
                 {
                     // Register clearing and the DPB clear with its lock-conflict check run only
@@ -313,7 +313,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
                 // the pre- and post-operations still run.
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    switch (dutId)
+                    switch (jobProcess)
                     {
                         case 0:     // program and verify
                             retVal.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
