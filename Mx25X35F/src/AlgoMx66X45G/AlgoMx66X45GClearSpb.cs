@@ -65,7 +65,7 @@ namespace Mx25X35F.AlgoMx66X45G
         /// </summary>
         public void Run()
         {
-            SQspiCommandParameters readSecurityRegister = new SQspiCommandParameters("Read Security Register",
+            SQspiCommandParameters command = new SQspiCommandParameters("Read Security Register",
                 0x2B,   /* Opcode */
                 1,      /* Opcode lanes */
                 1,      /* Address lanes */
@@ -76,7 +76,7 @@ namespace Mx25X35F.AlgoMx66X45G
             
             // Reads one byte of the security register with no address bytes. A failed read throws
             // before cmdResponse is used.
-            var res = _api.ReadDataFifo(readSecurityRegister, 0, 1, 1, out byte[] cmdResponse);
+            var res = _api.ReadDataFifo(command, 0, 1, 1, out byte[] cmdResponse);
             if (res.Fail)
                 throw new ViperException(ErrorCodes.DEVICE_COMMUNICATION_FAIL, $"Read Security Register Error - !!! Value: {res.ResponseValue}");
             // Only when WPSEL (bit 7) is set does the device use sector protection, so the unlock
@@ -104,7 +104,7 @@ namespace Mx25X35F.AlgoMx66X45G
                 {
                     Logger.Info($"Password Protection Enable, Lock Register value from device: {cmdResponse[0]:X2}");
 
-                    readSecurityRegister = new SQspiCommandParameters("Password Unlock",
+                    command = new SQspiCommandParameters("Password Unlock",
                     0x29,   /* Opcode */
                     1,      /* Opcode lanes */
                     1,      /* Address lanes */
@@ -120,7 +120,7 @@ namespace Mx25X35F.AlgoMx66X45G
 
                     // The configured password is sent in reversed byte order, with a 4-byte
                     // address of 0 and busy mask 0xFE.
-                    res = _api.WriteCmdFifoData(readSecurityRegister, 0, _parms.Ref.Password.Reverse().ToArray(), true, true);
+                    res = _api.WriteCmdFifoData(command, 0, _parms.Ref.Password.Reverse().ToArray(), true, true);
                     if (res.Fail)
                         throw new ViperException(ErrorCodes.DIO_COMMAND_FAIL, $"Failed to Send PASSULK Command - Status:0x{res.ResponseValue:X8} - {res.ResponseString}");
 
@@ -146,7 +146,7 @@ namespace Mx25X35F.AlgoMx66X45G
                 }
                 // Gang unlock is sent with no data and is busy-polled (mask 0xFC) before the SPB
                 // clear is issued.
-                readSecurityRegister = new SQspiCommandParameters("Gang Unlock",
+                command = new SQspiCommandParameters("Gang Unlock",
                 0x98,   /* Opcode */
                 1,      /* Opcode lanes */
                 1,      /* Address lanes */
@@ -161,14 +161,14 @@ namespace Mx25X35F.AlgoMx66X45G
                 0xFF);  /* Status mask */
 
                 // An empty data array means only the opcode is sent.
-                var cmdRes = _api.WriteCmdFifoData(readSecurityRegister, 0, new byte[] { }, true, true);
+                var cmdRes = _api.WriteCmdFifoData(command, 0, new byte[] { }, true, true);
 
                 if (cmdRes.Fail)
                     throw new ViperException(ErrorCodes.DIO_COMMAND_FAIL, $" Failed to clear Dynamic Protection Bits - Status: {cmdRes.ResponseValue:X}");
 
                 // Clears all solid protection bits. A failed status throws, so the job does not
                 // continue with protected sectors.
-                readSecurityRegister = new SQspiCommandParameters("Clear SPB",
+                command = new SQspiCommandParameters("Clear SPB",
                    0xE4,   /* Opcode */
                    1,      /* Opcode lanes */
                    1,      /* Address lanes */
@@ -183,7 +183,7 @@ namespace Mx25X35F.AlgoMx66X45G
                    0xFF);  /* Status mask */
 
 
-                cmdRes = _api.WriteCmdFifoData(readSecurityRegister, 0, new byte[] { }, true, true);
+                cmdRes = _api.WriteCmdFifoData(command, 0, new byte[] { }, true, true);
                 if (cmdRes.Fail)
                     throw new ViperException(ErrorCodes.DIO_COMMAND_FAIL, $"Failed to clear Solid Protection Bits - Status: {cmdRes.ResponseValue:X}");
             }
