@@ -228,10 +228,10 @@ namespace Mx25X35F.AlgoMx66Xxx59G
         private byte[] ReadPasswordRegister()
 
         {
-            SQspiCommandParameters readSecRegister = new SQspiCommandParameters("Read Password Register", 0x27, 0x01, 0x01, 0x01, 0x04, 0x00, 0x08);
+            SQspiCommandParameters readPassReg = new SQspiCommandParameters("Read Password Register", 0x27, 0x01, 0x01, 0x01, 0x04, 0x00, 0x08);
             // Reads exactly eight bytes. Any other length is rejected so that comparisons with the
             // eight-byte values stay valid.
-            var response = _api.ReadDataFifo(readSecRegister, 0, 1, 8, out byte[] data);
+            var response = _api.ReadDataFifo(readPassReg, 0, 1, 8, out byte[] data);
 
             if (response.Fail)
             {
