@@ -51,16 +51,16 @@ namespace Mx25X35F.AlgoMx66Xxx59G
         /// </summary>
         public void Run()
         {
-            SQspiCommandParameters enableQuadMode1 = new SQspiCommandParameters("Enable Quad Mode", 0x35, 0x01, 0x01, 0x01, 0x00, 0x00, 0x00, 0x05, 0x06, 0xFE, 0x00, 0xFF);
+            SQspiCommandParameters quadModeCommand = new SQspiCommandParameters("Enable Quad Mode", 0x35, 0x01, 0x01, 0x01, 0x00, 0x00, 0x00, 0x05, 0x06, 0xFE, 0x00, 0xFF);
 
             // When toggled, the disable command replaces the enable command and is sent with 0x04
             // in the three fields where enable uses 0x01.
             if (_toggle)
             {
-                enableQuadMode1 = new SQspiCommandParameters("Disable Quad Mode", 0xF5, 0x04, 0x04, 0x04, 0x00, 0x00, 0x00, 0x05, 0x06, 0xFE, 0x00, 0xFF);
+                quadModeCommand = new SQspiCommandParameters("Disable Quad Mode", 0xF5, 0x04, 0x04, 0x04, 0x00, 0x00, 0x00, 0x05, 0x06, 0xFE, 0x00, 0xFF);
             }
 
-            spiApiResponse response = _api.WriteCmdFifoData(enableQuadMode1, 0, new byte[] { }, false, false);
+            spiApiResponse response = _api.WriteCmdFifoData(quadModeCommand, 0, new byte[] { }, false, false);
             if (response.Fail)
                 throw new ViperException(ErrorCodes.StandardAlgorithmFailExecute, "Activate or Deactivate Quad Mode Error - !!! - Value: " + response.ResponseString);
 
