@@ -329,7 +329,7 @@ namespace Mx25X35F.AlgoMx66X45G
             {
                 // Pattern Program maps to JobOperation.Program. Every other value, including
                 // Content Program, maps to Verify.
-                Parameters.JobOperation = jobOperationType == 0 ?
+                Parameters.JobOperation = jobOperationType == (int)JobProcess.Program ?
                     JobOperation.Program : // Pattern Program
                     JobOperation.Verify; // Program Content & Job BCE
                 
@@ -347,19 +347,19 @@ namespace Mx25X35F.AlgoMx66X45G
                 // the erase verify. Other values queue none of these.
                 int jobBceOperationType = Convert.ToInt32(JobBceProcessEnum);
 
-                if (jobBceOperationType == 4)
+                if (jobBceOperationType == (int)JobBceProcess.BlankCheckEraseBlankCheck)
                 {
                     // The blank check must be queued before the erase, since it checks the device
                     // as it was found.
                     operations.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
 
-                if (jobBceOperationType == 4 || jobBceOperationType == 3 || jobBceOperationType == 1)
+                if (jobBceOperationType == (int)JobBceProcess.BlankCheckEraseBlankCheck || jobBceOperationType == (int)JobBceProcess.BlankCheckErase || jobBceOperationType == (int)JobBceProcess.Erase)
                 {
                     operations.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));
                 }
 
-                if (jobBceOperationType == 4 || jobBceOperationType == 3 || jobBceOperationType == 2)
+                if (jobBceOperationType == (int)JobBceProcess.BlankCheckEraseBlankCheck || jobBceOperationType == (int)JobBceProcess.BlankCheckErase || jobBceOperationType == (int)JobBceProcess.BlankCheck)
                 {
                     operations.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));
                 }
@@ -370,12 +370,12 @@ namespace Mx25X35F.AlgoMx66X45G
                     // Program and Verify are queued only when at least one region is enabled. A
                     // null or empty array skips them, even though an empty array means whole chip
                     // elsewhere.
-                    if (jobOperationType == 0) // Pattern Program
+                    if (jobOperationType == (int)JobProcess.Program) // Pattern Program
                     {
                         operations.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
                         operations.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                     }
-                    else if (jobOperationType == 1)  // Content Program
+                    else if (jobOperationType == (int)JobProcess.Verify)  // Content Program
                     {
                         // Content Program queues only Verify here, with no Program step.
                         operations.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));

@@ -278,7 +278,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 
             if (type == ExecutionFlowType.Unit)
             {
-                Parameters.JobOperation = (jobProcess == 0) ? JobOperation.Program : JobOperation.Verify;
+                Parameters.JobOperation = (jobProcess == (int)JobProcess.Program) ? JobOperation.Program : JobOperation.Verify;
                 if (Parameters.JobOperation == JobOperation.Program)
                 {
                     // Register clearing and the DPB clear with its lock-conflict check run only
@@ -291,11 +291,11 @@ namespace Mx25X35F.AlgoMx66Xxx59G
                 var bceType = Convert.ToInt32(JobBceProcessEnum);
                 // 4 adds a blank check; 4, 3 and 1 add the block erase; 4, 3 and 2 add the erase
                 // verify.
-                if (bceType == 4)
+                if (bceType == (int)JobBceProcess.BlankCheckEraseBlankCheck)
                 {
                     retVal.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
-                if ((bceType == 4) || (bceType == 3) || (bceType == 1))
+                if ((bceType == (int)JobBceProcess.BlankCheckEraseBlankCheck) || (bceType == (int)JobBceProcess.BlankCheckErase) || (bceType == (int)JobBceProcess.Erase))
                 {
                     // The erase runs between index 6 and index 5, so the switch is left in the
                     // same state that step 5 sets on the program path.
@@ -304,7 +304,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
                     retVal.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[5], null));                          // Disable SPI mode
                 }
 
-                if ((bceType == 4) || (bceType == 3) || (bceType == 2))
+                if ((bceType == (int)JobBceProcess.BlankCheckEraseBlankCheck) || (bceType == (int)JobBceProcess.BlankCheckErase) || (bceType == (int)JobBceProcess.BlankCheck))
                 {
                     retVal.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));
                 }
@@ -315,11 +315,11 @@ namespace Mx25X35F.AlgoMx66Xxx59G
                 {
                     switch (jobProcess)
                     {
-                        case 0:     // program and verify
+                        case (int)JobProcess.Program:     // program and verify
                             retVal.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
                             retVal.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
-                        case 1:     // verify only
+                        case (int)JobProcess.Verify:     // verify only
                             retVal.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
