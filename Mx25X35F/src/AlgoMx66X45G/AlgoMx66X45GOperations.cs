@@ -516,7 +516,7 @@ namespace Mx25X35F.AlgoMx66X45G
             Logger.Info($"Lock Register value from device: {readback[0]:X2}");
 
             // A bit in read back will be returned as a 1 when there is no programmed ability. 
-            if ((readback[0] | 64) == 251)
+            if ((readback[0] | 64) == (byte)LockRegisterProtectionValue.PasswordProtectionMode)
             {
                 // Readbacks of 0xFB and 0xBB both reach this branch, since OR-ing in bit 6 (0x40)
                 // maps 0xBB to 0xFB. Bit 6 is therefore ignored when the configured value is
