@@ -152,7 +152,7 @@ namespace Mx25X35F.AlgoMx66UW
                     5, 6, 0xFE, 0x00, 0xFF
                     );
                     rsp = _apiV04.WriteCmdFifoData(cpWriteConfig, 0x40000000,
-                              new byte[1] { (byte)(_ConfigRegister2) }, true, true);
+                              new byte[1] { _ConfigRegister2 }, true, true);
 
                     if (rsp.Fail)
                     {

@@ -295,9 +295,9 @@ namespace Mx25X35F.AlgoMx66X45G
             // on Program.
             byte UserExpectedConfigRegValue = (byte)(ToggleProtection ? 0x08 : 0x00);
 
-            if ((byte)(ActualConfigRegValue[0] & (byte)0b00001000) != UserExpectedConfigRegValue)
+            if ((byte)(ActualConfigRegValue[0] & 0b00001000) != UserExpectedConfigRegValue)
                 throw new ViperException(ErrorCodes.VerificationFailure, $"Configuration Register Verify Error !!! - Expected: 0x{UserExpectedConfigRegValue:X2} " +
-                    $"Actual: 0x{(byte)(ActualConfigRegValue[0] & (byte)0b00001000):X2}");
+                    $"Actual: 0x{(byte)(ActualConfigRegValue[0] & 0b00001000):X2}");
 
             Logger.Info(_apiV04.CreateStringFromBuffer("Configuration Register value from device: ", ActualConfigRegValue));
         }
