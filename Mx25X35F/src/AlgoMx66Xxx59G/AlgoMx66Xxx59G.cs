@@ -447,9 +447,8 @@ namespace Mx25X35F.AlgoMx66Xxx59G
                 spiApiResponse response = _api.WriteCmdFifoData(commandParams, 0, new byte[0], false, false);
                 if (response.Fail)
                 {
-                    var ex = new ViperExceptions.ViperException(ErrorCodes.SEND_DATA_COMMAND_ERROR,
+                    throw new ViperExceptions.ViperException(ErrorCodes.SEND_DATA_COMMAND_ERROR,
                                                       $"Activate 4-byte mode Error !!! - Value: {response.ResponseString}");
-                    throw ex;
                 }
             }
             else
@@ -459,9 +458,8 @@ namespace Mx25X35F.AlgoMx66Xxx59G
                 spiApiResponse response = _api.WriteCmdFifoData(commandParams, 0, new byte[0], false, false);
                 if (response.Fail)
                 {
-                    var ex = new ViperExceptions.ViperException(ErrorCodes.SEND_DATA_COMMAND_ERROR,
+                    throw new ViperExceptions.ViperException(ErrorCodes.SEND_DATA_COMMAND_ERROR,
                                                       $"Deactivate 4-byte mode Error !!! - Value: {response.ResponseString}");
-                    throw ex;
                 }
             }
 
@@ -471,17 +469,15 @@ namespace Mx25X35F.AlgoMx66Xxx59G
             spiApiResponse readConfigRegRsp = _api.ReadDataFifo(cmdParamsReadConfigReg, 0, 1, 1, out rxData);
             if (readConfigRegRsp.Fail)
             {
-                var ex = new ViperExceptions.ViperException(ErrorCodes.READ_DATA_COMMAND_ERROR,
+                throw new ViperExceptions.ViperException(ErrorCodes.READ_DATA_COMMAND_ERROR,
                         $"Read Configuration Register Error !!! - Value: {readConfigRegRsp.ResponseString}");
-                throw ex;
             }
 
             // Guards the rxData[0] access below against an empty or longer reply.
             if (rxData.Length != 1)
             {
-                var ex = new ViperExceptions.ViperException(ErrorCodes.READ_DATA_COMMAND_ERROR,
+                throw new ViperExceptions.ViperException(ErrorCodes.READ_DATA_COMMAND_ERROR,
                           $"Read Configuration Register Error !!! - Expected Length: 1, Actual Length: {rxData.Length}");
-                throw ex;
             }
 
             // Entering requires the bit set (0x20) and exiting requires it clear (0x00); a
@@ -489,9 +485,8 @@ namespace Mx25X35F.AlgoMx66Xxx59G
             var expectedBit = _enable4ByteAddress ? (byte)0x20 : (byte)0x00;
             if ((rxData[0] & 0x20) != expectedBit)
             {
-                var ex = new ViperExceptions.ViperException(ErrorCodes.SEND_DATA_COMMAND_ERROR,
+                throw new ViperExceptions.ViperException(ErrorCodes.SEND_DATA_COMMAND_ERROR,
                         $"{(_enable4ByteAddress ? "Activate" : "Deactivate")} 4-byte mode Error !!! - Expected Value: {expectedBit:X2}, Actual Value: {(rxData[0] & 0x20):X2}");
-                throw ex;
             }
         }
         #endregion

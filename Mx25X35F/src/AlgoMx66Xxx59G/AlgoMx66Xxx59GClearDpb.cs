@@ -64,9 +64,8 @@ namespace Mx25X35F.AlgoMx66Xxx59G
             spiApiResponse response = _api.WriteCmdFifoData(cmdParams, 0, new byte[0], true, true);
             if (response.Fail)
             {
-                var ex = new ViperExceptions.ViperException(ErrorCodes.SEND_DATA_COMMAND_ERROR,
+                throw new ViperExceptions.ViperException(ErrorCodes.SEND_DATA_COMMAND_ERROR,
                                                   $"Gang Block Unlock Error - !!! - Value: {response.ResponseString}");
-                throw ex;
             }
 
             Logger.Info("Gang Block Unlock");
@@ -102,9 +101,8 @@ namespace Mx25X35F.AlgoMx66Xxx59G
                         if ((SpbBlockAddress(blockNum) <= currentAddress) &&
                             (SpbBlockAddress(blockNum) + SpbBlockLength(blockNum)) > currentAddress)
                         {
-                            var ex = new ViperExceptions.ViperException(ErrorCodes.PROGRAM_COMPLETE_FAILURE,
+                            throw new ViperExceptions.ViperException(ErrorCodes.PROGRAM_COMPLETE_FAILURE,
                             $"Program Flash Error - Cannot program to a locked block - Locked Block Address: {SpbBlockAddress(blockNum):X8}");
-                            throw ex;
                         }
                     }
                 }
@@ -181,9 +179,8 @@ namespace Mx25X35F.AlgoMx66Xxx59G
                 spiApiResponse response = _api.ReadDataFifo(cmdParams, addr, 1, 1, out var retVal);
                 if (response.Fail)
                 {
-                    var ex = new ViperExceptions.ViperException(ErrorCodes.READ_DATA_COMMAND_ERROR,
+                    throw new ViperExceptions.ViperException(ErrorCodes.READ_DATA_COMMAND_ERROR,
                                                       $"Read SPB Status Error - !!! - Value: {response.ResponseString}");
-                    throw ex;
                 }
                 if (retVal[0] == 0xFF)
                 {
