@@ -125,7 +125,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 							// The current device SPBs are read first so that each requested bit
 							// can be compared with its existing state.
 							GetProtectedBlocks();
-							bool lockRegister = false;
+							bool spbToLock = false;
 							for (int i = 0; i < _numberOfSpbRegisters; i++)
 							{
 								//If the value of the SPB on the device is 0xFF(Protected) and the read mask is 0x00 (Should be Unprotected), we cannot unlock a locked SPB.
@@ -135,12 +135,12 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 								}
 								if (_deviceRegions[i] == 0x00 && Regions[i] == 0xFF)
 								{
-									lockRegister = true;
+									spbToLock = true;
 								}
 							}
 							// In locked mode only an actual new bit is an error. A request that
 							// matches the device passes.
-							if (_deviceMode == ProtectionMode.SolidProtectionLocked & lockRegister)
+							if (_deviceMode == ProtectionMode.SolidProtectionLocked & spbToLock)
 							{
 								throw new ViperException(ErrorCodes.AlgoAlreadyInitialized, "Program SPB Error - SPBs Protected and cannot be changed - Value: " + apiResponse.ResponseString);
 							}
@@ -153,7 +153,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 							}
 
 							//Program SPB only if there is a change in the mask.
-							if (lockRegister)
+							if (spbToLock)
 							{
 								for (int i = 0; i < _numberOfSpbRegisters; i++)
 								{
