@@ -236,28 +236,28 @@ namespace Mx25X35F.AlgoMx66X45G
             // because each of them receives this reference.
             Parameters = parameters;
 
-            var otpStatusRegisters = new Dictionary<string, string>();
+            var regionFeatures = new Dictionary<string, string>();
 
-            // The main flash region covers all NumUserPages pages and gets its own empty status
-            // register dictionary.
-            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, otpStatusRegisters, FpgaApiV04, Parameters, fastRead, fastRead, pageProgram);
+            // The main flash region covers all NumUserPages pages and gets its own empty feature
+            // dictionary.
+            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, regionFeatures, FpgaApiV04, Parameters, fastRead, fastRead, pageProgram);
 
             MemoryRegions.Add(FlashCrc32);
 
             // A new dictionary replaces the flash one. Both OTP regions below share this same
             // instance.
-            otpStatusRegisters = new Dictionary<string, string>();
+            regionFeatures = new Dictionary<string, string>();
 
             // Both OTP regions have 2 pages of PageSize bytes. The last argument, 0x0 here and 0x2
             // for the factory area, is what tells the two areas apart.
-            Otp = new AlgoMx66X45GOtp("4k-bit Customer OTP Area", 2, otpStatusRegisters,
+            Otp = new AlgoMx66X45GOtp("4k-bit Customer OTP Area", 2, regionFeatures,
                                            FpgaApiV04, Parameters, fastRead, pageProgram, 0x0);
 
             // Regions are added in order: flash, customer OTP, factory OTP. Region indexes in
             // enabledRegions follow this order.
             MemoryRegions.Add(Otp);
 
-            FactoryOtp = new AlgoMx66X45GOtp("4k-bit Factory OTP Area", 2, otpStatusRegisters,
+            FactoryOtp = new AlgoMx66X45GOtp("4k-bit Factory OTP Area", 2, regionFeatures,
                                            FpgaApiV04, Parameters, fastRead, pageProgram, 0x2);
 
             MemoryRegions.Add(FactoryOtp);
