@@ -170,9 +170,9 @@ namespace Mx25X35F.AlgoMx66X45G
         public void BeginWrite(IMultiSlice slice)
         {
             // SliceSize is passed along with OtpPageSize. Both equal OtpPageSize here.
-            spiApiResponse crcResp = _api.BeginVerifyData(_readCommand, slice.NumberOfSlices, _parms.OtpPageSize, SliceSize, slice.SliceOffset + _memOffset, _parms.OtpPageSize);
-            if (crcResp.Fail)
-                throw new ViperException(ErrorCodes.VERIFY_ERROR, $"OTP Verify - Page: {slice.SliceOffset} - {crcResp.ResponseString}");
+            spiApiResponse verifyResp = _api.BeginVerifyData(_readCommand, slice.NumberOfSlices, _parms.OtpPageSize, SliceSize, slice.SliceOffset + _memOffset, _parms.OtpPageSize);
+            if (verifyResp.Fail)
+                throw new ViperException(ErrorCodes.VERIFY_ERROR, $"OTP Verify - Page: {slice.SliceOffset} - {verifyResp.ResponseString}");
         }
         public void EndWrite(IMultiSlice slice)
         {
