@@ -179,7 +179,7 @@ namespace Mx25X35F.AlgoMx66X45G
 
             // One read command with a 4-byte address and single lanes. FlashCrc32 receives it
             // twice, and both OTP regions receive it for reading.
-            SQspiCommandParameters shiftIn30Bits = new SQspiCommandParameters("Read at Higher Speed",
+            SQspiCommandParameters fastRead = new SQspiCommandParameters("Read at Higher Speed",
                                                                      0x0C,   /* Opcode */
                                                                      1,      /* Opcode lanes */
                                                                      1,      /* Address lanes */
@@ -191,7 +191,7 @@ namespace Mx25X35F.AlgoMx66X45G
 
             // The write command used for programming the main flash and both OTP regions. Busy
             // polling uses mask 0xFC with an expected value of 0x00.
-            SQspiCommandParameters shiftOut30Bits = new SQspiCommandParameters("Page Program",
+            SQspiCommandParameters pageProgram = new SQspiCommandParameters("Page Program",
                                                                 0x12,   /* Opcode */
                                                                 1,      /* Opcode lanes */
                                                                 1,      /* Address lanes */
@@ -236,29 +236,29 @@ namespace Mx25X35F.AlgoMx66X45G
             // because each of them receives this reference.
             Parameters = parameters;
 
-            var otpStatusRegisters = new Dictionary<string, string>();
+            var regionFeatures = new Dictionary<string, string>();
 
-            // The main flash region covers all NumUserPages pages and gets its own empty status
-            // register dictionary.
-            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, otpStatusRegisters, FpgaApiV04, Parameters, shiftIn30Bits, shiftIn30Bits, shiftOut30Bits);
+            // The main flash region covers all NumUserPages pages and gets its own empty feature
+            // dictionary.
+            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, regionFeatures, FpgaApiV04, Parameters, fastRead, fastRead, pageProgram);
 
             MemoryRegions.Add(FlashCrc32);
 
             // A new dictionary replaces the flash one. Both OTP regions below share this same
             // instance.
-            otpStatusRegisters = new Dictionary<string, string>();
+            regionFeatures = new Dictionary<string, string>();
 
             // Both OTP regions have 2 pages of PageSize bytes. The last argument, 0x0 here and 0x2
             // for the factory area, is what tells the two areas apart.
-            Otp = new AlgoMx66X45GOtp("4k-bit Customer OTP Area", 2, otpStatusRegisters,
-                                           FpgaApiV04, Parameters, shiftIn30Bits, shiftOut30Bits, 0x0);
+            Otp = new AlgoMx66X45GOtp("4k-bit Customer OTP Area", 2, regionFeatures,
+                                           FpgaApiV04, Parameters, fastRead, pageProgram, 0x0);
 
             // Regions are added in order: flash, customer OTP, factory OTP. Region indexes in
             // enabledRegions follow this order.
             MemoryRegions.Add(Otp);
 
-            FactoryOtp = new AlgoMx66X45GOtp("4k-bit Factory OTP Area", 2, otpStatusRegisters,
-                                           FpgaApiV04, Parameters, shiftIn30Bits, shiftOut30Bits, 0x2);
+            FactoryOtp = new AlgoMx66X45GOtp("4k-bit Factory OTP Area", 2, regionFeatures,
+                                           FpgaApiV04, Parameters, fastRead, pageProgram, 0x2);
 
             MemoryRegions.Add(FactoryOtp);
 
@@ -329,7 +329,7 @@ namespace Mx25X35F.AlgoMx66X45G
             {
                 // Pattern Program maps to JobOperation.Program. Every other value, including
                 // Content Program, maps to Verify.
-                Parameters.JobOperation = jobOperationType == 0 ?
+                Parameters.JobOperation = jobOperationType == (int)JobProcess.Program ?
                     JobOperation.Program : // Pattern Program
                     JobOperation.Verify; // Program Content & Job BCE
                 
@@ -347,19 +347,19 @@ namespace Mx25X35F.AlgoMx66X45G
                 // the erase verify. Other values queue none of these.
                 int jobBceOperationType = Convert.ToInt32(JobBceProcessEnum);
 
-                if (jobBceOperationType == 4)
+                if (jobBceOperationType == (int)JobBceProcess.BlankCheckEraseBlankCheck)
                 {
                     // The blank check must be queued before the erase, since it checks the device
                     // as it was found.
                     operations.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
 
-                if (jobBceOperationType == 4 || jobBceOperationType == 3 || jobBceOperationType == 1)
+                if (jobBceOperationType == (int)JobBceProcess.BlankCheckEraseBlankCheck || jobBceOperationType == (int)JobBceProcess.BlankCheckErase || jobBceOperationType == (int)JobBceProcess.Erase)
                 {
                     operations.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));
                 }
 
-                if (jobBceOperationType == 4 || jobBceOperationType == 3 || jobBceOperationType == 2)
+                if (jobBceOperationType == (int)JobBceProcess.BlankCheckEraseBlankCheck || jobBceOperationType == (int)JobBceProcess.BlankCheckErase || jobBceOperationType == (int)JobBceProcess.BlankCheck)
                 {
                     operations.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));
                 }
@@ -370,12 +370,12 @@ namespace Mx25X35F.AlgoMx66X45G
                     // Program and Verify are queued only when at least one region is enabled. A
                     // null or empty array skips them, even though an empty array means whole chip
                     // elsewhere.
-                    if (jobOperationType == 0) // Pattern Program
+                    if (jobOperationType == (int)JobProcess.Program) // Pattern Program
                     {
                         operations.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
                         operations.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                     }
-                    else if (jobOperationType == 1)  // Content Program
+                    else if (jobOperationType == (int)JobProcess.Verify)  // Content Program
                     {
                         // Content Program queues only Verify here, with no Program step.
                         operations.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));

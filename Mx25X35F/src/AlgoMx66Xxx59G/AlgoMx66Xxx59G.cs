@@ -270,7 +270,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
             var retVal = new Queue<DriverOperation>();
             // 0 selects program-and-verify and any other value verify-only; only 0 and 1 add
             // region steps in the switch below.
-            var dutId = Convert.ToInt32(JobProcessEnum);
+            var jobProcess = Convert.ToInt32(JobProcessEnum);
 
             retVal.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[0], null));                                  // Dummy Read
             retVal.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[1], null));                                  // ReadId
@@ -278,7 +278,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
 
             if (type == ExecutionFlowType.Unit)
             {
-                Parameters.JobOperation = (dutId == 0) ? JobOperation.Program : JobOperation.Verify;
+                Parameters.JobOperation = (jobProcess == (int)JobProcess.Program) ? JobOperation.Program : JobOperation.Verify;
                 if (Parameters.JobOperation == JobOperation.Program)
                 {
                     // Register clearing and the DPB clear with its lock-conflict check run only
@@ -291,11 +291,11 @@ namespace Mx25X35F.AlgoMx66Xxx59G
                 var bceType = Convert.ToInt32(JobBceProcessEnum);
                 // 4 adds a blank check; 4, 3 and 1 add the block erase; 4, 3 and 2 add the erase
                 // verify.
-                if (bceType == 4)
+                if (bceType == (int)JobBceProcess.BlankCheckEraseBlankCheck)
                 {
                     retVal.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
-                if ((bceType == 4) || (bceType == 3) || (bceType == 1))
+                if ((bceType == (int)JobBceProcess.BlankCheckEraseBlankCheck) || (bceType == (int)JobBceProcess.BlankCheckErase) || (bceType == (int)JobBceProcess.Erase))
                 {
                     // The erase runs between index 6 and index 5, so the switch is left in the
                     // same state that step 5 sets on the program path.
@@ -304,7 +304,7 @@ namespace Mx25X35F.AlgoMx66Xxx59G
                     retVal.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[5], null));                          // Disable SPI mode
                 }
 
-                if ((bceType == 4) || (bceType == 3) || (bceType == 2))
+                if ((bceType == (int)JobBceProcess.BlankCheckEraseBlankCheck) || (bceType == (int)JobBceProcess.BlankCheckErase) || (bceType == (int)JobBceProcess.BlankCheck))
                 {
                     retVal.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));
                 }
@@ -313,13 +313,13 @@ namespace Mx25X35F.AlgoMx66Xxx59G
                 // the pre- and post-operations still run.
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    switch (dutId)
+                    switch (jobProcess)
                     {
-                        case 0:     // program and verify
+                        case (int)JobProcess.Program:     // program and verify
                             retVal.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
                             retVal.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
-                        case 1:     // verify only
+                        case (int)JobProcess.Verify:     // verify only
                             retVal.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
@@ -447,9 +447,8 @@ namespace Mx25X35F.AlgoMx66Xxx59G
                 spiApiResponse response = _api.WriteCmdFifoData(commandParams, 0, new byte[0], false, false);
                 if (response.Fail)
                 {
-                    var ex = new ViperExceptions.ViperException(ErrorCodes.SEND_DATA_COMMAND_ERROR,
+                    throw new ViperExceptions.ViperException(ErrorCodes.SEND_DATA_COMMAND_ERROR,
                                                       $"Activate 4-byte mode Error !!! - Value: {response.ResponseString}");
-                    throw ex;
                 }
             }
             else
@@ -459,9 +458,8 @@ namespace Mx25X35F.AlgoMx66Xxx59G
                 spiApiResponse response = _api.WriteCmdFifoData(commandParams, 0, new byte[0], false, false);
                 if (response.Fail)
                 {
-                    var ex = new ViperExceptions.ViperException(ErrorCodes.SEND_DATA_COMMAND_ERROR,
+                    throw new ViperExceptions.ViperException(ErrorCodes.SEND_DATA_COMMAND_ERROR,
                                                       $"Deactivate 4-byte mode Error !!! - Value: {response.ResponseString}");
-                    throw ex;
                 }
             }
 
@@ -471,17 +469,15 @@ namespace Mx25X35F.AlgoMx66Xxx59G
             spiApiResponse readConfigRegRsp = _api.ReadDataFifo(cmdParamsReadConfigReg, 0, 1, 1, out rxData);
             if (readConfigRegRsp.Fail)
             {
-                var ex = new ViperExceptions.ViperException(ErrorCodes.READ_DATA_COMMAND_ERROR,
+                throw new ViperExceptions.ViperException(ErrorCodes.READ_DATA_COMMAND_ERROR,
                         $"Read Configuration Register Error !!! - Value: {readConfigRegRsp.ResponseString}");
-                throw ex;
             }
 
             // Guards the rxData[0] access below against an empty or longer reply.
             if (rxData.Length != 1)
             {
-                var ex = new ViperExceptions.ViperException(ErrorCodes.READ_DATA_COMMAND_ERROR,
+                throw new ViperExceptions.ViperException(ErrorCodes.READ_DATA_COMMAND_ERROR,
                           $"Read Configuration Register Error !!! - Expected Length: 1, Actual Length: {rxData.Length}");
-                throw ex;
             }
 
             // Entering requires the bit set (0x20) and exiting requires it clear (0x00); a
@@ -489,9 +485,8 @@ namespace Mx25X35F.AlgoMx66Xxx59G
             var expectedBit = _enable4ByteAddress ? (byte)0x20 : (byte)0x00;
             if ((rxData[0] & 0x20) != expectedBit)
             {
-                var ex = new ViperExceptions.ViperException(ErrorCodes.SEND_DATA_COMMAND_ERROR,
+                throw new ViperExceptions.ViperException(ErrorCodes.SEND_DATA_COMMAND_ERROR,
                         $"{(_enable4ByteAddress ? "Activate" : "Deactivate")} 4-byte mode Error !!! - Expected Value: {expectedBit:X2}, Actual Value: {(rxData[0] & 0x20):X2}");
-                throw ex;
             }
         }
         #endregion
