@@ -83,7 +83,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
         {
             DAIOLogManager.GetCurrentClassLogger().Info("Begin: Wrap key for HSM");
             var wrappedBytes = (byte[])null;
-            var keyType = (string)"<Unknown>";
+            var keyType = "<Unknown>";
             var attributesList = templateObject as List<IObjectAttribute>;
             if (!(templateObject is List<IObjectAttribute>))
             {
@@ -347,7 +347,6 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                     var wrappingVersion = new DerTaggedObject(true, 0, wrappingInteger);				        //  @0 explicit DER INTEGER
                     var repWrap = new DerUtf8String("WK1");						                                //  This identifies the structure as a wrapped key structure
                     var algorithmIdEcpk = X9ObjectIdentifiers.IdECPublicKey;
-                    var algorithmIdEcCurve = new DerObjectIdentifier(curveLabel);
                     var algorithmEcpkSequence = new DerSequence(new Asn1Encodable[] { algorithmIdEcpk, curveOid });             //  Algorithm of the wrapped key
                     var taggedWrappingKey = new DerOctetString(wrappingKeyForAes);
                     var taggedWrappingKeyForAes = new DerTaggedObject(false, 1, taggedWrappingKey);             //  @1 implicit DER OCTET STRING
@@ -1042,9 +1041,8 @@ namespace AlbeRo.LumenX.Utilities.SentriX
             var signatureAlgorithm = (DerSequence)null;
             var signature = (byte[])null;
 
-            var type = ParseSecret(ref secret, false, true, out secretVersion, 
+            return ParseSecret(ref secret, false, true, out secretVersion, 
                     out keyAlg, out keyParams, out ephemeralKey, out keyWrapped, out keyPublic, out keySize, out wrapPublic, out signatureAlgorithm, out signature);
-            return type;
         }
 
 
