@@ -182,7 +182,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                             }
                             // For every accepted private key, the output is the inner key
                             // structure from ParsePrivateKey, not the PKCS#8 wrapper.
-                            converted = PrivateKeyInfoFactory.CreatePrivateKeyInfo(keyObj as RsaPrivateCrtKeyParameters).ParsePrivateKey().GetDerEncoded();
+                            converted = PrivateKeyInfoFactory.CreatePrivateKeyInfo(rsaKeyparams).ParsePrivateKey().GetDerEncoded();
                         }
                         else
                         {
@@ -1181,7 +1181,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
 
             // keySize is written as-is under explicit tag 4; RSA and ECC both pass their size
             // through here.
-            DerTaggedObject unwrappedTargetKeySize = new(true, 4, new DerInteger((long)keySize));
+            DerTaggedObject unwrappedTargetKeySize = new(true, 4, new DerInteger(keySize));
             Asn1Encodable? keyUsageExtension = null;
 
             if (wrappingKeyUsage != null && wrappingKeyUsage.Count != 0)
