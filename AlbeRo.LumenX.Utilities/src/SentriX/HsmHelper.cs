@@ -147,7 +147,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                     var nestedKeySequence = keyBytesSequence[1] as DerSequence;
                     var privateKeyDos = keyBytesSequence[1] as DerOctetString;
                     var nestedKeyInteger = keyBytesSequence[1] as DerInteger;
-                    var publicKeyInfo = keyBytesSequence[2] as DerOctetString;
+                    var innerKeyOctets = keyBytesSequence[2] as DerOctetString;
                     var publicKeyInfoInteger = keyBytesSequence[2] as DerInteger;
                     var privateKeyParams = keyBytesSequence[2] as DerTaggedObject;
                     var publicKeyParams = (keyBytesSequence.Count > 3) ? keyBytesSequence[3] as DerTaggedObject : null;
@@ -161,16 +161,16 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                     {
                         //  A PKCS#8 key carries the curve in its algorithm sequence and the EC private key structure
                         //  inside an octet string; take the private key bits and the optional public key from there.
-                        if ((nestedKeySequence != null) && (publicKeyInfo != null))
+                        if ((nestedKeySequence != null) && (innerKeyOctets != null))
                         {
-                            var innerKeySequence = Asn1Sequence.GetInstance(publicKeyInfo.GetOctets()) as DerSequence;
+                            var innerKeySequence = Asn1Sequence.GetInstance(innerKeyOctets.GetOctets()) as DerSequence;
                             if ((nestedKeySequence.Count >= 2) && (nestedKeySequence[1] != null)
                                 && (nestedKeySequence[0] is DerObjectIdentifier)
                                 && (innerKeySequence != null) && (innerKeySequence.Count >= 2)
                                 && (innerKeySequence[0] is DerInteger) && (innerKeySequence[1] is DerOctetString))
                             {
                                 privateKeyDos = innerKeySequence[1] as DerOctetString;
-                                keyBytes = publicKeyInfo.GetOctets();
+                                keyBytes = innerKeyOctets.GetOctets();
                                 privateKeyParams = new DerTaggedObject(true, 0, nestedKeySequence[1]);
                                 if ((innerKeySequence.Count > 2) && (innerKeySequence[2] is DerTaggedObject))
                                 {
@@ -263,16 +263,16 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                 //
                 var wrappedBytesForRsaKey = (byte[])null;
                 var wrappingKeyForAes = (byte[])null;
-                var wrappingIvForAes = new byte[16];
+                var ephemeralAesKey = new byte[16];
                 var secretBytesForAes = keyBytes;       // what we're actually going to wrap
 
                 if (keyIsAes | keyIsRsa | keyIsEcc)
                 {
                     if (keyIsRsa | keyIsEcc)
                     {
-                        using var chip = RandomNumberGenerator.Create();
-                        chip.GetBytes(wrappingIvForAes);
-                        secretBytesForAes = wrappingIvForAes;       //  asymmetric keys are wrapped with a random ephemeral AES key, which in turn is wrapped with RSA
+                        using var rng = RandomNumberGenerator.Create();
+                        rng.GetBytes(ephemeralAesKey);
+                        secretBytesForAes = ephemeralAesKey;       //  asymmetric keys are wrapped with a random ephemeral AES key, which in turn is wrapped with RSA
                     }
 
                     // create the RSA OAEP wrapping using the public key data
@@ -328,15 +328,15 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                     }
 
                     //  Now we have to construct the private key structure, which is an ANSI X9.62/FIPS 186-4 ECC private key
-                    var k12Sequence = BuildEccPrivateKeyStructure(secretBytesForAes, curveLabel);
-                    var pubk13Sequence = BuildEccPublicKeyStructure(secretBytesForAes, curveLabel);
-                    if ((k12Sequence == null) || (pubk13Sequence == null))
+                    var privateKeySequence = BuildEccPrivateKeyStructure(secretBytesForAes, curveLabel);
+                    var publicKeySequence = BuildEccPublicKeyStructure(secretBytesForAes, curveLabel);
+                    if ((privateKeySequence == null) || (publicKeySequence == null))
                     {
                         return null;
                     }
 
                     //  Wrap the private key structure with the ephemeral AES key.
-                    wrappedBytesForRsaKey = HsmHelper.WrapWithAes(k12Sequence, wrappingIvForAes);
+                    wrappedBytesForRsaKey = HsmHelper.WrapWithAes(privateKeySequence, ephemeralAesKey);
                     if (wrappedBytesForRsaKey == null)
                     {
                         return null;
@@ -352,7 +352,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                     var taggedWrappingKeyForAes = new DerTaggedObject(false, 1, taggedWrappingKey);             //  @1 implicit DER OCTET STRING
                     var taggedWrappedKey = new DerOctetString(wrappedBytesForRsaKey);
                     var taggedWrappedKeyForAes = new DerTaggedObject(false, 2, taggedWrappedKey);               //  @2 implicit DER OCTET STRING
-                    var publicKey = Asn1Sequence.GetInstance(pubk13Sequence);
+                    var publicKey = Asn1Sequence.GetInstance(publicKeySequence);
                     var taggedPublicKey = new DerTaggedObject(true, 3, publicKey);                              //  @3 explicit public key sequence
                     var wrappedKeySequence = new DerSequence(wrappingVersion, repWrap
                         , algorithmEcpkSequence, taggedWrappingKeyForAes, taggedWrappedKeyForAes, taggedPublicKey);
@@ -372,7 +372,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                     }
 
                     //  Wrap the private key structure with the ephemeral AES key.
-                    wrappedBytesForRsaKey = HsmHelper.WrapWithAes(k8Sequence, wrappingIvForAes);
+                    wrappedBytesForRsaKey = HsmHelper.WrapWithAes(k8Sequence, ephemeralAesKey);
                     if (wrappedBytesForRsaKey == null)
                     {
                         //  failed to wrap
