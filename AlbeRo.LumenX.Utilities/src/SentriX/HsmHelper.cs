@@ -1559,7 +1559,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
             var keyWrapper = (byte[])null;
 
             //  Re-formatted key bytes before wrapping in ASN.1 sequence 
-            var publicParts = (byte[])null;
+            var rsaPrivateKey = (byte[])null;
             
             //  All of the ancillary bits that we might expect to find in the CRT private key representation.
             var crtBits = (List<byte[]>)null;
@@ -1590,10 +1590,10 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                 var exponent1 = new DerInteger(crtBits[4]);
                 var exponent2 = new DerInteger(crtBits[5]);
                 var coefficient = new DerInteger(crtBits[3]);
-                publicParts = (new DerSequence(new Asn1Encodable[] { version, modulus, pubExponent, prvExponent, prime1, prime2, exponent1, exponent2, coefficient })).GetDerEncoded();
+                rsaPrivateKey = (new DerSequence(new Asn1Encodable[] { version, modulus, pubExponent, prvExponent, prime1, prime2, exponent1, exponent2, coefficient })).GetDerEncoded();
 
                 //  Stack together wrapped key structure
-                keyWrapper = (new DerSequence(new Asn1Encodable[] { version, algorithmSeq, new DerOctetString(publicParts) })).GetDerEncoded();
+                keyWrapper = (new DerSequence(new Asn1Encodable[] { version, algorithmSeq, new DerOctetString(rsaPrivateKey) })).GetDerEncoded();
             }
             catch (Exception ex)
             {
