@@ -678,7 +678,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
             var errorString = "Not wrapped key";
             var errorThrow = false;
 
-            //  Don't attempt HSM secret structure decoding if this is a AlbeRo-style DKT secret
+            //  Don't attempt HSM secret structure decoding if this is a AlbeRo-style DSX secret
             if ( (secret[0] == 'D') && (secret[1] == 'S') && (secret[2] == 'X') )
             {
                 return SecretType.DsxSecret;
