@@ -612,15 +612,15 @@ namespace AlbeRo.LumenX.Utilities.SentriX
             if (HsmHelper.GetSecretAlg(data, out oid, out paramOid) == HsmHelper.SecretType.WrappedKey)
             {
                 byte[] publicKey;
-                int unusedSize;
+                int secretVersion;
                 int keySize;
-                byte[] unwrappedKeyBytes;
-                byte[] encapsulatingKeys;
-                DerSequence encapKeys;
-                DerSequence wrappingKeyInfo;
+                byte[] keyWrapped;
+                byte[] ephemeralKey;
+                DerSequence wrapPublic;
+                DerSequence signatureAlgorithm;
                 byte[] signature;
 
-                HsmHelper.ParseSecret(ref data, false, false, out unusedSize, out oid, out paramOid, out encapsulatingKeys, out unwrappedKeyBytes, out publicKey, out keySize, out encapKeys, out wrappingKeyInfo, out signature);
+                HsmHelper.ParseSecret(ref data, false, false, out secretVersion, out oid, out paramOid, out ephemeralKey, out keyWrapped, out publicKey, out keySize, out wrapPublic, out signatureAlgorithm, out signature);
                 if (oid == null)
                 {
                     throw new System.ArgumentException("Invalid wrapped key. Algorithm OID not found");
