@@ -21,7 +21,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
     public static class SecurityObjectConverter
     {
         private const int WRAPPED_KEY_VERSION = 2;
-        private const string NIST_P256_OID = "1.2.840.10045.3.1.7";    // P-256 (aka secp256r1, aka prime256v1)
+        private const string NIST_P256_OID = "1.2.840.10045.3.1.7";    // P-256 (aka secp256r1, aka prime256v1), the special label used by IdentrX
                                         
         private static HSM? _hsm;
 
@@ -101,11 +101,10 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                         if (ecKeyparams is not null)
                         {
                             string oid = ecKeyparams.PublicKeyParamSet.Id;
-                            const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
                             // When the template label is the P-256 OID, the curve check is skipped
                             // and any curve is accepted. Any other label must equal the key's
                             // curve OID exactly.
-                            if (keyLabel != nistP256OID && oid != keyLabel)
+                            if (keyLabel != NIST_P256_OID && oid != keyLabel)
                             {
                                 errorMsg = "Unexpected key curve OID: " + oid + ".  Expected OID: " + keyLabel;
                                 // A message set just before a throw is kept by the catch below. A
@@ -126,8 +125,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                                     if(ecParams.PublicKeyParamSet is not null)
                                     {
                                         string oid = ecParams.PublicKeyParamSet.Id;
-                                        const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
-                                        if (keyLabel != nistP256OID && oid != keyLabel)
+                                        if (keyLabel != NIST_P256_OID && oid != keyLabel)
                                         {
                                             errorMsg = "Unexpected key curve OID: " + oid + ".  Expected OID: " + keyLabel;
                                             throw new System.Exception();
@@ -139,8 +137,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                                         // compared by field size against the bit length of the
                                         // curve that the label names. A size of 0 skips the check.
                                         int bitSize = ecParams.Parameters.Curve.FieldSize;
-                                        const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
-                                        if (keyLabel != nistP256OID && bitSize != 0)
+                                        if (keyLabel != NIST_P256_OID && bitSize != 0)
                                         {
 
                                             SentrixSupport.BCHelper.GetCurveInfoByOid(keyLabel, out int curveBits, out string notUsedCurveName);
@@ -265,8 +262,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                             if (ecKeyparams.PublicKeyParamSet is not null)
                             {
                                 string oid = ecKeyparams.PublicKeyParamSet.Id;
-                                const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
-                                if (keyLabel != nistP256OID && oid != keyLabel)
+                                if (keyLabel != NIST_P256_OID && oid != keyLabel)
                                 {
                                     errorMsg = "Unexpected key curve OID: " + oid + ".  Expected OID: " + keyLabel;
                                     throw new System.Exception();
@@ -275,8 +271,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                             else if (ecKeyparams.Parameters is not null)
                             {
                                 int bitSize =  ecKeyparams.Parameters.Curve.FieldSize;
-                                const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
-                                if (keyLabel != nistP256OID && bitSize != 0)
+                                if (keyLabel != NIST_P256_OID && bitSize != 0)
                                 {
                                     SentrixSupport.BCHelper.GetCurveInfoByOid(keyLabel, out int curveBits, out string notUsedCurveName);
           
@@ -381,8 +376,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                         if (ecKeyparams is not null)
                         {
                             string oid = ecKeyparams.PublicKeyParamSet.Id;
-                            const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
-                            if (keyLabel != nistP256OID && oid != keyLabel)
+                            if (keyLabel != NIST_P256_OID && oid != keyLabel)
                             {
                                 errorMsg = "Unexpected key curve OID: " + oid + ".  Expected OID: " + keyLabel;
                                 throw new System.Exception();
@@ -398,8 +392,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                             if (ec.GetParameters() is DerObjectIdentifier prime)
                             {
                                 string oid = prime.Id;
-                                const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
-                                if (keyLabel != nistP256OID && oid != keyLabel)
+                                if (keyLabel != NIST_P256_OID && oid != keyLabel)
                                 {
                                     errorMsg = "Unexpected key curve OID: " + oid + ".  Expected OID: " + keyLabel;
                                     throw new System.Exception();
@@ -410,8 +403,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                                 // Explicit parameters are measured by curve length. A result of 0
                                 // skips the size comparison.
                                 SentrixSupport.BCHelper.GetCurveLengthByParameters(explicitParams.GetDerEncoded(), out int bitSize);
-                                const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
-                                if (keyLabel != nistP256OID && bitSize != 0)
+                                if (keyLabel != NIST_P256_OID && bitSize != 0)
                                 {
                                     SentrixSupport.BCHelper.GetCurveInfoByOid(keyLabel, out int curveBits, out string notUsedCurveName);
           
@@ -501,8 +493,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                             if (ecKeyparams.PublicKeyParamSet is not null)
                             {
                                 string oid = ecKeyparams.PublicKeyParamSet.Id;
-                                const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
-                                if (keyLabel != nistP256OID && oid != keyLabel)
+                                if (keyLabel != NIST_P256_OID && oid != keyLabel)
                                 {
                                     errorMsg = "Unexpected key curve OID: " + oid + ".  Expected OID: " + keyLabel;
                                     throw new System.Exception();
@@ -511,8 +502,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                             else if (ecKeyparams.Parameters is not null)
                             {
                                 int bitSize = ecKeyparams.Parameters.Curve.FieldSize;
-                                const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
-                                if (keyLabel != nistP256OID && bitSize != 0)
+                                if (keyLabel != NIST_P256_OID && bitSize != 0)
                                 {
                                     SentrixSupport.BCHelper.GetCurveInfoByOid(keyLabel, out int curveBits, out string notUsedCurveName);
           
@@ -665,8 +655,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
 
                         if (paramOid != null)
                         {
-                            const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
-                            if (keyLabel != nistP256OID && paramOid.Id != keyLabel)
+                            if (keyLabel != NIST_P256_OID && paramOid.Id != keyLabel)
                             {
                                 throw new System.ArgumentException("Unexpected key curve OID: " + paramOid.Id + ". Expected " + keyLabel);
                             }
