@@ -1207,7 +1207,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
 
                 // Only the RSA target OID gets the tag 4 size element. Every other target OID
                 // leaves it out, so the size is carried only by default for RSA.
-                if (wrappedTargetKeyOID == "1.2.840.113549.1.1.1")
+                if (wrappedTargetKeyOID == PkcsObjectIdentifiers.RsaEncryption.Id)
                 {
                     if (keyUsageExtension is null)
                     {
@@ -1250,7 +1250,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
 
             // Signing is done only with SHA256WITHECDSA, and the algorithm identifier written here
             // must match that.
-            DerSequence shaECDSAAlgoIdent = new(new DerObjectIdentifier("1.2.840.10045.4.3.2")); // Only supported signature
+            DerSequence shaECDSAAlgoIdent = new(X9ObjectIdentifiers.ECDsaWithSha256); // Only supported signature
             // The signature covers exactly the DER encoding of WK1. Any later change to WK1's
             // contents or element order would make it no longer verify.
             byte[] signatureBytes = hsm.SignData(sentriXSigningKey, null, WK1.GetEncoded(), "SHA256WITHECDSA");
