@@ -1152,20 +1152,20 @@ namespace AlbeRo.LumenX.Utilities.SentriX
         {
             DerTaggedObject version = new(true, 0, new DerInteger(WRAPPED_KEY_VERSION));
             DerUtf8String label_WrappedKeyV1 = new(System.Text.Encoding.UTF8.GetBytes("WK1"));
-            DerObjectIdentifier wrappingTargetOID = new(wrappedTargetKeyOID);
+            DerObjectIdentifier wrappedTargetOID = new(wrappedTargetKeyOID);
             DerSequence[] wrappingParameters;
 
             // With no parameters OID, the algorithm identifier carries a DER NULL in its
             // parameters slot.
             if (wrappedTargetKeyParams == null)
             {
-                DerSequence encapKeyInfo = new(wrappingTargetOID, DerNull.Instance);
+                DerSequence encapKeyInfo = new(wrappedTargetOID, DerNull.Instance);
                 wrappingParameters = new DerSequence[] { encapKeyInfo, encapKeyInfo };
             }
             else
             {
-                DerObjectIdentifier wrappingTargetParams = new(wrappedTargetKeyParams);
-                wrappingParameters = new DerSequence[] { new(wrappingTargetOID, wrappingTargetParams), new(wrappingTargetOID, wrappingTargetParams) };
+                DerObjectIdentifier wrappedTargetParams = new(wrappedTargetKeyParams);
+                wrappingParameters = new DerSequence[] { new(wrappedTargetOID, wrappedTargetParams), new(wrappedTargetOID, wrappedTargetParams) };
             }
 
             // keySize is written as-is under explicit tag 4; RSA and ECC both pass their size
