@@ -21,7 +21,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
     public static class SecurityObjectConverter
     {
         private const int WRAPPED_KEY_VERSION = 2;
-        private const string NIST_P256_OID = "1.2.840.10045.3.1.7";    // P-256 (aka secp256r1, aka prime256v1)
+        private const string NIST_P256_OID = "1.2.840.10045.3.1.7";    // P-256 (aka secp256r1, aka prime256v1), the special label used by IdentrX
                                         
         private static HSM? _hsm;
 
@@ -101,11 +101,10 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                         if (ecKeyparams is not null)
                         {
                             string oid = ecKeyparams.PublicKeyParamSet.Id;
-                            const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
                             // When the template label is the P-256 OID, the curve check is skipped
                             // and any curve is accepted. Any other label must equal the key's
                             // curve OID exactly.
-                            if (keyLabel != nistP256OID && oid != keyLabel)
+                            if (keyLabel != NIST_P256_OID && oid != keyLabel)
                             {
                                 errorMsg = "Unexpected key curve OID: " + oid + ".  Expected OID: " + keyLabel;
                                 // A message set just before a throw is kept by the catch below. A
@@ -126,8 +125,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                                     if(ecParams.PublicKeyParamSet is not null)
                                     {
                                         string oid = ecParams.PublicKeyParamSet.Id;
-                                        const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
-                                        if (keyLabel != nistP256OID && oid != keyLabel)
+                                        if (keyLabel != NIST_P256_OID && oid != keyLabel)
                                         {
                                             errorMsg = "Unexpected key curve OID: " + oid + ".  Expected OID: " + keyLabel;
                                             throw new System.Exception();
@@ -139,8 +137,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                                         // compared by field size against the bit length of the
                                         // curve that the label names. A size of 0 skips the check.
                                         int bitSize = ecParams.Parameters.Curve.FieldSize;
-                                        const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
-                                        if (keyLabel != nistP256OID && bitSize != 0)
+                                        if (keyLabel != NIST_P256_OID && bitSize != 0)
                                         {
 
                                             SentrixSupport.BCHelper.GetCurveInfoByOid(keyLabel, out int curveBits, out string notUsedCurveName);
@@ -182,7 +179,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                             }
                             // For every accepted private key, the output is the inner key
                             // structure from ParsePrivateKey, not the PKCS#8 wrapper.
-                            converted = PrivateKeyInfoFactory.CreatePrivateKeyInfo(keyObj as RsaPrivateCrtKeyParameters).ParsePrivateKey().GetDerEncoded();
+                            converted = PrivateKeyInfoFactory.CreatePrivateKeyInfo(rsaKeyparams).ParsePrivateKey().GetDerEncoded();
                         }
                         else
                         {
@@ -265,8 +262,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                             if (ecKeyparams.PublicKeyParamSet is not null)
                             {
                                 string oid = ecKeyparams.PublicKeyParamSet.Id;
-                                const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
-                                if (keyLabel != nistP256OID && oid != keyLabel)
+                                if (keyLabel != NIST_P256_OID && oid != keyLabel)
                                 {
                                     errorMsg = "Unexpected key curve OID: " + oid + ".  Expected OID: " + keyLabel;
                                     throw new System.Exception();
@@ -275,8 +271,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                             else if (ecKeyparams.Parameters is not null)
                             {
                                 int bitSize =  ecKeyparams.Parameters.Curve.FieldSize;
-                                const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
-                                if (keyLabel != nistP256OID && bitSize != 0)
+                                if (keyLabel != NIST_P256_OID && bitSize != 0)
                                 {
                                     SentrixSupport.BCHelper.GetCurveInfoByOid(keyLabel, out int curveBits, out string notUsedCurveName);
           
@@ -381,8 +376,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                         if (ecKeyparams is not null)
                         {
                             string oid = ecKeyparams.PublicKeyParamSet.Id;
-                            const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
-                            if (keyLabel != nistP256OID && oid != keyLabel)
+                            if (keyLabel != NIST_P256_OID && oid != keyLabel)
                             {
                                 errorMsg = "Unexpected key curve OID: " + oid + ".  Expected OID: " + keyLabel;
                                 throw new System.Exception();
@@ -398,8 +392,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                             if (ec.GetParameters() is DerObjectIdentifier prime)
                             {
                                 string oid = prime.Id;
-                                const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
-                                if (keyLabel != nistP256OID && oid != keyLabel)
+                                if (keyLabel != NIST_P256_OID && oid != keyLabel)
                                 {
                                     errorMsg = "Unexpected key curve OID: " + oid + ".  Expected OID: " + keyLabel;
                                     throw new System.Exception();
@@ -410,8 +403,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                                 // Explicit parameters are measured by curve length. A result of 0
                                 // skips the size comparison.
                                 SentrixSupport.BCHelper.GetCurveLengthByParameters(explicitParams.GetDerEncoded(), out int bitSize);
-                                const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
-                                if (keyLabel != nistP256OID && bitSize != 0)
+                                if (keyLabel != NIST_P256_OID && bitSize != 0)
                                 {
                                     SentrixSupport.BCHelper.GetCurveInfoByOid(keyLabel, out int curveBits, out string notUsedCurveName);
           
@@ -501,8 +493,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                             if (ecKeyparams.PublicKeyParamSet is not null)
                             {
                                 string oid = ecKeyparams.PublicKeyParamSet.Id;
-                                const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
-                                if (keyLabel != nistP256OID && oid != keyLabel)
+                                if (keyLabel != NIST_P256_OID && oid != keyLabel)
                                 {
                                     errorMsg = "Unexpected key curve OID: " + oid + ".  Expected OID: " + keyLabel;
                                     throw new System.Exception();
@@ -511,8 +502,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
                             else if (ecKeyparams.Parameters is not null)
                             {
                                 int bitSize = ecKeyparams.Parameters.Curve.FieldSize;
-                                const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
-                                if (keyLabel != nistP256OID && bitSize != 0)
+                                if (keyLabel != NIST_P256_OID && bitSize != 0)
                                 {
                                     SentrixSupport.BCHelper.GetCurveInfoByOid(keyLabel, out int curveBits, out string notUsedCurveName);
           
@@ -612,15 +602,15 @@ namespace AlbeRo.LumenX.Utilities.SentriX
             if (HsmHelper.GetSecretAlg(data, out oid, out paramOid) == HsmHelper.SecretType.WrappedKey)
             {
                 byte[] publicKey;
-                int unusedSize;
+                int secretVersion;
                 int keySize;
-                byte[] unwrappedKeyBytes;
-                byte[] encapsulatingKeys;
-                DerSequence encapKeys;
-                DerSequence wrappingKeyInfo;
+                byte[] keyWrapped;
+                byte[] ephemeralKey;
+                DerSequence wrapPublic;
+                DerSequence signatureAlgorithm;
                 byte[] signature;
 
-                HsmHelper.ParseSecret(ref data, false, false, out unusedSize, out oid, out paramOid, out encapsulatingKeys, out unwrappedKeyBytes, out publicKey, out keySize, out encapKeys, out wrappingKeyInfo, out signature);
+                HsmHelper.ParseSecret(ref data, false, false, out secretVersion, out oid, out paramOid, out ephemeralKey, out keyWrapped, out publicKey, out keySize, out wrapPublic, out signatureAlgorithm, out signature);
                 if (oid == null)
                 {
                     throw new System.ArgumentException("Invalid wrapped key. Algorithm OID not found");
@@ -665,8 +655,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
 
                         if (paramOid != null)
                         {
-                            const string nistP256OID = NIST_P256_OID; // special Label used by IdentrX, means NIST P-256
-                            if (keyLabel != nistP256OID && paramOid.Id != keyLabel)
+                            if (keyLabel != NIST_P256_OID && paramOid.Id != keyLabel)
                             {
                                 throw new System.ArgumentException("Unexpected key curve OID: " + paramOid.Id + ". Expected " + keyLabel);
                             }
@@ -1163,25 +1152,25 @@ namespace AlbeRo.LumenX.Utilities.SentriX
         {
             DerTaggedObject version = new(true, 0, new DerInteger(WRAPPED_KEY_VERSION));
             DerUtf8String label_WrappedKeyV1 = new(System.Text.Encoding.UTF8.GetBytes("WK1"));
-            DerObjectIdentifier wrappingTargetOID = new(wrappedTargetKeyOID);
+            DerObjectIdentifier wrappedTargetOID = new(wrappedTargetKeyOID);
             DerSequence[] wrappingParameters;
 
             // With no parameters OID, the algorithm identifier carries a DER NULL in its
             // parameters slot.
             if (wrappedTargetKeyParams == null)
             {
-                DerSequence encapKeyInfo = new(wrappingTargetOID, DerNull.Instance);
+                DerSequence encapKeyInfo = new(wrappedTargetOID, DerNull.Instance);
                 wrappingParameters = new DerSequence[] { encapKeyInfo, encapKeyInfo };
             }
             else
             {
-                DerObjectIdentifier wrappingTargetParams = new(wrappedTargetKeyParams);
-                wrappingParameters = new DerSequence[] { new(wrappingTargetOID, wrappingTargetParams), new(wrappingTargetOID, wrappingTargetParams) };
+                DerObjectIdentifier wrappedTargetParams = new(wrappedTargetKeyParams);
+                wrappingParameters = new DerSequence[] { new(wrappedTargetOID, wrappedTargetParams), new(wrappedTargetOID, wrappedTargetParams) };
             }
 
             // keySize is written as-is under explicit tag 4; RSA and ECC both pass their size
             // through here.
-            DerTaggedObject unwrappedTargetKeySize = new(true, 4, new DerInteger((long)keySize));
+            DerTaggedObject unwrappedTargetKeySize = new(true, 4, new DerInteger(keySize));
             Asn1Encodable? keyUsageExtension = null;
 
             if (wrappingKeyUsage != null && wrappingKeyUsage.Count != 0)
@@ -1218,7 +1207,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
 
                 // Only the RSA target OID gets the tag 4 size element. Every other target OID
                 // leaves it out, so the size is carried only by default for RSA.
-                if (wrappedTargetKeyOID == "1.2.840.113549.1.1.1")
+                if (wrappedTargetKeyOID == PkcsObjectIdentifiers.RsaEncryption.Id)
                 {
                     if (keyUsageExtension is null)
                     {
@@ -1261,7 +1250,7 @@ namespace AlbeRo.LumenX.Utilities.SentriX
 
             // Signing is done only with SHA256WITHECDSA, and the algorithm identifier written here
             // must match that.
-            DerSequence shaECDSAAlgoIdent = new(new DerObjectIdentifier("1.2.840.10045.4.3.2")); // Only supported signature
+            DerSequence shaECDSAAlgoIdent = new(X9ObjectIdentifiers.ECDsaWithSha256); // Only supported signature
             // The signature covers exactly the DER encoding of WK1. Any later change to WK1's
             // contents or element order would make it no longer verify.
             byte[] signatureBytes = hsm.SignData(sentriXSigningKey, null, WK1.GetEncoded(), "SHA256WITHECDSA");
