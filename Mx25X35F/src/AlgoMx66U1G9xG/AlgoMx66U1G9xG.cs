@@ -477,9 +477,8 @@ namespace Mx25X35F.AlgoMx66U1G9xG
         }
         public void Run()
         {
-            // This holds area bits 0x08, 0x10 and 0x20 from StoreCurrentImageSizes. It is not a
-            // command byte.
-            byte cmd = _parms.Ref.SecurityAreaFlags;
+            // This holds area bits 0x08, 0x10 and 0x20 from StoreCurrentImageSizes.
+            byte areaFlags = _parms.Ref.SecurityAreaFlags;
             SQspiCommandParameters spiStatusRead = new SQspiCommandParameters("Read Status Register 2", 0x35, 1, 0, 1, 0, 0, 0);
             spiApiResponse resp;
             byte[] statusRegData;
@@ -488,19 +487,19 @@ namespace Mx25X35F.AlgoMx66U1G9xG
             {
                 throw new ViperException(AlgoFoundation.ErrorCodes.READ_FAIL, "Fail to Read Status Register 2 - " + resp.ResponseString);
             }
-            byte spblizedField = 0x8;
+            byte lockBitMask = 0x8;
             // The loop tests bits 0x08, 0x10, 0x20 and 0x40. Bit 0x40 is never set in the flags,
             // so the fourth pass cannot fail.
             for (int i = 0; i < 4; i++)
             {
                 // It throws only when an area is both in the image and locked. For example, flags
                 // 0x18 with SR2 0x10 fails on area 2.
-                if (((cmd & spblizedField) != 0) && ((statusRegData[0] & spblizedField) != 0))
+                if (((areaFlags & lockBitMask) != 0) && ((statusRegData[0] & lockBitMask) != 0))
                 {
                     throw new ViperException(AlgoFoundation.ErrorCodes.MODIFY_LOCKED_VALUE, $"One or more for programming enabled Security Area " +
-                        $"is already protected - Programming enabled Security Area: 0x{(cmd):X2} - LB3-1: 0x{(statusRegData[0] & 0x38):X2}");
+                        $"is already protected - Programming enabled Security Area: 0x{areaFlags:X2} - LB3-1: 0x{(statusRegData[0] & 0x38):X2}");
                 }
-                spblizedField <<= 1;
+                lockBitMask <<= 1;
             }
         }
 

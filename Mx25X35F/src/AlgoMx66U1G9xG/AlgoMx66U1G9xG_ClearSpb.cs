@@ -59,10 +59,10 @@ namespace Mx25X35F.AlgoMx66U1G9xG
             // The dynamic bits are cleared before the solid ones. Both writes use the same polling
             // arguments as page program.
             SQspiCommandParameters spiClearDyn = new SQspiCommandParameters("Gang Unlock", 0x98, 1, 0, 0, 0, 0, 0, 5, 6, 0xFC, 0, 255);
-            spiApiResponse unlockDyanmicResponse = _api.WriteCmdFifoData(spiClearDyn, 0, Array.Empty<byte>(), true, true);
-            if (unlockDyanmicResponse.Fail)
+            spiApiResponse unlockDynamicResponse = _api.WriteCmdFifoData(spiClearDyn, 0, Array.Empty<byte>(), true, true);
+            if (unlockDynamicResponse.Fail)
             {
-                throw new ViperException(AlgoFoundation.ErrorCodes.WRITE_FAIL, $" Failed to clear Dynamic Protection Bits - Status: {unlockDyanmicResponse.ResponseValue.ToString("X")}  ");
+                throw new ViperException(AlgoFoundation.ErrorCodes.WRITE_FAIL, $" Failed to clear Dynamic Protection Bits - Status: {unlockDynamicResponse.ResponseValue.ToString("X")}  ");
             }
 
             SQspiCommandParameters spiClearSpb = new SQspiCommandParameters("Clear SPB", 0xE4, 1, 0, 0, 0, 0, 0, 5, 6, 0xFC, 0, 255);

@@ -61,7 +61,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
         public void Run()
         {
             // Activate 4-byte mode
-            var exit4ByteModeCmd = new SQspiCommandParameters(
+            var enter4ByteModeCmd = new SQspiCommandParameters(
                 nameString: "Enter 4-byte Mode",
                 instruction: (byte)0xB7,
                 instrLength: 1,
@@ -78,7 +78,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
             // endCommand is false, so the 4-byte mode command is sent without ending the command
             // sequence.
             var sr = _apiV04.WriteCmdFifoData(
-                command: exit4ByteModeCmd,
+                command: enter4ByteModeCmd,
                 addr: 0,
                 wrData: new byte[] { },
                 endCommand: false,

@@ -58,10 +58,10 @@ public class AlgoMx66U1G9xG_UniqueID : IRun, IOperation
 
 
         // Write Enable 4-Byte Mode
-        SQspiCommandParameters rdCmdPars2 = new SQspiCommandParameters("Enter 4-byte Mode", 0xB7, 1, 0, 0, dataDataRate: 0xFE, instructionDataRate: 0xFF);
+        SQspiCommandParameters enter4ByteCmdPars = new SQspiCommandParameters("Enter 4-byte Mode", 0xB7, 1, 0, 0, dataDataRate: 0xFE, instructionDataRate: 0xFF);
         // This must run after the ID read, because that read is issued with the addressing mode
         // the chip had on entry. Later steps assume 4-byte mode is now active.
-        spiApiResponse cmdWrResp = _api.WriteCmdFifoData(rdCmdPars2, 0, Array.Empty<byte>(), false, true);
+        spiApiResponse cmdWrResp = _api.WriteCmdFifoData(enter4ByteCmdPars, 0, Array.Empty<byte>(), false, true);
 
         if (cmdWrResp.Fail)
         {

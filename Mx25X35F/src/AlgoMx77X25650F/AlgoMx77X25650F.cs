@@ -141,10 +141,10 @@ namespace Mx25X35F.AlgoMx77X25650F
             Parameters = parameters;
 
             // DeviceSpecificOperations
-            IDictionary<string, string> crc32FucnParams = new Dictionary<string, string>();
+            IDictionary<string, string> crc32FuncParams = new Dictionary<string, string>();
             // Main flash is added first so that it takes region index 0, which the operation queue
             // and the OTP flag checks rely on.
-            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, crc32FucnParams, FpgaApiV04, Parameters, algoFastReadDual, algoFastReadQuad, algoPageProgramQuad);
+            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, crc32FuncParams, FpgaApiV04, Parameters, algoFastReadDual, algoFastReadQuad, algoPageProgramQuad);
             MemoryRegions.Add(FlashCrc32);
 
             IDictionary<string, string> otpFuncParams = new Dictionary<string, string>();

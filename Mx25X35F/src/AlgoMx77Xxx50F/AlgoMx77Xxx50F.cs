@@ -82,15 +82,15 @@ namespace Mx25X35F.AlgoMx77Xxx50F
 			};
 
 			/***** Memory Regions *****/
-			IDictionary<string, string> mask = new Dictionary<string, string>();
+			IDictionary<string, string> crc32FuncParams = new Dictionary<string, string>();
 
 			// Flash has NumUserPages pages of 256 bytes: 65536 × 256 = 16 MiB, the 128-Mbit size.
-			FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, mask, FpgaApiV04, Parameters, fastReadDualParms, fastReadQuadParms, pageProgramParms);
+			FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, crc32FuncParams, FpgaApiV04, Parameters, fastReadDualParms, fastReadQuadParms, pageProgramParms);
 			MemoryRegions.Add(FlashCrc32);
 
-			IDictionary<string, string> otpMask = new Dictionary<string, string>();
+			IDictionary<string, string> otpFuncParams = new Dictionary<string, string>();
 			// The OTP region has 32 pages of OtpPageSize 16 bytes each, so 32 × 16 = 512 bytes.
-			Otp = new AlgoMx25Otp("4k OTP Area", 32, otpMask, FpgaApiV04, Parameters, fastReadDualParms, pageProgramParms, 0);
+			Otp = new AlgoMx25Otp("4k OTP Area", 32, otpFuncParams, FpgaApiV04, Parameters, fastReadDualParms, pageProgramParms, 0);
 			MemoryRegions.Add(Otp);
 
 			/***** Pre and Post Operations *****/
