@@ -60,7 +60,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 var baseAddr = blockIndex * 65536;
                 // Arguments: 16 blocks of 65536 bytes from baseAddr. EndVerifyData then waits up
                 // to 20000 for the result.
-                _apiV04.EraseDevice((SQspiCommandParameters)erase64K, maxEraseCnt, 65536U, baseAddr, 65536U, 8000);
+                _apiV04.EraseDevice(erase64K, maxEraseCnt, 65536U, baseAddr, 65536U, 8000);
                 var response = _apiV04.EndVerifyData(20000);
                 if (response.Fail) { throw new ViperException(ErrorCodes.EraseFailed, $" {response.ResponseString} at address 0x{baseAddr:X} "); }
             }
@@ -99,7 +99,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                     {
                         // Sector 1 is at 0x1000, sector 2 at 0x2000 and sector 3 at 0x3000.
                         var baseAddr = sectorIndex * 4096;
-                        _apiV04.EraseDevice((SQspiCommandParameters)erase4K, 1, 512U, baseAddr, 512U, 8000);
+                        _apiV04.EraseDevice(erase4K, 1, 512U, baseAddr, 512U, 8000);
                         response = _apiV04.EndVerifyData(20000);
                         if (response.Fail) { throw new ViperException(ErrorCodes.EraseFailed, $" {response.ResponseString} at address 0x{baseAddr:X} "); }
                     }

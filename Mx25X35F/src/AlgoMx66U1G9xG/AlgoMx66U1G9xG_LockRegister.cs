@@ -98,7 +98,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 case JobOperation.Read:
                     
                     //Read Lock Register
-                    var lockReg = new AlgoApi.SQspiCommandParameters("Read Lock Register", (uint)_readLockRegCommand, 
+                    var lockReg = new AlgoApi.SQspiCommandParameters("Read Lock Register", _readLockRegCommand, 
                                                                     1, 0, 1, 0, 
                                                                     0, 0);
                     // Two bytes are read; index 0 holds bits 7-0 and index 1 the upper byte, which
@@ -115,7 +115,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                     // reference value.
                     if ((readStatusRegisterData3[0] & 0x04) == 0x04)
                     {
-                        Logger.Info($"Read - Lock Register: {(byte)readLockReg[1]:X2} {(byte)readLockReg[0]:X2}");
+                        Logger.Info($"Read - Lock Register: {readLockReg[1]:X2} {readLockReg[0]:X2}");
                     }
                     else
                         Logger.Info($"Read - Lock Register is not enabled (WPS bit is 0)");
@@ -136,13 +136,13 @@ namespace Mx25X35F.AlgoMx66U1G9xG
         {
             //Read Lock Register (Bit 7-0)
             
-            var lockReg = new AlgoApi.SQspiCommandParameters("Read Lock Register", (uint)_readLockRegCommand,
+            var lockReg = new AlgoApi.SQspiCommandParameters("Read Lock Register", _readLockRegCommand,
                                                             1, 0, 1, 0,
                                                             0, 0);
             var response = _api.ReadDataFifo(lockReg, 0x00, 1, 2, out byte[] readLockReg);
             if (response.Fail) { throw new ViperException(ErrorCodes.LockLockFailed, "Fail to Read Lock Register - " + response.ResponseString); }
             
-            Logger.Info($"Lock Register value from device: {(byte)readLockReg[1]:X2} {(byte)readLockReg[0]:X2}");
+            Logger.Info($"Lock Register value from device: {readLockReg[1]:X2} {readLockReg[0]:X2}");
             
             if ((byte)LockRegister != readLockReg[0])
             {

@@ -18,7 +18,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
         public AlgoMx66U1G9xG_SecurityArea(string name, long numUserPages, IDictionary<string, string> regionFeature, IAlgoFpgaV04 api,
         StdSpiAlgorithmSettings parameters, SQspiCommandParameters readCommand, SQspiCommandParameters writeCommand,
         uint memPageOffset)
-            : base(name, numUserPages, parameters.PageSize, 0, (byte)0xff, parameters.PageSize, false, 0, regionFeature)
+            : base(name, numUserPages, parameters.PageSize, 0, 0xff, parameters.PageSize, false, 0, regionFeature)
         {
             // Program, Read and Verify are run as normal operations. Blank check is registered
             // apart, under BlankCheckOperation.
@@ -72,7 +72,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 // Exit 4-Byte Address Mode
                 var exit4ByteModeCommand = new SQspiCommandParameters(
                      nameString: "Exit 4-Byte Mode",
-                     instruction: (byte)0xE9,
+                     instruction: 0xE9,
                      instrLength: 1,
                      dataLength: 0);
 
@@ -127,7 +127,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 // Enter 4-Byte Address Mode
                 var enter4ByteModeCommand = new SQspiCommandParameters(
                      nameString: "Enter 4-Byte Mode",
-                     instruction: (byte)0xB7,
+                     instruction: 0xB7,
                      instrLength: 1,
                      dataLength: 0);
 
@@ -194,7 +194,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 // Exit 4-Byte Address Mode
                 var exit4ByteModeCommand = new SQspiCommandParameters(
                      nameString: "Exit 4-Byte Mode",
-                     instruction: (byte)0xE9,
+                     instruction: 0xE9,
                      instrLength: 1,
                      dataLength: 0);
 
@@ -242,7 +242,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 // Enter 4-Byte Address Mode
                 var enter4ByteModeCommand = new SQspiCommandParameters(
                      nameString: "Enter 4-Byte Mode",
-                     instruction: (byte)0xB7,
+                     instruction: 0xB7,
                      instrLength: 1,
                      dataLength: 0);
 
@@ -326,7 +326,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 // Exit 4-Byte Address Mode
                 var exit4ByteModeCommand = new SQspiCommandParameters(
                      nameString: "Exit 4-Byte Mode",
-                     instruction: (byte)0xE9,
+                     instruction: 0xE9,
                      instrLength: 1,
                      dataLength: 0);
 
@@ -369,7 +369,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 // Enter 4-Byte Address Mode
                 var enter4ByteModeCommand = new SQspiCommandParameters(
                      nameString: "Enter 4-Byte Mode",
-                     instruction: (byte)0xB7,
+                     instruction: 0xB7,
                      instrLength: 1,
                      dataLength: 0);
 
@@ -461,7 +461,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 // Exit 4-Byte Address Mode
                 var exit4ByteModeCommand = new SQspiCommandParameters(
                      nameString: "Exit 4-Byte Mode",
-                     instruction: (byte)0xE9,
+                     instruction: 0xE9,
                      instrLength: 1,
                      dataLength: 0);
 
@@ -479,7 +479,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 // Enter 4-Byte Address Mode
                 var enter4ByteModeCommand = new SQspiCommandParameters(
                      nameString: "Enter 4-Byte Mode",
-                     instruction: (byte)0xB7,
+                     instruction: 0xB7,
                      instrLength: 1,
                      dataLength: 0);
 

@@ -63,7 +63,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
             // Activate 4-byte mode
             var enter4ByteModeCmd = new SQspiCommandParameters(
                 nameString: "Enter 4-byte Mode",
-                instruction: (byte)0xB7,
+                instruction: 0xB7,
                 instrLength: 1,
                 dataLength: 0,
                 addressLength: 0,
@@ -286,7 +286,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                     // Set Solid Protection Bits
                     var setSPBCommand = new SQspiCommandParameters(
                      nameString: "Set Solid Protection Bit",
-                     instruction: (byte)0xE3,
+                     instruction: 0xE3,
                      instrLength: 1,
                      1,
                      dataLength: 0,
@@ -322,7 +322,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
         /// </summary>
         public static long SpbRegistersCount(long sizeInBytes)
         {
-            return ((long)(sizeInBytes / 65536) + 30);
+            return sizeInBytes / 65536 + 30;
         }
 
         /// <summary>

@@ -280,7 +280,7 @@ public class AlgoMx66U1G9xG_StatusRegister4 : IRun, IOperation
         // programmed. So 0x00 fails here even where the mask would allow it.
         if ((StatusReg2 & 0x02) != 0x02)
         {
-            errors.Add(new DriverValidationError((int)ErrorCodes.InvalidData, $"Invalid value in Status Register 2 - Value:0x{StatusReg2:X2} - Already programmed bits:0x{((byte)0x02):X2} "));
+            errors.Add(new DriverValidationError((int)ErrorCodes.InvalidData, $"Invalid value in Status Register 2 - Value:0x{StatusReg2:X2} - Already programmed bits:0x{0x02:X2} "));
             fail = true;
         }
 

@@ -192,14 +192,14 @@ namespace Mx25X35F.AlgoMx77X25650F
 
             if (type == ExecutionFlowType.Unit)
             {
-                ((StdSpiAlgorithmSettings)Parameters).JobOperation = jobProcessEnum == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify;
+                Parameters.JobOperation = jobProcessEnum == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify;
 
                 // The ID check always runs first, so every later step acts on a chip whose
                 // identity has been confirmed.
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[0]));
 
                 // Customer OTP 
-                if (((StdSpiAlgorithmSettings)Parameters).JobOperation == JobOperation.Program)
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[1]));
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[2]));
@@ -273,7 +273,7 @@ namespace Mx25X35F.AlgoMx77X25650F
             }
             else if (type == ExecutionFlowType.Software)
             {
-                ((StdSpiAlgorithmSettings)Parameters).JobOperation = JobOperation.Read;
+                Parameters.JobOperation = JobOperation.Read;
 
                 // CRC
                 if (enabledRegions != null && enabledRegions.Length != 0)

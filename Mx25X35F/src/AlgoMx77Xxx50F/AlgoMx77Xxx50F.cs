@@ -257,7 +257,7 @@ namespace Mx25X35F.AlgoMx77Xxx50F
 		{
 			// The expected value starts again from zero on every run.
 			_securityReg = 0;
-			switch ((JobOperation)_parms.JobOperation)
+			switch (_parms.JobOperation)
 			{
 				case JobOperation.Program:
 					if (LockDownSecuredOtp)
@@ -274,7 +274,7 @@ namespace Mx25X35F.AlgoMx77Xxx50F
 						}
 						// Sets the expected value that VerifySecurityRegister checks against the
 						// masked read-back.
-						_securityReg |= (byte)0x02;
+						_securityReg |= 0x02;
 					}
 					VerifySecurityRegister();
 					break;
