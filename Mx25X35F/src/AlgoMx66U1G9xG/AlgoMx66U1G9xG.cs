@@ -190,7 +190,9 @@ namespace Mx25X35F.AlgoMx66U1G9xG
             SQspiCommandParameters spiWriteOtp = new SQspiCommandParameters("Write Security Area", 0x42, 1, 1, 1, 3, 0, 0, 5, 6, 0xFC, 0, 255);
 
             //Set Algorithm Settings
-            AlgoMx25AlgorithmSettings parms = new AlgoMx25AlgorithmSettings(this)
+            // Regions and operations are given this settings object, so it must be assigned before
+            // any of them is constructed.
+            Parameters = new AlgoMx25AlgorithmSettings(this)
             {
                 DutId = DutId,
                 PageSize = PageSize,
@@ -211,9 +213,6 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 ConfigurationRegisterMask = 0x8,
                 SecurityRegisterMask = 0x82,
             };
-            // Regions and operations are given this settings object, so it must be assigned before
-            // any of them is constructed.
-            Parameters = parms;
 
             //Create Regions
             IDictionary<String, String> dict = new Dictionary<string, string>();
@@ -310,17 +309,12 @@ namespace Mx25X35F.AlgoMx66U1G9xG
         {
             // Both entries serialize as empty objects, so the output is always
             // {"ver":1,"flash":{},"userOTP":{}}.
-            var sa1 = new { };
-            var sa2 = new { };
-
-            var serializedMemDevice = Newtonsoft.Json.JsonConvert.SerializeObject(new
+            return Newtonsoft.Json.JsonConvert.SerializeObject(new
             {
                 ver = 1,
-                flash = sa1,
-                userOTP = sa2,
+                flash = new { },
+                userOTP = new { },
             });
-
-            return serializedMemDevice;
         }
 
         public override Queue<AlbeRo.Viper.DriverInterface.Driver.DriverOperation> ConstructOperationQueue(AlbeRo.Viper.DriverInterface.Driver.ExecutionFlowType type, int[] enabledRegions)

@@ -111,7 +111,9 @@ namespace Mx25X35F.AlgoMx77X25650F
             );
           
             // Parameters
-            AlgoMx25AlgorithmSettings parameters = new AlgoMx25AlgorithmSettings(this)
+            // Parameters is assigned before the regions and operations are built, because each of
+            // them receives it.
+            Parameters = new AlgoMx25AlgorithmSettings(this)
             {
                 DutId = DutId,
 
@@ -135,10 +137,6 @@ namespace Mx25X35F.AlgoMx77X25650F
                 ConfigurationRegisterMask = 0x08,
                 Wren2CommandEnabled = true
             };
-
-            // Parameters is assigned before the regions and operations are built, because each of
-            // them receives it.
-            Parameters = parameters;
 
             // DeviceSpecificOperations
             IDictionary<string, string> crc32FuncParams = new Dictionary<string, string>();

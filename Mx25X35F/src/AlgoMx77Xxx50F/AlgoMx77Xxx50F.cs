@@ -108,8 +108,7 @@ namespace Mx25X35F.AlgoMx77Xxx50F
 		{
 			var factory = new { Version = 1, Status = new { }, Security = new { } };
 
-			var json = JsonConvert.SerializeObject(factory);
-			return json;
+			return JsonConvert.SerializeObject(factory);
 		}
 
 		public override Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
