@@ -328,7 +328,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
             {
                 // This is set before the queue is built, because the queued operations read
                 // JobOperation when they run.
-                Parameters.JobOperation = ((programType == 0) ? JobOperation.Program : JobOperation.Verify);
+                Parameters.JobOperation = ((programType == (int)JobProcess.Program) ? JobOperation.Program : JobOperation.Verify);
                 // Indexes 0 and 1 run for every job. At least two pre-operations must exist or
                 // this throws.
                 queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Pre, PreRegionOperations[0]));
@@ -346,15 +346,15 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 // 4 gives BCE, erase and blank check; 3 gives erase and blank check; 1 gives erase
                 // only; 2 gives blank check only. Any other value gives neither.
                 int eraseType = Convert.ToInt32(JobBceProcessEnum);
-                if (eraseType == 4)
+                if (eraseType == (int)JobBceProcess.BlankCheckEraseBlankCheck)
                 {
                     queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.BlankCheck, null, enabledRegions));
                 }
-                if (eraseType == 4 || eraseType == 3 || eraseType == 1)
+                if (eraseType == (int)JobBceProcess.BlankCheckEraseBlankCheck || eraseType == (int)JobBceProcess.BlankCheckErase || eraseType == (int)JobBceProcess.Erase)
                 {
                     queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Erase, EraseOperation));
                 }
-                if (eraseType == 4 || eraseType == 3 || eraseType == 2)
+                if (eraseType == (int)JobBceProcess.BlankCheckEraseBlankCheck || eraseType == (int)JobBceProcess.BlankCheckErase || eraseType == (int)JobBceProcess.BlankCheck)
                 {
                     queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.EraseVerify, null, enabledRegions));
                 }
@@ -364,11 +364,11 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 {
                     switch (programType)
                     {
-                        case 0: //Program Verify
+                        case (int)JobProcess.Program:
                             queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Program, null, enabledRegions));
                             queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Verify, null, enabledRegions));
                             break;
-                        case 1: //Verify Only
+                        case (int)JobProcess.Verify:
                             queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }

@@ -7,6 +7,7 @@ using AlgoDioBase.StdOperations;
 using AlgoFoundation;
 using AlgoCaltatraMx25;
 using AlbeRo.Logger;
+using AlbeRo.Viper.DriverInterface.Algo;
 using AlbeRo.Viper.DriverInterface.Driver;
 using Newtonsoft.Json;
 
@@ -118,7 +119,7 @@ namespace Mx25X35F.AlgoMx77Xxx50F
 			int jobProcessEnum = Convert.ToInt32(JobProcessEnum);
 			if (type == ExecutionFlowType.Unit)     // First flow
 			{
-				Parameters.JobOperation = jobProcessEnum == 0 ? JobOperation.Program : JobOperation.Verify;
+				Parameters.JobOperation = jobProcessEnum == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify;
 
 				// PreRegionOperations are picked by index, so they must stay in the order Init
 				// adds them: 0 ID check, 1 OTP protection check, 2 status/config clear.
@@ -137,26 +138,26 @@ namespace Mx25X35F.AlgoMx77Xxx50F
 				// region when it is enabled, 4 the Flash region when it is enabled and 3 and 2 always,
 				// and 3, 4 and 1 run EraseOperation. Region 1 (OTP) is checked before region 0
 				// (Flash), in the order the regions were added in Init.
-				if ((jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 2) && enabledRegions.Contains(1))
+				if ((jobBceProcessEnum == (int)JobBceProcess.BlankCheckEraseBlankCheck || jobBceProcessEnum == (int)JobBceProcess.BlankCheckErase || jobBceProcessEnum == (int)JobBceProcess.BlankCheck) && enabledRegions.Contains(1))
 				{
 					driverOperations.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, new int[] { 1 }));
 				}
 
-				if (jobBceProcessEnum == 4 && enabledRegions.Contains(0))
+				if (jobBceProcessEnum == (int)JobBceProcess.BlankCheckEraseBlankCheck && enabledRegions.Contains(0))
 				{
 					driverOperations.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new int[] { 0 }));      // Main block region blank check
 				}
 
 				// This step runs as an algorithm, not a region step, and it sits between the OTP
 				// check and the Flash check after the erase.
-				if (jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 1)
+				if (jobBceProcessEnum == (int)JobBceProcess.BlankCheckEraseBlankCheck || jobBceProcessEnum == (int)JobBceProcess.BlankCheckErase || jobBceProcessEnum == (int)JobBceProcess.Erase)
 				{
 					driverOperations.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));
 				}
 
-				if ((jobBceProcessEnum == 4 && enabledRegions.Contains(0)) ||
-					jobBceProcessEnum == 3 ||
-					jobBceProcessEnum == 2)
+				if ((jobBceProcessEnum == (int)JobBceProcess.BlankCheckEraseBlankCheck && enabledRegions.Contains(0)) ||
+					jobBceProcessEnum == (int)JobBceProcess.BlankCheckErase ||
+					jobBceProcessEnum == (int)JobBceProcess.BlankCheck)
 				{
 					driverOperations.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, new int[] { 0 }));
 				}
@@ -167,12 +168,12 @@ namespace Mx25X35F.AlgoMx77Xxx50F
 				{
 					switch (jobProcessEnum)
 					{
-						case 0:     // Program
+						case (int)JobProcess.Program:
 							driverOperations.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
 							driverOperations.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 							break;
 
-						case 1:     // Verify Only
+						case (int)JobProcess.Verify:
 							driverOperations.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 							break;
 					}
@@ -209,15 +210,15 @@ namespace Mx25X35F.AlgoMx77Xxx50F
 
 			int jobBceProcessEnum = Convert.ToInt32(JobBceProcessEnum);
 			int jobProcessEnum = Convert.ToInt32(JobProcessEnum);
-			if (jobProcessEnum == 1)
+			if (jobProcessEnum == (int)JobProcess.Verify)
 			{
-				if (jobBceProcessEnum == 3 ||
-					jobBceProcessEnum == 1 ||
-					jobBceProcessEnum == 4)
+				if (jobBceProcessEnum == (int)JobBceProcess.BlankCheckErase ||
+					jobBceProcessEnum == (int)JobBceProcess.Erase ||
+					jobBceProcessEnum == (int)JobBceProcess.BlankCheckEraseBlankCheck)
 				{
 					// This only adds a warning (code 200) and does not stop the job; the result
 					// still comes from ValidateOperations.
-					errors.Add(new DriverValidationError(200, "Warning - BlankCheck/Erase Selection - An Erase operation is selected with a Verify Only job - Ignore this message if this is intentional"));
+					errors.Add(new DriverValidationError((int)JobStatus.WARNING_BLANK_CHECK_ERASE_SELECTED, "Warning - BlankCheck/Erase Selection - An Erase operation is selected with a Verify Only job - Ignore this message if this is intentional"));
 				}
 			}
 			return ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
