@@ -58,9 +58,9 @@ public class AlgoMx66U1G9xG_StatusRegister4 : IRun, IOperation
     {
         // Exit 4-byte addressing before writing the status registers since we don't know the current state.
         // This avoids the "Not Authorized" status when running algos in sequence
-        SQspiCommandParameters exit4CmdPars = new SQspiCommandParameters("Exit 4-Byte Mode", 233, 1, 0, 0);
+        SQspiCommandParameters exit4CmdPars = new SQspiCommandParameters("Exit 4-Byte Mode", 0xE9, 1, 0, 0);
 
-        // Opcode 233 is sent as the command itself with no data and waitForFpgaDone false. A
+        // Opcode 0xE9 is sent as the command itself with no data and waitForFpgaDone false. A
         // failure stops the whole step before any status register is touched.
         spiApiResponse cmdWrResp = _api.WriteCmdFifoData(
             command: exit4CmdPars,
