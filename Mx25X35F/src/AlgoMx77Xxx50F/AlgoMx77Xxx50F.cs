@@ -283,7 +283,7 @@ namespace Mx25X35F.AlgoMx77Xxx50F
 					{
 						// Verify Only does not write the register, so ticking the option expects
 						// the lock bit to be set already.
-						_securityReg |= 0x02; ;
+						_securityReg |= 0x02;
 					}
 					VerifySecurityRegister();
 					break;
