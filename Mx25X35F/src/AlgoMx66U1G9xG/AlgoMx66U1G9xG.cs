@@ -184,7 +184,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
             SQspiCommandParameters spiRead = new SQspiCommandParameters("Read Dual", 0x3C, 1, 1, 2, 4, 0, 8);
             SQspiCommandParameters spiReadQuad = new SQspiCommandParameters("Read Quad", 0x6C, 1, 1, 4, 4, 0, 8);
             // The page program command carries the same trailing polling arguments (5, 6, 0xFC, 0,
-            // 255) as the other write commands in these files.
+            // 255) as the security area write below.
             SQspiCommandParameters spiWrite = new SQspiCommandParameters("Page Programming Quad", 0x34, 1, 1, 4, 4, 0, 0, 5, 6, 0xFC, 0, 255);
             SQspiCommandParameters spiReadOtp = new SQspiCommandParameters("Verify Security Area", 0x48, 1, 1, 1, 3, 0, 8);
             SQspiCommandParameters spiWriteOtp = new SQspiCommandParameters("Write Security Area", 0x42, 1, 1, 1, 3, 0, 0, 5, 6, 0xFC, 0, 255);

@@ -35,7 +35,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
         public class SecurityFlashWriteOperation : IConsumeData
         {
             /// <summary>
-            /// Unused by the methods shown, but kept so every operation class logs through the same
+            /// Unused by the methods below, but kept so every operation class logs through the same
             /// named logger.
             /// </summary>
             protected static readonly AlbeRo.Logger.DAIOLogger Logger = AlbeRo.Logger.DAIOLogManager.GetCurrentClassLogger();
@@ -277,12 +277,12 @@ namespace Mx25X35F.AlgoMx66U1G9xG
         [System.Serializable]
         public class SecurityBlankCheckOperation : IRepeatDataV3
         {
+            private StdSpiAlgorithmSettings _parms;
+            private IAlgoFpgaV04 _api;
             /// <summary>
             /// buffer holds one page of 0xff. It is handed out as RepeatData, the pattern each page
             /// is compared against.
             /// </summary>
-            private StdSpiAlgorithmSettings _parms;
-            private IAlgoFpgaV04 _api;
             private byte[] buffer;
             private SQspiCommandParameters _readCommand;
             private uint _memOffset;
@@ -412,10 +412,6 @@ namespace Mx25X35F.AlgoMx66U1G9xG
         [System.Serializable]
         private class SecurityReadOperation : IProduceData
         {
-            /// <summary>
-            /// Reads the security area into the slice buffers. BeginRange must run first, because
-            /// Read relies on _currentRegion and _startOffset set there.
-            /// </summary>
             protected static readonly AlbeRo.Logger.DAIOLogger Logger = AlbeRo.Logger.DAIOLogManager.GetCurrentClassLogger();
             private IAlgoFpgaV04 _api;
             private StdSpiAlgorithmSettings _parms;
@@ -436,6 +432,10 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 Enabled = true;
             }
 
+            /// <summary>
+            /// Reads the security area into the slice buffers. BeginRange must run first, because
+            /// Read relies on _currentRegion and _startOffset set there.
+            /// </summary>
             public void Read(IMultiSlice dataSlice)
             {
                 // _startOffset is the range start from BeginRange, not the current slice offset,
