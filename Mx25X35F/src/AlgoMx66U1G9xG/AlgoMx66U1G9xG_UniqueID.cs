@@ -69,8 +69,8 @@ public class AlgoMx66U1G9xG_UniqueID : IRun, IOperation
         }
 
         //Check if 4-Byte Mode is enabled
-        SQspiCommandParameters rdCmdPars3 = new SQspiCommandParameters("Read Status Register 3", 0x15, 1, 0, 1);
-        spiApiResponse rdregResp = _api.ReadDataFifo(rdCmdPars3, 0, 1, 1, out byte[] data);
+        SQspiCommandParameters rdStatus3CmdPars = new SQspiCommandParameters("Read Status Register 3", 0x15, 1, 0, 1);
+        spiApiResponse rdregResp = _api.ReadDataFifo(rdStatus3CmdPars, 0, 1, 1, out byte[] data);
 
         if (rdregResp.Fail)
         {
