@@ -184,13 +184,15 @@ namespace Mx25X35F.AlgoMx66U1G9xG
             SQspiCommandParameters spiRead = new SQspiCommandParameters("Read Dual", 0x3C, 1, 1, 2, 4, 0, 8);
             SQspiCommandParameters spiReadQuad = new SQspiCommandParameters("Read Quad", 0x6C, 1, 1, 4, 4, 0, 8);
             // The page program command carries the same trailing polling arguments (5, 6, 0xFC, 0,
-            // 255) as the other write commands in these files.
+            // 255) as the security area write below.
             SQspiCommandParameters spiWrite = new SQspiCommandParameters("Page Programming Quad", 0x34, 1, 1, 4, 4, 0, 0, 5, 6, 0xFC, 0, 255);
             SQspiCommandParameters spiReadOtp = new SQspiCommandParameters("Verify Security Area", 0x48, 1, 1, 1, 3, 0, 8);
             SQspiCommandParameters spiWriteOtp = new SQspiCommandParameters("Write Security Area", 0x42, 1, 1, 1, 3, 0, 0, 5, 6, 0xFC, 0, 255);
 
             //Set Algorithm Settings
-            AlgoMx25AlgorithmSettings parms = new AlgoMx25AlgorithmSettings(this)
+            // Regions and operations are given this settings object, so it must be assigned before
+            // any of them is constructed.
+            Parameters = new AlgoMx25AlgorithmSettings(this)
             {
                 DutId = DutId,
                 PageSize = PageSize,
@@ -211,9 +213,6 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 ConfigurationRegisterMask = 0x8,
                 SecurityRegisterMask = 0x82,
             };
-            // Regions and operations are given this settings object, so it must be assigned before
-            // any of them is constructed.
-            Parameters = parms;
 
             //Create Regions
             IDictionary<String, String> dict = new Dictionary<string, string>();
@@ -310,17 +309,12 @@ namespace Mx25X35F.AlgoMx66U1G9xG
         {
             // Both entries serialize as empty objects, so the output is always
             // {"ver":1,"flash":{},"userOTP":{}}.
-            var sa1 = new { };
-            var sa2 = new { };
-
-            var serializedMemDevice = Newtonsoft.Json.JsonConvert.SerializeObject(new
+            return Newtonsoft.Json.JsonConvert.SerializeObject(new
             {
                 ver = 1,
-                flash = sa1,
-                userOTP = sa2,
+                flash = new { },
+                userOTP = new { },
             });
-
-            return serializedMemDevice;
         }
 
         public override Queue<AlbeRo.Viper.DriverInterface.Driver.DriverOperation> ConstructOperationQueue(AlbeRo.Viper.DriverInterface.Driver.ExecutionFlowType type, int[] enabledRegions)
@@ -334,7 +328,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
             {
                 // This is set before the queue is built, because the queued operations read
                 // JobOperation when they run.
-                Parameters.JobOperation = ((programType == 0) ? JobOperation.Program : JobOperation.Verify);
+                Parameters.JobOperation = ((programType == (int)JobProcess.Program) ? JobOperation.Program : JobOperation.Verify);
                 // Indexes 0 and 1 run for every job. At least two pre-operations must exist or
                 // this throws.
                 queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Pre, PreRegionOperations[0]));
@@ -352,15 +346,15 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 // 4 gives BCE, erase and blank check; 3 gives erase and blank check; 1 gives erase
                 // only; 2 gives blank check only. Any other value gives neither.
                 int eraseType = Convert.ToInt32(JobBceProcessEnum);
-                if (eraseType == 4)
+                if (eraseType == (int)JobBceProcess.BlankCheckEraseBlankCheck)
                 {
                     queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.BlankCheck, null, enabledRegions));
                 }
-                if (eraseType == 4 || eraseType == 3 || eraseType == 1)
+                if (eraseType == (int)JobBceProcess.BlankCheckEraseBlankCheck || eraseType == (int)JobBceProcess.BlankCheckErase || eraseType == (int)JobBceProcess.Erase)
                 {
                     queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Erase, EraseOperation));
                 }
-                if (eraseType == 4 || eraseType == 3 || eraseType == 2)
+                if (eraseType == (int)JobBceProcess.BlankCheckEraseBlankCheck || eraseType == (int)JobBceProcess.BlankCheckErase || eraseType == (int)JobBceProcess.BlankCheck)
                 {
                     queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.EraseVerify, null, enabledRegions));
                 }
@@ -370,11 +364,11 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 {
                     switch (programType)
                     {
-                        case 0: //Program Verify
+                        case (int)JobProcess.Program:
                             queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Program, null, enabledRegions));
                             queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Verify, null, enabledRegions));
                             break;
-                        case 1: //Verify Only
+                        case (int)JobProcess.Verify:
                             queue.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
@@ -477,9 +471,8 @@ namespace Mx25X35F.AlgoMx66U1G9xG
         }
         public void Run()
         {
-            // This holds area bits 0x08, 0x10 and 0x20 from StoreCurrentImageSizes. It is not a
-            // command byte.
-            byte cmd = _parms.Ref.SecurityAreaFlags;
+            // This holds area bits 0x08, 0x10 and 0x20 from StoreCurrentImageSizes.
+            byte areaFlags = _parms.Ref.SecurityAreaFlags;
             SQspiCommandParameters spiStatusRead = new SQspiCommandParameters("Read Status Register 2", 0x35, 1, 0, 1, 0, 0, 0);
             spiApiResponse resp;
             byte[] statusRegData;
@@ -488,19 +481,19 @@ namespace Mx25X35F.AlgoMx66U1G9xG
             {
                 throw new ViperException(AlgoFoundation.ErrorCodes.READ_FAIL, "Fail to Read Status Register 2 - " + resp.ResponseString);
             }
-            byte spblizedField = 0x8;
+            byte lockBitMask = 0x8;
             // The loop tests bits 0x08, 0x10, 0x20 and 0x40. Bit 0x40 is never set in the flags,
             // so the fourth pass cannot fail.
             for (int i = 0; i < 4; i++)
             {
                 // It throws only when an area is both in the image and locked. For example, flags
                 // 0x18 with SR2 0x10 fails on area 2.
-                if (((cmd & spblizedField) != 0) && ((statusRegData[0] & spblizedField) != 0))
+                if (((areaFlags & lockBitMask) != 0) && ((statusRegData[0] & lockBitMask) != 0))
                 {
                     throw new ViperException(AlgoFoundation.ErrorCodes.MODIFY_LOCKED_VALUE, $"One or more for programming enabled Security Area " +
-                        $"is already protected - Programming enabled Security Area: 0x{(cmd):X2} - LB3-1: 0x{(statusRegData[0] & 0x38):X2}");
+                        $"is already protected - Programming enabled Security Area: 0x{areaFlags:X2} - LB3-1: 0x{(statusRegData[0] & 0x38):X2}");
                 }
-                spblizedField <<= 1;
+                lockBitMask <<= 1;
             }
         }
 

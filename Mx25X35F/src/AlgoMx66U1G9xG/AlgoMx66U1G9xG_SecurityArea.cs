@@ -18,7 +18,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
         public AlgoMx66U1G9xG_SecurityArea(string name, long numUserPages, IDictionary<string, string> regionFeature, IAlgoFpgaV04 api,
         StdSpiAlgorithmSettings parameters, SQspiCommandParameters readCommand, SQspiCommandParameters writeCommand,
         uint memPageOffset)
-            : base(name, numUserPages, parameters.PageSize, 0, (byte)0xff, parameters.PageSize, false, 0, regionFeature)
+            : base(name, numUserPages, parameters.PageSize, 0, 0xff, parameters.PageSize, false, 0, regionFeature)
         {
             // Program, Read and Verify are run as normal operations. Blank check is registered
             // apart, under BlankCheckOperation.
@@ -35,7 +35,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
         public class SecurityFlashWriteOperation : IConsumeData
         {
             /// <summary>
-            /// Unused by the methods shown, but kept so every operation class logs through the same
+            /// Unused by the methods below, but kept so every operation class logs through the same
             /// named logger.
             /// </summary>
             protected static readonly AlbeRo.Logger.DAIOLogger Logger = AlbeRo.Logger.DAIOLogManager.GetCurrentClassLogger();
@@ -72,7 +72,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 // Exit 4-Byte Address Mode
                 var exit4ByteModeCommand = new SQspiCommandParameters(
                      nameString: "Exit 4-Byte Mode",
-                     instruction: (byte)0xE9,
+                     instruction: 0xE9,
                      instrLength: 1,
                      dataLength: 0);
 
@@ -127,7 +127,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 // Enter 4-Byte Address Mode
                 var enter4ByteModeCommand = new SQspiCommandParameters(
                      nameString: "Enter 4-Byte Mode",
-                     instruction: (byte)0xB7,
+                     instruction: 0xB7,
                      instrLength: 1,
                      dataLength: 0);
 
@@ -194,7 +194,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 // Exit 4-Byte Address Mode
                 var exit4ByteModeCommand = new SQspiCommandParameters(
                      nameString: "Exit 4-Byte Mode",
-                     instruction: (byte)0xE9,
+                     instruction: 0xE9,
                      instrLength: 1,
                      dataLength: 0);
 
@@ -242,7 +242,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 // Enter 4-Byte Address Mode
                 var enter4ByteModeCommand = new SQspiCommandParameters(
                      nameString: "Enter 4-Byte Mode",
-                     instruction: (byte)0xB7,
+                     instruction: 0xB7,
                      instrLength: 1,
                      dataLength: 0);
 
@@ -277,12 +277,12 @@ namespace Mx25X35F.AlgoMx66U1G9xG
         [System.Serializable]
         public class SecurityBlankCheckOperation : IRepeatDataV3
         {
+            private StdSpiAlgorithmSettings _parms;
+            private IAlgoFpgaV04 _api;
             /// <summary>
             /// buffer holds one page of 0xff. It is handed out as RepeatData, the pattern each page
             /// is compared against.
             /// </summary>
-            private StdSpiAlgorithmSettings _parms;
-            private IAlgoFpgaV04 _api;
             private byte[] buffer;
             private SQspiCommandParameters _readCommand;
             private uint _memOffset;
@@ -326,7 +326,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 // Exit 4-Byte Address Mode
                 var exit4ByteModeCommand = new SQspiCommandParameters(
                      nameString: "Exit 4-Byte Mode",
-                     instruction: (byte)0xE9,
+                     instruction: 0xE9,
                      instrLength: 1,
                      dataLength: 0);
 
@@ -369,7 +369,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 // Enter 4-Byte Address Mode
                 var enter4ByteModeCommand = new SQspiCommandParameters(
                      nameString: "Enter 4-Byte Mode",
-                     instruction: (byte)0xB7,
+                     instruction: 0xB7,
                      instrLength: 1,
                      dataLength: 0);
 
@@ -412,10 +412,6 @@ namespace Mx25X35F.AlgoMx66U1G9xG
         [System.Serializable]
         private class SecurityReadOperation : IProduceData
         {
-            /// <summary>
-            /// Reads the security area into the slice buffers. BeginRange must run first, because
-            /// Read relies on _currentRegion and _startOffset set there.
-            /// </summary>
             protected static readonly AlbeRo.Logger.DAIOLogger Logger = AlbeRo.Logger.DAIOLogManager.GetCurrentClassLogger();
             private IAlgoFpgaV04 _api;
             private StdSpiAlgorithmSettings _parms;
@@ -436,6 +432,10 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 Enabled = true;
             }
 
+            /// <summary>
+            /// Reads the security area into the slice buffers. BeginRange must run first, because
+            /// Read relies on _currentRegion and _startOffset set there.
+            /// </summary>
             public void Read(IMultiSlice dataSlice)
             {
                 // _startOffset is the range start from BeginRange, not the current slice offset,
@@ -461,7 +461,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 // Exit 4-Byte Address Mode
                 var exit4ByteModeCommand = new SQspiCommandParameters(
                      nameString: "Exit 4-Byte Mode",
-                     instruction: (byte)0xE9,
+                     instruction: 0xE9,
                      instrLength: 1,
                      dataLength: 0);
 
@@ -479,7 +479,7 @@ namespace Mx25X35F.AlgoMx66U1G9xG
                 // Enter 4-Byte Address Mode
                 var enter4ByteModeCommand = new SQspiCommandParameters(
                      nameString: "Enter 4-Byte Mode",
-                     instruction: (byte)0xB7,
+                     instruction: 0xB7,
                      instrLength: 1,
                      dataLength: 0);
 

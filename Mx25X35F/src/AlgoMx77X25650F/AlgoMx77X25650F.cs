@@ -111,7 +111,9 @@ namespace Mx25X35F.AlgoMx77X25650F
             );
           
             // Parameters
-            AlgoMx25AlgorithmSettings parameters = new AlgoMx25AlgorithmSettings(this)
+            // Parameters is assigned before the regions and operations are built, because each of
+            // them receives it.
+            Parameters = new AlgoMx25AlgorithmSettings(this)
             {
                 DutId = DutId,
 
@@ -136,15 +138,11 @@ namespace Mx25X35F.AlgoMx77X25650F
                 Wren2CommandEnabled = true
             };
 
-            // Parameters is assigned before the regions and operations are built, because each of
-            // them receives it.
-            Parameters = parameters;
-
             // DeviceSpecificOperations
-            IDictionary<string, string> crc32FucnParams = new Dictionary<string, string>();
+            IDictionary<string, string> crc32FuncParams = new Dictionary<string, string>();
             // Main flash is added first so that it takes region index 0, which the operation queue
             // and the OTP flag checks rely on.
-            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, crc32FucnParams, FpgaApiV04, Parameters, algoFastReadDual, algoFastReadQuad, algoPageProgramQuad);
+            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, crc32FuncParams, FpgaApiV04, Parameters, algoFastReadDual, algoFastReadQuad, algoPageProgramQuad);
             MemoryRegions.Add(FlashCrc32);
 
             IDictionary<string, string> otpFuncParams = new Dictionary<string, string>();
@@ -192,14 +190,14 @@ namespace Mx25X35F.AlgoMx77X25650F
 
             if (type == ExecutionFlowType.Unit)
             {
-                ((StdSpiAlgorithmSettings)Parameters).JobOperation = jobProcessEnum == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify;
+                Parameters.JobOperation = jobProcessEnum == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify;
 
                 // The ID check always runs first, so every later step acts on a chip whose
                 // identity has been confirmed.
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[0]));
 
                 // Customer OTP 
-                if (((StdSpiAlgorithmSettings)Parameters).JobOperation == JobOperation.Program)
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[1]));
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[2]));
@@ -273,7 +271,7 @@ namespace Mx25X35F.AlgoMx77X25650F
             }
             else if (type == ExecutionFlowType.Software)
             {
-                ((StdSpiAlgorithmSettings)Parameters).JobOperation = JobOperation.Read;
+                Parameters.JobOperation = JobOperation.Read;
 
                 // CRC
                 if (enabledRegions != null && enabledRegions.Length != 0)
