@@ -191,16 +191,14 @@ namespace Mx25X35F.AlgoMx25X45G
             // With SrwpBitEnabled false the mask drops bit 7, so 0xFC & 0x7F gives 0x7C and the
             // status register write protect bit is left out of the mask, matching the footnote,
             // which lists bit 7 only when the flag is set.
-            parameters.StatusRegisterMask = (byte)(SrwpBitEnabled ? (byte)0xFC : (byte)(0xFC & 0x7F));
+            parameters.StatusRegisterMask = SrwpBitEnabled ? (byte)0xFC : (byte)(0xFC & 0x7F);
             parameters.ConfigurationRegisterMask = 0x08;                                                           // TB{b3}
             parameters.SecurityRegisterMask = 0x80 | 0x02;                                                         // WPSEL{b7}  LDSO{b1}
             parameters.Wren2CommandEnabled = Wren2CommandEnabled;
             Parameters = parameters;
 
             IDictionary<string, string> flashCrc32params = new Dictionary<string, string>();
-            // Parameters holds the AlgoMx25AlgorithmSettings built above, so the casts to
-            // StdSpiAlgorithmSettings depend on that class deriving from it.
-            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, flashCrc32params, FpgaApiV04, (StdSpiAlgorithmSettings)Parameters, fastReadDual, fastReadQuad, pageProgrammingQuad);
+            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, flashCrc32params, FpgaApiV04, Parameters, fastReadDual, fastReadQuad, pageProgrammingQuad);
             MemoryRegions.Add(FlashCrc32);
 
             IDictionary<string, string> otpCrc32Params = new Dictionary<string, string>();
@@ -208,9 +206,9 @@ namespace Mx25X35F.AlgoMx25X45G
             Otp = new AlgoMx25Otp("4k OTP Area", 512 / 16, otpCrc32Params, FpgaApiV04, Parameters, fastReadDual, pageProgrammingQuad, 0);
             MemoryRegions.Add(Otp);
 
-            PowerUp = new PowerUpOperation(FpgaApiV04, (StdSpiAlgorithmSettings)Parameters);
-            PowerDown = new PowerDownOperation(FpgaApiV04, (StdSpiAlgorithmSettings)Parameters);
-            PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, (StdSpiAlgorithmSettings)Parameters));
+            PowerUp = new PowerUpOperation(FpgaApiV04, Parameters);
+            PowerDown = new PowerDownOperation(FpgaApiV04, Parameters);
+            PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoMx25CheckOtpProtection(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoMx25X35FClearSpb(FpgaApiV04, Parameters, false, false, false));
             PreRegionOperations.Add(new AlgoMx25X35FClearStatusAndConfig(FpgaApiV04, Parameters, 0x40, 0));

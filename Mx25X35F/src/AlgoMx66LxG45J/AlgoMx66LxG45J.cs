@@ -192,7 +192,7 @@ Sector Protection Mode:
 
             // Parameters is built from the constructor values, so it must exist before any region
             // or operation that takes it is created.
-            this.Parameters = new AlgoMx25AlgorithmSettings((AlgoMx25)this)
+            this.Parameters = new AlgoMx25AlgorithmSettings(this)
             {
                 DutId = this.DutId,
                 PageSize = this.PageSize,
@@ -215,7 +215,7 @@ Sector Protection Mode:
 
             var redundantData = new Dictionary<string, string>();
             this.FlashCrc32 = new FlashOperationCrc32("Flash", this.NumUserPages, redundantData, this.FpgaApiV04,
-                (StdSpiAlgorithmSettings)this.Parameters, readDual, readQuad, pageProgramQuad);
+                this.Parameters, readDual, readQuad, pageProgramQuad);
             this.MemoryRegions.Add(this.FlashCrc32);
 
             var otpMetadata = new Dictionary<string, string>();
@@ -234,11 +234,11 @@ Sector Protection Mode:
                 this.MemoryRegions.Add(FactoryOtp);
             }
 
-            this.PowerUp = new PowerUpOperation(this.FpgaApiV04, (StdSpiAlgorithmSettings)this.Parameters);
-            this.PowerDown = new PowerDownOperation(this.FpgaApiV04, (StdSpiAlgorithmSettings)this.Parameters);
+            this.PowerUp = new PowerUpOperation(this.FpgaApiV04, this.Parameters);
+            this.PowerDown = new PowerDownOperation(this.FpgaApiV04, this.Parameters);
 
             this.PreRegionOperations.Add(new AlgoMx25X35FDummyRead(this.FpgaApiV04));
-            this.PreRegionOperations.Add(new IdCheckOperation(this.FpgaApiV04, (StdSpiAlgorithmSettings)this.Parameters));
+            this.PreRegionOperations.Add(new IdCheckOperation(this.FpgaApiV04, this.Parameters));
             this.PreRegionOperations.Add(new AlgoMx25CheckOtpProtection(this.FpgaApiV04, this.Parameters)); // Special requirement for OTP regions
             this.PreRegionOperations.Add(new AlgoMx25X35FClearSpb(this.FpgaApiV04, this.Parameters, true, false, false));
             // 0x40 is passed as the status value in this pre-erase clear, independent of
@@ -278,11 +278,11 @@ Sector Protection Mode:
             // only. Any other value adds no program or verify step.
             if (type == ExecutionFlowType.Unit)
             {
-                ((StdSpiAlgorithmSettings)this.Parameters).JobOperation = i == 0 ? JobOperation.Program : JobOperation.Verify;
+                this.Parameters.JobOperation = i == 0 ? JobOperation.Program : JobOperation.Verify;
 
                 // The unlock and clear steps run only on the program path. A verify job leaves
                 // the OTP, SPB and register settings untouched.
-                if (((StdSpiAlgorithmSettings)this.Parameters).JobOperation == JobOperation.Program)
+                if (this.Parameters.JobOperation == JobOperation.Program)
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.Pre, this.PreRegionOperations[2], null)); // Disable OTP Lock
                     queue.Enqueue(new DriverOperation(DriverOperationType.Pre, this.PreRegionOperations[3], null)); // Disable SPB Lock
@@ -316,7 +316,7 @@ Sector Protection Mode:
             }
             else if (type == ExecutionFlowType.Software)
             {
-                ((StdSpiAlgorithmSettings)this.Parameters).JobOperation = JobOperation.Read;
+                this.Parameters.JobOperation = JobOperation.Read;
 
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
