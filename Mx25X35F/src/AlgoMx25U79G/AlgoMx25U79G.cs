@@ -259,8 +259,7 @@ namespace Mx25X35F.AlgoMx25U79G
 				ReadRegister = new {},
 				ExecuteCommand = new {}
 			};
-			string json = Newtonsoft.Json.JsonConvert.SerializeObject(options);
-			return json;
+			return Newtonsoft.Json.JsonConvert.SerializeObject(options);
 		}
 
 		/// <summary>

@@ -238,10 +238,9 @@ namespace Mx25X35F.AlgoMx25X45G
 
             if (type == ExecutionFlowType.Unit)
             {
-                AlgoMx25AlgorithmSettings parameter = (AlgoMx25AlgorithmSettings)Parameters;
                 // Any job other than Program, Verify included, sets Verify, so the protection
                 // and clearing steps below run only for a Program job.
-                parameter.JobOperation = (jobOperation == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify);
+                Parameters.JobOperation = (jobOperation == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify);
                 // PreRegionOperations is read by index here and below, so the order of the Add
                 // calls in Init (ID check, OTP protection check, SPB clear, status and config
                 // clear) must stay in step with indexes 0 to 3.
@@ -249,7 +248,7 @@ namespace Mx25X35F.AlgoMx25X45G
 
                 // Even with BCE and Program in the "Job", the RDSR and WRSR are only executed
                 // If program is in the job as well.
-                if (parameter.JobOperation == JobOperation.Program)
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[1]));                     // AlgoMx25CheckOtpProtection
                     queue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[2]));                     // AlgoMx25X35FClearSpb
@@ -298,8 +297,7 @@ namespace Mx25X35F.AlgoMx25X45G
             else if (type == ExecutionFlowType.Software)
             {
                 // Set the Job Operation to default, if used in execution these will be set before running.
-                AlgoMx25AlgorithmSettings parameter = (AlgoMx25AlgorithmSettings)Parameters;
-                parameter.JobOperation = JobOperation.Read;
+                Parameters.JobOperation = JobOperation.Read;
                 // The second flow needs at least one region, so null or empty input throws instead of
                 // returning a queue with only the final settings.
                 if ((enabledRegions != null) && (enabledRegions.Length > 0))
