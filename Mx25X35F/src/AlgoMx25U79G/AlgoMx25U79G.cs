@@ -273,7 +273,7 @@ namespace Mx25X35F.AlgoMx25U79G
 
 			// JobProcessEnum 0 means a program job and any other value means a verify job. Only 0
 			// and 1 get the program or verify steps further down.
-			int dutType = Convert.ToInt32(JobProcessEnum);
+			int jobProcess = Convert.ToInt32(JobProcessEnum);
 
 			//Always need the following pre-Region Operations
 			opQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[(int)PreRegionOperationIndex.DummyRead]));
@@ -283,7 +283,7 @@ namespace Mx25X35F.AlgoMx25U79G
 			opQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[(int)PreRegionOperationIndex.FourByteAddress]));
 
 			if (type == ExecutionFlowType.Unit) {
-				Parameters.JobOperation = dutType == 0 ? JobOperation.Program : JobOperation.Verify;
+				Parameters.JobOperation = jobProcess == 0 ? JobOperation.Program : JobOperation.Verify;
 
 				// On a program job these steps clear SPB, status and configuration state before the
 				// array is touched. Verify jobs skip them.
@@ -318,12 +318,12 @@ namespace Mx25X35F.AlgoMx25U79G
 				// A null or empty region list silently skips program and verify here. The Software
 				// flow throws in the same case.
 				if (enabledRegions != null && enabledRegions.Length > 0) {
-					if (dutType == 0) {
+					if (jobProcess == 0) {
 						// A program job programs the array and then verifies it, while a verify job
 						// (type 1) only verifies.
 						opQueue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
 						opQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
-					} else if (dutType == 1) {
+					} else if (jobProcess == 1) {
 						opQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 					}
 				}

@@ -234,13 +234,13 @@ namespace Mx25X35F.AlgoMx25X45G
         public override Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
         {
             Queue<DriverOperation> queue = new Queue<DriverOperation>();
-            int jobOperation = Convert.ToInt32(JobProcessEnum);   // converted from the Enum JobProcess, a Job Type Selector.
+            int jobProcess = Convert.ToInt32(JobProcessEnum);   // converted from the Enum JobProcess, a Job Type Selector.
 
             if (type == ExecutionFlowType.Unit)
             {
                 // Any job other than Program, Verify included, sets Verify, so the protection
                 // and clearing steps below run only for a Program job.
-                Parameters.JobOperation = (jobOperation == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify);
+                Parameters.JobOperation = (jobProcess == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify);
                 // PreRegionOperations is read by index here and below, so the order of the Add
                 // calls in Init (ID check, OTP protection check, SPB clear, status and config
                 // clear) must stay in step with indexes 0 to 3.
@@ -255,24 +255,24 @@ namespace Mx25X35F.AlgoMx25X45G
                     queue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[3]));                     // AlgoMx25X35FClearStatusAndConfig
                 }
 
-                int bceOperation = Convert.ToInt32(JobBceProcessEnum);
+                int bceProcess = Convert.ToInt32(JobBceProcessEnum);
                 // Only BCE value 4 adds the blank check before erase. Any value outside 1 to 4
                 // adds no erase and no blank check at all.
-                if (bceOperation == BceBlankCheckEraseBlankCheck)
+                if (bceProcess == BceBlankCheckEraseBlankCheck)
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));   // BCE1   Optional
                 }
 
                 // Values 1, 3 and 4 erase, and values 2, 3 and 4 blank check after erase, so value
                 // 3 erases and then checks.
-                if (bceOperation == BceBlankCheckEraseBlankCheck || bceOperation == BceEraseBlankCheck || bceOperation == BceEraseOnly)
+                if (bceProcess == BceBlankCheckEraseBlankCheck || bceProcess == BceEraseBlankCheck || bceProcess == BceEraseOnly)
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));                          // Erase
                 }
 
                 // The blank check steps are queued even when enabledRegions is null or empty,
                 // unlike program and verify below.
-                if (bceOperation == BceBlankCheckEraseBlankCheck || bceOperation == BceEraseBlankCheck || bceOperation == BceBlankCheckOnly)
+                if (bceProcess == BceBlankCheckEraseBlankCheck || bceProcess == BceEraseBlankCheck || bceProcess == BceBlankCheckOnly)
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));   // BCE2   Optional
                 }
@@ -282,7 +282,7 @@ namespace Mx25X35F.AlgoMx25X45G
                 {
                     // A Verify job queues only verify. Any job other than Program or Verify queues
                     // nothing in this switch.
-                    switch (jobOperation)
+                    switch (jobProcess)
                     {
                         case (int)JobProcess.Program:
                             queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));                  // Program

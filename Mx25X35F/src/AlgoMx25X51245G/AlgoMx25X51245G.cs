@@ -193,8 +193,8 @@ namespace Mx25X35F.AlgoMx25X51245G
             // Define/Initialize connections
             // Define Meta Data: Commands from datasheet 
             // Ordered Group Read
-            SQspiCommandParameters QUAD_READ = new SQspiCommandParameters("Fast Read Dual", 0x3B, 1, 1, 2, 3, 0, 8);
-            SQspiCommandParameters QUAD_READ2 = new SQspiCommandParameters("Fast Read Quad", 0x6B, 1, 1, 4, 3, 0, 8);
+            SQspiCommandParameters DUAL_READ = new SQspiCommandParameters("Fast Read Dual", 0x3B, 1, 1, 2, 3, 0, 8);
+            SQspiCommandParameters QUAD_READ = new SQspiCommandParameters("Fast Read Quad", 0x6B, 1, 1, 4, 3, 0, 8);
             SQspiCommandParameters QUAD_PROGRAM = new SQspiCommandParameters("Page Programming Quad", 0x38, 1, 4, 4, 3, 0, 0, 5, 6,
                 0xFC, 0x00, 0xFF);
 
@@ -202,8 +202,8 @@ namespace Mx25X35F.AlgoMx25X51245G
             if (NumUserPages > (64 * 1024))
             {
                 // Ordered Group Read
-                QUAD_READ = new SQspiCommandParameters("Read Dual", 0x3C, 1, 1, 2, 4, 0, 8);
-                QUAD_READ2 = new SQspiCommandParameters("Read Quad", 0x6C, 1, 1, 4, 4, 0, 8);
+                DUAL_READ = new SQspiCommandParameters("Read Dual", 0x3C, 1, 1, 2, 4, 0, 8);
+                QUAD_READ = new SQspiCommandParameters("Read Quad", 0x6C, 1, 1, 4, 4, 0, 8);
                 QUAD_PROGRAM = new SQspiCommandParameters("Page Programming Quad", 0x3E, 1, 4, 4, 4, 0, 0,
                    5, 6, 0xFC, 0x00, 0xFF);
 
@@ -211,8 +211,8 @@ namespace Mx25X35F.AlgoMx25X51245G
                 // address bytes.
                 if (DefaultQuadCommand)
                 {
-                    QUAD_READ = new SQspiCommandParameters("Read Dual", 0x3B, 1, 1, 2, 4, 0, 8);
-                    QUAD_READ2 = new SQspiCommandParameters("Read Quad", 0x6B, 1, 1, 4, 4, 0, 8);
+                    DUAL_READ = new SQspiCommandParameters("Read Dual", 0x3B, 1, 1, 2, 4, 0, 8);
+                    QUAD_READ = new SQspiCommandParameters("Read Quad", 0x6B, 1, 1, 4, 4, 0, 8);
                     QUAD_PROGRAM = new SQspiCommandParameters("Page Programming Quad", 0x38, 1, 4, 4, 4, 0, 0,
                         5, 6, 0xFC, 0x00, 0xFF);
                 }
@@ -247,34 +247,34 @@ namespace Mx25X35F.AlgoMx25X51245G
             Parameters = parameters;
 
             // Create operations
-            IDictionary<string, string> aoptions = new Dictionary<string, string>();
+            IDictionary<string, string> flashOptions = new Dictionary<string, string>();
 
             // Flash region
             FlashCrc32 = new AlgoDioBase.StdOperations.FlashOperationCrc32(
                 "Flash",
                 NumUserPages,
-                aoptions,
+                flashOptions,
                 FpgaApiV04,
                 Parameters,
+                DUAL_READ,
                 QUAD_READ,
-                QUAD_READ2,
                 QUAD_PROGRAM
                 );
 
             MemoryRegions.Add(FlashCrc32);
 
             // OTP Area
-            IDictionary<string, string> aoptions2 = new Dictionary<string, string>();
+            IDictionary<string, string> otpOptions = new Dictionary<string, string>();
 
             // The OTP region reads only with the quad read command and uses the same program
             // command as the flash region.
             Otp = new AlgoMx25Otp(
                 "4k OTP Area",
                 2,
-                aoptions2,
+                otpOptions,
                 FpgaApiV04,
                 Parameters,
-                QUAD_READ2,
+                QUAD_READ,
                 QUAD_PROGRAM,
                 0);
 

@@ -213,8 +213,8 @@ Sector Protection Mode:
                 Wren2CommandEnabled = this.Wren2CommandEnabled
             };
 
-            var redundantData = new Dictionary<string, string>();
-            this.FlashCrc32 = new FlashOperationCrc32("Flash", this.NumUserPages, redundantData, this.FpgaApiV04,
+            var flashMetadata = new Dictionary<string, string>();
+            this.FlashCrc32 = new FlashOperationCrc32("Flash", this.NumUserPages, flashMetadata, this.FpgaApiV04,
                 this.Parameters, readDual, readQuad, pageProgramQuad);
             this.MemoryRegions.Add(this.FlashCrc32);
 
@@ -255,18 +255,18 @@ Sector Protection Mode:
 
         public override string CollectDeviceInfo()
         {
-            var sData = new { };
-            var data = new { };
+            var status = new { };
+            var security = new { };
 
             // Both register objects are sent empty, after the version 1.
-            return JsonConvert.SerializeObject(new { Version = 1, Status = sData, Security = data });
+            return JsonConvert.SerializeObject(new { Version = 1, Status = status, Security = security });
         }
 
         public override Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
         {
             var queue = new Queue<DriverOperation>();
 
-            int i = Convert.ToInt32(this.JobProcessEnum);
+            int jobProcess = Convert.ToInt32(this.JobProcessEnum);
 
             // PreRegionOperations is consumed by index below, so the order of the Add calls in
             // Init is fixed: 0 dummy read, 1 ID check, 2 OTP protection check, 3 SPB clear, 4
@@ -278,7 +278,7 @@ Sector Protection Mode:
             // only. Any other value adds no program or verify step.
             if (type == ExecutionFlowType.Unit)
             {
-                this.Parameters.JobOperation = i == 0 ? JobOperation.Program : JobOperation.Verify;
+                this.Parameters.JobOperation = jobProcess == 0 ? JobOperation.Program : JobOperation.Verify;
 
                 // The unlock and clear steps run only on the program path. A verify job leaves
                 // the OTP, SPB and register settings untouched.
@@ -292,17 +292,17 @@ Sector Protection Mode:
                 // JobBceProcessEnum selects the steps: 4 runs blank check, erase and erase verify;
                 // 3 runs erase and erase verify; 1 runs erase only; 2 runs erase verify only. Any
                 // other value adds none of these steps.
-                var bceProgress = Convert.ToInt32(this.JobBceProcessEnum);
+                var bceProcess = Convert.ToInt32(this.JobBceProcessEnum);
 
-                if (bceProgress == 4) queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
-                if (bceProgress == 4 || bceProgress == 3 || bceProgress == 1) queue.Enqueue(new DriverOperation(DriverOperationType.Erase, this.EraseOperation, null));
-                if (bceProgress == 4 || bceProgress == 3 || bceProgress == 2) queue.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));
+                if (bceProcess == 4) queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
+                if (bceProcess == 4 || bceProcess == 3 || bceProcess == 1) queue.Enqueue(new DriverOperation(DriverOperationType.Erase, this.EraseOperation, null));
+                if (bceProcess == 4 || bceProcess == 3 || bceProcess == 2) queue.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));
 
                 // With no regions enabled, the Unit flow still runs the ID check, any erase steps
                 // and the post operations, without throwing.
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    switch (i)
+                    switch (jobProcess)
                     {
                         case 0:
                             queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
