@@ -283,7 +283,7 @@ namespace Mx25X35F.AlgoMx25U79G
 			opQueue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[(int)PreRegionOperationIndex.FourByteAddress]));
 
 			if (type == ExecutionFlowType.Unit) {
-				Parameters.JobOperation = jobProcess == 0 ? JobOperation.Program : JobOperation.Verify;
+				Parameters.JobOperation = jobProcess == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify;
 
 				// On a program job these steps clear SPB, status and configuration state before the
 				// array is touched. Verify jobs skip them.
@@ -295,9 +295,8 @@ namespace Mx25X35F.AlgoMx25U79G
 
 				int jobBceProcessType = Convert.ToInt32(JobBceProcessEnum);
 
-				// The literal 4 is compared directly rather than through JobBceProcess. It
-				// queues a blank check ahead of any erase.
-				if (jobBceProcessType == 4) {
+				// Only BCE 4 queues a blank check ahead of any erase.
+				if (jobBceProcessType == (int)JobBceProcess.BlankCheckEraseBlankCheck) {
 					opQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
 				}
 				if (jobBceProcessType == (int)JobBceProcess.BlankCheckEraseBlankCheck ||
@@ -318,12 +317,12 @@ namespace Mx25X35F.AlgoMx25U79G
 				// A null or empty region list silently skips program and verify here. The Software
 				// flow throws in the same case.
 				if (enabledRegions != null && enabledRegions.Length > 0) {
-					if (jobProcess == 0) {
+					if (jobProcess == (int)JobProcess.Program) {
 						// A program job programs the array and then verifies it, while a verify job
 						// (type 1) only verifies.
 						opQueue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
 						opQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
-					} else if (jobProcess == 1) {
+					} else if (jobProcess == (int)JobProcess.Verify) {
 						opQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 					}
 				}

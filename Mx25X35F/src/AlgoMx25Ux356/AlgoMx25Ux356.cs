@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using AlbeRo.Viper.DriverInterface.Driver;
 
 namespace Mx25X35F.AlgoMx25Ux356
 {
@@ -280,7 +281,7 @@ namespace Mx25X35F.AlgoMx25Ux356
 
             if (type == AlbeRo.Viper.DriverInterface.Driver.ExecutionFlowType.Unit)
             {
-                Parameters.JobOperation =  jobProcessEnum == 0 ? JobOperation.Program : JobOperation.Verify;
+                Parameters.JobOperation =  jobProcessEnum == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify;
 
                 if (Parameters.JobOperation == JobOperation.Program)
                 {
@@ -298,15 +299,15 @@ namespace Mx25X35F.AlgoMx25Ux356
                 // through the same way.
                 int jobBceProcessEnum = Convert.ToInt32(JobBceProcessEnum);
 
-                if (jobBceProcessEnum == 4)
+                if (jobBceProcessEnum == (int)JobBceProcess.BlankCheckEraseBlankCheck)
                 {
                     operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.BlankCheck, null, enabledRegions));
                 }
-                if (jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 1)
+                if (jobBceProcessEnum == (int)JobBceProcess.BlankCheckEraseBlankCheck || jobBceProcessEnum == (int)JobBceProcess.BlankCheckErase || jobBceProcessEnum == (int)JobBceProcess.Erase)
                 {
                     operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Erase, EraseOperation));
                 }
-                if (jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 2)
+                if (jobBceProcessEnum == (int)JobBceProcess.BlankCheckEraseBlankCheck || jobBceProcessEnum == (int)JobBceProcess.BlankCheckErase || jobBceProcessEnum == (int)JobBceProcess.BlankCheck)
                 {
                     operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.EraseVerify, null, enabledRegions));
                 }
@@ -319,13 +320,13 @@ namespace Mx25X35F.AlgoMx25Ux356
                     switch (jobProcessEnum)
                     {
                         // Job 0 writes and then verifies the enabled regions.
-                        case 0:
+                        case (int)JobProcess.Program:
                             operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Program, null, enabledRegions));
                             operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Verify, null, enabledRegions));
                             break;
                         // Job 1 runs Verify only. Any other job value queues neither Program nor
                         // Verify.
-                        case 1:
+                        case (int)JobProcess.Verify:
                             operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }

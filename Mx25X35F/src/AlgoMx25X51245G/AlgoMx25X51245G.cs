@@ -390,7 +390,7 @@ namespace Mx25X35F.AlgoMx25X51245G
             {
                 // A job ID of 0 selects the full flow; any other value only verifies,
                 // which skips the protection checks and register clearing below.
-                Parameters.JobOperation = (jobID == 0) ? JobOperation.Program : JobOperation.Verify;
+                Parameters.JobOperation = (jobID == (int)JobProcess.Program) ? JobOperation.Program : JobOperation.Verify;
 
                 // If we will be performing operations that will require us to enter or exit buffer mode
                 // e.g. Initialize calls DataEntry, operations may modify memory
@@ -438,12 +438,12 @@ namespace Mx25X35F.AlgoMx25X51245G
                     {
                         // Job 0 programs and verifies; job 1 verifies only. Any other job ID queues
                         // no region step.
-                        case 0:
+                        case (int)JobProcess.Program:
                             // Program/Verify only
                             queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
                             queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
-                        case 1:
+                        case (int)JobProcess.Verify:
                             // Verify Solo
                             queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;

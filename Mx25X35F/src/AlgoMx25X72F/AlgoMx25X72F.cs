@@ -274,7 +274,7 @@ Additional Notes:
             switch (type)
             {
                 case ExecutionFlowType.Unit:
-                    Parameters.JobOperation = intJob == 0 ? JobOperation.Program : JobOperation.Verify;
+                    Parameters.JobOperation = intJob == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify;
 
 #region Operations that occur before enabled regions:
                     // all the jobs want the first command
@@ -310,11 +310,11 @@ Additional Notes:
                     {
                         switch (intJob)
                         {
-                            case 0: // Program (Erase, Program, Verify)
+                            case (int)JobProcess.Program: // Program (Erase, Program, Verify)
                                 operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Program, op: null, enabledRegions));
                                 operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Verify, op: null, enabledRegions));
                                 break;
-                            case 1: // Verify (No Erase, Verify)
+                            case (int)JobProcess.Verify: // Verify (No Erase, Verify)
                                 operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Verify, op: null, enabledRegions));
                                 break;
                         }

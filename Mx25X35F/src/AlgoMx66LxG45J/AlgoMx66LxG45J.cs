@@ -278,7 +278,7 @@ Sector Protection Mode:
             // only. Any other value adds no program or verify step.
             if (type == ExecutionFlowType.Unit)
             {
-                this.Parameters.JobOperation = jobProcess == 0 ? JobOperation.Program : JobOperation.Verify;
+                this.Parameters.JobOperation = jobProcess == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify;
 
                 // The unlock and clear steps run only on the program path. A verify job leaves
                 // the OTP, SPB and register settings untouched.
@@ -294,9 +294,9 @@ Sector Protection Mode:
                 // other value adds none of these steps.
                 var bceProcess = Convert.ToInt32(this.JobBceProcessEnum);
 
-                if (bceProcess == 4) queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
-                if (bceProcess == 4 || bceProcess == 3 || bceProcess == 1) queue.Enqueue(new DriverOperation(DriverOperationType.Erase, this.EraseOperation, null));
-                if (bceProcess == 4 || bceProcess == 3 || bceProcess == 2) queue.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));
+                if (bceProcess == (int)JobBceProcess.BlankCheckEraseBlankCheck) queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
+                if (bceProcess == (int)JobBceProcess.BlankCheckEraseBlankCheck || bceProcess == (int)JobBceProcess.BlankCheckErase || bceProcess == (int)JobBceProcess.Erase) queue.Enqueue(new DriverOperation(DriverOperationType.Erase, this.EraseOperation, null));
+                if (bceProcess == (int)JobBceProcess.BlankCheckEraseBlankCheck || bceProcess == (int)JobBceProcess.BlankCheckErase || bceProcess == (int)JobBceProcess.BlankCheck) queue.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));
 
                 // With no regions enabled, the Unit flow still runs the ID check, any erase steps
                 // and the post operations, without throwing.
@@ -304,11 +304,11 @@ Sector Protection Mode:
                 {
                     switch (jobProcess)
                     {
-                        case 0:
+                        case (int)JobProcess.Program:
                             queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
                             queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
-                        case 1:
+                        case (int)JobProcess.Verify:
                             queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
