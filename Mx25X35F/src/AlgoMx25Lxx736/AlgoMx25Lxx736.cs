@@ -429,7 +429,7 @@ namespace Mx25X35F.AlgoMx25Lxx736
                 }
 
             }
-            AlgoDioBase.BaseAlgo.Logger.Info(String.Format($" OTP Flag = 0x{OtpDataFlags:X2} "));
+            AlgoDioBase.BaseAlgo.Logger.Info($" OTP Flag = 0x{OtpDataFlags:X2} ");
         }
 		
 	}

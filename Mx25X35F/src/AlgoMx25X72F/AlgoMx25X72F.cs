@@ -217,9 +217,7 @@ Additional Notes:
             IDictionary<string, string> extendedParameters = new Dictionary<string, string>();
 
             
-            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, extendedParameters, FpgaApiV04, parameters, spiCommandParametersFastRead2, spiCommandParametersFastRead4, spiCommandParametersPageProgram)
-            {
-            };
+            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, extendedParameters, FpgaApiV04, parameters, spiCommandParametersFastRead2, spiCommandParametersFastRead4, spiCommandParametersPageProgram);
             MemoryRegions.Add(FlashCrc32);
 
             IDictionary<string, string> otpParameters = new Dictionary<string, string>();
