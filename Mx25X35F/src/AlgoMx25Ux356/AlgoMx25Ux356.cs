@@ -162,11 +162,11 @@ namespace Mx25X35F.AlgoMx25Ux356
             // gets a null API.
             FpgaApiV04 = FpgaApi as AlgoFpgaApiv04;
 
-            var FastReadDualPotentialMultipleTransactionCommand = new SQspiCommandParameters("Fast Read Dual", 0x3B, 1, 1, 2, 3, 0, 8);
-            var FastReadQuadPotentialMultipleTransactionCommand = new SQspiCommandParameters("Fast Read Quad", 0x6B, 1, 1, 4, 3, 0, 8);
+            var fastReadDual = new SQspiCommandParameters("Fast Read Dual", 0x3B, 1, 1, 2, 3, 0, 8);
+            var fastReadQuad = new SQspiCommandParameters("Fast Read Quad", 0x6B, 1, 1, 4, 3, 0, 8);
             // Quad page program: opcode 0x38 with address and data on 4 lines, plus the extra
             // status-related arguments taken by the longer SQspiCommandParameters overload.
-            var PageProgramQuadPotentialMultipleTransactionCommand = new SQspiCommandParameters("Page Programming Quad", 0x38, 1, 4, 4, 3, 0, 0, 5, 6, 0xFC, 0x0, 0xFF);
+            var pageProgramQuad = new SQspiCommandParameters("Page Programming Quad", 0x38, 1, 4, 4, 3, 0, 0, 5, 6, 0xFC, 0x0, 0xFF);
 
             var algoSpiSettings = new AlgoCaltatraMx25.AlgoMx25AlgorithmSettings(this);
 
@@ -203,9 +203,9 @@ namespace Mx25X35F.AlgoMx25Ux356
                 attrs,
                 FpgaApiV04,
                 Parameters,
-                FastReadDualPotentialMultipleTransactionCommand,
-                FastReadQuadPotentialMultipleTransactionCommand,
-                PageProgramQuadPotentialMultipleTransactionCommand);
+                fastReadDual,
+                fastReadQuad,
+                pageProgramQuad);
             MemoryRegions.Add(FlashCrc32);
 
             var otpAttrs = new Dictionary<string, string>();
@@ -216,8 +216,8 @@ namespace Mx25X35F.AlgoMx25Ux356
                 otpAttrs,
                 FpgaApiV04,
                 Parameters,
-                FastReadDualPotentialMultipleTransactionCommand,
-                PageProgramQuadPotentialMultipleTransactionCommand);
+                fastReadDual,
+                pageProgramQuad);
             MemoryRegions.Add(Otp);
 
             // Same two-page OTP layout as the customer area, but starting at page offset 0x2, so
@@ -229,8 +229,8 @@ namespace Mx25X35F.AlgoMx25Ux356
                 otpAttrs,
                 FpgaApiV04,
                 Parameters,
-                FastReadDualPotentialMultipleTransactionCommand,
-                PageProgramQuadPotentialMultipleTransactionCommand,
+                fastReadDual,
+                pageProgramQuad,
                 otpBase: 0x2);
             MemoryRegions.Add(FactoryOtp);
 
