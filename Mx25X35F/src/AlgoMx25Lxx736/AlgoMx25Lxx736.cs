@@ -158,7 +158,7 @@ namespace Mx25X35F.AlgoMx25Lxx736
             SQspiCommandParameters fastReadDual = new SQspiCommandParameters(
                 "Fast Read Dual",    //name                
                 0x3b,               //command                
-                1,                  //dummy                
+                1,                  //commandWidth                
                 1,                  //addressWidth                
                 2,                  //dataWidth                
                 3,                  //numAddressBytes                
@@ -168,7 +168,7 @@ namespace Mx25X35F.AlgoMx25Lxx736
             SQspiCommandParameters fastReadQuad = new SQspiCommandParameters(
                 "Fast Read Quad",   //name            
                 0x6b,               //command            
-                1,                  //dummy            
+                1,                  //commandWidth            
                 1,                  //addressWidth            
                 4,                  //dataWidth            
                 3,                  //numAddressBytes            
@@ -179,7 +179,7 @@ namespace Mx25X35F.AlgoMx25Lxx736
             SQspiCommandParameters quadPageProgram = new SQspiCommandParameters(
                 "Page Programming Quad",    //name                
                 0x38,                       //command                
-                1,                          //dataWidth                
+                1,                          //commandWidth                
                 4,                          //addressWidth                
                 4,                          //dataWidth                
                 3,                          //numAddressBytes                
@@ -198,7 +198,7 @@ namespace Mx25X35F.AlgoMx25Lxx736
                 fastReadDual = new SQspiCommandParameters(
                     "Read Dual",     //name                    
                     0x3c,            //command                    
-                    1,               //dummy                    
+                    1,               //commandWidth                    
                     1,               //addressWidth                    
                     2,               //dataWidth                    
                     4,               //numAddressBytes                    
@@ -208,7 +208,7 @@ namespace Mx25X35F.AlgoMx25Lxx736
                 fastReadQuad = new SQspiCommandParameters(
                     "Read Quad",     //name                    
                     0x6c,            //command                    
-                    1,               //dummy                    
+                    1,               //commandWidth                    
                     1,               //addressWidth                    
                     4,               //dataWidth                    
                     4,               //numAddressBytes                    
@@ -218,7 +218,7 @@ namespace Mx25X35F.AlgoMx25Lxx736
                 quadPageProgram = new SQspiCommandParameters(
                     "Page Programming Quad",    //name                    
                     0x3E,                       //command                    
-                    1,                          //dataWidth                    
+                    1,                          //commandWidth                    
                     4,                          //addressWidth                    
                     4,                          //dataWidth                    
                     4,                          //numAddressBytes                   

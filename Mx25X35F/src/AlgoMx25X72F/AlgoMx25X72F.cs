@@ -359,11 +359,11 @@ Additional Notes:
             foreach (MemoryRange memRange in currentRange)
             {
                 if (memRange.MemoryRegionIndex == 1)
-                { // parameter customer otp
+                { // customer OTP
                     OtpDataFlags |= 0x02;
                 }
                 if (memRange.MemoryRegionIndex == 2)
-                { // factory parameter security
+                { // factory OTP
                     OtpDataFlags |= 0x04;
                 }
             }
