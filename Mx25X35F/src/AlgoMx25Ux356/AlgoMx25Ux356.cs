@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using AlbeRo.Viper.DriverInterface.Driver;
 
 namespace Mx25X35F.AlgoMx25Ux356
 {
@@ -161,11 +162,11 @@ namespace Mx25X35F.AlgoMx25Ux356
             // gets a null API.
             FpgaApiV04 = FpgaApi as AlgoFpgaApiv04;
 
-            var FastReadDualPotentialMultipleTransactionCommand = new SQspiCommandParameters("Fast Read Dual", 0x3B, 1, 1, 2, 3, 0, 8);
-            var FastReadQuadPotentialMultipleTransactionCommand = new SQspiCommandParameters("Fast Read Quad", 0x6B, 1, 1, 4, 3, 0, 8);
+            var fastReadDual = new SQspiCommandParameters("Fast Read Dual", 0x3B, 1, 1, 2, 3, 0, 8);
+            var fastReadQuad = new SQspiCommandParameters("Fast Read Quad", 0x6B, 1, 1, 4, 3, 0, 8);
             // Quad page program: opcode 0x38 with address and data on 4 lines, plus the extra
             // status-related arguments taken by the longer SQspiCommandParameters overload.
-            var PageProgramQuadPotentialMultipleTransactionCommand = new SQspiCommandParameters("Page Programming Quad", 0x38, 1, 4, 4, 3, 0, 0, 5, 6, 0xFC, 0x0, 0xFF);
+            var pageProgramQuad = new SQspiCommandParameters("Page Programming Quad", 0x38, 1, 4, 4, 3, 0, 0, 5, 6, 0xFC, 0x0, 0xFF);
 
             var algoSpiSettings = new AlgoCaltatraMx25.AlgoMx25AlgorithmSettings(this);
 
@@ -202,9 +203,9 @@ namespace Mx25X35F.AlgoMx25Ux356
                 attrs,
                 FpgaApiV04,
                 Parameters,
-                FastReadDualPotentialMultipleTransactionCommand,
-                FastReadQuadPotentialMultipleTransactionCommand,
-                PageProgramQuadPotentialMultipleTransactionCommand);
+                fastReadDual,
+                fastReadQuad,
+                pageProgramQuad);
             MemoryRegions.Add(FlashCrc32);
 
             var otpAttrs = new Dictionary<string, string>();
@@ -215,8 +216,8 @@ namespace Mx25X35F.AlgoMx25Ux356
                 otpAttrs,
                 FpgaApiV04,
                 Parameters,
-                FastReadDualPotentialMultipleTransactionCommand,
-                PageProgramQuadPotentialMultipleTransactionCommand);
+                fastReadDual,
+                pageProgramQuad);
             MemoryRegions.Add(Otp);
 
             // Same two-page OTP layout as the customer area, but starting at page offset 0x2, so
@@ -228,8 +229,8 @@ namespace Mx25X35F.AlgoMx25Ux356
                 otpAttrs,
                 FpgaApiV04,
                 Parameters,
-                FastReadDualPotentialMultipleTransactionCommand,
-                PageProgramQuadPotentialMultipleTransactionCommand,
+                fastReadDual,
+                pageProgramQuad,
                 otpBase: 0x2);
             MemoryRegions.Add(FactoryOtp);
 
@@ -280,7 +281,7 @@ namespace Mx25X35F.AlgoMx25Ux356
 
             if (type == AlbeRo.Viper.DriverInterface.Driver.ExecutionFlowType.Unit)
             {
-                Parameters.JobOperation =  jobProcessEnum == 0 ? JobOperation.Program : JobOperation.Verify;
+                Parameters.JobOperation =  jobProcessEnum == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify;
 
                 if (Parameters.JobOperation == JobOperation.Program)
                 {
@@ -298,15 +299,15 @@ namespace Mx25X35F.AlgoMx25Ux356
                 // through the same way.
                 int jobBceProcessEnum = Convert.ToInt32(JobBceProcessEnum);
 
-                if (jobBceProcessEnum == 4)
+                if (jobBceProcessEnum == (int)JobBceProcess.BlankCheckEraseBlankCheck)
                 {
                     operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.BlankCheck, null, enabledRegions));
                 }
-                if (jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 1)
+                if (jobBceProcessEnum == (int)JobBceProcess.BlankCheckEraseBlankCheck || jobBceProcessEnum == (int)JobBceProcess.BlankCheckErase || jobBceProcessEnum == (int)JobBceProcess.Erase)
                 {
                     operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Erase, EraseOperation));
                 }
-                if (jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 2)
+                if (jobBceProcessEnum == (int)JobBceProcess.BlankCheckEraseBlankCheck || jobBceProcessEnum == (int)JobBceProcess.BlankCheckErase || jobBceProcessEnum == (int)JobBceProcess.BlankCheck)
                 {
                     operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.EraseVerify, null, enabledRegions));
                 }
@@ -319,13 +320,13 @@ namespace Mx25X35F.AlgoMx25Ux356
                     switch (jobProcessEnum)
                     {
                         // Job 0 writes and then verifies the enabled regions.
-                        case 0:
+                        case (int)JobProcess.Program:
                             operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Program, null, enabledRegions));
                             operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Verify, null, enabledRegions));
                             break;
                         // Job 1 runs Verify only. Any other job value queues neither Program nor
                         // Verify.
-                        case 1:
+                        case (int)JobProcess.Verify:
                             operations.Enqueue(new AlbeRo.Viper.DriverInterface.Driver.DriverOperation(AlbeRo.Viper.DriverInterface.Driver.DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }

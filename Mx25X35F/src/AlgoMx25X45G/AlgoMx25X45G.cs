@@ -191,16 +191,14 @@ namespace Mx25X35F.AlgoMx25X45G
             // With SrwpBitEnabled false the mask drops bit 7, so 0xFC & 0x7F gives 0x7C and the
             // status register write protect bit is left out of the mask, matching the footnote,
             // which lists bit 7 only when the flag is set.
-            parameters.StatusRegisterMask = (byte)(SrwpBitEnabled ? (byte)0xFC : (byte)(0xFC & 0x7F));
+            parameters.StatusRegisterMask = SrwpBitEnabled ? (byte)0xFC : (byte)(0xFC & 0x7F);
             parameters.ConfigurationRegisterMask = 0x08;                                                           // TB{b3}
             parameters.SecurityRegisterMask = 0x80 | 0x02;                                                         // WPSEL{b7}  LDSO{b1}
             parameters.Wren2CommandEnabled = Wren2CommandEnabled;
             Parameters = parameters;
 
             IDictionary<string, string> flashCrc32params = new Dictionary<string, string>();
-            // Parameters holds the AlgoMx25AlgorithmSettings built above, so the casts to
-            // StdSpiAlgorithmSettings depend on that class deriving from it.
-            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, flashCrc32params, FpgaApiV04, (StdSpiAlgorithmSettings)Parameters, fastReadDual, fastReadQuad, pageProgrammingQuad);
+            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, flashCrc32params, FpgaApiV04, Parameters, fastReadDual, fastReadQuad, pageProgrammingQuad);
             MemoryRegions.Add(FlashCrc32);
 
             IDictionary<string, string> otpCrc32Params = new Dictionary<string, string>();
@@ -208,9 +206,9 @@ namespace Mx25X35F.AlgoMx25X45G
             Otp = new AlgoMx25Otp("4k OTP Area", 512 / 16, otpCrc32Params, FpgaApiV04, Parameters, fastReadDual, pageProgrammingQuad, 0);
             MemoryRegions.Add(Otp);
 
-            PowerUp = new PowerUpOperation(FpgaApiV04, (StdSpiAlgorithmSettings)Parameters);
-            PowerDown = new PowerDownOperation(FpgaApiV04, (StdSpiAlgorithmSettings)Parameters);
-            PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, (StdSpiAlgorithmSettings)Parameters));
+            PowerUp = new PowerUpOperation(FpgaApiV04, Parameters);
+            PowerDown = new PowerDownOperation(FpgaApiV04, Parameters);
+            PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoMx25CheckOtpProtection(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoMx25X35FClearSpb(FpgaApiV04, Parameters, false, false, false));
             PreRegionOperations.Add(new AlgoMx25X35FClearStatusAndConfig(FpgaApiV04, Parameters, 0x40, 0));
@@ -236,14 +234,13 @@ namespace Mx25X35F.AlgoMx25X45G
         public override Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
         {
             Queue<DriverOperation> queue = new Queue<DriverOperation>();
-            int jobOperation = Convert.ToInt32(JobProcessEnum);   // converted from the Enum JobProcess, a Job Type Selector.
+            int jobProcess = Convert.ToInt32(JobProcessEnum);   // converted from the Enum JobProcess, a Job Type Selector.
 
             if (type == ExecutionFlowType.Unit)
             {
-                AlgoMx25AlgorithmSettings parameter = (AlgoMx25AlgorithmSettings)Parameters;
                 // Any job other than Program, Verify included, sets Verify, so the protection
                 // and clearing steps below run only for a Program job.
-                parameter.JobOperation = (jobOperation == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify);
+                Parameters.JobOperation = (jobProcess == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify);
                 // PreRegionOperations is read by index here and below, so the order of the Add
                 // calls in Init (ID check, OTP protection check, SPB clear, status and config
                 // clear) must stay in step with indexes 0 to 3.
@@ -251,31 +248,31 @@ namespace Mx25X35F.AlgoMx25X45G
 
                 // Even with BCE and Program in the "Job", the RDSR and WRSR are only executed
                 // If program is in the job as well.
-                if (parameter.JobOperation == JobOperation.Program)
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[1]));                     // AlgoMx25CheckOtpProtection
                     queue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[2]));                     // AlgoMx25X35FClearSpb
                     queue.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[3]));                     // AlgoMx25X35FClearStatusAndConfig
                 }
 
-                int bceOperation = Convert.ToInt32(JobBceProcessEnum);
+                int bceProcess = Convert.ToInt32(JobBceProcessEnum);
                 // Only BCE value 4 adds the blank check before erase. Any value outside 1 to 4
                 // adds no erase and no blank check at all.
-                if (bceOperation == BceBlankCheckEraseBlankCheck)
+                if (bceProcess == BceBlankCheckEraseBlankCheck)
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));   // BCE1   Optional
                 }
 
                 // Values 1, 3 and 4 erase, and values 2, 3 and 4 blank check after erase, so value
                 // 3 erases and then checks.
-                if (bceOperation == BceBlankCheckEraseBlankCheck || bceOperation == BceEraseBlankCheck || bceOperation == BceEraseOnly)
+                if (bceProcess == BceBlankCheckEraseBlankCheck || bceProcess == BceEraseBlankCheck || bceProcess == BceEraseOnly)
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));                          // Erase
                 }
 
                 // The blank check steps are queued even when enabledRegions is null or empty,
                 // unlike program and verify below.
-                if (bceOperation == BceBlankCheckEraseBlankCheck || bceOperation == BceEraseBlankCheck || bceOperation == BceBlankCheckOnly)
+                if (bceProcess == BceBlankCheckEraseBlankCheck || bceProcess == BceEraseBlankCheck || bceProcess == BceBlankCheckOnly)
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));   // BCE2   Optional
                 }
@@ -285,7 +282,7 @@ namespace Mx25X35F.AlgoMx25X45G
                 {
                     // A Verify job queues only verify. Any job other than Program or Verify queues
                     // nothing in this switch.
-                    switch (jobOperation)
+                    switch (jobProcess)
                     {
                         case (int)JobProcess.Program:
                             queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));                  // Program
@@ -300,8 +297,7 @@ namespace Mx25X35F.AlgoMx25X45G
             else if (type == ExecutionFlowType.Software)
             {
                 // Set the Job Operation to default, if used in execution these will be set before running.
-                AlgoMx25AlgorithmSettings parameter = (AlgoMx25AlgorithmSettings)Parameters;
-                parameter.JobOperation = JobOperation.Read;
+                Parameters.JobOperation = JobOperation.Read;
                 // The second flow needs at least one region, so null or empty input throws instead of
                 // returning a queue with only the final settings.
                 if ((enabledRegions != null) && (enabledRegions.Length > 0))

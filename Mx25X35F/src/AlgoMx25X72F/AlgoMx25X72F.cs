@@ -217,9 +217,7 @@ Additional Notes:
             IDictionary<string, string> extendedParameters = new Dictionary<string, string>();
 
             
-            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, extendedParameters, FpgaApiV04, parameters, spiCommandParametersFastRead2, spiCommandParametersFastRead4, spiCommandParametersPageProgram)
-            {
-            };
+            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, extendedParameters, FpgaApiV04, parameters, spiCommandParametersFastRead2, spiCommandParametersFastRead4, spiCommandParametersPageProgram);
             MemoryRegions.Add(FlashCrc32);
 
             IDictionary<string, string> otpParameters = new Dictionary<string, string>();
@@ -274,7 +272,7 @@ Additional Notes:
             switch (type)
             {
                 case ExecutionFlowType.Unit:
-                    Parameters.JobOperation = intJob == 0 ? JobOperation.Program : JobOperation.Verify;
+                    Parameters.JobOperation = intJob == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify;
 
 #region Operations that occur before enabled regions:
                     // all the jobs want the first command
@@ -310,11 +308,11 @@ Additional Notes:
                     {
                         switch (intJob)
                         {
-                            case 0: // Program (Erase, Program, Verify)
+                            case (int)JobProcess.Program: // Program (Erase, Program, Verify)
                                 operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Program, op: null, enabledRegions));
                                 operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Verify, op: null, enabledRegions));
                                 break;
-                            case 1: // Verify (No Erase, Verify)
+                            case (int)JobProcess.Verify: // Verify (No Erase, Verify)
                                 operationQueue.Enqueue(new DriverOperation(type: DriverOperationType.Verify, op: null, enabledRegions));
                                 break;
                         }
@@ -361,11 +359,11 @@ Additional Notes:
             foreach (MemoryRange memRange in currentRange)
             {
                 if (memRange.MemoryRegionIndex == 1)
-                { // parameter customer otp
+                { // customer OTP
                     OtpDataFlags |= 0x02;
                 }
                 if (memRange.MemoryRegionIndex == 2)
-                { // factory parameter security
+                { // factory OTP
                     OtpDataFlags |= 0x04;
                 }
             }

@@ -192,7 +192,7 @@ Sector Protection Mode:
 
             // Parameters is built from the constructor values, so it must exist before any region
             // or operation that takes it is created.
-            this.Parameters = new AlgoMx25AlgorithmSettings((AlgoMx25)this)
+            this.Parameters = new AlgoMx25AlgorithmSettings(this)
             {
                 DutId = this.DutId,
                 PageSize = this.PageSize,
@@ -213,9 +213,9 @@ Sector Protection Mode:
                 Wren2CommandEnabled = this.Wren2CommandEnabled
             };
 
-            var redundantData = new Dictionary<string, string>();
-            this.FlashCrc32 = new FlashOperationCrc32("Flash", this.NumUserPages, redundantData, this.FpgaApiV04,
-                (StdSpiAlgorithmSettings)this.Parameters, readDual, readQuad, pageProgramQuad);
+            var flashMetadata = new Dictionary<string, string>();
+            this.FlashCrc32 = new FlashOperationCrc32("Flash", this.NumUserPages, flashMetadata, this.FpgaApiV04,
+                this.Parameters, readDual, readQuad, pageProgramQuad);
             this.MemoryRegions.Add(this.FlashCrc32);
 
             var otpMetadata = new Dictionary<string, string>();
@@ -234,11 +234,11 @@ Sector Protection Mode:
                 this.MemoryRegions.Add(FactoryOtp);
             }
 
-            this.PowerUp = new PowerUpOperation(this.FpgaApiV04, (StdSpiAlgorithmSettings)this.Parameters);
-            this.PowerDown = new PowerDownOperation(this.FpgaApiV04, (StdSpiAlgorithmSettings)this.Parameters);
+            this.PowerUp = new PowerUpOperation(this.FpgaApiV04, this.Parameters);
+            this.PowerDown = new PowerDownOperation(this.FpgaApiV04, this.Parameters);
 
             this.PreRegionOperations.Add(new AlgoMx25X35FDummyRead(this.FpgaApiV04));
-            this.PreRegionOperations.Add(new IdCheckOperation(this.FpgaApiV04, (StdSpiAlgorithmSettings)this.Parameters));
+            this.PreRegionOperations.Add(new IdCheckOperation(this.FpgaApiV04, this.Parameters));
             this.PreRegionOperations.Add(new AlgoMx25CheckOtpProtection(this.FpgaApiV04, this.Parameters)); // Special requirement for OTP regions
             this.PreRegionOperations.Add(new AlgoMx25X35FClearSpb(this.FpgaApiV04, this.Parameters, true, false, false));
             // 0x40 is passed as the status value in this pre-erase clear, independent of
@@ -255,18 +255,18 @@ Sector Protection Mode:
 
         public override string CollectDeviceInfo()
         {
-            var sData = new { };
-            var data = new { };
+            var status = new { };
+            var security = new { };
 
             // Both register objects are sent empty, after the version 1.
-            return JsonConvert.SerializeObject(new { Version = 1, Status = sData, Security = data });
+            return JsonConvert.SerializeObject(new { Version = 1, Status = status, Security = security });
         }
 
         public override Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
         {
             var queue = new Queue<DriverOperation>();
 
-            int i = Convert.ToInt32(this.JobProcessEnum);
+            int jobProcess = Convert.ToInt32(this.JobProcessEnum);
 
             // PreRegionOperations is consumed by index below, so the order of the Add calls in
             // Init is fixed: 0 dummy read, 1 ID check, 2 OTP protection check, 3 SPB clear, 4
@@ -278,11 +278,11 @@ Sector Protection Mode:
             // only. Any other value adds no program or verify step.
             if (type == ExecutionFlowType.Unit)
             {
-                ((StdSpiAlgorithmSettings)this.Parameters).JobOperation = i == 0 ? JobOperation.Program : JobOperation.Verify;
+                this.Parameters.JobOperation = jobProcess == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify;
 
                 // The unlock and clear steps run only on the program path. A verify job leaves
                 // the OTP, SPB and register settings untouched.
-                if (((StdSpiAlgorithmSettings)this.Parameters).JobOperation == JobOperation.Program)
+                if (this.Parameters.JobOperation == JobOperation.Program)
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.Pre, this.PreRegionOperations[2], null)); // Disable OTP Lock
                     queue.Enqueue(new DriverOperation(DriverOperationType.Pre, this.PreRegionOperations[3], null)); // Disable SPB Lock
@@ -292,23 +292,23 @@ Sector Protection Mode:
                 // JobBceProcessEnum selects the steps: 4 runs blank check, erase and erase verify;
                 // 3 runs erase and erase verify; 1 runs erase only; 2 runs erase verify only. Any
                 // other value adds none of these steps.
-                var bceProgress = Convert.ToInt32(this.JobBceProcessEnum);
+                var bceProcess = Convert.ToInt32(this.JobBceProcessEnum);
 
-                if (bceProgress == 4) queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
-                if (bceProgress == 4 || bceProgress == 3 || bceProgress == 1) queue.Enqueue(new DriverOperation(DriverOperationType.Erase, this.EraseOperation, null));
-                if (bceProgress == 4 || bceProgress == 3 || bceProgress == 2) queue.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));
+                if (bceProcess == (int)JobBceProcess.BlankCheckEraseBlankCheck) queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
+                if (bceProcess == (int)JobBceProcess.BlankCheckEraseBlankCheck || bceProcess == (int)JobBceProcess.BlankCheckErase || bceProcess == (int)JobBceProcess.Erase) queue.Enqueue(new DriverOperation(DriverOperationType.Erase, this.EraseOperation, null));
+                if (bceProcess == (int)JobBceProcess.BlankCheckEraseBlankCheck || bceProcess == (int)JobBceProcess.BlankCheckErase || bceProcess == (int)JobBceProcess.BlankCheck) queue.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));
 
                 // With no regions enabled, the Unit flow still runs the ID check, any erase steps
                 // and the post operations, without throwing.
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    switch (i)
+                    switch (jobProcess)
                     {
-                        case 0:
+                        case (int)JobProcess.Program:
                             queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
                             queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
-                        case 1:
+                        case (int)JobProcess.Verify:
                             queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
@@ -316,7 +316,7 @@ Sector Protection Mode:
             }
             else if (type == ExecutionFlowType.Software)
             {
-                ((StdSpiAlgorithmSettings)this.Parameters).JobOperation = JobOperation.Read;
+                this.Parameters.JobOperation = JobOperation.Read;
 
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
