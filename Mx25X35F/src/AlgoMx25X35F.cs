@@ -287,13 +287,13 @@ namespace Mx25X35F
             Queue<DriverOperation> opsQ = new Queue<DriverOperation>();
             // JobProcessEnum is read as a number. 0 means program with verify and 1 means verify
             // only. Any other value queues no region step.
-            int waitJobProcessEnum = Convert.ToInt32(JobProcessEnum);
+            int jobProcess = Convert.ToInt32(JobProcessEnum);
 
 
             if (type == ExecutionFlowType.Unit)
             {
                 // set jobOperation in MX25 driver to Program if needed
-                Parameters.JobOperation = waitJobProcessEnum == 0 ? JobOperation.Program : JobOperation.Verify;
+                Parameters.JobOperation = jobProcess == 0 ? JobOperation.Program : JobOperation.Verify;
 
                 // Index 0 is the ID check, and it always runs first in the unit flow.
                 opsQ.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[0]));
@@ -309,21 +309,21 @@ namespace Mx25X35F
                     opsQ.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[3]));
                 }
 
-                int waitJobBceProcessEnum = Convert.ToInt32(JobBceProcessEnum);
+                int jobBceProcess = Convert.ToInt32(JobBceProcessEnum);
                 // JobBceProcessEnum is read as a number. 4 runs blank check, erase and erase
                 // verify. 3 runs erase and erase verify. 1 runs erase only, and 2 runs erase
                 // verify only. Any other value skips all three.
-                if (waitJobBceProcessEnum == 4)
+                if (jobBceProcess == 4)
                 {
                     opsQ.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
-                if (waitJobBceProcessEnum == 4 || waitJobBceProcessEnum == 3 || waitJobBceProcessEnum == 1)
+                if (jobBceProcess == 4 || jobBceProcess == 3 || jobBceProcess == 1)
                 {
                     // Erase takes no region list and always acts on the whole device, whatever
                     // regions are enabled.
                     opsQ.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));
                 }
-                if (waitJobBceProcessEnum == 4 || waitJobBceProcessEnum == 3 || waitJobBceProcessEnum == 2)
+                if (jobBceProcess == 4 || jobBceProcess == 3 || jobBceProcess == 2)
                 {
                     opsQ.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));
                 }
@@ -332,7 +332,7 @@ namespace Mx25X35F
                 // steps and post steps, but no programming.
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    switch (waitJobProcessEnum)
+                    switch (jobProcess)
                     {
                         case 0:
                             //Prog w Verify
