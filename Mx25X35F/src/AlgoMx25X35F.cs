@@ -293,7 +293,7 @@ namespace Mx25X35F
             if (type == ExecutionFlowType.Unit)
             {
                 // set jobOperation in MX25 driver to Program if needed
-                Parameters.JobOperation = jobProcess == 0 ? JobOperation.Program : JobOperation.Verify;
+                Parameters.JobOperation = jobProcess == (int)JobProcess.Program ? JobOperation.Program : JobOperation.Verify;
 
                 // Index 0 is the ID check, and it always runs first in the unit flow.
                 opsQ.Enqueue(new DriverOperation(DriverOperationType.Pre, PreRegionOperations[0]));
@@ -313,17 +313,17 @@ namespace Mx25X35F
                 // JobBceProcessEnum is read as a number. 4 runs blank check, erase and erase
                 // verify. 3 runs erase and erase verify. 1 runs erase only, and 2 runs erase
                 // verify only. Any other value skips all three.
-                if (jobBceProcess == 4)
+                if (jobBceProcess == (int)JobBceProcess.BlankCheckEraseBlankCheck)
                 {
                     opsQ.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
-                if (jobBceProcess == 4 || jobBceProcess == 3 || jobBceProcess == 1)
+                if (jobBceProcess == (int)JobBceProcess.BlankCheckEraseBlankCheck || jobBceProcess == (int)JobBceProcess.BlankCheckErase || jobBceProcess == (int)JobBceProcess.Erase)
                 {
                     // Erase takes no region list and always acts on the whole device, whatever
                     // regions are enabled.
                     opsQ.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));
                 }
-                if (jobBceProcess == 4 || jobBceProcess == 3 || jobBceProcess == 2)
+                if (jobBceProcess == (int)JobBceProcess.BlankCheckEraseBlankCheck || jobBceProcess == (int)JobBceProcess.BlankCheckErase || jobBceProcess == (int)JobBceProcess.BlankCheck)
                 {
                     opsQ.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));
                 }
@@ -334,12 +334,12 @@ namespace Mx25X35F
                 {
                     switch (jobProcess)
                     {
-                        case 0:
+                        case (int)JobProcess.Program:
                             //Prog w Verify
                             opsQ.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
                             opsQ.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
-                        case 1:
+                        case (int)JobProcess.Verify:
                             //Verify only
                             opsQ.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
