@@ -81,10 +81,10 @@ namespace Mx25X35F
 				uint noOfBlocksPerErase = 16;
 				// NumUserPages / 0x100 is the block count; 0x20000 pages give 512 blocks, erased
 				// in 32 groups of 16.
-				for(uint baseAddress = 0; baseAddress < _parms.NumUserPages / 0x100; baseAddress += noOfBlocksPerErase)
+				for(uint block = 0; block < _parms.NumUserPages / 0x100; block += noOfBlocksPerErase)
 				{
-					// baseAddress counts blocks, so block 16 starts at flash address 0x100000.
-					uint flashAddress = baseAddress * 0x00010000;
+					// block counts 64K blocks, so block 16 starts at flash address 0x100000.
+					uint flashAddress = block * 0x00010000;
 					_apiV04.EraseDevice(cmdParameters, noOfBlocksPerErase, 0x00010000, flashAddress, 0x00010000, 8000);
 
 					var resp = _apiV04.EndVerifyData(20000);
