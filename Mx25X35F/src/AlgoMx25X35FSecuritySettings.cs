@@ -438,10 +438,10 @@ namespace Mx25X35F
 					else
 					{
 						// Search pattern for a message in the format #-# corresponding to SPB region range indexes
-						Regex twoDigitBlockRangePattern = new Regex(@"^[0-9]+-[0-9]+$");
+						Regex blockRangePattern = new Regex(@"^[0-9]+-[0-9]+$");
 
 						// Search pattern for a single SPB region index number
-						Regex oneDigitBlockPattern = new Regex(@"^[0-9]+$");
+						Regex singleBlockPattern = new Regex(@"^[0-9]+$");
 
 						// Split the string by commas
 						string[] commaSeparatedValues = SolidProtectionBits.Split(',');
@@ -450,7 +450,7 @@ namespace Mx25X35F
 						// order and don't error on defining overlapping ranges
 						int lastSpbRegionRange = 0;
 
-						// Look for match in string to two digit SPB region range pattern
+						// Look for match in string to SPB region range pattern
 						for (int i = 0; i < commaSeparatedValues.Length; i++)
 						{
 
@@ -458,13 +458,13 @@ namespace Mx25X35F
 							// as those from ",," or a trailing comma, fail both patterns.
 							string address = commaSeparatedValues[i];
 
-							if (twoDigitBlockRangePattern.IsMatch(address))
+							if (blockRangePattern.IsMatch(address))
 							{
 								// Split the two addresses
 								string[] hyphenatedValues = address.Split('-');
 
 								// Get the first address in the range
-								if (!int.TryParse(hyphenatedValues[0], out int value1))
+								if (!int.TryParse(hyphenatedValues[0], out int lowerIndex))
 								{
 									// TryParse can fail on digit strings too long for int.
 									errors.Add(new DriverValidationError(200, $"Error parsing lower SPB region range index. SPB range: {address}"));
@@ -472,14 +472,14 @@ namespace Mx25X35F
 								}
 
 								// Get the second address in the range
-								if (!int.TryParse(hyphenatedValues[1], out int value2))
+								if (!int.TryParse(hyphenatedValues[1], out int upperIndex))
 								{
 									errors.Add(new DriverValidationError(200, $"Error parsing upper SPB region range index. SPB range: {address}"));
 									return true;
 								}
 
 								// Check that the address range is within bounds
-								if (value2 >= _numberOfSpbRegisters)
+								if (upperIndex >= _numberOfSpbRegisters)
 								{
 									errors.Add(new DriverValidationError(200, $"SPB region index cannot be higher than highest SPB region index. SPB range: {address} highest SPB region index {_numberOfSpbRegisters - 1}"));
 									return true;
@@ -487,7 +487,7 @@ namespace Mx25X35F
 
 								// Error if "from" SPB region is greater than the "to" SPB region, or if the "from" SPB region is not higher than the "to" SPB region
 								// of the previously defined range
-								if (value1 > value2)
+								if (lowerIndex > upperIndex)
 								{
 									errors.Add(new DriverValidationError(200, $"Lower SPB region index cannot be higher than upper SPB region index when defining a SPB region range. SPB region range: {address}"));
 									return true;
@@ -495,49 +495,49 @@ namespace Mx25X35F
 								// The first item is exempt, so index 0 can start the list. After
 								// that, each start must be strictly above the previous end.
 								// Example: "0-3,4" is accepted and "0-3,3" is rejected.
-								if (value1 <= lastSpbRegionRange && i != 0)
+								if (lowerIndex <= lastSpbRegionRange && i != 0)
 								{
 									errors.Add(new DriverValidationError(200, $"SPB region ranges must be defined in ascending order and contain no duplicate or overlapping SPB region ranges. SPB range: {address}"));
 									return true;
 								}
 
 								// Store the current upper SPB region range value
-								lastSpbRegionRange = value2;
+								lastSpbRegionRange = upperIndex;
 
 								// Put the block: ("from" block address) --> from = (from,to)
-								for (int j = value1; j <= value2; j++)
+								for (int j = lowerIndex; j <= upperIndex; j++)
 								{
 									Regions[j] = 0xFF;
 								}
 							}
-							else if (oneDigitBlockPattern.IsMatch(address))
+							else if (singleBlockPattern.IsMatch(address))
 							{
 								// Get the single  SPB region index
-								if (!int.TryParse(address, out int value3))
+								if (!int.TryParse(address, out int index))
 								{
 									errors.Add(new DriverValidationError(200, $"Error parsing SPB region index. SPB region index: {address}"));
 									return true;
 								}
 
 								// Check that the address range is within bounds
-								if (value3 >= _numberOfSpbRegisters)
+								if (index >= _numberOfSpbRegisters)
 								{
 									errors.Add(new DriverValidationError(200, $"SPB region index cannot be higher than highest SPB region index. SPB region index: {address} highest SPB region index {_numberOfSpbRegisters - 1}"));
 									return true;
 								}
 
 								// Check that SPB region indexes are defined in ascending order and that there are no overlapping or duplicate SPB region indexes
-								if (value3 <= lastSpbRegionRange && i != 0)
+								if (index <= lastSpbRegionRange && i != 0)
 								{
 									errors.Add(new DriverValidationError(200, $"SPB region indexes must be defined in ascending order and contain no duplicate or overlapping SPB region ranges. SPB range: {address}"));
 									return true;
 								}
 
 								// Store the upper SPB region range value
-								lastSpbRegionRange = value3;
+								lastSpbRegionRange = index;
 
 								// Put the block: ("from" block address) --> from = (from)
-								Regions[value3] = 0xff;
+								Regions[index] = 0xff;
 							}
 
 							// Otherwise, error on invalid range definition
