@@ -193,7 +193,7 @@ namespace Mx25X35F
         }
 
         /// <summary>
-        /// True only when every bit outside 0x04 of the first lock byte is clear, or in other words
+        /// True only when bit 2 (0x04) of the first lock byte is clear, or in other words
         /// when that byte OR 0xFB equals 0xFB. For example, 0xFB gives true and 0xFF gives false.
         /// </summary>
         private bool PasswordProtectionModeEnabled()
