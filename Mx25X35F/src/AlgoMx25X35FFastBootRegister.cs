@@ -69,7 +69,7 @@ namespace Mx25X35F
             switch(_parms.JobOperation)
             {
                 case JobOperation.Program:
-                    var cmdParms = new SQspiCommandParameters("FastBoot Erase", 24, 1, 0, 0, 0, 0, 0, 5, 6, 252, 0, 255);
+                    var cmdParms = new SQspiCommandParameters("FastBoot Erase", 0x18, 1, 0, 0, 0, 0, 0, 5, 6, 0xFC, 0x00, 0xFF);
                     // The register is erased with an empty payload before programming, so the new
                     // value is written onto erased bits.
                     var resp = _api.WriteCmdFifoData(cmdParms, 0, new byte[] { }, true, true);
@@ -79,7 +79,7 @@ namespace Mx25X35F
                             $" Failed to Erase FastBoot Register - Status:0x{resp.ResponseValue:X8} - {resp.ResponseString}  ");
                     }
 
-                    cmdParms = new SQspiCommandParameters("FastBoot Programming", 23, 1, 0, 1, 0, 0, 0, 5, 6, 252, 0, 255);
+                    cmdParms = new SQspiCommandParameters("FastBoot Programming", 0x17, 1, 0, 1, 0, 0, 0, 5, 6, 0xFC, 0x00, 0xFF);
                     resp = _api.WriteCmdFifoData(cmdParms, 0, FastBootRegister, true, true);
                     if (resp.Fail)
                     {
@@ -95,7 +95,7 @@ namespace Mx25X35F
                     VerifyRegister();
                     break;
                 case JobOperation.Read:
-                    cmdParms = new SQspiCommandParameters("Read FastBoot Register", 22, 1, 0, 1, 0, 0, 0);
+                    cmdParms = new SQspiCommandParameters("Read FastBoot Register", 0x16, 1, 0, 1, 0, 0, 0);
                     var retResp3 = _api.ReadDataFifo(cmdParms, 0, 1, 4, out byte[] responseData);
                     if (retResp3.Fail)
                     {
@@ -112,7 +112,7 @@ namespace Mx25X35F
 
 		private void VerifyRegister()
 		{
-			var cmdParms = new SQspiCommandParameters("Read FastBoot Register", 22, 1, 0, 1, 0, 0, 0);
+			var cmdParms = new SQspiCommandParameters("Read FastBoot Register", 0x16, 1, 0, 1, 0, 0, 0);
 			var retResp3 = _api.ReadDataFifo(cmdParms, 0, 1, 4, out byte[] responseData);
 			if (retResp3.Fail)
 			{
