@@ -56,7 +56,7 @@ namespace Mx25X35F
 		public void Run()
 		{
 			var cmdParms = new SQspiCommandParameters("Dummy Read", 0x00U, 0, 0, 0, 0, 0, 0);
-			var returnResponse = _api.ReadDataFifo(cmdParms, 0, 1, 4, out byte[] responseData);
+			_api.ReadDataFifo(cmdParms, 0, 1, 4, out _);
 		}
 
 		public bool Validate(Collection<DriverValidationError> errors)

@@ -114,7 +114,7 @@ namespace Mx25X35F
                     // The read response is not checked here. The value is only logged, high byte
                     // first.
                     var readReg = new SQspiCommandParameters("Read Lock Register", _readLockRegCommand, 1, 0, 1, 0, 0, 0);
-                    var apiResponseReadReg = _api.ReadDataFifo(readReg, 0, 1, 0x2, out byte[] receiveReg);
+                    _api.ReadDataFifo(readReg, 0, 1, 0x2, out byte[] receiveReg);
                     Logger.Info($"Read - Lock Register: {receiveReg[1]:X2} {receiveReg[0]:X2}");
                     break;
                 default:
@@ -284,7 +284,7 @@ namespace Mx25X35F
                     break;
                 case JobOperation.Read:
                     var readReg = new SQspiCommandParameters("Read Lock Register", _readLockRegCommand, 1, 0, 1, 0, 0, 0);
-                    var apiResponseReadReg = _api.ReadDataFifo(readReg, 0, 1, 0x2, out byte[] receiveReg);
+                    _api.ReadDataFifo(readReg, 0, 1, 0x2, out byte[] receiveReg);
                     Logger.Info($"Lock Register: {receiveReg[1]:X2} {receiveReg[0]:X2}");
                     break;
                 default:
