@@ -93,34 +93,34 @@ namespace Mx25X35F
 			}
 
 			cmdParms = new SQspiCommandParameters("Read Status Register", 0x05, 1, 0, 1, 0, 0, 0);
-			var resp1Return = _api.ReadDataFifo(cmdParms, 0, 1, 1, out byte[] resp1ResponseData);
-			if (resp1Return.Fail)
+			var statusResp = _api.ReadDataFifo(cmdParms, 0, 1, 1, out byte[] statusData);
+			if (statusResp.Fail)
 			{
-				throw new ViperException(ErrorCodes.ERR_SPI_READ_ERROR, "Fail to Read Status Register - " + resp1Return.ResponseString);
+				throw new ViperException(ErrorCodes.ERR_SPI_READ_ERROR, "Fail to Read Status Register - " + statusResp.ResponseString);
 			}
-			Logger.Info($"Status Register value from device: {resp1ResponseData[0]:X2}");
+			Logger.Info($"Status Register value from device: {statusData[0]:X2}");
 			
 			// Three masks combine here; with status 0xBC, settings mask 0xFF and OTP mask 0x43 the
 			// compared value is 0x00, so a clear value of 0x00 passes.
-			if (_statusRegClearValue != (resp1ResponseData[0] & _parms.StatusRegisterMask & _statusRegOtpBitMask))
+			if (_statusRegClearValue != (statusData[0] & _parms.StatusRegisterMask & _statusRegOtpBitMask))
 			{
-				throw new ViperException(ErrorCodes.ERR_EEPROM_WRITE_FAILED, $"Status Register - Bit:[7-0] - Expected:0x{_statusRegClearValue:X2} - Actual:0x{resp1ResponseData[0]:X2} ");
+				throw new ViperException(ErrorCodes.ERR_EEPROM_WRITE_FAILED, $"Status Register - Bit:[7-0] - Expected:0x{_statusRegClearValue:X2} - Actual:0x{statusData[0]:X2} ");
 			}
 
 			// Configuration register mask is 0xF7 to avoid verification failure due to OTP bit
 			cmdParms = new SQspiCommandParameters("Read Configuration Register", 0x15, 1, 0, 1, 0, 0, 0);
-			var resp2Return = _api.ReadDataFifo(cmdParms, 0, 1, 1, out byte[] resp2ResponseData);
-			if (resp2Return.Fail)
+			var configResp = _api.ReadDataFifo(cmdParms, 0, 1, 1, out byte[] configData);
+			if (configResp.Fail)
 			{
-				throw new ViperException(ErrorCodes.ERR_SPI_READ_ERROR, "Fail to Read Configuration Register - " + resp2Return.ResponseString);
+				throw new ViperException(ErrorCodes.ERR_SPI_READ_ERROR, "Fail to Read Configuration Register - " + configResp.ResponseString);
 			}
-			Logger.Info($"Configuration Register value from device: {resp2ResponseData[0]:X2}");
+			Logger.Info($"Configuration Register value from device: {configData[0]:X2}");
 			
 			// With configuration 0x08 and settings mask 0xFF the masked value is 0x00, because
 			// 0xF7 always drops bit 3.
-			if (_configRegClearValue != (resp2ResponseData[0] & _parms.ConfigurationRegisterMask & 0xF7))
+			if (_configRegClearValue != (configData[0] & _parms.ConfigurationRegisterMask & 0xF7))
 			{
-				throw new ViperException(ErrorCodes.ERR_EEPROM_WRITE_FAILED, $"Configuration Register - Bit:[7-0] - Expected:0x{_configRegClearValue:X2} - Actual:0x{(resp2ResponseData[0] & 0xF7):X2} ");
+				throw new ViperException(ErrorCodes.ERR_EEPROM_WRITE_FAILED, $"Configuration Register - Bit:[7-0] - Expected:0x{_configRegClearValue:X2} - Actual:0x{(configData[0] & 0xF7):X2} ");
 			}
 
 			// Enable WREN2 command for MX25 device

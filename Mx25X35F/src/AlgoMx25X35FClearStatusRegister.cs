@@ -79,18 +79,18 @@ namespace Mx25X35F
 			}
 
 			cmdParms = new SQspiCommandParameters("Read Status Register", 0x05, 1, 0, 1, 0, 0, 0);
-			var resp1Return = _api.ReadDataFifo(cmdParms, 0, 1, 1, out byte[] resp1ResponseData);
-			if (resp1Return.Fail)
+			var statusResp = _api.ReadDataFifo(cmdParms, 0, 1, 1, out byte[] statusData);
+			if (statusResp.Fail)
 			{
-				throw new ViperException(ErrorCodes.ERR_SPI_READ_ERROR, "Fail to Read Status Register - " + resp1Return.ResponseString);
+				throw new ViperException(ErrorCodes.ERR_SPI_READ_ERROR, "Fail to Read Status Register - " + statusResp.ResponseString);
 			}
-			Logger.Info(_api.CreateStringFromBuffer("Status Register value from device: ", resp1ResponseData));
+			Logger.Info(_api.CreateStringFromBuffer("Status Register value from device: ", statusData));
 
 			// Status 0xBC with settings mask 0xFF and OTP mask 0x43 gives 0x00, which matches the
 			// default clear value.
-			if (_statusRegClearValue != (resp1ResponseData[0] & _parms.StatusRegisterMask & _statusRegOtpBitMask))
+			if (_statusRegClearValue != (statusData[0] & _parms.StatusRegisterMask & _statusRegOtpBitMask))
 			{
-				throw new ViperException(ErrorCodes.ERR_EEPROM_WRITE_FAILED, $"Status Register - Bit:[7-0] - Expected:0x{_statusRegClearValue:X} - Actual:0x{resp1ResponseData[0]:X} ");
+				throw new ViperException(ErrorCodes.ERR_EEPROM_WRITE_FAILED, $"Status Register - Bit:[7-0] - Expected:0x{_statusRegClearValue:X} - Actual:0x{statusData[0]:X} ");
 			}
 
 			// Enable WREN2 command for MX25 device

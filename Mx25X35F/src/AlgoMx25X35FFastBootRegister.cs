@@ -96,11 +96,11 @@ namespace Mx25X35F
                     break;
                 case JobOperation.Read:
                     cmdParms = new SQspiCommandParameters("Read FastBoot Register", 0x16, 1, 0, 1, 0, 0, 0);
-                    var retResp3 = _api.ReadDataFifo(cmdParms, 0, 1, 4, out byte[] responseData);
-                    if (retResp3.Fail)
+                    var readResp = _api.ReadDataFifo(cmdParms, 0, 1, 4, out byte[] responseData);
+                    if (readResp.Fail)
                     {
                         throw new ViperException(ErrorCodes.ERR_EEPROM_READ_FAILED,
-                            $" Failed to read FastBoot Register - Status:0x{retResp3.ResponseValue:X8} - {retResp3.ResponseString}  ");
+                            $" Failed to read FastBoot Register - Status:0x{readResp.ResponseValue:X8} - {readResp.ResponseString}  ");
                     }
                     Logger.Info(_api.CreateStringFromBuffer("FastBoot Register values from device: ", responseData));
                     // The read value replaces the configured one, so a following verify compares
@@ -113,11 +113,11 @@ namespace Mx25X35F
 		private void VerifyRegister()
 		{
 			var cmdParms = new SQspiCommandParameters("Read FastBoot Register", 0x16, 1, 0, 1, 0, 0, 0);
-			var retResp3 = _api.ReadDataFifo(cmdParms, 0, 1, 4, out byte[] responseData);
-			if (retResp3.Fail)
+			var readResp = _api.ReadDataFifo(cmdParms, 0, 1, 4, out byte[] responseData);
+			if (readResp.Fail)
 			{
 				throw new ViperException(ErrorCodes.ERR_EEPROM_READ_FAILED,
-					$" Failed to read FastBoot Register - Status:0x{retResp3.ResponseValue:X8} - {retResp3.ResponseString}  ");
+					$" Failed to read FastBoot Register - Status:0x{readResp.ResponseValue:X8} - {readResp.ResponseString}  ");
 			}
 			Logger.Info(_api.CreateStringFromBuffer("FastBoot Register values from device: ", responseData));
 			// SequenceEqual also fails if FastBootRegister is not four bytes long, since the
