@@ -183,9 +183,9 @@ namespace Mx25X35F
 				throw new ViperException(ErrorCodes.DeviceVerificationFailed, $"Status Register - Bit:[7-0] - Expected:0x{StatusReg:X2} - Actual:0x{returnBuffer[0]:X2} ");
 			}
 
-			SQspiCommandParameters readConfiguraionRegister = new("Read Configuration Register", 0x15, 1, 0, 1, 0, 0, 0);
+			SQspiCommandParameters readConfigurationRegister = new("Read Configuration Register", 0x15, 1, 0, 1, 0, 0, 0);
 			// Read Back Configuration Register
-			readResponse = _api.ReadDataFifo(readConfiguraionRegister, 0x0, 1, 1, out returnBuffer);
+			readResponse = _api.ReadDataFifo(readConfigurationRegister, 0x0, 1, 1, out returnBuffer);
 			if (readResponse.Fail)
 			{
 				// Failure
