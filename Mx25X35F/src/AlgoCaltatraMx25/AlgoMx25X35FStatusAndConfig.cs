@@ -130,7 +130,7 @@ namespace AlgoCaltatraMx25
                 if (StatusReg != regRd.ResponseData[0])
                 {
                     throw new ViperException(ErrorCodes.RegisterVerifyFailure, String.Format("Status Register - Bit:[7-0] - Expected:0x{0:X2} - Actual:0x{1:X2} ",
-                                                                                              StatusReg, Convert.ToUInt16(regRd.ResponseData[0])));
+                                                                                              StatusReg, regRd.ResponseData[0]));
                 }
             }
             {
