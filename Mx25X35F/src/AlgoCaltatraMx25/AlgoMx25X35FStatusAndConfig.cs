@@ -10,6 +10,11 @@ using ViperExceptions;
 
 namespace AlgoCaltatraMx25
 {
+    /// <summary>
+    /// Status and configuration register step that goes through IAlgoApi (WriteRegister and
+    /// ReadSpecialData). AlgoMx66LxG45J uses this class, as its usings sit inside its namespace;
+    /// the other drivers use Mx25X35F.AlgoMx25X35FStatusAndConfig.
+    /// </summary>
     [Serializable]
     public class AlgoMx25X35FStatusAndConfig : IRun
     {
