@@ -99,11 +99,11 @@ namespace Mx25X35F
 					VerifyLockRegister();
 					break;
 				case JobOperation.Read:
-					var cmdParms1 = new SQspiCommandParameters("Read Lock Register", _readLockRegCommand, 1, 0, 1, 0, 0, 0);
-					var resp1 = _api.ReadDataFifo(cmdParms1, 0, 1, 2, out byte[] responseData);
-					if (resp1.Fail)
+					var readCmdParms = new SQspiCommandParameters("Read Lock Register", _readLockRegCommand, 1, 0, 1, 0, 0, 0);
+					var readResp = _api.ReadDataFifo(readCmdParms, 0, 1, 2, out byte[] responseData);
+					if (readResp.Fail)
 					{
-						throw new ViperException(ErrorCodes.ERR_SPI_READ_ERROR, "Fail to Read Lock Register - " + resp1.ResponseString);
+						throw new ViperException(ErrorCodes.ERR_SPI_READ_ERROR, "Fail to Read Lock Register - " + readResp.ResponseString);
 					}
 					Logger.Info($"Read - Lock Register: {responseData[1]:X2} {responseData[0]:X2}");
 					break;
@@ -113,10 +113,10 @@ namespace Mx25X35F
 		private void VerifyLockRegister()
 		{
 			var cmdParms = new SQspiCommandParameters("Read Lock Register", _readLockRegCommand, 1, 0, 1, 0, 0, 0);
-			var resp1 = _api.ReadDataFifo(cmdParms, 0, 1, 2, out byte[] responseData);
-			if (resp1.Fail)
+			var readResp = _api.ReadDataFifo(cmdParms, 0, 1, 2, out byte[] responseData);
+			if (readResp.Fail)
 			{
-				throw new ViperException(ErrorCodes.ERR_SPI_READ_ERROR, "Fail to Read Lock Register - " + resp1.ResponseString);
+				throw new ViperException(ErrorCodes.ERR_SPI_READ_ERROR, "Fail to Read Lock Register - " + readResp.ResponseString);
 			}
 			Logger.Info($"Lock Register value from device: {responseData[1]:X2} {responseData[0]:X2}");
 
