@@ -274,8 +274,8 @@ namespace Mx25X35F
 		private long GetAddressFromRegionIndex(int regionIndex)
 		{
 			// The address layout is 16 4K sectors at the bottom, 64K blocks in the middle, then 4K
-			// sectors at the top. Example with 64 registers (2 MiB): index 15 is 0xF000, index 16
-			// is 0x10000, index 48 is 0x210000. The top sectors start at index count-15 = 49,
+			// sectors at the top. Example with 62 registers (2 MiB): index 15 is 0xF000, index 16
+			// is 0x10000, index 46 is 0x1F0000. The top sectors start at index count-15 = 47,
 			// which gives 0x1F1000.
 			if (regionIndex <= 15)
 			{
