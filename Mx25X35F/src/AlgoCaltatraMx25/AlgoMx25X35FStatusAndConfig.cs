@@ -10,6 +10,11 @@ using ViperExceptions;
 
 namespace AlgoCaltatraMx25
 {
+    /// <summary>
+    /// Status and configuration register step that goes through IAlgoApi (WriteRegister and
+    /// ReadSpecialData). AlgoMx66LxG45J uses this class, as its usings sit inside its namespace;
+    /// the other drivers use Mx25X35F.AlgoMx25X35FStatusAndConfig.
+    /// </summary>
     [Serializable]
     public class AlgoMx25X35FStatusAndConfig : IRun
     {
@@ -130,7 +135,7 @@ namespace AlgoCaltatraMx25
                 if (StatusReg != regRd.ResponseData[0])
                 {
                     throw new ViperException(ErrorCodes.RegisterVerifyFailure, String.Format("Status Register - Bit:[7-0] - Expected:0x{0:X2} - Actual:0x{1:X2} ",
-                                                                                              StatusReg, Convert.ToUInt16(regRd.ResponseData[0])));
+                                                                                              StatusReg, regRd.ResponseData[0]));
                 }
             }
             {
