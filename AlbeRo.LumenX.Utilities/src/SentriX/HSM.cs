@@ -884,13 +884,13 @@ public sealed class HSM
         }
 
         //check SentriX key existence
-        IObjectHandle privateHandle     = FindHsmKey(session, CKO.CKO_PRIVATE_KEY, "SentrixHsm");
-        IObjectHandle publicHandle      = FindHsmKey(session, CKO.CKO_PUBLIC_KEY, "SentrixHsm");
-        IObjectHandle certHandle        = FindHsmKey(session, CKO.CKO_CERTIFICATE, "SentrixHsm");
-        IObjectHandle privateHandleExpo = FindHsmKey(session, CKO.CKO_PRIVATE_KEY, "SentrixGroup");
-        IObjectHandle publicHandleExpo  = FindHsmKey(session, CKO.CKO_PUBLIC_KEY, "SentrixGroup");
-        IObjectHandle certHandleExpo    = FindHsmKey(session, CKO.CKO_CERTIFICATE, "SentrixGroup");
-        if(privateHandle is null || publicHandle is null || certHandle is null || privateHandleExpo is null || publicHandleExpo is null || certHandleExpo is null)
+        IObjectHandle privateHandle      = FindHsmKey(session, CKO.CKO_PRIVATE_KEY, "SentrixHsm");
+        IObjectHandle publicHandle       = FindHsmKey(session, CKO.CKO_PUBLIC_KEY, "SentrixHsm");
+        IObjectHandle certHandle         = FindHsmKey(session, CKO.CKO_CERTIFICATE, "SentrixHsm");
+        IObjectHandle privateHandleGroup = FindHsmKey(session, CKO.CKO_PRIVATE_KEY, "SentrixGroup");
+        IObjectHandle publicHandleGroup  = FindHsmKey(session, CKO.CKO_PUBLIC_KEY, "SentrixGroup");
+        IObjectHandle certHandleGroup    = FindHsmKey(session, CKO.CKO_CERTIFICATE, "SentrixGroup");
+        if(privateHandle is null || publicHandle is null || certHandle is null || privateHandleGroup is null || publicHandleGroup is null || certHandleGroup is null)
         {
             return false;
         }
